@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+using System.Windows;
+using GladWinCoreLib;
+
+namespace ClientShell
+{
+    public interface MMCDialogPageInterface : MMCPageInterface
+    {
+        ModalWindow ParentModal{get; set;}
+    }
+}

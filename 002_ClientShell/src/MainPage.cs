@@ -1,0 +1,8 @@
+namespace ClientShell
+{
+    public interface MainPage
+    {
+        int GetWidth();
+        int GetHeight();
+    }
+}

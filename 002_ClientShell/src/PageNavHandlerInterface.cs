@@ -1,0 +1,7 @@
+namespace ClientShell
+{
+    internal interface PageNavHandlerInterface
+    {
+        void OnAppExit();
+    }
+}

@@ -1,0 +1,14 @@
+using system;
+using user;
+using json;
+
+namespace PelleNex
+{
+    /// <summary>
+    /// nop marks an entry that needs no change.
+    /// </summary>
+    public enum CloudInfoOps
+    {
+        add,update,delete,nop
+    }
+}

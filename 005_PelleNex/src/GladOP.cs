@@ -1,0 +1,11 @@
+using SecApiLib;
+using user;
+using PelleNex;
+using TraceLib;
+using json;
+
+
+
+namespace PelleNex
+{
+}
