@@ -4,20 +4,15 @@
 
 using System;
 using System.Collections.Generic;
-using System.Deployment.Internal;
 using System.Linq;
 using System.Threading;
 using PelleNex;
 using System.Threading.Tasks;
 using PelleNex;
-using mideto;
 using System.Xml.Serialization;
 using System.IO;
 using System.Diagnostics;
-using user = PelleNex;
-using userc = PelleNex;
-using sql = PelleNex;
-using userclient = PelleNex;
+using user;
 
 namespace PelleNex
 {
@@ -35,7 +30,7 @@ namespace PelleNex
 
         long mFailedCount = 0;
         protected long mProcessedCount = 0;
-        public bool Paused { get { return TaskState == SyncTaskStatus.paused; }}
+        public bool Paused { get { return TaskState == SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED; }}
         long mTotalTaskCount = 0;
         public long TotalTaskCount { get { return mTotalTaskCount; } set { mTotalTaskCount = value; } }
         public long FailedCount { get { return mFailedCount; } set { mFailedCount = value; } }
@@ -70,7 +65,7 @@ namespace PelleNex
             TaskId = Guid.NewGuid().ToString();
             TaskDesc = "";
             TaskName = "";
-            TaskState = SyncTaskStatus.ready;
+            TaskState = SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING;
             LastRunTime = DateTime.Now;
             NextRunTime = DateTime.Now.AddDays(1);
         }
@@ -195,7 +190,7 @@ namespace PelleNex
             // overwrite the state with syncing afterwards.
             StopProcess();
 
-            TaskState = SyncTaskStatus.paused;
+            TaskState = SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED;
             ScheduledTasks.SetTaskState(TaskId, TaskState);
 
             GTrace.AuditW("[ScheduleTask][pause]" + this.TaskDesc);
@@ -207,7 +202,7 @@ namespace PelleNex
         {
             // Resume starts a new worker without checking for an existing one. The caller must
             // only resume a task that has been paused or stopped.
-            TaskState = SyncTaskStatus.upToDate;
+            TaskState = SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
             ScheduledTasks.SetTaskState(TaskId, TaskState);
 
             StartTaskWorker();
@@ -262,7 +257,7 @@ namespace PelleNex
                 while (!mEnd) 
                 {
                     long TaskCount = mSubtaskTable.GetSubTaskCount();
-                    mSubtaskTable.GetNonPeningTaskStat(ref NonPedingCount, ref NonPedingCount, ref NonPedingDone);
+                    mSubtaskTable.GetNonPeningTaskStat(out NonPedingCount, out NonPedingCount, out NonPedingDone);
                     SyncWithDB(TaskCount, NonPedingDone);
 
                     bool bOK = InternalProcessSubTasks();
@@ -283,7 +278,7 @@ namespace PelleNex
                     }
 
                     TaskCount = (int)mSubtaskTable.GetSubTaskCount();
-                    mSubtaskTable.GetNonPeningTaskStat(ref NonPedingCount, ref NonPedingCount, ref NonPedingDone);
+                    mSubtaskTable.GetNonPeningTaskStat(out NonPedingCount, out NonPedingCount, out NonPedingDone);
                     SyncWithDB(TaskCount, NonPedingDone);
 
                     //all done 
@@ -308,8 +303,8 @@ namespace PelleNex
             long CurTotal = 0;
             long NonPedingFailed = 0;
 
-            mSubtaskTable.GetTaskStat(0, ref PendingCount, ref RunningCount, ref TotalCount);
-            mSubtaskTable.GetNonPeningTaskStat(ref CurTotal, ref CurTotal, ref NonPedingFailed);
+            mSubtaskTable.GetTaskStat(0, out PendingCount, out RunningCount, out TotalCount);
+            mSubtaskTable.GetNonPeningTaskStat(out CurTotal, out CurTotal, out NonPedingFailed);
             FailedCount = 0;
             SkipCount = 0;
 
@@ -326,8 +321,8 @@ namespace PelleNex
                 //all tasks done last time
                 mSubtaskTable.RestartTask();
 
-                mSubtaskTable.GetTaskStat(0, ref PendingCount, ref RunningCount, ref TotalCount);
-                mSubtaskTable.GetNonPeningTaskStat(ref CurTotal, ref CurTotal, ref NonPedingFailed);
+                mSubtaskTable.GetTaskStat(0, out PendingCount, out RunningCount, out TotalCount);
+                mSubtaskTable.GetNonPeningTaskStat(out CurTotal, out CurTotal, out NonPedingFailed);
                 SyncWithDB(TotalCount + NonPedingFailed, NonPedingFailed);
 
                 SkipCount = 0;
@@ -422,9 +417,9 @@ namespace PelleNex
             GTrace.TraceI("[ScheduleTask][Process]" + TaskDesc + ",Batch size:" + subtasks.Count);
             if (subtasks.Count != 0)
             {
-                TaskState = SyncTaskStatus.syncing;
+                TaskState = SyncTaskStatus.CYNOTIA_SCH_TASK_RUNNING;
                 foreach (SubTask st in subtasks)
-                    st.TaskState = userc.SubTaskStatus.running;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_RUNNING;
                 this.mSubtaskTable.UpdateSubtaskStatus(subtasks);
             }
 
@@ -482,13 +477,13 @@ namespace PelleNex
                 }
                 else
                 {
-                    gt.TaskState = SubTaskStatus.success;
+                    gt.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     gt.Reason = "No task handler";
                 }
             }
             catch (Exception ex) 
             {
-                gt.TaskState = SubTaskStatus.failed;
+                gt.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 gt.Reason = ex.Message;
             }
 
@@ -506,7 +501,7 @@ namespace PelleNex
 
         void AddFinishedTask(SubTask gt) 
         {
-            if (gt.TaskState == SubTaskStatus.success)
+            if (gt.TaskState == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED)
                 GTrace.AuditI("[ScheduleTask][prcoessed]" + gt.TaskName + "," + gt.Para1 + "," + gt.Para2);
             else
                 GTrace.TraceE("[ScheduleTask][failed]" + gt.TaskName + "," + gt.Para1 + "," + gt.Para2 + "," + gt.TaskState + "," + gt.Reason);
@@ -555,9 +550,9 @@ namespace PelleNex
         bool OnTaskFinish(bool success) 
         {
             if (success)
-                this.TaskState = SyncTaskStatus.upToDate;
+                this.TaskState = SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
             else
-                this.TaskState = SyncTaskStatus.failed;
+                this.TaskState = SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
             return true;
         }
 
@@ -577,13 +572,13 @@ namespace PelleNex
                 }
                 else
                 {
-                    gt.TaskState = SubTaskStatus.failed;
+                    gt.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                     gt.Reason = "No task handler";
                 }
             }
             catch (Exception ex)
             {
-                gt.TaskState = SubTaskStatus.failed;
+                gt.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 gt.Reason = ex.Message;
             }
 
@@ -610,13 +605,13 @@ namespace PelleNex
                 }
 
                 GTrace.TraceI("[ScheduleTask][localdelfolder]" + st.Para1 + ", done");
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                 return;
             }
             catch (System.Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localdelfolder]" + st.Para1 + ", failed, ex:" + ex.ToString());
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = ex.Message;
             }
         }
@@ -632,7 +627,7 @@ namespace PelleNex
                 if (System.IO.Directory.Exists(st.Para1))
                 {
                     GTrace.TraceI("[ScheduleTask][localcreatefolder]" + st.Para1 + ", already exists");
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
 
@@ -640,13 +635,13 @@ namespace PelleNex
                 System.IO.Directory.Move(tempfolder, st.Para1);
 
                 GTrace.TraceI("[ScheduleTask][localcreatefolder]" + st.Para1 + ", done");
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                 return;
             }
             catch (System.Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localcreatefolder]" + st.Para1 + ", failed, ex:" + ex.ToString());
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = ex.Message;
             }
         }
@@ -657,26 +652,26 @@ namespace PelleNex
             {
                 // Para2 is the source folder and Para1 the destination. Only top-level files are
                 // moved; subfolders are skipped.
-                var dir = PelleNex.LocalOSFileSys.LocalListDir(st.Para2);
+                var dir = PelleNex.LocalOSFileSys.LocalListDir(st.Para2, null);
                 if (dir == null)
                 {
                     GTrace.TraceE("[ScheduleTask][localmovefolder]" + st.Para2 + "===>" + st.Para1 + ", failed, list src failed");
                     // Listing or move failures here are logged but marked success, so they are
                     // never retried. Only an exception marks the subtask failed.
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
                 if (!dir.Success)
                 {
                     GTrace.TraceE("[ScheduleTask][localmovefolder]" + st.Para2 + "===>" + st.Para1 + ", failed, list src failed:" + dir.Reason);
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
 
                 if (dir.Contents == null || dir.Contents.Count == 0)
                 {
                     GTrace.TraceW("[ScheduleTask][localmovefolder]" + st.Para2 + "===>" + st.Para1 + ", src folder doesnt have file");
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
 
@@ -694,25 +689,25 @@ namespace PelleNex
                     if (r == null)
                     {
                         GTrace.TraceE("[ScheduleTask][localmovefolder]" + srcfile + "===>" + destfile + ", move file fialed");
-                        st.TaskState = SubTaskStatus.success;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                         return;
                     }
                     if (!r.Success)
                     {
                         GTrace.TraceE("[ScheduleTask][localmovefolder]" + srcfile + "===>" + destfile + ", move file failed:" + r.Reason);
-                        st.TaskState = SubTaskStatus.success;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                         return;
                     }
                 }
 
                 //OK
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                 return;
             }
             catch (System.Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localmovefolder]" + st.Para2 + "===>" + st.Para1 + ", failed, ex:" + ex.ToString());
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = ex.Message;
             }
         }
@@ -723,24 +718,24 @@ namespace PelleNex
             {
                 // Same rules as the move handler, except files are copied. Failures other than
                 // exceptions count as success and are not retried.
-                var dir = PelleNex.LocalOSFileSys.LocalListDir(st.Para2);
+                var dir = PelleNex.LocalOSFileSys.LocalListDir(st.Para2, null);
                 if (dir == null)
                 {
                     GTrace.TraceE("[ScheduleTask][localcopyfolder]" + st.Para2 + "===>" + st.Para1 + ", failed, list src failed");
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
                 if (!dir.Success)
                 {
                     GTrace.TraceE("[ScheduleTask][localcopyfolder]" + st.Para2 + "===>" + st.Para1 + ", failed, list src failed:" + dir.Reason);
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
 
                 if (dir.Contents == null || dir.Contents.Count == 0)
                 {
                     GTrace.TraceW("[ScheduleTask][localcopyfolder]" + st.Para2 + "===>" + st.Para1 + ", src folder doesnt have file");
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
 
@@ -756,25 +751,25 @@ namespace PelleNex
                     if (r == null)
                     {
                         GTrace.TraceE("[ScheduleTask][localcopyfolder]" + srcfile + "===>" + destfile + ", move file fialed");
-                        st.TaskState = SubTaskStatus.success;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                         return;
                     }
                     if (!r.Success)
                     {
                         GTrace.TraceE("[ScheduleTask][localcopyfolder]" + srcfile + "===>" + destfile + ", move file failed:" + r.Reason);
-                        st.TaskState = SubTaskStatus.success;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                         return;
                     }
                 }
 
                 //OK
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                 return;
             }
             catch (System.Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localcopyfolder]" + st.Para2 + "===>" + st.Para1 + ", failed, ex:" + ex.ToString());
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = ex.Message;
             }
         }
@@ -793,20 +788,20 @@ namespace PelleNex
                     System.IO.File.Move(st.Para2, tempfolder);
                     System.IO.File.Move(tempfolder, st.Para1);
                     GTrace.TraceI("[ScheduleTask][localrenamefile]" + st.Para2 + "===>" + st.Para1 + ", done");
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
                 else
                 {
                     GTrace.TraceI("[ScheduleTask][localrenamefile]" + st.Para2 + "===>" + st.Para1 + ", src not exists");
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
             }
             catch (System.Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localrenamefile]" + st.Para2 + "===>" + st.Para1 + ", failed, ex:" + ex.ToString());
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = ex.Message;
             }
         }
@@ -822,20 +817,20 @@ namespace PelleNex
                     System.IO.Directory.Move(st.Para2, tempfolder);
                     System.IO.Directory.Move(tempfolder, st.Para1);
                     GTrace.TraceI("[ScheduleTask][localrenamefolder]" + st.Para2 + "===>" + st.Para1 + ", done");
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
                 else
                 {
                     GTrace.TraceI("[ScheduleTask][localrenamefolder]" + st.Para2 + "===>" + st.Para1 + ", src not exists");
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     return;
                 }
             }
             catch (System.Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localrenamefolder]" + st.Para2 + "===>" + st.Para1 + ", failed, ex:" + ex.ToString());
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = ex.Message;
             }
         }
@@ -852,7 +847,7 @@ namespace PelleNex
                     if (!LocalOSFileSys.MoveFile(st.Para1, tempfile))
                     {
                         GTrace.TraceE("[ScheduleTask][localdel]" + st.Para1 + "==>" + tempfile + ", failed rename dest file");
-                        st.TaskState = SubTaskStatus.failed;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                         st.Reason = "failed to rename dest file";
                         return;
                     }
@@ -862,12 +857,12 @@ namespace PelleNex
                 }
 
                 GTrace.TraceI("[ScheduleTask][localdel]" + st.Para1 + ", done");
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
             }
             catch (System.Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localdel]" + st.Para1 + ", failed, ex:" + ex.ToString());
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = ex.Message;
             }
         }
@@ -881,7 +876,7 @@ namespace PelleNex
             StorageClient c = new StorageClient();
             try
             {
-                userc.BasicFileInfo cloudfinfo = c.GetFileInfo(st.Para1);
+                user.BasicFileInfo cloudfinfo = c.GetFileInfo(st.Para1);
                 // A null info result skips these checks and the download is still attempted.
                 if (cloudfinfo != null)
                 {
@@ -890,29 +885,29 @@ namespace PelleNex
                     if (cloudfinfo.Success && !cloudfinfo.FileExist)
                     {
                         GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + ", failed to get file info, not found:" + cloudfinfo.Reason);
-                        st.TaskState = SubTaskStatus.success;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                         return;
                     }
                     if (!cloudfinfo.Success && cloudfinfo.Reason == user.FAILED_REASON.FILE_NOT_FOUND.ToString())
                     {
                         GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + ", failed to get file info, not found-1:" + cloudfinfo.Reason);
-                        st.TaskState = SubTaskStatus.success;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                         return;
                     }
                 }
 
-                userc.Result r = c.DownloadFileFromCloud(st, st.Para1, tempfile);
+                user.Result r = c.DownloadFileFromCloud(st, st.Para1, tempfile, null);
                 if (r == null)
                 {
                     GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + "===>" + st.Para2 + ", failed:null result");
-                    st.TaskState = SubTaskStatus.failed;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                     st.Reason = "Null result";
                     return;
                 }
                 if (!r.Success)
                 {
                     GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + "==>" + st.Para2 + ", failed:" + r.Reason);
-                    st.TaskState = SubTaskStatus.failed;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                     st.Reason = r.Reason;
                     return;
                 }
@@ -927,7 +922,7 @@ namespace PelleNex
                     if (!LocalOSFileSys.MoveFile(st.Para2, lastfile))
                     {
                         GTrace.TraceE("[ScheduleTask][download]" + st.Para2 + "==>" + lastfile + ", failed rename dest file");
-                        st.TaskState = SubTaskStatus.failed;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                         st.Reason = "failed to rename dest file";
                         LocalOSFileSys.DeleteFile(tempfile);
                         return;
@@ -939,7 +934,7 @@ namespace PelleNex
                 if (!LocalOSFileSys.MoveFile(tempfile, st.Para2))
                 {
                     GTrace.TraceE("[ScheduleTask][download]" + tempfile + "==>" + st.Para2 + ", rename to dest file");
-                    st.TaskState = SubTaskStatus.failed;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                     st.Reason = "rename to dest file";
                     LocalOSFileSys.DeleteFile(tempfile);
                     return;
@@ -951,12 +946,12 @@ namespace PelleNex
                 }
 
                 GTrace.TraceI("[ScheduleTask][download]" + st.Para1 + "==>" + st.Para2 + ", done");
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
             }
             catch (System.Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + "===>" + st.Para2 + ", failed, ex:" + ex.ToString());
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = ex.Message;
             }
         }
@@ -993,7 +988,7 @@ namespace PelleNex
                 if (string.IsNullOrEmpty(st.Para2))
                 {
                     GTrace.AuditW("[ScheduleTask][put]" + st.Para1 + "," + st.Para2 + "," + st.Para3 + "," + st.TotalSize + ", failed to open source, empty path");
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
                     return;
                 }
@@ -1004,7 +999,7 @@ namespace PelleNex
                 if (fsSource == null)
                 {
                     GTrace.TraceE("[ScheduleTask][put]" + st.Para1 + "," + st.Para2 + "," + st.Para3 + "," + st.TotalSize + ", failed to open source");
-                    st.TaskState = SubTaskStatus.failed;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                     return;
                 }
 
@@ -1019,20 +1014,20 @@ namespace PelleNex
 
                 using (fsSource)
                 {
-                    user.Result r = c.UploadFileToCloud(st, st.Para1, fsSource, fsSource.Length, st.Para3);
+                    user.Result r = c.UploadFileToCloud(st, st.Para1, fsSource, fsSource.Length, st.Para3, null);
 
                     fsSource.Close();
 
                     if (r == null)
                     {
                         GTrace.TraceE("[ScheduleTask][put]" + st.Para1 + "," + st.Para2 + "," + st.Para3 + "," + st.TotalSize + ", failed:null result");
-                        st.TaskState = SubTaskStatus.failed;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                         st.Reason = "Null result";
                     }
                     else if (!r.Success)
                     {
                         GTrace.TraceE("[ScheduleTask][put]" + st.Para1 + "," + st.Para2 + "," + st.Para3 + "," + st.TotalSize + ", failed:" + r.Reason);
-                        st.TaskState = SubTaskStatus.failed;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                         st.Reason = r.Reason;
                     }
                     else
@@ -1044,7 +1039,7 @@ namespace PelleNex
 
                         RecentItemsTable.AddChange(st.Para1, "PUT", ClientCtrl.SessionUserId, 0);
 
-                        st.TaskState = SubTaskStatus.success;
+                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                         st.Para3 = dt.ToUniversalTime().ToString("u");
                         TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
                         // Sources whose path contains "_$gtu" are deleted after a successful
@@ -1058,18 +1053,18 @@ namespace PelleNex
             {
                 FileSysDB.UpdateItemUploading(st.Para1, 0);
                 GTrace.AuditI("[ScheduledTask][PUT]not found:" + st.Para2);
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
             }
             catch (DirectoryNotFoundException)
             {
                 FileSysDB.UpdateItemUploading(st.Para1, 0);
                 GTrace.AuditI("[ScheduledTask][PUT]dir not found:" + st.Para2);
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
             }
             catch (Exception ex)
             {
                 GTrace.TraceException("[ScheduledTask][put], ex:" + st.Para1, ex);
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = ex.Message;
             }
         }
@@ -1084,13 +1079,13 @@ namespace PelleNex
             if (r == null)
             {
                 GTrace.TraceE("[ScheduleTask][rmdir]" + st.Para1 + ", failed: null result");
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = "Null result";
             }
             else if (!r.Success)
             {
                 GTrace.TraceE("[ScheduleTask][rmdir]" + st.Para1 + ", failed:" + r.Reason);
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = r.Reason;
                 TaskScheduler.OnSubTaskFailed(this.TaskId, st);
             }
@@ -1098,7 +1093,7 @@ namespace PelleNex
             {
                 GTrace.TraceI("[ScheduleTask][rmdir]" + st.Para1 + ", done");
                 RecentItemsTable.AddChange(st.Para1, "RMDIR", ClientCtrl.SessionUserId, 0);
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
             }
         }
 
@@ -1110,20 +1105,20 @@ namespace PelleNex
             if (r == null)
             {
                 GTrace.TraceE("[ScheduleTask][deletefile]" + st.Para1 + ", failed: null result");
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = "Null result";
             }
             else if (!r.Success)
             {
                 GTrace.TraceE("[ScheduleTask][deletefile]" + st.Para1 + ", failed:" + r.Reason);
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = r.Reason;
             }
             else
             {
                 GTrace.TraceI("[ScheduleTask][deletefile]" + st.Para1 + ", done");
                 RecentItemsTable.AddChange(st.Para1, "DELETEFILE", ClientCtrl.SessionUserId, 0);
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
             }
         }
 
@@ -1136,14 +1131,14 @@ namespace PelleNex
             if (r == null)
             {
                 GTrace.TraceE("[ScheduleTask][movefolder]" + st.Para2 + "===>" + st.Para1 + ", failed: null result");
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = "Null result";
                 TaskScheduler.OnSubTaskFailed(this.TaskId, st);
             }
             else if (!r.Success)
             {
                 GTrace.TraceE("[ScheduleTask][movefolder]" + st.Para2 + "===>" + st.Para1 + ", failed:" + r.Reason);
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = r.Reason;
                 TaskScheduler.OnSubTaskFailed(this.TaskId, st);
             }
@@ -1155,7 +1150,7 @@ namespace PelleNex
                 // Only the destination's uploading flag is cleared.
                 FileSysDB.UpdateItemUploading(st.Para1, 0);
 
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                 TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
             }
         }
@@ -1168,7 +1163,7 @@ namespace PelleNex
             if (r == null)
             {
                 GTrace.TraceE("[ScheduleTask][mkdir]" + st.Para1 + ", failed: null result");
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = "Null result";
             }
             else if (!r.Success)
@@ -1180,13 +1175,13 @@ namespace PelleNex
                     GTrace.TraceI("[ScheduleTask][mkdir]" + st.Para1 + ", done");
                     RecentItemsTable.AddChange(st.Para1, "MKDIR", ClientCtrl.SessionUserId, 0);
                     ClientFileSystem.OnDirectoryCreated(st.Para1);
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
                 }
                 else
                 {
                     GTrace.TraceE("[ScheduleTask][mkdir]" + st.Para1 + ", failed:" + r.Reason);
-                    st.TaskState = SubTaskStatus.failed;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                     st.Reason = r.Reason;
                 }
             }
@@ -1195,7 +1190,7 @@ namespace PelleNex
                 GTrace.TraceI("[ScheduleTask][mkdir]" + st.Para1 + ", done");
                 RecentItemsTable.AddChange(st.Para1, "MKDIR", ClientCtrl.SessionUserId, 0);
                 ClientFileSystem.OnDirectoryCreated(st.Para1);
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                 TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
             }
         }
@@ -1215,14 +1210,14 @@ namespace PelleNex
             if (r == null)
             {
                 GTrace.TraceE("[ScheduleTask][movefile]" + st.Para2 + "===>" + st.Para1 + ", failed: null result");
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
                 st.Reason = "Null result";
             }
             else if (!r.Success)
             {
                 GTrace.TraceE("[ScheduleTask][movefile]" + st.Para2 + "===>" + st.Para1 + ", failed:" + r.Reason);
                 st.Reason = r.Reason;
-                st.TaskState = SubTaskStatus.failed;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED;
 
                 // If the source was already gone, the move counts as success. The destination is
                 // flagged as deleting and the source is unflagged.
@@ -1232,7 +1227,7 @@ namespace PelleNex
                     FileSysDB.UpdateItemDeleting(st.Para1, 1);
                     FileSysDB.UpdateItemDeleting(st.Para2, 0);
 
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     GTrace.TraceE("[ScheduleTask][movefile]" + st.Para2 + "===>" + st.Para1 + ", reverted");
                 }
                 else if (r.Reason == user.FAILED_REASON.DEST_EXISTS.ToString())
@@ -1242,7 +1237,7 @@ namespace PelleNex
                     FileSysDB.UpdateItemUploading(st.Para1, 0);
                     FileSysDB.UpdateItemUploading(st.Para2, 0);
 
-                    st.TaskState = SubTaskStatus.success;
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                     GTrace.AuditW("[ScheduleTask][movefile]" + st.Para2 + "===>" + st.Para1 + ", ignore, destine alreay exists");
                 }
             }
@@ -1254,7 +1249,7 @@ namespace PelleNex
                 RecentItemsTable.AddChange(st.Para2, "MOVEFILESRC", ClientCtrl.SessionUserId, 0);
                 
                 FileSysDB.UpdateItemUploading(st.Para1, 0);
-                st.TaskState = SubTaskStatus.success;
+                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
                 TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
             }
         }

@@ -1,4 +1,3 @@
-using json;
 
 namespace PelleNex
 {

@@ -1,4 +1,3 @@
-using system;
 using user;
 using Newtonsoft.Json.Linq;
 

@@ -1,6 +1,4 @@
-using system;
 using user;
-using json;
 
 namespace PelleNex
 {

@@ -5,12 +5,9 @@ using System.Security.Cryptography;
 
 using System.Runtime.InteropServices;
 
-using SecApiLib;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 
-using TraceLib;
-using json;
 
 using user;
 using PelleNex;

@@ -1,9 +1,6 @@
-using SecApiLib;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 
-using TraceLib;
-using json;
 
 using user;
 using PelleNex;

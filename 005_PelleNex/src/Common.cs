@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using system;
 
 namespace PelleNex
 {

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Web;
 
-using PelleNex.user;
+using user;
 using Newtonsoft.Json.Linq;
 
 namespace PelleNex
@@ -72,7 +72,7 @@ namespace PelleNex
             Result ret = new Result();
 
             PostRequest<Result> restreq = 
-             new PostRequest<PelleNex.user.Result>(AccessPoint, "xacreatefolder", "XACreateFolder");
+             new PostRequest<user.Result>(AccessPoint, "xacreatefolder", "XACreateFolder");
             restreq.AddHeader("x-glad-token", Token);
             restreq.AddHeader("x-glad-hostid", ClientOSEnv.InstanceId);
             restreq.AddPara("Folder", ResolvePath(Folder));
@@ -127,7 +127,7 @@ namespace PelleNex
             Result ret = new Result();
 
             PostRequest<Result> restreq = 
-             new PostRequest<PelleNex.user.Result>(AccessPoint, "xadeletefolder", "XADeleteFolder");
+             new PostRequest<user.Result>(AccessPoint, "xadeletefolder", "XADeleteFolder");
             restreq.AddHeader("x-glad-token", Token);
             restreq.AddHeader("x-glad-hostid", ClientOSEnv.InstanceId);
             restreq.AddPara("Folder", ResolvePath(Folder));
@@ -151,7 +151,7 @@ namespace PelleNex
             Result ret = new Result();
 
             PostRequest<Result> restreq = 
-             new PostRequest<PelleNex.user.Result>(AccessPoint, "xadeletefile", "XADeleteFile");
+             new PostRequest<user.Result>(AccessPoint, "xadeletefile", "XADeleteFile");
             restreq.AddHeader("x-glad-token", Token);
             restreq.AddHeader("x-glad-hostid", ClientOSEnv.InstanceId);
             restreq.AddPara("FilePath", ResolvePath(FilePath));
@@ -216,7 +216,7 @@ namespace PelleNex
 
             // create RESTful request
             PostRequest<Result> restreq = 
-             new PostRequest<PelleNex.user.Result>(AccessPoint, "xamovefile", "XAMoveFile");
+             new PostRequest<user.Result>(AccessPoint, "xamovefile", "XAMoveFile");
             restreq.AddHeader("x-glad-token", Token);
             restreq.AddHeader("x-glad-hostid", ClientOSEnv.InstanceId);
             // The destination goes in a header, so it is URL-encoded. The source goes as a body

@@ -1,10 +1,7 @@
 using System;
 
 using System.Data;
-using system;
 using user;
-using SecApiLib;
-using TraceLib;
 
 using System.Data.Common;
 using System.Data.SqlClient;

@@ -15,7 +15,6 @@ using System.Text;
 using Newtonsoft.Json;
 using System.Data;
 using Newtonsoft.Json.Linq;
-using STRATUS_OBJECTS = user.STRATUS_OBJECTS;
 using System.Web;
 
 

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using TraceLib;
-using json;
 using user;
 using System.Security.Cryptography;
 
-using SecApiLib;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 

@@ -1,10 +1,7 @@
 using System.Net.Sockets;
-using SecApiLib;
 using System.Net.NetworkInformation;
 
-using TraceLib;
 
-using json;
 using user;
 using PelleNex;
 

@@ -1,8 +1,5 @@
-using SecApiLib;
 using user;
 using PelleNex;
-using TraceLib;
-using json;
 
 
 

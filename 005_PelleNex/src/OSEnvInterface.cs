@@ -1,5 +1,4 @@
 using System;
-using system;
 using user;
 using System.IO;
 

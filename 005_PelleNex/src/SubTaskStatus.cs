@@ -1,7 +1,5 @@
-using SecApiLib;
 using user;
 using PelleNex;
-using TraceLib;
 using System.Data.Common;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Walkabout.Utils;
-using System.Walkabout.DataBase;
-using System.Walkabout.Home;
 
 namespace PelleNex
 {
