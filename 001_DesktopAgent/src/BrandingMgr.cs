@@ -87,9 +87,9 @@ namespace DesktopAgent
         protected static bool mDriveIconLoaded = false;
         protected static bool mIconLoaded = false;
         public static bool ShowAccessPoint { get; set; }
-        public static string ProductName { set; get; }
-        public static string DriveLabel { set; get; }
-        public static string CompanyURL { set; get; }
+        public static string ProductName { set { BrandingMgrBase.ProductName = value; } get { return BrandingMgrBase.ProductName; } }
+        public static string DriveLabel { set { BrandingMgrBase.DriveLabel = value; } get { return BrandingMgrBase.DriveLabel; } }
+        public static string CompanyURL { set { BrandingMgrBase.CompanyURL = value; } get { return BrandingMgrBase.CompanyURL; } }
         public static string SupportURL { set; get; }
         public static string LoginLabel { set; get; }
         public static string UserNameLabel { set; get; }
@@ -97,7 +97,7 @@ namespace DesktopAgent
         public static string PasswordLabel { set; get; }
         public static string ProxySetupLabel { set; get; }
         public static string SSOLabel { set; get; }
-        public static string SSOLink { set; get; }
+        public static string SSOLink { set { BrandingMgrBase.SSOLink = value; } get { return BrandingMgrBase.SSOLink; } }
         public static string AutoLoginLabel { set; get; }
         public static string SigninPasswordLabel { set; get; }
         public static string SigninUserNameLabel { set; get; }
@@ -105,15 +105,15 @@ namespace DesktopAgent
         public static string ProductIcon { set; get; }
         public static string DriveIcon { set; get; }
         /// <summary>
+        /// The five brand names and links are the core's BrandingMgrBase values.
         /// Six hex digits, RRGGBB, without '#'. The default "0078d7" matches the fallback in
         /// MainColor.
         /// </summary>
-        public static string ProductColodCode { get; set; }
+        public static string ProductColodCode { get { return BrandingMgrBase.ProductColodCode; } set { BrandingMgrBase.ProductColodCode = value; } }
 
         static BrandingMgr()
         {
             LoginLabel = "Sign in";
-            ProductName = Properties.Resources.ProductName;
             ProductIcon = "";
             UserNameLabel = "User Name (Email)";
             AccessPointLabel = "Access Point http(s)://myhost.com";

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using ClientCore.Interfaces;
 using PelleNex;
 using System.Reflection;
 using System.Net;
@@ -9,13 +8,13 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using GladWinForms;
+using WindowsClientShell;
 
 using System.CodeDom.Compiler;
 using System.Windows.Markup;
 using System.Windows.Interop;
 using GladWinCoreLib;
 using System.Collections.Generic;
-using GladWinCoreLib.Device;
 using System.Net.NetworkInformation;
 using System.Windows.Media;
 
@@ -42,8 +41,6 @@ namespace ClientShell
 
         static App()
         {
-            ClientOSEnv.SetOSEnvImpl(new WindowsClientEnv());
-
             AppDomain.CurrentDomain.AssemblyResolve += OnResolveAssembly;
 
             string rendermode = CommonUtils.GetGladRegValue("RenderSoftwareMode") as string;
@@ -73,7 +70,7 @@ namespace ClientShell
         private static void AddressChangedCallback(object sender, EventArgs e)
         {
             ShowNetwork();
-            ClientShellControl.OnNetworkChange();
+            WCShellControl.OnNetworkChange();
         }
 
         private static void ShowNetwork()
@@ -213,7 +210,7 @@ namespace ClientShell
         {
             try
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             }
             catch (Exception)
             {

@@ -6,7 +6,6 @@ using System.Timers;
 using PelleNex;
 using GladBackupLib;
 using GladWinCoreLib;
-using GladDevicesMgr;
 using System.Windows.Media;
 
 using ClientShell;

@@ -92,7 +92,7 @@ namespace ClientShell
                     
                     // The x64 step is reached only when the x86 step returns true. If the user
                     // declines, or the x86 MSI is missing or fails, x64 is skipped too.
-                    if( WinOSCore.Is64BitOperatingSystem() )
+                    if( WinOS.Is64BitOperatingSystem() )
                         CheckAndInstallOutlookPlugin64();
                 }));
             }
@@ -121,7 +121,7 @@ namespace ClientShell
             // Installs only when Show returns 1. The last argument ties the box to this checksum.
             if( 1 != CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("New Outlook Plugin", 235),
                         BrandingMgrWin.GetUIString("New outlook plugin is available, do you want to install now?", 234),
-                        CYNOTIAMsgBox.CYNOTIAMsgBoxButtons.Yes, "outlook_"+fileChecksum) )
+                        CYNOTIAMsgBoxButton.Yes, "outlook_"+fileChecksum) )
                 return false;
 
             GTrace.TraceI("[outlook][86]" + msiName);
@@ -184,7 +184,7 @@ namespace ClientShell
 
             try
             {
-                WinOSCore.StartAndWaitForProcess(pr, true);
+                WinOS.StartAndWaitForProcess(pr, true);
             }
             catch (Exception)
             {

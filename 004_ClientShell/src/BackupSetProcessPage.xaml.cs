@@ -1,4 +1,3 @@
-using ClientManagement;
 using PelleNex;
 using System;
 using System.Windows;

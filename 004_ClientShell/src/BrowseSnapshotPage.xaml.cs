@@ -1,4 +1,3 @@
-using ClientManagement;
 using GladBackupLib;
 using PelleNex;
 using System;

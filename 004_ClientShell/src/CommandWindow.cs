@@ -7,7 +7,7 @@ using System.Drawing.Imaging;
 using System.Collections.Generic;
 using PelleNex;
 using GladWinCoreLib;
-using GladDevicesMgr;
+using Clipboard = GladWinCoreLib.Clipboard;
 
 namespace ClientShell
 {
@@ -167,11 +167,14 @@ namespace ClientShell
                     case 5:
                         try
                         {
+#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
                             if (String.Compare(Para, "Cloud Backup Enabled.", true) == 0)
                                 BackupMgr.OnBackupEnabled();
                             else if (String.Compare(Para, "Cloud Backup Disabled.", true) == 0)
                                 BackupMgr.OnBackupDisabled();
-                            else if (Para.StartsWith("&&"))
+                            else
+#endif
+                            if (Para.StartsWith("&&"))
                             {
                                 Para = "New Client Version is downloaded, restart the client to use new client";
                             }

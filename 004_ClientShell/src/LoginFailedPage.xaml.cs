@@ -103,7 +103,7 @@ namespace ClientShell
             if (CommonUtils.IsWin10DarkMode())
             {
                 MainGrid.Background = App.DarkModeDarkest;
-                BrandingMgr.SetDarkModeStylesRecv(MainGrid.Children);
+                BrandingMgr.SetDarkModeStylesRecv(MainGrid.Children, false);
             }
         }
         private void LocalizePage()

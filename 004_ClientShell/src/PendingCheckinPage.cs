@@ -4,20 +4,13 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using PelleNex;
-using GladDevicesMgr;
 using System.Windows.Media;
 using GladWinCoreLib;
 using System.Windows.Threading;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using user;
-using PelleNex.Network_Service;
-using dock;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using System.Windows.Resources;
 using System.IO;
-using auth;
-using PelleNex.Minifilter;
-using follow_me;
 
 namespace ClientShell
 {

@@ -1,4 +1,3 @@
-using DataModel;
 using PelleNex;
 using System;
 using System.Collections.Generic;

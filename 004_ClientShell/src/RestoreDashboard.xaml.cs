@@ -10,8 +10,6 @@ using GladBackupLib;
 using System.Collections.ObjectModel;
 using PelleNex;
 using System.Net;
-using GladBackupClientPortal;
-using ClientShell.utility;
 
 namespace ClientShell
 {
@@ -94,7 +92,7 @@ namespace ClientShell
             user.Result rslt = drt.Retry();
             if (!rslt.Success)
             {
-                CYNOTIAMsgBox.Show("Retry failed", "failed to retry:" + drt.DisplayName + "," + rslt.Reason, CYNOTIAMsgBox.Buttons.OK, "@always");
+                CYNOTIAMsgBox.Show("Retry failed", "failed to retry:" + drt.DisplayName + "," + rslt.Reason, CYNOTIAMsgBoxButton.OK, "@always");
                 return;
             }
             // Refresh now instead of waiting up to a second for the next tick.
@@ -116,7 +114,7 @@ namespace ClientShell
             if (drt == null) return;
 
             // The deletion goes ahead only when the message box returns 1.
-            int choice = CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("Delete", 149), "Please confirm the deletion of the selected restore task:" + drt.DisplayName, CYNOTIAMsgBox.Buttons.OKCancel, "@always");
+            int choice = CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("Delete", 149), "Please confirm the deletion of the selected restore task:" + drt.DisplayName, CYNOTIAMsgBoxButton.OKCancel, "@always");
             if (choice != 1) return;
 
             drt.Delete();

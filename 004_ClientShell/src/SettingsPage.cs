@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
-using GladCommon;
 using System.IO;
 using System.Resources;
 using System.Security.Cryptography;

@@ -1,4 +1,3 @@
-using GladCore;
 using PelleNex;
 
 using System;

@@ -10,8 +10,6 @@ using System.Windows;
 using System.Timers;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using GladDevicesMgr;
-using GladDevicesMgr.model;
 using System.IO;
 
 namespace ClientShell
@@ -740,15 +738,4 @@ namespace ClientShell
         #endregion
     }
 
-    /// <summary>
-    /// 
-    /// </summary>
-    enum BallonMsgState
-    {
-        none,
-        new_ver,
-        file_changes,
-        file_change,
-        systry
-    }       
 }

@@ -200,7 +200,7 @@ namespace ClientShell
                         DisplayScheduledTask task = item.Content as DisplayScheduledTask;
 
                         // Returning here leaves the task and the list untouched.
-                        if (1 != CYNOTIAMsgBox.Show(DeleteStr, "Please confirm the deletion of the selected task:" + task.TaskDesc, CYNOTIAMsgBox.EnumBtns.YESNO, "@always"))
+                        if (1 != CYNOTIAMsgBox.Show(DeleteStr, "Please confirm the deletion of the selected task:" + task.TaskDesc, CYNOTIAMsgBoxButton.YESNO, "@always"))
                             return;  // 1 yes, 0 no
 
                         PelleNex.ClientOSEnv.DeviceTaskScheduler.DeleteScheduledTask(task.TaskId);

@@ -30,21 +30,21 @@ namespace ClientShell
         {
             switch (Cmd)
             {
-                case (int)ClientShellCmdCode.CmdClose:   /* CmdClose        = 2001 */
+                case (int)ClientShellCmd.CmdClose:   /* CmdClose        = 2001 */
                     mMain.OnExit();
                     break;
                 
-                case (int)ClientShellCmdCode.CmdShowError: /* CmdShowError    = 2002  */
+                case (int)ClientShellCmd.CmdShowError: /* CmdShowError    = 2002  */
                     if (!String.IsNullOrEmpty(Para))
                         mMain.SetPage(new WebLoginFailedPage(mMain,mMsgTitle, Para));
                     else
                         mMain.SetPage(new WebLoginFailedPage(mMain, mMsgTitle, mMsgBody));
 
                     break;
-                case (int)ClientShellCmdCode.CmdSetMsgTitle:/* CmdSetMsgTitle  = 2003  */
+                case (int)ClientShellCmd.CmdSetMsgTitle:/* CmdSetMsgTitle  = 2003  */
                    mMsgTitle = Para;
                    break;
-                case (int)ClientShellCmdCode.CmdSetMsgBody:/* CmdSetMsgBody   = 2004  */
+                case (int)ClientShellCmd.CmdSetMsgBody:/* CmdSetMsgBody   = 2004  */
                     mMsgBody = Para;
                     break;
             }

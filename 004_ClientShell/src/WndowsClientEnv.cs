@@ -5,21 +5,25 @@ using PelleNex;
 using System.IO;
 using System.Windows.Interop;
 using Microsoft.Win32;
-using GTaskModel;
+#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
 using GladBackupLib;
+#endif
 using System.Reflection;
 using System.Security.Cryptography;
 using Clipboard = GladWinCoreLib.Clipboard;
 using System.Windows.Media.Effects;
 using System.Windows;
-using GFileSystem;
 namespace ClientShell
 {
     /// <summary>
     /// </summary>
     public class WndowsClientEnv : OSEnvInterface
     {
+#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
         BackupMgrBase mBackupMgr = null;
+#else
+        BackupMgrInterface mBackupMgr = null;
+#endif
 
         WindowsClientShell.Core.SelfImplemented.WCShellIPC32Table CounterTable = null;
 
@@ -48,8 +52,10 @@ namespace ClientShell
         {
             // The backup manager exists only after this call. Until then BackupManager returns
             // null.
+#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
             mBackupMgr = new BackupMgrBase();
             mBackupMgr.BaseInitalize();
+#endif
         }        
 
         /// <summary>

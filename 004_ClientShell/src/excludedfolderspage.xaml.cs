@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using user = PelleNex.user;
 
 namespace ClientShell
 {

@@ -57,6 +57,23 @@ namespace PelleNex
             return t.ToString("yyyy-MM-dd");
         }
 
+        /// <summary>
+        /// The cloud path of a local path: on the mounted drive ("M:\a\b") the path after the
+        /// drive, inside an attached folder its cloud folder's path. A cloud path is kept.
+        /// </summary>
+        public static string LocalPathToCloudPath(string LocalPath)
+        {
+            if (string.IsNullOrEmpty(LocalPath))
+                return LocalPath;
+            if (LocalPath.StartsWith("/"))
+                return LocalPath;
+            string drive = TraceCounter.GetDriveLetter();
+            if (!string.IsNullOrEmpty(drive) && LocalPath.Length >= 2 && LocalPath[1] == ':'
+                && char.ToUpperInvariant(LocalPath[0]) == char.ToUpperInvariant(drive[0]))
+                return "/" + LocalPath.Substring(2).Replace('\\', '/').Trim('/');
+            return ClientShell.AttachedFolders.GetCloudPath(LocalPath);
+        }
+
         public static string FormatBytes(long bytes)
         {
             string[] units = { "B", "KB", "MB", "GB", "TB" };

@@ -33,6 +33,24 @@ namespace PelleNex
         set_proxy = 1024,
         drag_attach_resp = 1025,
         hide_root_drive = 1026,
+
+        // The names the ClientShell pages use for the same commands.
+        SetUserName = check_username,
+        SetAccessPoint = check_ap,
+        SetPassword = check_pwd,
+        SetPersist = check_autologin,
+        StartingCmd = login,
+        SetUserInput = input_resp,
+        CmdDoWebLogin = web_login,
+        CMD_TOGGLE_FORCE_OFFLINE = toggle_pausesync,
+        CMD_ENABLE_TRACE = toggle_trace,
+        CMD_FORCE_SYNC = force_sync,
+        CMD_RETRY_SYNC = retry_sync_taks,
+        ResyncFailedTask = retry_sync_taks,
+        CMD_DELETE_SUBTASK = delete_subtask,
+        DeleteFailedSubTask = delete_subtask,
+        CLIENT_CMD_MSGDLG_RIGHT_BUTTON_CLICK = confirm_resp,
+        CLIENT_CMD_DLG_DRAG_ATTACH_LOCAL_FOLDER_EX_IPC = drag_attach_resp,
     }
     public enum ClientState
     {
@@ -48,6 +66,10 @@ namespace PelleNex
         web_login,
         two_factor_config,
         not_running,
+
+        // The names the ClientShell code uses: signing in, and the shell started after it.
+        Login = login,
+        Started = login_success,
     }
 
     /// <summary>
@@ -61,6 +83,9 @@ namespace PelleNex
         no_dest,
         excep = 100,
         unknown = 101,
+
+        Success = success,
+        SessionClosed = exit_now,
     }
 
     /// <summary>
@@ -80,5 +105,11 @@ namespace PelleNex
         sync_status = 2010,
         local_page_show = 3000,
         local_page_hide = 3001,
+
+        // The names the web login page uses.
+        CmdClose = login_done,
+        CmdShowError = login_failed,
+        CmdSetMsgTitle = msg_title,
+        CmdSetMsgBody = msg_body,
     }
 }

@@ -31,6 +31,7 @@ namespace PelleNex
         public long ProcessId { get; set; }
         public int LockMode { get; set; }
         public int LockedMinutesAgo { get; set; }
+        public string FileExt { get { return System.IO.Path.GetExtension(FileUri ?? ""); } }
     }
 
     /// <summary>

@@ -288,6 +288,11 @@ namespace PelleNex
             return ret;
         }
 
+        public static bool UpdateItemOfflineflag(string FileName, uint Flag)
+        {
+            return Table.UpdateItemOfflineflag(FileName, Flag);
+        }
+
         public static bool InsertFolder(string FolderName)
         {
             if (Table.GetCloudFileInfo(FolderName) != null)

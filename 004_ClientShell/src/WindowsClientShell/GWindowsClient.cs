@@ -43,7 +43,7 @@ namespace WindowsClientShell {
         public bool CanStart() {
             System.Diagnostics.Trace.WriteLine("[WCInstance][Canstart]");
             // A running server agent service blocks the client before any mutex is taken.
-            if ((ClientShell.WinOSCore.ServiceIsRuning("gladgroupsvc") || ClientShell.WinOSCore.ServiceIsRuning("ServerAgentService"))) {
+            if ((ClientShell.WinOS.ServiceIsRuning("gladgroupsvc") || ClientShell.WinOS.ServiceIsRuning("ServerAgentService"))) {
                 System.Windows.MessageBox.Show("Server agent process detected, you can not run windows client");
                 return false;
             }
@@ -174,7 +174,9 @@ namespace WindowsClientShell {
         public bool StartUIShell() {
             System.Diagnostics.Trace.WriteLine("[WCInstance][StartUIShell]");
             ClientShell.StylessWindow.HideSingleton();
+#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
             ClientShell.BackupMgr.Initalize();
+#endif
             // Created owned and held in a field, so this name stays taken while the shell runs.
             this.mUPClientMut = new System.Threading.Mutex(true, "IOSGUISHELLUPMUTEX");
             string drive = PelleNex.CYNOTIASettings.GetString("MappedDriveName") 
@@ -207,7 +209,7 @@ namespace WindowsClientShell {
             // drive.
             GladWinCoreLib.WindowsClientControl.MountClientDefaltDrive(driveFullPath);
             ClientShell.BrandingMgrWin.BrandMountedDrive();
-            ClientShell.WinOSCore.ReloadIcons();
+            ClientShell.WinOS.ReloadIcons();
             ((System.Windows.Threading.DispatcherObject)(System.Windows.Application.Current)).Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() => {
                 ClientShell.BrandingMgr.BrandClientShell(mMainWnd);
                 ClientShell.SystrayIcon.Show();
@@ -441,7 +443,7 @@ namespace WindowsClientShell {
         /// </summary>
         public static void LogoutClient(bool force) {
             if ((force == false)) {
-                if ((1 != ClientShell.CYNOTIAMsgBox.Show((ClientShell.BrandingMgrWin.GetUIString("Signout ", 22) + PelleNex.ClientCtrl.mUserName), ClientShell.BrandingMgrWin.GetUIString("Do you really want to signout?", 352), 2, "SignoutGCDConfirmationLock"))) {
+                if ((1 != ClientShell.CYNOTIAMsgBox.Show((ClientShell.BrandingMgrWin.GetUIString("Signout ", 22) + PelleNex.ClientCtrl.SessionUserName), ClientShell.BrandingMgrWin.GetUIString("Do you really want to signout?", 352), 2, "SignoutGCDConfirmationLock"))) {
                     return;
                 }
             }
@@ -465,11 +467,29 @@ namespace WindowsClientShell {
         public static bool Send2FACodeToEmail()
         {
             // The login method is switched to email verification before the send task is queued.
-            PelleNex.ClientCtrl.mLoginMethod = PelleNex.LoginMethod.CYNOTIA_LOGIN_AS_EMAIL_VERIFICATION;
+            PelleNex.ClientCtrl.LoginMethod = PelleNex.LoginMethod.CYNOTIA_LOGIN_AS_EMAIL_VERIFICATION;
             // mLastLoginResult is dereferenced here, so a second-factor login result must already
             // be stored; if it is null this throws NullReferenceException.
-            PelleNex.ClientCtrl.mSTAPool.AddTaskItem(new ClientShell.AsyncSendCodeToEmailWorker(PelleNex.ClientCtrl.mAccessPoint, PelleNex.ClientCtrl.mLastLoginResult.SecondAuthToken));
+            PelleNex.ClientCtrl.AddSTAWorkItem(new ClientShell.AsyncSendCodeToEmailWorker(PelleNex.ClientCtrl.AccessPoint, PelleNex.ClientCtrl.LastLoginResult.SecondAuthToken));
             return true;
+        }
+
+        /// <summary>
+        /// The network changed (App's NetworkAddressChanged): the client goes offline when no
+        /// network is left and back online when one comes.
+        /// </summary>
+        public static void OnNetworkChange()
+        {
+            try
+            {
+                bool online = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
+                if (PelleNex.ClientOSEnv.OSEnv != null)
+                    PelleNex.TraceCounter.CYNOTIA_IS_OFFLINE_EX = !online;
+            }
+            catch (System.Exception ex)
+            {
+                PelleNex.GTrace.TraceException("[WCShellControl][network]", ex);
+            }
         }
 
         public static void ReEnterCode()

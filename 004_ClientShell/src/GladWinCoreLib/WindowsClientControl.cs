@@ -1,0 +1,423 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using PelleNex;
+using ClientShell;
+
+namespace GladWinCoreLib
+{
+    /// <summary>
+    /// What the client control calls back on the program: start checks, the login pages, the
+    /// shell after sign-in, and the stop.
+    /// </summary>
+    public interface IWindowsClientInterface
+    {
+        bool CanStart();
+        bool OnCheckAccessPoint(string AccessPolint, string DomainId, string st);
+        bool HandleCommandLineLogion();
+        bool StartCleanLogin();
+        bool StartSecondAuthLogin(user.LoginResult lr);
+        void OnLoginFailedWith2FAConfig(user.LoginResult lr);
+        void OnLoginFailed(WOSRESULT wResult);
+        bool StartUIShell();
+        void StopUIShell(bool Restart);
+        void ShowNotificationMessage(string Msg);
+        void RestartClientShell();
+        bool InitializeNativeClient();
+        bool UninitializeNativeClient();
+    }
+
+    /// <summary>
+    /// The client's control: it starts and stops the client, takes the login pages' commands
+    /// through to the core's login, and reports back to the page on show through the shell
+    /// command codes (ClientShellCmd: 2001 done, 2002 failed, 2003 title, 2004 text).
+    /// </summary>
+    public class WindowsClientControl
+    {
+        static IWindowsClientInterface mClient = null;
+
+        static string mUserName = null;
+        static string mAccessPoint = null;
+        static string mPassword = null;
+        static bool mPersist = false;
+
+        /// <summary>
+        /// The host window's page handler: it passes a shell command to the page it shows.
+        /// </summary>
+        public static Action<int, string> ShellCmdSink { get; set; }
+
+        public static IWindowsClientInterface Client
+        {
+            get { return mClient; }
+        }
+
+        public static bool StartClient(IWindowsClientInterface client)
+        {
+            mClient = client;
+            ClientOSEnv.GladClient = client as IGladClientInterface;
+            ClientOSEnv.DeviceTaskScheduler = new PelleNex.DeviceTaskScheduler();
+            ClientCtrl.LoginResultHandler = OnLoginResult;
+
+            if (!client.CanStart())
+            {
+                ClientCtrl.ClientShellState = ClientState.not_running;
+                Environment.Exit(99);
+                return false;
+            }
+            ClientCtrl.ClientShellState = ClientState.init_sys;
+            client.InitializeNativeClient();
+            if (client.HandleCommandLineLogion())
+                return true;
+            if (!string.IsNullOrEmpty(ClientSettings.CommandTicket) && !string.IsNullOrEmpty(ClientSettings.CommandAP))
+            {
+                ClientCtrl.CmdLineLogin = true;
+                ClientCtrl.ClientShellState = ClientState.login;
+                return ClientCtrl.TicketLogin(ClientSettings.CommandAP, ClientSettings.CommandTicket);
+            }
+            if (!string.IsNullOrEmpty(ClientSettings.CommandAP) && !string.IsNullOrEmpty(ClientSettings.CommandUserName) && ClientSettings.CommandPassword != null)
+            {
+                ClientCtrl.CmdLineLogin = true;
+                ExecuteClientCmd(ClientCmd.SetUserName, ClientSettings.CommandUserName);
+                ExecuteClientCmd(ClientCmd.SetAccessPoint, ClientSettings.CommandAP);
+                ExecuteClientCmd(ClientCmd.SetPassword, ClientSettings.CommandPassword);
+                return ExecuteClientCmd(ClientCmd.StartingCmd, null) == ClientCmdResult.success;
+            }
+            SavedTokenInfo saved = null;
+            if (CYNOTIASettings.GetBoolean("AutoLogin", true))
+                saved = CYNOTIASecurity.GetSavedLoginToken();
+            ClientCtrl.ClientShellState = ClientState.login;
+            if (saved != null && !string.IsNullOrEmpty(saved.Token) && !string.IsNullOrEmpty(saved.AccessPoint))
+            {
+                mAccessPoint = saved.AccessPoint;
+                mUserName = saved.UserName;
+                mPersist = true;
+                ClientCtrl.AccessPoint = saved.AccessPoint;
+                ClientCtrl.LoginMethod = LoginMethod.token;
+                ClientCtrl.AddSTAWorkItem(new LoginWork(() => NamespaceAPI.LoginToCloud(saved.AccessPoint, saved.Token), true));
+                return true;
+            }
+            return client.StartCleanLogin();
+        }
+
+        /// <summary>
+        /// Stops the client: the scheduler, the saved token when asked, and then the shell, which
+        /// ends the process (and starts a new one first when Restart).
+        /// </summary>
+        public static void StopClient(bool DeleteToken, bool Restart)
+        {
+            try
+            {
+                PelleNex.TaskScheduler.Stop();
+            }
+            catch (Exception ex)
+            {
+                GTrace.TraceException("[WindowsClientControl][stop]", ex);
+            }
+            if (DeleteToken)
+                CYNOTIASecurity.DeleteLoginToken();
+            ClientCtrl.ClientShellState = ClientState.not_running;
+            ClientCtrl.SessionToken = null;
+            if (mClient != null)
+            {
+                mClient.UninitializeNativeClient();
+                mClient.StopUIShell(Restart);
+            }
+        }
+
+        /// <summary>
+        /// One login step from the pages. The values are kept until the login command; the login
+        /// itself runs on the STA worker and ends in OnLoginResult.
+        /// </summary>
+        public static ClientCmdResult ExecuteClientCmd(ClientCmd cmd, string Para)
+        {
+            try
+            {
+                switch (cmd)
+                {
+                    case ClientCmd.check_username:
+                        if (string.IsNullOrEmpty(Para))
+                            return ClientCmdResult.failed;
+                        mUserName = Para.Trim();
+                        return ClientCmdResult.success;
+                    case ClientCmd.check_ap:
+                        if (string.IsNullOrEmpty(Para))
+                            return ClientCmdResult.failed;
+                        mAccessPoint = Para.Trim().TrimEnd('/');
+                        return ClientCmdResult.success;
+                    case ClientCmd.check_pwd:
+                        if (Para == null)
+                            return ClientCmdResult.failed;
+                        mPassword = Para;
+                        return ClientCmdResult.success;
+                    case ClientCmd.check_autologin:
+                        mPersist = string.Compare(Para, "true", true) == 0;
+                        return ClientCmdResult.success;
+                    case ClientCmd.login:
+                        {
+                            if (string.IsNullOrEmpty(mUserName) || string.IsNullOrEmpty(mAccessPoint))
+                                return ClientCmdResult.failed;
+                            string ap = mAccessPoint, un = mUserName, pw = mPassword;
+                            ClientCtrl.AccessPoint = ap;
+                            ClientCtrl.LoginMethod = LoginMethod.native;
+                            ClientCtrl.ClientShellState = ClientState.native_login;
+                            mPassword = null;
+                            ClientCtrl.AddSTAWorkItem(new LoginWork(() => NamespaceAPI.LoginToCloud(ap, un, pw), false));
+                            return ClientCmdResult.success;
+                        }
+                    case ClientCmd.web_login:
+                        {
+                            string ap = WebLoginAccessPoint();
+                            if (string.IsNullOrEmpty(ap) || string.IsNullOrEmpty(Para))
+                                return ClientCmdResult.failed;
+                            ClientCtrl.AccessPoint = ap;
+                            mAccessPoint = ap;
+                            ClientCtrl.LoginMethod = LoginMethod.web;
+                            ClientCtrl.ClientShellState = ClientState.web_login;
+                            ClientCtrl.AddSTAWorkItem(new LoginWork(() => NamespaceAPI.WebLoginToCloud(ap, Para), false));
+                            return ClientCmdResult.success;
+                        }
+                    case ClientCmd.input_resp:
+                        {
+                            // "id\ncontent"; "#EMAIL" asks for the code by e-mail instead.
+                            int i = Para == null ? -1 : Para.IndexOf('\n');
+                            string content = i < 0 ? Para : Para.Substring(i + 1);
+                            user.LoginResult last = ClientCtrl.LastLoginResult;
+                            if (last == null)
+                                return ClientCmdResult.failed;
+                            if (content == "#EMAIL")
+                            {
+                                NamespaceAPIBase.Send2FCodeToEmail(ClientCtrl.AccessPoint, last.SecondAuthToken);
+                                return ClientCmdResult.success;
+                            }
+                            ClientCtrl.FinishSecondAuthLogin(content);
+                            return ClientCmdResult.success;
+                        }
+                    case ClientCmd.cancel_login:
+                        ClientCtrl.ClientShellState = ClientState.login;
+                        return ClientCmdResult.exit_now;
+                    default:
+                        return ClientCmdResult.no_dest;
+                }
+            }
+            catch (Exception ex)
+            {
+                GTrace.TraceException("[WindowsClientControl][cmd]", ex);
+                return ClientCmdResult.excep;
+            }
+        }
+
+        /// <summary>
+        /// The access point a web (single sign-on) login goes to: the one set, else the default
+        /// one, else the SSO link's own site.
+        /// </summary>
+        static string WebLoginAccessPoint()
+        {
+            if (!string.IsNullOrEmpty(mAccessPoint))
+                return mAccessPoint;
+            if (!string.IsNullOrEmpty(ClientSettings.DefaultAccessPoint))
+                return ClientSettings.DefaultAccessPoint.TrimEnd('/');
+            Uri u;
+            if (!string.IsNullOrEmpty(BrandingMgrBase.SSOLink) && Uri.TryCreate(BrandingMgrBase.SSOLink, UriKind.Absolute, out u))
+                return u.GetLeftPart(UriPartial.Authority);
+            return null;
+        }
+
+        class LoginWork : AsyncWorkItem
+        {
+            readonly Func<user.LoginResult> mLogin;
+            readonly bool mSavedToken;
+
+            public LoginWork(Func<user.LoginResult> login, bool savedToken)
+            {
+                mLogin = login;
+                mSavedToken = savedToken;
+            }
+
+            public void DoWork()
+            {
+                user.LoginResult lr = mLogin();
+                if (mSavedToken && (lr == null || !lr.Success))
+                {
+                    // A saved token that no longer works goes to the login pages.
+                    CYNOTIASecurity.DeleteLoginToken();
+                    if (mClient != null)
+                        mClient.StartCleanLogin();
+                    return;
+                }
+                OnLoginResult(lr);
+            }
+        }
+
+        /// <summary>
+        /// A finished login: the session on success, the second step when the server asks for
+        /// one, else the failure text to the page on show.
+        /// </summary>
+        public static void OnLoginResult(user.LoginResult lr)
+        {
+            if (lr != null && lr.Success && !string.IsNullOrEmpty(lr.SessionToken))
+            {
+                if (ClientCtrl.ClientShellState == ClientState.Started)
+                    return;
+                if (mPersist && !string.IsNullOrEmpty(mAccessPoint))
+                    CYNOTIASecurity.SaveLoginToken(mAccessPoint, lr.UserName ?? mUserName, lr.SessionToken);
+                SendShellCmd((int)ClientShellCmd.login_done, null);
+                ClientOSEnv.OnLoginDone(lr);
+                return;
+            }
+            if (lr != null && !string.IsNullOrEmpty(lr.SecondAuthToken))
+            {
+                ClientCtrl.ClientShellState = ClientState.two_factor_login;
+                if (mClient != null)
+                    mClient.StartSecondAuthLogin(lr);
+                return;
+            }
+            ClientCtrl.ClientShellState = ClientState.login_failed;
+            string reason = lr == null ? "No reply from the server" : lr.Reason;
+            if (ClientCtrl.LoginMethod == LoginMethod.second_step || ClientCtrl.CmdLineLogin || ShellCmdSink == null)
+            {
+                if (mClient != null)
+                {
+                    mClient.OnLoginFailed(new WOSRESULT(1, reason));
+                }
+                return;
+            }
+            SendShellCmd((int)ClientShellCmd.msg_title, BrandingMgrWin.GetUIString("Login Failed", 11));
+            SendShellCmd((int)ClientShellCmd.msg_body, reason);
+            SendShellCmd((int)ClientShellCmd.login_failed, reason);
+        }
+
+        public static void SendShellCmd(int Cmd, string Para)
+        {
+            Action<int, string> sink = ShellCmdSink;
+            if (sink != null)
+                sink(Cmd, Para);
+        }
+
+        /// <summary>
+        /// The core's login is done: the session is set and the shell starts.
+        /// </summary>
+        public static bool OnLoginDone(user.LoginResult lr)
+        {
+            ClientCtrl.SessionToken = lr.SessionToken;
+            ClientCtrl.SessionUserId = lr.UserId;
+            ClientCtrl.SessionUserName = string.IsNullOrEmpty(lr.UserName) ? mUserName : lr.UserName;
+            if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
+                ClientCtrl.InstanceId = GetInstanceId();
+            ClientCtrl.LastLoginResult = null;
+            ClientCtrl.ClientShellState = ClientState.Started;
+            BrandingMgrWin.LoadGladBrandingSettings(ClientCtrl.AccessPoint);
+            try
+            {
+                PelleNex.TaskScheduler.Start();
+            }
+            catch (Exception ex)
+            {
+                GTrace.TraceException("[WindowsClientControl][scheduler]", ex);
+            }
+            return mClient == null || mClient.StartUIShell();
+        }
+
+        /// <summary>
+        /// This device's id, made once and kept in the settings.
+        /// </summary>
+        static string GetInstanceId()
+        {
+            string id = CYNOTIASettings.GetString("InstanceId");
+            if (string.IsNullOrEmpty(id))
+            {
+                id = Guid.NewGuid().ToString();
+                CYNOTIASettings.SetString("InstanceId", id);
+            }
+            return id;
+        }
+
+        /// <summary>
+        /// Keeps the current app-proxy token (NamespaceAPIBase.AppProxyToken) for the next start.
+        /// </summary>
+        public static void SetAppProxyToken()
+        {
+            if (!string.IsNullOrEmpty(NamespaceAPIBase.AppProxyToken))
+                CYNOTIASecurity.SaveAppProxyToken(NamespaceAPIBase.AppProxyToken);
+        }
+
+        // ------------------------------------------------------------------
+        // The virtual drive. Mounting it is the file-system driver's work; this stand-in maps
+        // the letter onto the signed-in user's cache folder with subst.
+        // ------------------------------------------------------------------
+
+        static string DriveFolder
+        {
+            get
+            {
+                string root = CYNOTIASystemInfo.ProfileCachePathRoot;
+                return Path.Combine(root, "drive");
+            }
+        }
+
+        public static void MountClientDefaltDrive(string Drive)
+        {
+            string letter = Drive.TrimEnd('\\', ':');
+            try
+            {
+                Directory.CreateDirectory(DriveFolder);
+                RunSubst(letter + ": \"" + DriveFolder + "\"");
+            }
+            catch (Exception ex)
+            {
+                GTrace.TraceException("[WindowsClientControl][mount]", ex);
+            }
+            TraceCounter.SetDriveLetter(letter);
+        }
+
+        public static void UnMountClientDrive()
+        {
+            string letter = TraceCounter.GetDriveLetter();
+            if (string.IsNullOrEmpty(letter))
+                return;
+            try
+            {
+                RunSubst(letter + ": /D");
+            }
+            catch (Exception ex)
+            {
+                GTrace.TraceException("[WindowsClientControl][unmount]", ex);
+            }
+            TraceCounter.SetDriveLetter(null);
+        }
+
+        static void RunSubst(string args)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("subst.exe", args);
+            psi.CreateNoWindow = true;
+            psi.UseShellExecute = false;
+            using (Process p = Process.Start(psi))
+                p.WaitForExit(10000);
+        }
+
+        public static void OpenClientDrive()
+        {
+            string letter = TraceCounter.GetDriveLetter();
+            if (string.IsNullOrEmpty(letter))
+                return;
+            OpenFolder(letter + ":\\");
+        }
+
+        public static void OpenFile(string FilePath)
+        {
+            Process.Start(new ProcessStartInfo(FilePath) { UseShellExecute = true });
+        }
+
+        public static void OpenFolder(string FolderPath)
+        {
+            Process.Start(new ProcessStartInfo("explorer.exe", "\"" + FolderPath + "\"") { UseShellExecute = true });
+        }
+
+        /// <summary>
+        /// Refreshes the folder's listing from the cloud (the sync engine's task for it).
+        /// </summary>
+        public static void ForceRefresh(string FolderPath)
+        {
+            FileServer.ForceRefresh(FolderPath);
+        }
+    }
+}
