@@ -10,15 +10,28 @@ namespace ClientShell
 {
     public class ClientSDK : CommonDefs
     {
+        /// <summary>
+        /// Runs the client command off the UI thread.
+        /// </summary>
         public static void AsyncExecuteClientCmd(ClientCmd cmd, String Para)
         {
-            try
+            ClientCtrl.AddSTAWorkItem(new AsyncExecuteCmd(cmd, Para));
+        }
+
+        class AsyncExecuteCmd : AsyncWorkItem
+        {
+            readonly ClientCmd mCmd;
+            readonly String mPara;
+
+            public AsyncExecuteCmd(ClientCmd cmd, String Para)
             {
-                String[] ps = Para.Split('\n');
-                ClientOSEnv.DeviceTaskScheduler.DeleteSubTask(ps[0], Int32.Parse(ps[1]));
+                mCmd = cmd;
+                mPara = Para;
             }
-            catch (Exception)
+
+            public void DoWork()
             {
+                WindowsClientControl.ExecuteClientCmd(mCmd, mPara);
             }
         }
 
@@ -37,9 +50,93 @@ namespace ClientShell
             WCShellControl.LogoutClient(force);
         }
 
-        public static void Send2FACodeToEmail()
+        public static bool Send2FACodeToEmail()
         {
-            WCShellControl.Send2FACodeToEmail();
+            return WCShellControl.Send2FACodeToEmail();
+        }
+
+        public static void DumpHandle()
+        {
+            try
+            {
+                if (ClientSettings.RunasClient)
+                {
+                    FileServer.DebugCmd("dumpfilehandle", null);
+                }
+                else
+                {
+                    WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)312, (IntPtr)0);
+                }
+            }
+            catch(Exception)
+            {
+            }
+        }
+        public static void OpenMMC()
+        {
+            try
+            {
+                if (ClientSettings.RunasClient)
+                {
+                    ManagementConsole.Start();
+                }
+                else
+                {
+
+                    if (ClientCoreWindowHandle != IntPtr.Zero)
+                        WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)131, (IntPtr)0);
+                    else
+                    {
+                        // When no core window exists, a shell is restarted and polled once a
+                        // second for up to 20 s before the user is told the client is not running.
+                        WindowsClientControl.Client.RestartClientShell();
+                        //we have to wait
+                        for (int i = 0; i < 20; i++)
+                        {
+                            if (ClientCoreWindowHandle != IntPtr.Zero)
+                            {
+                                WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)131, (IntPtr)0);
+                                return;
+                            }
+                            try { System.Threading.Thread.Sleep(1000); }
+                            catch (Exception) { }
+                        }
+                        System.Windows.MessageBox.Show("Client is not running");
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+        public static void DumpLock()
+        {
+            try
+            {
+                if (ClientSettings.RunasClient)
+                {
+                    FileServer.DebugCmd("dumplock", null);
+                }
+                else
+                {
+                    WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)313, (IntPtr)0);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+        /// <summary>
+        /// Find runasclient process's core handle
+        /// </summary>
+        public static IntPtr ClientCoreWindowHandle
+        {
+            // The lookup matches by window title only, on every read. IntPtr.Zero means no core
+            // window was found.
+            get
+            {
+                return WinOSCore.FindWindow(null, "Tallanor Cloud Desktop");
+            }
         }
 
         public static void ReEnterCode()

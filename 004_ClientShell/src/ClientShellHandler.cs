@@ -31,7 +31,7 @@ namespace ClientShell
 
         public void FinishClose()
         {
-            mWApp.CancelClose();
+            mWApp.FinishClose();
         }
     }
 }

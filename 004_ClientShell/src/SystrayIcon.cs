@@ -575,8 +575,8 @@ namespace ClientShell
                     {
                         //no sub tasks created
                         lMsg += BrandingMgrWin.GetUIString("All files synchronized", 47);
-                        mNotifyIcon.Icon = mBad;
-                        mCurrentIcon = mBad;
+                        mNotifyIcon.Icon = mDefaultIcon;
+                        mCurrentIcon = mDefaultIcon;
                     }
                 }
             }

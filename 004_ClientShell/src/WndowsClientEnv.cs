@@ -526,6 +526,14 @@ namespace ClientShell
             return CounterTable.GetAt((int)Index + 1);
         }
 
+        /// <summary>
+        /// Slot 0 of the counter table: the trace level every process of the client reads.
+        /// </summary>
+        public void SetTraceLevel(UInt32 Level)
+        {
+            CounterTable.SetAt(0, Level);
+        }
+
         public UInt32 GetTraceLevel()
         {
             return CounterTable.GetAt(0);

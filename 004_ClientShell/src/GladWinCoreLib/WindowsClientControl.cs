@@ -192,6 +192,56 @@ namespace GladWinCoreLib
                             ClientCtrl.FinishSecondAuthLogin(content);
                             return ClientCmdResult.success;
                         }
+                    case ClientCmd.toggle_trace:
+                        {
+                            WndowsClientEnv env = ClientOSEnv.OSEnv as WndowsClientEnv;
+                            if (env == null)
+                                return ClientCmdResult.no_dest;
+                            env.SetTraceLevel(env.GetTraceLevel() == 0 ? 4u : 0u);
+                            return ClientCmdResult.success;
+                        }
+                    case ClientCmd.toggle_pausesync:
+                        // Pausing all syncing: the client goes offline on purpose.
+                        TraceCounter.CYNOTIA_IS_FORCE_OFFLINE = !TraceCounter.CYNOTIA_IS_FORCE_OFFLINE;
+                        if (ClientOSEnv.DeviceTaskScheduler != null)
+                        {
+                            if (TraceCounter.CYNOTIA_IS_FORCE_OFFLINE)
+                                ClientOSEnv.DeviceTaskScheduler.PauseSyncTask();
+                            else
+                                ClientOSEnv.DeviceTaskScheduler.ResumeSyncTask();
+                        }
+                        return ClientCmdResult.success;
+                    case ClientCmd.force_sync:
+                        // The offline folders are fetched again, and every sync task runs now.
+                        foreach (user.NamedValue nv in FileSysDB.GetOfflineFolders() ?? new System.Collections.Generic.List<user.NamedValue>())
+                            FileServer.ForceSyncFolder(nv.Value);
+                        if (ClientOSEnv.DeviceTaskScheduler != null)
+                            ClientOSEnv.DeviceTaskScheduler.StartNowSyncTask();
+                        return ClientCmdResult.success;
+                    case ClientCmd.retry_sync_taks:
+                        foreach (CYNOTIACheduledTask t in ScheduledTasks.GetScheduleTasks() ?? new System.Collections.Generic.List<CYNOTIACheduledTask>())
+                        {
+                            SubtaskTable table = new SubtaskTable(t.TaskId);
+                            System.Collections.Generic.List<SubTask> failed = table.GetFailedTasks();
+                            if (failed == null || failed.Count == 0)
+                                continue;
+                            foreach (SubTask st in failed)
+                                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING;
+                            table.UpdateSubtaskStatus(failed);
+                            PelleNex.TaskScheduler.StartTaskNow(t.TaskId);
+                        }
+                        ClientOSEnv.OnScheduleTaskChanged();
+                        return ClientCmdResult.success;
+                    case ClientCmd.delete_subtask:
+                        {
+                            // "TaskId\nIndex"
+                            string[] ps = (Para ?? "").Split('\n');
+                            long index;
+                            if (ps.Length != 2 || !long.TryParse(ps[1], out index))
+                                return ClientCmdResult.failed;
+                            SubTaskMgr.DeleteSubTask(ps[0], index);
+                            return ClientCmdResult.success;
+                        }
                     case ClientCmd.cancel_login:
                         ClientCtrl.ClientShellState = ClientState.login;
                         return ClientCmdResult.exit_now;
