@@ -331,7 +331,7 @@ namespace GladWinCoreLib
                 }
                 return;
             }
-            SendShellCmd((int)ClientShellCmd.msg_title, BrandingMgrWin.GetUIString("Login Failed", 11));
+            // The page keeps its own "Login Failed" title; the server's reason is the text.
             SendShellCmd((int)ClientShellCmd.msg_body, reason);
             SendShellCmd((int)ClientShellCmd.login_failed, reason);
         }
@@ -355,7 +355,6 @@ namespace GladWinCoreLib
                 ClientCtrl.InstanceId = GetInstanceId();
             ClientCtrl.LastLoginResult = null;
             ClientCtrl.ClientShellState = ClientState.Started;
-            BrandingMgrWin.LoadGladBrandingSettings(ClientCtrl.AccessPoint);
             try
             {
                 PelleNex.TaskScheduler.Start();

@@ -174,6 +174,7 @@ namespace WindowsClientShell {
         public bool StartUIShell() {
             System.Diagnostics.Trace.WriteLine("[WCInstance][StartUIShell]");
             ClientShell.StylessWindow.HideSingleton();
+            ClientShell.BrandingMgrWin.LoadGladBrandingSettings(PelleNex.ClientCtrl.AccessPoint);
 #if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
             ClientShell.BackupMgr.Initalize();
 #endif
