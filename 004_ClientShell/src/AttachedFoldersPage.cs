@@ -6,6 +6,7 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Linq;
 using PelleNex;
+using FolderTmpObj = DesktopAgent.FolderTmpObj;
 
 namespace ClientShell
 {

@@ -183,20 +183,32 @@ namespace ClientShell
         // ---------------- MMCInterface ----------------
 
         /// <summary>
-        /// A null page (e.g. a section that has none yet) leaves the page on show.
+        /// A null page names a view of the page on show (e.g. the settings page's logs): the
+        /// bar gets its name and the page stays.
         /// </summary>
         public void SetSecondPage(string PageIcon, string PageName, Page p)
         {
-            if (p == null)
-                return;
-            ShowAt(Math.Min(1, mStack.Count), PageName, p);
+            SetPageAt(1, PageName, p);
         }
 
         public void SetThirdPage(string PageIcon, string PageName, Page p)
         {
-            if (p == null)
+            SetPageAt(2, PageName, p);
+        }
+
+        void SetPageAt(int level, string PageName, Page p)
+        {
+            level = Math.Min(level, mStack.Count);
+            if (p != null)
+            {
+                ShowAt(level, PageName, p);
                 return;
-            ShowAt(Math.Min(2, mStack.Count), PageName, p);
+            }
+            Page cur = Current;
+            while (mStack.Count > level)
+                mStack.RemoveAt(mStack.Count - 1);
+            mStack.Add(new KeyValuePair<string, Page>(PageName, cur));
+            UpdateCrumbs();
         }
 
         public void ReturnPreviosPage()

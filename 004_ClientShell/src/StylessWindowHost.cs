@@ -132,14 +132,15 @@ namespace ClientShell
         }
 
         /// <summary>
-        /// The page was cancelled: before sign-in that ends the client, after it the window goes.
+        /// The page was closed: before sign-in that ends the client, and a process started for
+        /// one command ends with its page; in the signed-in client the window goes.
         /// </summary>
         public void OnClose()
         {
             PageNavHandlerInterface nav = mPage as PageNavHandlerInterface;
             if (nav != null)
                 nav.OnAppExit();
-            if (ClientSettings.RunasClient && ClientCtrl.ClientShellState != ClientState.Started)
+            if (!ClientSettings.RunasClient || ClientCtrl.ClientShellState != ClientState.Started)
             {
                 Application.Current.Shutdown(0);
                 return;

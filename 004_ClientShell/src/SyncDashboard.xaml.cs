@@ -26,7 +26,7 @@ namespace ClientShell
         public SyncDashboard(ManagementConsole mmc)
         {
             InitializeComponent();
-            this.DataContext = PelleNex.MMCStyleBase.StyleContext;
+            this.DataContext = MMCStyleBase.StyleContext;
 
             BrandPage();
             LocalizePage();

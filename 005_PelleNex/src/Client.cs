@@ -51,6 +51,7 @@ namespace PelleNex
         DeleteFailedSubTask = delete_subtask,
         CLIENT_CMD_MSGDLG_RIGHT_BUTTON_CLICK = confirm_resp,
         CLIENT_CMD_DLG_DRAG_ATTACH_LOCAL_FOLDER_EX_IPC = drag_attach_resp,
+        BACKAGAIN = retry_sync_taks,
     }
     public enum ClientState
     {

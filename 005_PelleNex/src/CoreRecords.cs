@@ -31,7 +31,10 @@ namespace PelleNex
         public long ProcessId { get; set; }
         public int LockMode { get; set; }
         public int LockedMinutesAgo { get; set; }
-        public string FileExt { get { return System.IO.Path.GetExtension(FileUri ?? ""); } }
+        /// <summary>
+        /// Shown in the lock list; the page puts the extension's icon glyph here.
+        /// </summary>
+        public string FileExt { get; set; }
     }
 
     /// <summary>

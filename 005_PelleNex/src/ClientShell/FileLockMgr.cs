@@ -45,7 +45,10 @@ namespace ClientShell
     public class PendingCheckinFile
     {
         public string FileUri { get; set; }
-        public string FileExt { get { return Path.GetExtension(FileUri ?? ""); } }
+        /// <summary>
+        /// Shown in the list; the page puts the extension's icon glyph here.
+        /// </summary>
+        public string FileExt { get; set; }
     }
 
     /// <summary>

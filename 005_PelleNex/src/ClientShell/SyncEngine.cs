@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using PelleNex;
 using user;
 
-namespace ClientShell
+namespace PelleNex
 {
     /// <summary>
     /// The subtasks of the sync tasks, as the pages list and delete them.
@@ -50,6 +50,34 @@ namespace ClientShell
         }
     }
 
+    /// <summary>
+    /// One running subtask of a sync task, as the task page lists it.
+    /// </summary>
+    public class CYNOTIATaskScoreBoardTask
+    {
+        public string TaskName { get; set; }
+        public long Progress { get; set; }
+        public long TotalProgress { get; set; }
+        public int TaskNameCtrlWidth { get; set; }
+    }
+
+    /// <summary>
+    /// The subtasks a sync task is working on now.
+    /// </summary>
+    public static class TaskScoreBoard
+    {
+        public static List<CYNOTIATaskScoreBoardTask> GetRunningTasks(string TaskId)
+        {
+            List<CYNOTIATaskScoreBoardTask> ret = new List<CYNOTIATaskScoreBoardTask>();
+            foreach (SubTask st in new SubtaskTable(TaskId).GetRunningTasks() ?? new List<SubTask>())
+                ret.Add(new CYNOTIATaskScoreBoardTask { TaskName = st.TaskName + " " + st.Para1, Progress = st.ProgressSize, TotalProgress = st.TotalSize });
+            return ret;
+        }
+    }
+}
+
+namespace ClientShell
+{
     /// <summary>
     /// Progress of the running sync tasks, for the tray icon and the task pages.
     /// </summary>
@@ -232,7 +260,8 @@ namespace ClientShell
             Result r = NamespaceAPI.StopSync(Name);
             foreach (GladLinkedFolder f in GetAttachedFolders())
             {
-                if (string.Compare(Path.GetFileName(f.LocalFolder.TrimEnd('\\', '/')), Name, true) == 0)
+                if (string.Compare(Path.GetFileName(f.LocalFolder.TrimEnd('\\', '/')), Name, true) == 0
+                    || string.Compare(f.CloudFolder.Trim('/'), (Name ?? "").Trim('/'), true) == 0)
                 {
                     CYNOTIACheduledTask t = FindTask(f.LocalFolder);
                     if (t != null)
@@ -467,6 +496,91 @@ namespace ClientShell
                     foreach (SubTask st in new SubtaskTable(t.TaskId).GetRunningTasks() ?? new List<SubTask>())
                         GTrace.TraceI("[dumpfilehandle]" + t.TaskDesc + "," + st.Para1 + "," + st.Para2);
             }
+        }
+    }
+
+    /// <summary>
+    /// The icon glyph of a file type, from its extension (".docx").
+    /// </summary>
+    public class FileIcon
+    {
+        public FileIcon(string Extension)
+        {
+            IconCode = CommonUtilsShared.GetFileIcon("f" + Extension);
+        }
+
+        public string IconCode { get; private set; }
+    }
+
+    /// <summary>
+    /// The device's command channel with the access point: while signed in it asks the server
+    /// for the commands queued for this device (xanoderequest), hands each to the platform
+    /// (ClientOSEnv.HandleCloudProxyCmd) and reports it done (xanoderesponse).
+    /// </summary>
+    public static class SysControlCore
+    {
+        static System.Threading.Thread mWorker = null;
+        static readonly object mLock = new object();
+
+        public static void StartCommandChannel()
+        {
+            lock (mLock)
+            {
+                if (mWorker != null && mWorker.IsAlive)
+                    return;
+                mWorker = new System.Threading.Thread(Pump);
+                mWorker.IsBackground = true;
+                mWorker.Start();
+            }
+        }
+
+        static void Pump()
+        {
+            while (!string.IsNullOrEmpty(ClientCtrl.SessionToken))
+            {
+                try
+                {
+                    PollOnce();
+                }
+                catch (Exception ex)
+                {
+                    GTrace.TraceException("[SysControlCore]", ex);
+                }
+                System.Threading.Thread.Sleep(5000);
+            }
+        }
+
+        /// <summary>
+        /// One round: each request is Name = command id, Value = "command|parameter".
+        /// </summary>
+        public static int PollOnce()
+        {
+            NodeRequestResult r = NamespaceAPIBase.XANodeRequest(true);
+            if (r == null || !r.Success || r.Requests == null)
+                return 0;
+            foreach (NamedValue nv in r.Requests)
+            {
+                string cmd = nv.Value ?? "";
+                string para = null;
+                int i = cmd.IndexOf('|');
+                if (i >= 0)
+                {
+                    para = cmd.Substring(i + 1);
+                    cmd = cmd.Substring(0, i);
+                }
+                bool ok = true;
+                try
+                {
+                    ClientOSEnv.HandleCloudProxyCmd(nv.Name, cmd, para);
+                }
+                catch (Exception ex)
+                {
+                    ok = false;
+                    GTrace.TraceException("[SysControlCore][cmd]", ex);
+                }
+                NamespaceAPIBase.XANodeResponse(nv.Name, "", ok);
+            }
+            return r.Requests.Count;
         }
     }
 
