@@ -99,8 +99,8 @@ namespace ClientShell
             PopupHelpers.Confirm(PopupHelpers.PopupAlertTypes.question, BrandingMgrWin.GetUIString("Are You Sure?", 376), BrandingMgrWin.GetUIString("This action will convert this offline folder to sync-on-demand. The downloaded offline content will not be deleted.", 562), BrandingMgrWin.GetUIString("Remove from Offline", 561), BrandingMgrWin.GetUIString("Cancel", 8), () =>
             {
                 // The stored name uses forward slashes and has no drive. For example, "/Docs/Team"
-                // becomes "m:\Docs\Team".
-                var fld = "m:" + nv.Name;
+                // becomes "M:\Docs\Team" on the drive mounted as M.
+                var fld = TraceCounter.GetDriveLetter() + ":" + nv.Name;
                 FileServer.DisableOffline(fld.Replace("/", "\\"));
                 LoadOfflineFolders();
             });

@@ -547,9 +547,10 @@ namespace ClientShell
                     TaskProgress.Visibility = Visibility.Collapsed;
                 }
 
-                this.TotalTaskValue.Content = _TotalCount.ToString();
-                this.PendingTaskValue.Content = _ProcessedSubTasks.ToString();
-                this.FailedTaskValue.Content = _IgnoredSubTasks.ToString();
+                // GetTaskStateEx gives all subtasks second and the pending ones third.
+                this.TotalTaskValue.Content = _TotalSubTasks.ToString();
+                this.PendingTaskValue.Content = _TotalCount.ToString();
+                this.FailedTaskValue.Content = _FailedSubTasks.ToString();
                 this.RunningTaskValue.Content = _RunningSubTasks.ToString();
             }
         }

@@ -49,6 +49,8 @@ namespace ClientShell
             // rendering.
             Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
             {
+                // As with the refresh button, the loaded flag is cleared so the list is read again.
+                _loaded = false;
                 LoadLockedFiles();
             }));
         }
