@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using Microsoft.Data.Sqlite;
 
@@ -132,7 +133,13 @@ namespace PelleNex
                 value = unchecked((long)(ulong)value);
             else if (value is uint)
                 value = (long)(uint)value;
-            ((SqliteCommand)cmd).Parameters.AddWithValue(parameterName, value ?? DBNull.Value);
+            // A name given twice keeps one parameter with the last value: the provider refuses
+            // duplicates.
+            SqliteParameterCollection ps = ((SqliteCommand)cmd).Parameters;
+            if (ps.Contains(parameterName))
+                ps[parameterName].Value = value ?? DBNull.Value;
+            else
+                ps.AddWithValue(parameterName, value ?? DBNull.Value);
         }
 
         public void ExecuteNonQuery(DbCommand cmd)
@@ -187,12 +194,25 @@ namespace PelleNex
             DataTable dt = new DataTable();
             using (DbDataReader r = cmd.ExecuteReader())
             {
+                // Columns declared timestamp or datetime read back as DateTime, as the callers cast
+                // them; SQLite keeps them as text.
+                bool[] isDate = new bool[r.FieldCount];
                 for (int i = 0; i < r.FieldCount; i++)
+                {
                     dt.Columns.Add(r.GetName(i), typeof(object));
+                    string t = r.GetDataTypeName(i);
+                    isDate[i] = string.Equals(t, "timestamp", StringComparison.OrdinalIgnoreCase) || string.Equals(t, "datetime", StringComparison.OrdinalIgnoreCase);
+                }
                 while (r.Read())
                 {
                     object[] values = new object[r.FieldCount];
                     r.GetValues(values);
+                    for (int i = 0; i < values.Length; i++)
+                    {
+                        DateTime d;
+                        if (isDate[i] && values[i] is string && DateTime.TryParse((string)values[i], CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
+                            values[i] = d;
+                    }
                     dt.Rows.Add(values);
                 }
             }

@@ -250,6 +250,8 @@ namespace PelleNex
                             continue;
                         }
                     }
+                    else
+                        lastModify = null;
 
                     #endregion
 

@@ -32,6 +32,14 @@ namespace PelleNex.Tests
             }
         }
 
+        /// <summary>
+        /// A name no other test uses: the core is static and the tests run in parallel.
+        /// </summary>
+        public static string Uniq(string Prefix)
+        {
+            return Prefix + Guid.NewGuid().ToString("N");
+        }
+
         public static string NewFolder()
         {
             string f = Path.Combine(Env.ProfilePathRoot, "work-" + Guid.NewGuid().ToString("N"));
