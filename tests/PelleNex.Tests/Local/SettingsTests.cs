@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using PelleNex;
 using Xunit;
 using static PelleNex.Tests.CoreBinding;
@@ -145,6 +146,47 @@ namespace PelleNex.Tests.Local
 
             Assert.Equal("v", CSSettings.GetSingleSetting(name, CSSettings.TagOutlookPlugin));
             Assert.Null(CSSettings.GetSingleSetting("FC_" + name, CSSettings.TagOutlookPlugin));
+        }
+
+        /// <summary>
+        /// Records what the core hands to the platform's backup manager.
+        /// </summary>
+        public class BackupMgrRecorder : DispatchProxy
+        {
+            public static GSettingRecord Migrated;
+
+            protected override object Invoke(MethodInfo Method, object[] Args)
+            {
+                if (Method.Name == nameof(BackupMgrInterface.MigrateLegacySettings))
+                    Migrated = (GSettingRecord)Args[0];
+                return null;
+            }
+        }
+
+        [Fact]
+        public void UserMigrationHandsTheBackupSourcesOnUnderTheSetName()
+        {
+            CYNOTIAUserSettings.Initialize("Default Backup Set");
+            BackupMgrInterface saved = Env.BackupManager;
+            Env.BackupManager = DispatchProxy.Create<BackupMgrInterface, BackupMgrRecorder>();
+            try
+            {
+                Assert.True(CYNOTIAUserSettings.SetString("CloudBackupSources", "/home;/data"));
+                CYNOTIAUserSettings.MigrateDBSettings("Default Backup Set");
+                Assert.Equal(("Default Backup Set", "/home;/data"), (BackupMgrRecorder.Migrated.Name, BackupMgrRecorder.Migrated.Value));
+                Assert.Equal("/home;/data", CSSettings.GetSingleUserSetting("CloudBackupSources", CSSettings.TagOutlookPlugin));
+
+                // A stored profile name wins over the name passed in.
+                Assert.True(CYNOTIAUserSettings.SetString("CloudBackupProfileName", "Photos"));
+                CYNOTIAUserSettings.MigrateDBSettings("Default Backup Set");
+                Assert.Equal("Photos", BackupMgrRecorder.Migrated.Name);
+            }
+            finally
+            {
+                CYNOTIAUserSettings.Delete("CloudBackupSources");
+                CYNOTIAUserSettings.Delete("CloudBackupProfileName");
+                Env.BackupManager = saved;
+            }
         }
     }
 }
