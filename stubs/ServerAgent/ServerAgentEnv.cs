@@ -27,7 +27,8 @@ namespace ServerAgent
         }
 
         /// <summary>
-        /// Binds the core to this machine and points DBManager at the profile folder.
+        /// Binds the core to this machine, points DBManager at the profile folder and creates the
+        /// client-wide tables.
         /// </summary>
         public static ServerAgentEnv Bind(string ProfileFolder)
         {
@@ -35,6 +36,10 @@ namespace ServerAgent
             ClientOSEnv.SetOSEnvImpl(env);
             DBManager.ProfilePath = env.ProfilePathRoot;
             ClientOSEnv.DeviceTaskScheduler = new DeviceTaskScheduler();
+            CSSettings.Initialize();
+            CYNOTIASettings.Initialize();
+            ScheduledTasks.Initialize();
+            RecentItemsTable.Initialize();
             return env;
         }
 
