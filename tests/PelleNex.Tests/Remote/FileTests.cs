@@ -119,5 +119,28 @@ namespace PelleNex.Tests.Remote
             Assert.True(Put(path, new byte[data.Length], null, hash).Success);
             Assert.Equal(data, File.ReadAllBytes(F.CloudFile(path)));
         }
+
+        [Fact]
+        public void SameFolderMoveOfAMissingFolderOnlyCreatesTheDestination()
+        {
+            string root = CloudServerFixture.NewCloudFolder();
+            Assert.True(C.MoveFolder(root + "/gone", root + "/made", false).Success);
+            Assert.True(C.GetFileInfo(root + "/made").IsFolder);
+        }
+
+        [Fact]
+        public void ListAndDownloadReadTheSnapshotsFrozenCopy()
+        {
+            string root = CloudServerFixture.NewCloudFolder();
+            Assert.True(Put(root + "/f.txt", Encoding.UTF8.GetBytes("live")).Success);
+            string frozen = F.Server.Local(CloudServerFixture.User, root + "/f.txt", "snap1");
+            Directory.CreateDirectory(Path.GetDirectoryName(frozen));
+            File.WriteAllText(frozen, "frozen!");
+
+            Assert.Equal(7, C.ListDir(root, null, 0, false, "snap1").Contents.Single().Size);
+            string local = Path.Combine(CoreBinding.NewFolder(), "f.txt");
+            Assert.True(C.DownloadFileFromCloud(new SubTask(), root + "/f.txt", local, "snap1").Success);
+            Assert.Equal("frozen!", File.ReadAllText(local));
+        }
     }
 }
