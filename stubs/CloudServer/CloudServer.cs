@@ -42,9 +42,10 @@ namespace CloudServer
     }
 
     /// <summary>
-    /// What is kept across restarts, saved whole as JSON after each change.
+    /// What is kept across restarts, saved whole as JSON after each change. Partial, so that a
+    /// verb file can keep its own records here too.
     /// </summary>
-    public class State
+    public partial class State
     {
         public Dictionary<string, string> Tokens { get; set; } = new Dictionary<string, string>();
         public Dictionary<string, Dictionary<string, NamedValue>> UserSettings { get; set; } = new Dictionary<string, Dictionary<string, NamedValue>>();

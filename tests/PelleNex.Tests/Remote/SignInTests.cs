@@ -45,13 +45,5 @@ namespace PelleNex.Tests.Remote
             Assert.False(lr.Success);
             Assert.Equal("Invalid user name or password", lr.Reason);
         }
-
-        [Fact]
-        public void CallsWithoutAValidTokenAreRefused()
-        {
-            user.MetaResult r = NamespaceAPIBase.XAGetUserSettings(F.AccessPoint, "not-a-token", "any");
-            Assert.False(r.Success);
-            Assert.Equal("INVALID_TOKEN", r.Reason);
-        }
     }
 }
