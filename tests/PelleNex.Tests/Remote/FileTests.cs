@@ -142,5 +142,31 @@ namespace PelleNex.Tests.Remote
             Assert.True(C.DownloadFileFromCloud(new SubTask(), root + "/f.txt", local, "snap1").Success);
             Assert.Equal("frozen!", File.ReadAllText(local));
         }
+
+        [Fact]
+        public void StreamedMoveAndTheServersReasonsOnFailure()
+        {
+            string root = CloudServerFixture.NewCloudFolder();
+            Assert.True(Put(root + "/m.txt", Encoding.UTF8.GetBytes("moved")).Success);
+            Assert.True(C.MoveFileStream(new SubTask(), root + "/m.txt", root + "/n/m.txt", false).Success);
+            Assert.Equal(new[] { "n" }, Keys(root));
+
+            Assert.Equal("NO_SUCH_FILE", C.MoveFileStream(new SubTask(), root + "/m.txt", root + "/o.txt", false).Reason);
+            long size;
+            Stream s;
+            Action release;
+            Assert.Equal("FILE_NOT_FOUND", NamespaceAPI.GetFileCloudStream(root + "/m.txt", out size, out s, out release).Reason);
+            Assert.Equal("DEST_EXISTS", Put(root + "/n", new byte[1]).Reason);
+        }
+
+        [Fact]
+        public void XADirPagesWithMarkerAndPageSize()
+        {
+            string root = CloudServerFixture.NewCloudFolder();
+            foreach (string n in new[] { "a", "b", "c" })
+                Assert.True(Put(root + "/" + n, new byte[1]).Success);
+            Assert.Equal(new[] { "a", "b" }, NamespaceAPI.XADir(root, false, null, 2).Contents.Select(n => n.Key));
+            Assert.Equal(new[] { "c" }, NamespaceAPI.XADir(root, false, "b", 2).Contents.Select(n => n.Key));
+        }
     }
 }
