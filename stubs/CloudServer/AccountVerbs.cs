@@ -49,6 +49,7 @@ namespace CloudServer
                 if (c["Token"] == null || !mState.Tokens.TryGetValue(c["Token"], out user))
                     return new LoginResult { Reason = "INVALID_TOKEN" };
                 RegisterDevice(user, c);
+                Save();
                 return Signed(user, c["Token"]);
             }, true);
 
