@@ -56,6 +56,7 @@ namespace PelleNex.Tests.Remote
         public void Dispose()
         {
             Server.Stop();
+            try { Directory.Delete(DataFolder, true); } catch (IOException) { }
         }
     }
 }
