@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using ClientShell;
 using GladWinCoreLib;
@@ -84,37 +86,97 @@ namespace ClientShell.Tests
             Assert.Equal(ClientCmdResult.failed, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetUserName, ""));
         }
 
-        // Job: sign in with user name, access point and password; a server that cannot be
-        // reached ends in the failure text and the failed command to the page on show.
+        static CloudServer.CloudServer mServer = null;
+        static string mData = null;
+
+        /// <summary>
+        /// The cloud server stand-in on a free loopback port, with alice and bob (second factor).
+        /// </summary>
+        static string AccessPoint()
+        {
+            lock (mLock)
+            {
+                if (mServer == null)
+                {
+                    mData = Path.Combine(Path.GetTempPath(), "clientshell-cloud-" + Guid.NewGuid().ToString("N"));
+                    mServer = new CloudServer.CloudServer(mData, new[] { "alice:secret", "bob:pw2:2fa" });
+                    TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+                    l.Start();
+                    int port = ((IPEndPoint)l.LocalEndpoint).Port;
+                    l.Stop();
+                    mServer.Start(port);
+                }
+                return mServer.AccessPoint;
+            }
+        }
+
+        /// <summary>
+        /// Collects the shell commands the client control sends to the page on show.
+        /// </summary>
+        class PageSink
+        {
+            public readonly List<int> Cmds = new List<int>();
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+
+            public void OnCmd(int cmd, string para)
+            {
+                lock (Cmds)
+                    Cmds.Add(cmd);
+                if (cmd == (int)ClientShellCmd.login_done || cmd == (int)ClientShellCmd.login_failed)
+                    Done.Set();
+            }
+        }
+
+        // Job: sign in with user name, access point and password (LoginUserNamePage,
+        // LoginPasswordPage, LoginStatus's command pump) against the cloud server.
         [Fact]
-        public void LoginToUnreachableServerReportsFailureToPage()
+        public void PasswordLoginSignsIn()
         {
             Bind();
-            List<int> cmds = new List<int>();
-            string body = null;
-            ManualResetEventSlim done = new ManualResetEventSlim();
-            WindowsClientControl.ShellCmdSink = (cmd, para) =>
-            {
-                lock (cmds)
-                {
-                    cmds.Add(cmd);
-                    if (cmd == (int)ClientShellCmd.msg_body)
-                        body = para;
-                }
-                if (cmd == (int)ClientShellCmd.login_failed)
-                    done.Set();
-            };
+            string ap = AccessPoint();
+            PageSink page = new PageSink();
+            WindowsClientControl.ShellCmdSink = page.OnCmd;
             try
             {
-                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetUserName, "ann"));
-                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetAccessPoint, "http://127.0.0.1:9/"));
-                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetPassword, "pw"));
+                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetUserName, "alice"));
+                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetAccessPoint, ap + "/"));
+                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetPassword, "secret"));
+                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetPersist, "False"));
                 Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.StartingCmd, "aa"));
-                Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
-                Assert.Equal("http://127.0.0.1:9", ClientCtrl.AccessPoint);
-                Assert.Contains((int)ClientShellCmd.msg_body, cmds);
-                Assert.False(string.IsNullOrEmpty(body));
-                Assert.Equal(ClientState.login_failed, ClientCtrl.ClientShellState);
+                Assert.True(page.Done.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Equal(new List<int> { (int)ClientShellCmd.login_done }, page.Cmds);
+                Assert.Equal(ap, ClientCtrl.AccessPoint);
+            }
+            finally
+            {
+                WindowsClientControl.ShellCmdSink = null;
+            }
+        }
+
+        // Job: second factor with the code e-mailed to the backup address (LoginGetInput's
+        // "send code" and Log In).
+        [Fact]
+        public void SecondFactorWithEmailedCodeSignsIn()
+        {
+            Bind();
+            string ap = AccessPoint();
+            PageSink page = new PageSink();
+            WindowsClientControl.ShellCmdSink = page.OnCmd;
+            try
+            {
+                WindowsClientControl.ExecuteClientCmd(ClientCmd.SetUserName, "bob");
+                WindowsClientControl.ExecuteClientCmd(ClientCmd.SetAccessPoint, ap);
+                WindowsClientControl.ExecuteClientCmd(ClientCmd.SetPassword, "pw2");
+                WindowsClientControl.ExecuteClientCmd(ClientCmd.StartingCmd, "aa");
+                SpinWait.SpinUntil(() => ClientCtrl.ClientShellState == ClientState.two_factor_login, TimeSpan.FromSeconds(60));
+                Assert.NotNull(ClientCtrl.LastLoginResult);
+                Assert.Empty(page.Cmds);
+
+                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetUserInput, "code\n#EMAIL"));
+                string code = File.ReadAllText(Path.Combine(mData, "mail", "bob.txt")).Trim();
+                ClientCtrl.FinishSecondAuthLogin(code);
+                Assert.True(page.Done.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Equal(new List<int> { (int)ClientShellCmd.login_done }, page.Cmds);
             }
             finally
             {

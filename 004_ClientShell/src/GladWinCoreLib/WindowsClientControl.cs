@@ -46,6 +46,11 @@ namespace GladWinCoreLib
         /// </summary>
         public static Action<int, string> ShellCmdSink { get; set; }
 
+        static WindowsClientControl()
+        {
+            ClientCtrl.LoginResultHandler = OnLoginResult;
+        }
+
         public static IWindowsClientInterface Client
         {
             get { return mClient; }
@@ -317,6 +322,8 @@ namespace GladWinCoreLib
             if (lr != null && !string.IsNullOrEmpty(lr.SecondAuthToken))
             {
                 ClientCtrl.ClientShellState = ClientState.two_factor_login;
+                ClientCtrl.LoginMethod = LoginMethod.second_step;
+                ClientCtrl.LastLoginResult = lr;
                 if (mClient != null)
                     mClient.StartSecondAuthLogin(lr);
                 return;
