@@ -8,7 +8,7 @@ namespace ClientShell
 {
     /// <summary>
     /// The cloud locks (check-outs) this device holds: the server's distributed locks whose
-    /// holder (Value) is this device's InstanceId.
+    /// holder (Value, the host name) is this device.
     /// </summary>
     public static class FileLockMgr
     {
@@ -22,7 +22,7 @@ namespace ClientShell
                 return ret;
             foreach (NamedValue nv in locks)
             {
-                if (string.IsNullOrEmpty(nv.Value) || string.Compare(nv.Value, ClientCtrl.InstanceId, true) == 0)
+                if (string.IsNullOrEmpty(nv.Value) || string.Compare(nv.Value, ClientOSEnv.HostName, true) == 0)
                     ret.Add(new FileLock { FileUri = nv.Name });
             }
             return ret;

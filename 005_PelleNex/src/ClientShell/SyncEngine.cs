@@ -134,7 +134,19 @@ namespace ClientShell
         public const string SyncTaskName = "FolderSync";
         static readonly string ExcludeTag = "excluded_folders";
 
+        /// <summary>
+        /// The server's list for this device; the local sync tasks when the server can't be
+        /// asked.
+        /// </summary>
         public static List<GladLinkedFolder> GetAttachedFolders()
+        {
+            AttachedFoldersResult r = NamespaceAPI.GetAttachedFolders();
+            if (r != null && r.Success && r.Folders != null)
+                return r.Folders;
+            return GetLocalAttachedFolders();
+        }
+
+        static List<GladLinkedFolder> GetLocalAttachedFolders()
         {
             List<GladLinkedFolder> ret = new List<GladLinkedFolder>();
             foreach (CYNOTIACheduledTask t in ScheduledTasks.GetScheduleTasks() ?? new List<CYNOTIACheduledTask>())
@@ -177,7 +189,7 @@ namespace ClientShell
         {
             if (string.IsNullOrEmpty(LocalPath))
                 return null;
-            foreach (GladLinkedFolder f in GetAttachedFolders())
+            foreach (GladLinkedFolder f in GetLocalAttachedFolders())
             {
                 string root = f.LocalFolder.TrimEnd('\\', '/');
                 if (string.Compare(LocalPath, root, true) == 0)
@@ -189,18 +201,19 @@ namespace ClientShell
         }
 
         /// <summary>
-        /// Attaches the local folder to the cloud folder: the server's storage entry, then a sync
-        /// task that creates the folders and uploads the files there.
+        /// Attaches the local folder under the name: the server's storage entry (cloud folder
+        /// "/Name"), then a sync task that creates the folders and uploads the files there.
         /// </summary>
-        public static WOSRESULT Attach(string LocalFolder, string CloudFolder)
+        public static WOSRESULT Attach(string LocalFolder, string Name)
         {
             if (string.IsNullOrEmpty(LocalFolder) || !Directory.Exists(LocalFolder))
                 return new WOSRESULT(1, "Local folder does not exist");
-            if (string.IsNullOrEmpty(CloudFolder))
+            if (string.IsNullOrEmpty(Name))
                 return new WOSRESULT(1, "Missing cloud folder name");
             if (IsAttached(LocalFolder))
                 return new WOSRESULT(1, "Folder is already attached");
-            string name = Path.GetFileName(LocalFolder.TrimEnd('\\', '/'));
+            string name = Name.Trim('/');
+            string CloudFolder = "/" + name;
             TallanorStorageDescriptor gsd = new TallanorStorageDescriptor { LocalFolder = LocalFolder, CloudFolder = CloudFolder, HostId = ClientCtrl.InstanceId };
             Result r = NamespaceAPI.AddStorage(name, gsd);
             if (r == null || !r.Success)
@@ -245,7 +258,7 @@ namespace ClientShell
             CYNOTIACheduledTask t = FindTask(LocalFolder);
             if (t == null)
                 return IntPtr.Zero;
-            NamespaceAPI.RemoveStorage(Path.GetFileName(LocalFolder.TrimEnd('\\', '/')));
+            NamespaceAPI.RemoveStorage(SplitCmdLine(t)[1].Trim('/'));
             PelleNex.TaskScheduler.DeleteTask(t.TaskId);
             CSSettings.DeleteSetting(LocalFolder, ExcludeTag);
             ClientOSEnv.OnScheduleTaskChanged();
@@ -253,15 +266,16 @@ namespace ClientShell
         }
 
         /// <summary>
-        /// Stops the two-way sync of the attached folder named Name (its folder name).
+        /// Stops the two-way sync of the attached folder of the name (or its cloud folder
+        /// "/Name"); the folder stays attached, its sync task is paused.
         /// </summary>
         public static IntPtr StopTwoWaySync(string Name)
         {
+            Name = (Name ?? "").Trim('/');
             Result r = NamespaceAPI.StopSync(Name);
-            foreach (GladLinkedFolder f in GetAttachedFolders())
+            foreach (GladLinkedFolder f in GetLocalAttachedFolders())
             {
-                if (string.Compare(Path.GetFileName(f.LocalFolder.TrimEnd('\\', '/')), Name, true) == 0
-                    || string.Compare(f.CloudFolder.Trim('/'), (Name ?? "").Trim('/'), true) == 0)
+                if (string.Compare(f.CloudFolder.Trim('/'), Name, true) == 0)
                 {
                     CYNOTIACheduledTask t = FindTask(f.LocalFolder);
                     if (t != null)
@@ -299,9 +313,9 @@ namespace ClientShell
     /// </summary>
     public static class FileServer
     {
-        public static WOSRESULT AttachLocalFolder(string LocalFolder, string CloudFolder)
+        public static WOSRESULT AttachLocalFolder(string Name, string LocalFolder)
         {
-            return AttachedFolders.Attach(LocalFolder, CloudFolder);
+            return AttachedFolders.Attach(LocalFolder, Name);
         }
 
         /// <summary>

@@ -1,0 +1,32 @@
+using ClientShell;
+using PelleNex;
+using Xunit;
+
+namespace PelleNex.Tests.Local
+{
+    /// <summary>
+    /// ClientShell's offline-folders job: a folder of the mounted drive is marked offline and
+    /// back, by its drive path.
+    /// </summary>
+    public class OfflineFolderTests
+    {
+        [Fact]
+        public void DrivePathIsMarkedOfflineUnderItsCloudPath()
+        {
+            Assert.NotNull(CoreBinding.Env);
+            TraceCounter.SetDriveLetter("Q");
+            try
+            {
+                Assert.Equal("/Team/Docs", CommonUtilsShared.LocalPathToCloudPath(@"q:\Team\Docs"));
+                Assert.Equal(new System.IntPtr(1), FileServer.EnableOffline(@"Q:\Team\Docs"));
+                Assert.Contains(FileSysDB.GetOfflineFolders(), nv => nv.Name == "/Team/Docs");
+                FileServer.DisableOffline(@"Q:\Team\Docs");
+                Assert.DoesNotContain(FileSysDB.GetOfflineFolders(), nv => nv.Name == "/Team/Docs");
+            }
+            finally
+            {
+                TraceCounter.SetDriveLetter(null);
+            }
+        }
+    }
+}
