@@ -68,12 +68,15 @@ namespace ClientShell
 
                 });
 
+                ManualResetEvent waitEvent = new ManualResetEvent(false);
+
                 mBrowser.FailLoadingFrameEvent += new DotNetBrowser.Events.FailLoadingFrameHandler((sender, e) =>
                 {
                     GTrace.TraceI("[msg]web app: mBrowser.FailLoadingFrameEvent: URL = " + e.ValidatedURL + ", IsMainFrame = " + e.IsMainFrame.ToString());
+                    // A failed first load releases the wait below too, so the UI does not hang.
+                    if (e.IsMainFrame)
+                        waitEvent.Set();
                 });
-
-                ManualResetEvent waitEvent = new ManualResetEvent(false);
 
                 mBrowser.FinishLoadingFrameEvent += new DotNetBrowser.Events.FinishLoadingFrameHandler((sender, e) =>
                 {
@@ -273,6 +276,9 @@ namespace ClientShell
         public void OnStartCmdPump()
         {
             GTrace.TraceI("[WebAppPage][OnStartCmdPump]");
+            // The constructor has already made the browser; a second one would load the page twice.
+            if (mBrowser != null)
+                return;
             try
             {
                 if (mMain != null)
