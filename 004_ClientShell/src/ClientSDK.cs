@@ -150,7 +150,14 @@ namespace ClientShell
             if (String.Compare(Action, "wlink", true) == 0)
             {
                 StylessWindow.ShowWebPage(Target);
+                return;
             }
+            // The other verbs (e.g. "search") open their web page in the client's window.
+            ClientSettings.SetMainCmd(Action);
+            ClientSettings.Target = Target;
+            if (OperationTitle != null)
+                ClientSettings.OperationTitle = BrandingMgrWin.GetUIString(OperationTitle, TitleStringId);
+            StylessWindow.GetSingleton().LoadCommandInterface();
         }
     }
 }
