@@ -229,6 +229,10 @@ namespace WindowsClientShell {
             catch (System.Exception ex) {
                 System.Diagnostics.Trace.WriteLine(("show msg exception:" + ex.ToString().Replace("\n", "\n[cshell]")));
             }
+            // The Outlook add-in is offered when the setting asks for it (as 002's client did).
+            if (PelleNex.CYNOTIASettings.GetBoolean("EnableOutlookAddin", false)) {
+                PelleNex.ClientCtrl.AddSTAWorkItem(new ClientShell.AsyncOutlookPluginInstaller());
+            }
             ((System.Windows.Threading.DispatcherObject)(System.Windows.Application.Current)).Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() => {
                 ClientShell.CommandWindow.Create();
             }));
