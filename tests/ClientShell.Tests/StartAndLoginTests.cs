@@ -17,7 +17,7 @@ namespace ClientShell.Tests
         static readonly object mLock = new object();
         static bool mBound = false;
 
-        static void Bind()
+        internal static void Bind()
         {
             lock (mLock)
             {
