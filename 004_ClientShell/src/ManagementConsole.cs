@@ -34,7 +34,7 @@ namespace ClientShell
         // The first, second and third page on show, with their names.
         readonly List<KeyValuePair<string, Page>> mStack = new List<KeyValuePair<string, Page>>();
 
-        ManagementConsole()
+        protected ManagementConsole()
         {
             Title = BrandingMgrBase.ProductName;
             Width = 1000;
@@ -66,7 +66,8 @@ namespace ClientShell
             Closed += (o, e) =>
             {
                 HideCurrent();
-                mConsole = null;
+                if (mConsole == this)
+                    mConsole = null;
             };
         }
 
@@ -82,11 +83,18 @@ namespace ClientShell
         /// </summary>
         public static void Start()
         {
-            ManagementConsole c = GetConsole();
-            if (c.mStack.Count == 0 && c.mSections.Count > 0)
-                c.ShowSection(c.mSections[0]);
-            c.Show();
-            c.Activate();
+            GetConsole().Open();
+        }
+
+        /// <summary>
+        /// Shows the window on its first section, or as it was left.
+        /// </summary>
+        protected void Open()
+        {
+            if (mStack.Count == 0 && mSections.Count > 0)
+                ShowSection(mSections[0]);
+            Show();
+            Activate();
         }
 
         /// <summary>
@@ -102,7 +110,7 @@ namespace ClientShell
             c.Activate();
         }
 
-        void AddSection(string Icon, string Name, Func<ManagementConsole, Page> Create)
+        protected void AddSection(string Icon, string Name, Func<ManagementConsole, Page> Create)
         {
             mSections.Add(new Section { Icon = Icon, Name = Name, Create = Create });
         }

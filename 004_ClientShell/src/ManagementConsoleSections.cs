@@ -7,7 +7,7 @@ namespace ClientShell
         /// <summary>
         /// The console's sections, first the one Start opens.
         /// </summary>
-        void AddSections()
+        protected virtual void AddSections()
         {
             AddSection(WebUtility.HtmlDecode("&#x10D;"), BrandingMgrWin.GetUIString("Dashboard", 0), c => new ShellDashboardPage(c));
             AddSection("=", BrandingMgrWin.GetUIString("Sync Status", 359), c => new SyncDashboard(c));
