@@ -172,12 +172,8 @@ namespace ClientShell
                                 BackupMgr.OnBackupEnabled();
                             else if (String.Compare(Para, "Cloud Backup Disabled.", true) == 0)
                                 BackupMgr.OnBackupDisabled();
-                            else
 #endif
-                            if (Para.StartsWith("&&"))
-                            {
-                                Para = "New Client Version is downloaded, restart the client to use new client";
-                            }
+
                         }
                         catch (Exception e)
                         {

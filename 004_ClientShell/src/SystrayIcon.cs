@@ -105,11 +105,11 @@ namespace ClientShell
         /// <param name="Msg">&amp;&amp; for new version detected, ^ for change detected, or other message</param>
         public static void ShowNoticifcation(string Msg)
         {
-            // Only the exact string "&&" matches, so Substring(2) always passes an empty version.
-            // The prefixes are tested in order: "^" means a file change, "@@" means a plain
-            // balloon, and the named "@" commands follow. Any other text starting with "@" is
-            // ignored. Everything else is shown as a balloon.
-            if (Msg == "&&")
+            // "&&" (with the version after it) is a new version. The prefixes are tested in order:
+            // "^" means a file change, "@@" means a plain balloon, and the named "@" commands
+            // follow. Any other text starting with "@" is ignored. Everything else is shown as a
+            // balloon.
+            if (Msg.StartsWith("&&"))
             {
                 SystrayIcon.OnNewVersionDetected(Msg.Substring(2));
             }

@@ -68,8 +68,8 @@ namespace PelleNex
         two_factor_config,
         not_running,
 
-        // The names the ClientShell code uses: signing in, and the shell started after it.
-        Login = login,
+        // The names the ClientShell code uses for "signed in, the shell runs" (004 and 002).
+        Login = login_success,
         Started = login_success,
     }
 
