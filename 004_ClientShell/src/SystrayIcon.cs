@@ -559,7 +559,7 @@ namespace ClientShell
 
                     if (WasSyncOk)
                     {
-                        if (tTaskId != 0 && tTaskId != 1 && VerifyItem != 0 && VerifyItem != -1)
+                        if (tTaskId != 0 && tTaskId != 1 && ErrorCount != 0 && ErrorCount != -1)
                         {
                             lMsg += BrandingMgrWin.GetUIString("Synchronization completed with errors", 45);
                             mNotifyIcon.Icon = mBad;

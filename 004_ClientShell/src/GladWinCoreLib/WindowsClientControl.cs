@@ -329,7 +329,7 @@ namespace GladWinCoreLib
                 return;
             }
             ClientCtrl.ClientShellState = ClientState.login_failed;
-            string reason = lr == null ? "No reply from the server" : lr.Reason;
+            string reason = lr == null || string.IsNullOrEmpty(lr.Reason) ? "No reply from the server" : lr.Reason;
             if (ClientCtrl.LoginMethod == LoginMethod.second_step || ClientCtrl.CmdLineLogin || ShellCmdSink == null)
             {
                 if (mClient != null)
