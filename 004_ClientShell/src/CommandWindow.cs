@@ -116,6 +116,16 @@ namespace ClientShell
                     case 999:
                         SystrayIcon.StatusChanged();
                         break;
+                    // The commands ClientSDK posts from a process started for one command.
+                    case 131:
+                        ClientSDK.OpenMMC();
+                        break;
+                    case 312:
+                        ClientSDK.DumpHandle();
+                        break;
+                    case 313:
+                        ClientSDK.DumpLock();
+                        break;
                     default:
                         break;
                 }

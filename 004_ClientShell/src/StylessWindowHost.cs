@@ -92,6 +92,9 @@ namespace ClientShell
 
         public void HideWindow()
         {
+            MMCPageInterface mp = mPage as MMCPageInterface;
+            if (mp != null)
+                mp.OnAfterPageHide();
             Hide();
         }
 
@@ -105,10 +108,25 @@ namespace ClientShell
             }));
         }
 
+        /// <summary>
+        /// Shows the page, with the show and hide calls of the pages that take them (the tray
+        /// panel starts and stops its timer there).
+        /// </summary>
         void Navigate(Page p)
         {
+            MMCPageInterface old = mPage as MMCPageInterface;
+            if (old != null && !ReferenceEquals(mPage, p))
+            {
+                old.OnBeforePageHide();
+                old.OnAfterPageHide();
+            }
+            MMCPageInterface mp = p as MMCPageInterface;
+            if (mp != null)
+                mp.OnBeforePageShow();
             mPage = p;
             mFrame.Navigate(p);
+            if (mp != null)
+                mp.OnAfterPageShow();
         }
 
         // ---------------- IHostingWindow ----------------
