@@ -49,13 +49,27 @@ namespace PelleNex
     }
 
     /// <summary>
-    /// A backup subtask handed to an AsyncTaskHandlerInterface.
+    /// A backup subtask handed to an AsyncTaskHandlerInterface, or one a backup or restore run is
+    /// working on; the transfer reports its progress into it.
     /// </summary>
-    public class GladBackupSubRunningTask
+    public class GladBackupSubRunningTask : TaskProcessTrackInterface
     {
         public long SubtaskId { get; set; }
         public string TaskName { get; set; }
         public string Para { get; set; }
+        public string Status { get; set; }
+        public long ProgressSize { get; set; }
+        public long TotalSize { get; set; }
+
+        public void IncreaseProgressSize(long delta)
+        {
+            ProgressSize += delta;
+        }
+
+        public void SetTotalSize(long Total)
+        {
+            TotalSize = Total;
+        }
     }
 
     /// <summary>

@@ -144,13 +144,21 @@ namespace user
     }
 
     /// <summary>
-    /// A backup/sync subtask's status, stored in bsstable as its name.
+    /// A backup/sync subtask's status, stored in bsstable as its name. The pages ask for the
+    /// stored pending and failed rows under their own names (Pending, PendingStart, NOT_START;
+    /// Failed, PendingRetryStart, RETRY); GladBackupLib reads those as pending and failed.
     /// </summary>
     public enum SubtaskStatus
     {
         pending,
         failed,
         finished,
-        running
+        running,
+        Pending,
+        Failed,
+        PendingStart,
+        PendingRetryStart,
+        NOT_START,
+        RETRY
     }
 }
