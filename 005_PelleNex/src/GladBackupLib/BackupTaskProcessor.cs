@@ -111,9 +111,11 @@ namespace GladBackupLib
                 mSet.AddPastBackupRun(run);
                 Audit.AuditI("backup run", run.FileCount + " files, " + run.DeletedCount + " deleted, " + run.FailedCount + " failed");
                 mSet.SaveSchedule(mSet.ScheduleSettings, mSet.ScheduleSettings.NextRunTime(DateTime.Now));
-                BackupTaskStatus = GladBackupTaskStatus.off;
                 lock (mRunLock)
+                {
                     mRunning = false;
+                    BackupTaskStatus = GladBackupTaskStatus.off;
+                }
             }
         }
 
