@@ -235,7 +235,10 @@ namespace GladBackupLib
             {
                 if (c.TaskName == "deletefile")
                 {
+                    // A file the cloud no longer has is as deleted as it gets.
                     r = api.DeleteFile(c.TaskPara2);
+                    if (r != null && r.Reason == FAILED_REASON.FILE_NOT_FOUND.ToString())
+                        r.Success = true;
                 }
                 else
                 {

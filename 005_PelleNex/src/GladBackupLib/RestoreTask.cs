@@ -124,6 +124,8 @@ namespace GladBackupLib
             }
             if (TaskStatus == RestoreTaskStaus.StartProcessFailed)
                 TaskStatus = RestoreTaskStaus.PendingProcess;
+            else if (TaskStatus == RestoreTaskStaus.RestoreFailed)
+                TaskStatus = RestoreTaskStaus.Restoring;
             TaskFailed = false;
             FailedCount = 0;
             RestoreManager.SaveRestoreTask(this);
@@ -161,6 +163,8 @@ namespace GladBackupLib
                     return false;
                 mRunning = true;
             }
+            // The end state is set as the run lets go, so a task seen done can be retried at once.
+            RestoreTaskStaus? end = null;
             try
             {
                 BackupClientAPI api = new BackupClientAPI(ClientOSEnv.AccessPoint, ClientOSEnv.SessionToken, DeviceId, SetId.ToString(), SetName);
@@ -171,9 +175,8 @@ namespace GladBackupLib
                     string reason = Discover(api);
                     if (reason != null)
                     {
-                        TaskStatus = RestoreTaskStaus.StartProcessFailed;
-                        TaskFailed = true;
                         Audit.AuditE("discover", reason);
+                        end = RestoreTaskStaus.StartProcessFailed;
                         return false;
                     }
                 }
@@ -182,25 +185,31 @@ namespace GladBackupLib
                 Process(api);
                 if (!Paused)
                 {
-                    TaskFailed = GetSubTaskCountByStatus(SubtaskStatus.failed.ToString()) > 0;
-                    TaskStatus = TaskFailed ? RestoreTaskStaus.RestoreFailed : RestoreTaskStaus.Completed;
-                    Audit.AuditI("restore", TaskStatus + ": " + ProcessedCount + " done, " + SkipCount + " skipped, " + FailedCount + " failed");
+                    bool failed = GetSubTaskCountByStatus(SubtaskStatus.failed.ToString()) > 0;
+                    Audit.AuditI("restore", (failed ? "failed: " : "done: ") + ProcessedCount + " done, " + SkipCount + " skipped, " + FailedCount + " failed");
+                    end = failed ? RestoreTaskStaus.RestoreFailed : RestoreTaskStaus.Completed;
                 }
                 return true;
             }
             catch (Exception ex)
             {
                 GTrace.TraceException("[RestoreTask][run]" + TaskId, ex);
-                TaskFailed = true;
-                TaskStatus = TaskStatus == RestoreTaskStaus.StartProcess ? RestoreTaskStaus.StartProcessFailed : RestoreTaskStaus.RestoreFailed;
                 Audit.AuditE("restore", ex.Message);
+                end = TaskStatus == RestoreTaskStaus.StartProcess ? RestoreTaskStaus.StartProcessFailed : RestoreTaskStaus.RestoreFailed;
                 return false;
             }
             finally
             {
-                RestoreManager.SaveRestoreTask(this);
                 lock (mRunLock)
+                {
                     mRunning = false;
+                    if (end.HasValue)
+                    {
+                        TaskFailed = end != RestoreTaskStaus.Completed;
+                        TaskStatus = end.Value;
+                    }
+                }
+                RestoreManager.SaveRestoreTask(this);
             }
         }
         #endregion

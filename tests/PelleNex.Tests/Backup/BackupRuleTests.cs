@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using System.IO;
+using GladBackupLib;
+using Newtonsoft.Json;
+using PelleNex.Tests.Remote;
+using Xunit;
+using static PelleNex.Tests.Backup.BackupTestKit;
+
+namespace PelleNex.Tests.Backup
+{
+    /// <summary>
+    /// Rules of backup runs and restores that the job tests do not reach.
+    /// </summary>
+    [Collection("cloud")]
+    public class BackupRuleTests
+    {
+        readonly CloudServerFixture F;
+
+        public BackupRuleTests(CloudServerFixture f)
+        {
+            F = f;
+            Bind(f);
+        }
+
+        [Fact]
+        public void ALocalFileDeletedIsDeletedFromTheCloudOnTheNextRun()
+        {
+            string folder = Folder("a.txt", "b.txt");
+            string id = AddSet("Mirror", folder);
+            RunNow(id);
+            string b = CloudFile(F, id, Path.GetFileName(folder) + "/b.txt");
+            Assert.True(File.Exists(b));
+
+            File.Delete(Path.Combine(folder, "b.txt"));
+            RunNow(id);
+            Assert.False(File.Exists(b));
+            Assert.Equal(1, Runs(id)[0].DeletedCount);
+            Assert.Equal(0, Runs(id)[0].FileCount);
+        }
+
+        [Fact]
+        public void RenameRestoreKeepsTheExistingFileAndLeavesExcludedItemsOut()
+        {
+            string folder = Folder("x.txt", "old/z.txt");
+            string id = AddSet("Options", folder);
+            string snap = Snapshot(id, "s", true);
+            string top = Path.GetFileName(folder);
+
+            string dest = CoreBinding.NewFolder();
+            Write(Path.Combine(dest, top, "x.txt"), "mine");
+            string task = AddRestore(id, snap, RestoreLocationType.OtherLocation, RestoreExistFileOption.RenameRestore, dest, top + "|" + top + "|" + top + "/old");
+            Assert.Equal(RestoreTaskStaus.Completed, WaitRestore(task).TaskStatus);
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(dest, top, "x.txt")));
+            Assert.Equal("x.txt", File.ReadAllText(Path.Combine(dest, top, "x (1).txt")));
+            Assert.False(Directory.Exists(Path.Combine(dest, top, "old")));
+        }
+
+        [Fact]
+        public void RestoringToTheOriginalPlaceOfAnUnknownFolderFailsItsListing()
+        {
+            string id = AddSet("Unknown", Folder("a.txt"));
+            string snap = Snapshot(id, "s", true);
+            string task = AddRestore(id, snap, RestoreLocationType.OriginalLocation, RestoreExistFileOption.Overwrite, "", "elsewhere|elsewhere");
+            RestoreTask rt = WaitRestore(task);
+            Assert.Equal(RestoreTaskStaus.StartProcessFailed, rt.TaskStatus);
+            Assert.True(rt.TaskFailed);
+            List<TaskProcessAuditEntrty> audit = JsonConvert.DeserializeObject<List<TaskProcessAuditEntrty>>(ClientBackupMgr.GetRestoreAudit(task).Reason);
+            Assert.Contains(audit, a => a.Trace.Contains("elsewhere"));
+        }
+
+        [Fact]
+        public void LegacyBackupSourcesBecomeTheDefaultSetAndAnEmptyValueDeletesIt()
+        {
+            string a = Folder("a.txt"), b = Folder("b.txt");
+            ClientBackupMgr.MigrateLegacySettings(new GSettingRecord() { Name = "Default Backup Set", Value = a + "\n\n " + b + "\r" });
+            BackupMgrBase mgr = (BackupMgrBase)CoreBinding.Env.BackupManager;
+            BackupSet bs = mgr.GetDefaultBackupSet();
+            Assert.Equal("Default Backup Set", bs.SetName);
+            Assert.Equal(new[] { a, b }, bs.TargetFolders.ConvertAll(t => t.TargetFolderRoot));
+
+            ClientBackupMgr.MigrateLegacySettings(new GSettingRecord() { Name = "Default Backup Set", Value = "" });
+            Assert.Null(mgr.GetDefaultBackupSet());
+            Assert.DoesNotContain(bs.SetId.ToString(), ClientBackupMgr.GetAllBackupSets().Reason);
+        }
+    }
+}
