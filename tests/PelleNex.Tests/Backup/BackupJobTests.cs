@@ -119,6 +119,7 @@ namespace PelleNex.Tests.Backup
             Assert.True(root.Contents.Exists(n => n.Key == "Work" && n.IsFolder));
             user.DirResult work = JsonConvert.DeserializeObject<user.DirResult>(ClientBackupMgr.ListSnapshotDir(id + "\n" + top + "/Work\n" + snap + "\n\n0\nFalse").Reason);
             Assert.Equal("a.txt", work.Contents[0].Key);
+            Assert.Contains("a.txt", ClientBackupMgr.ListDeviceSnapshotDir(ClientOSEnv.InstanceId + "\n" + id + "\nBrowse\n" + top + "/Work\n" + snap).Reason);
 
             string dest = CoreBinding.NewFolder();
             string task = AddRestore(id, snap, RestoreLocationType.OtherLocation, RestoreExistFileOption.AskToReplace, dest, top + "/Work/a.txt|" + top + "/Work/a.txt");

@@ -39,6 +39,27 @@ namespace PelleNex.Tests.Backup
         }
 
         [Fact]
+        public void TargetFoldersAddedReExcludedAndDeletedAreWhatTheNextRunBacksUp()
+        {
+            string first = Folder("a.txt"), second = Folder("b.txt", "tmp/c.txt", "keep/d.txt");
+            string id = AddSet("Folders", first);
+            BackupSet bs = new BackupSet() { SetId = System.Guid.Parse(id) };
+            TargetFolder tf = new TargetFolder(second, bs);
+            tf.AddExcludeFolder(Path.Combine(second, "keep"));
+            string add = id + "\r\n" + tf.GetString() + "\r\n";
+            Assert.True(ClientBackupMgr.AddTargetFolder(System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(add))).Success);
+            tf.ClientSetExcludeFolderList(new List<string>() { Path.Combine(second, "tmp") });
+            Assert.True(ClientBackupMgr.EditTargetFolder(id + "\r\n" + tf.GetString()).Success);
+            Assert.True(ClientBackupMgr.DeleteTargetFolder(id + "\n" + first).Success);
+            RunNow(id);
+
+            string top = Path.GetFileName(second);
+            Assert.False(File.Exists(CloudFile(F, id, Path.GetFileName(first) + "/a.txt")));
+            Assert.True(File.Exists(CloudFile(F, id, top + "/keep/d.txt")));
+            Assert.False(File.Exists(CloudFile(F, id, top + "/tmp/c.txt")));
+        }
+
+        [Fact]
         public void RenameRestoreKeepsTheExistingFileAndLeavesExcludedItemsOut()
         {
             string folder = Folder("x.txt", "old/z.txt");
