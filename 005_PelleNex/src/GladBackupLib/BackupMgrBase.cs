@@ -18,6 +18,7 @@ namespace GladBackupLib
     {
         readonly Dictionary<Guid, BackupSet> mBackupSets = new Dictionary<Guid, BackupSet>();
         readonly object mLock = new object();
+        static System.Threading.Timer mScheduler = null;
 
         public BackupMgrBase()
         {
@@ -29,6 +30,11 @@ namespace GladBackupLib
         /// </summary>
         public List<BackupSet> BaseInitalize()
         {
+            lock (typeof(BackupMgrBase))
+            {
+                if (mScheduler == null)
+                    mScheduler = new System.Threading.Timer(_ => RunDueSets(), null, 30000, 30000);
+            }
             List<BackupSet> ret = new List<BackupSet>();
             List<NamedValue> l = CSSettings.GetUserSettings(BackupSet.SettingTag);
             lock (mLock)
@@ -55,6 +61,32 @@ namespace GladBackupLib
                 }
             }
             return ret;
+        }
+
+        /// <summary>
+        /// Every 30 s: each set of the core's backup manager that is due by its Scheduler row and
+        /// not paused starts a run.
+        /// </summary>
+        static void RunDueSets()
+        {
+            try
+            {
+                BackupMgrBase mgr = ClientOSEnv.OSEnv == null ? null : ClientOSEnv.OSEnv.BackupManager as BackupMgrBase;
+                if (mgr == null)
+                    return;
+                foreach (BackupSet bs in mgr.GetBackupSets())
+                {
+                    CYNOTIACheduledTask t = ScheduledTasks.GetTaskByTaskId(bs.SetId.ToString());
+                    DateTime next;
+                    if (t != null && t.TaskState != (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED
+                        && DateTime.TryParse(t.StartTime, out next) && next <= DateTime.Now)
+                        bs.TaskProcessor.Start();
+                }
+            }
+            catch (Exception ex)
+            {
+                GTrace.TraceException("[BackupMgrBase][scheduler]", ex);
+            }
         }
 
         public virtual BackupSet DeselizedBackupSetFromString(string BSString)
@@ -447,8 +479,9 @@ namespace GladBackupLib
         {
             return WithSet(SetId, bs =>
             {
+                CYNOTIACheduledTask t = ScheduledTasks.GetTaskByTaskId(bs.SetId.ToString());
                 DateTime next = bs.NextRun;
-                if (!bs.Paused && next != DateTime.MinValue && next <= DateTime.Now)
+                if (t != null && t.TaskState != (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED && next <= DateTime.Now)
                     bs.TaskProcessor.Run();
                 return Json(bs.Status);
             });

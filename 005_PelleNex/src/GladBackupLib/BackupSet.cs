@@ -194,11 +194,12 @@ namespace GladBackupLib
 
         /// <summary>
         /// The set's Scheduler row: schedule in TaskCmdLine, next run in StartTime, paused or not
-        /// in State.
+        /// in State (a row keeps its state; Pause and Resume set it).
         /// </summary>
         internal void SaveSchedule(BackupScheduleSettings ss, DateTime NextRun)
         {
             mScheduleSettings = ss;
+            CYNOTIACheduledTask old = ScheduledTasks.GetTaskByTaskId(SetId.ToString());
             ScheduledTasks.DeleteTask(SetId.ToString());
             CYNOTIACheduledTask t = new CYNOTIACheduledTask();
             t.TaskId = SetId.ToString();
@@ -206,7 +207,7 @@ namespace GladBackupLib
             t.TaskDesc = "backup:" + SetName;
             t.TaskCmdLine = ss.GetString();
             t.StartTime = NextRun.ToString("yyyy-MM-dd HH:mm:ss");
-            t.TaskState = (int)(Paused ? SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED : SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING);
+            t.TaskState = old != null ? old.TaskState : (int)(Paused ? SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED : SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING);
             ScheduledTasks.AddScheduledTask(t);
         }
 
@@ -250,9 +251,12 @@ namespace GladBackupLib
             }
         }
 
+        /// <summary>
+        /// Runs the set now; its next scheduled run follows from the end of this one. A paused
+        /// set's run only finds what is to be done.
+        /// </summary>
         public virtual void ForceStart()
         {
-            ScheduledTasks.StartTaskNow(SetId.ToString());
             TaskProcessor.Start();
         }
 

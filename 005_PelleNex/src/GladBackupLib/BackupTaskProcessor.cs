@@ -13,26 +13,51 @@ namespace GladBackupLib
     /// it was last backed up ("backupupdatedfile") and one for each backed-up file that is gone
     /// ("deletefile"); then the pending subtasks are carried out against the set's cloud folder
     /// until none is left or the set is paused. What is in the cloud is remembered in the set's
-    /// manifest (key, size, time) under the profile folder. Only one run of a set goes at a time.
+    /// manifest (key, size, time) under the profile folder. Only one run of a set goes at a time:
+    /// the run's state is kept once a set id, whichever copy of the set (the programs load their
+    /// own) starts it; whether the set is paused is its Scheduler row's state.
     /// </summary>
     public class BackupTaskProcessor
     {
+        class RunState
+        {
+            public readonly object Lock = new object();
+            public bool Running;
+            public GladBackupTaskStatus Status;
+            public int Total;
+            public long Processed, Failed;
+        }
+
         static long mLastSubtaskId = 0;
+        static readonly Dictionary<Guid, RunState> mRunStates = new Dictionary<Guid, RunState>();
 
         readonly BackupSet mSet;
-        readonly object mRunLock = new object();
-        bool mRunning = false;
+        readonly RunState mState;
         TaskProcessAudit mAudit = null;
 
         public BackupTaskProcessor(BackupSet bs)
         {
             mSet = bs;
+            lock (mRunStates)
+            {
+                if (!mRunStates.TryGetValue(bs.SetId, out mState))
+                    mRunStates[bs.SetId] = mState = new RunState();
+            }
         }
 
-        public GladBackupTaskStatus BackupTaskStatus { get; private set; }
-        public int TotalTaskCount { get; private set; }
-        public long ProcessedCount { get; private set; }
-        public long FailedCount { get; private set; }
+        public GladBackupTaskStatus BackupTaskStatus { get { return mState.Status; } }
+        public int TotalTaskCount { get { return mState.Total; } }
+        public long ProcessedCount { get { return mState.Processed; } }
+        public long FailedCount { get { return mState.Failed; } }
+
+        bool Paused
+        {
+            get
+            {
+                CYNOTIACheduledTask t = ScheduledTasks.GetTaskByTaskId(mSet.SetId.ToString());
+                return t == null ? mSet.Paused : t.TaskState == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED;
+            }
+        }
 
         /// <summary>
         /// The set's cloud folder on its own device.
@@ -68,19 +93,19 @@ namespace GladBackupLib
         /// </summary>
         public bool Run()
         {
-            lock (mRunLock)
+            lock (mState.Lock)
             {
-                if (mRunning)
+                if (mState.Running)
                     return false;
-                mRunning = true;
+                mState.Running = true;
+                mState.Status = GladBackupTaskStatus.@on;
+                mState.Total = 0;
+                mState.Processed = 0;
+                mState.Failed = 0;
             }
 
             BackupTaskRun run = new BackupTaskRun();
             run.StartTime = DateTime.Now;
-            BackupTaskStatus = GladBackupTaskStatus.@on;
-            TotalTaskCount = 0;
-            ProcessedCount = 0;
-            FailedCount = 0;
             try
             {
                 BackupClientAPI api = Client;
@@ -94,7 +119,7 @@ namespace GladBackupLib
 
                 BackupSyncSubTaskTable tbl = mSet.SubTaskTable;
                 Scan(tbl);
-                if (!mSet.Paused)
+                if (!Paused)
                     Process(api, tbl, run);
                 return true;
             }
@@ -111,10 +136,10 @@ namespace GladBackupLib
                 mSet.AddPastBackupRun(run);
                 Audit.AuditI("backup run", run.FileCount + " files, " + run.DeletedCount + " deleted, " + run.FailedCount + " failed");
                 mSet.SaveSchedule(mSet.ScheduleSettings, mSet.ScheduleSettings.NextRunTime(DateTime.Now));
-                lock (mRunLock)
+                lock (mState.Lock)
                 {
-                    mRunning = false;
-                    BackupTaskStatus = GladBackupTaskStatus.off;
+                    mState.Running = false;
+                    mState.Status = GladBackupTaskStatus.off;
                 }
             }
         }
@@ -198,17 +223,17 @@ namespace GladBackupLib
         {
             Dictionary<string, ManifestEntry> manifest = LoadManifest();
             HashSet<string> folders = new HashSet<string>();
-            TotalTaskCount = (int)Math.Max(0, tbl.GetSubTaskCountByStatus(SubtaskStatus.pending.ToString()));
+            mState.Total = (int)Math.Max(0, tbl.GetSubTaskCountByStatus(SubtaskStatus.pending.ToString()));
             try
             {
-                while (!mSet.Paused)
+                while (!Paused)
                 {
                     List<CaldeRio> l = tbl.GetSubTasks(SubtaskStatus.pending.ToString(), 50);
                     if (l == null || l.Count == 0)
                         break;
                     foreach (CaldeRio c in l)
                     {
-                        if (mSet.Paused)
+                        if (Paused)
                             break;
                         ProcessOne(api, tbl, c, manifest, folders, run);
                     }
@@ -273,10 +298,10 @@ namespace GladBackupLib
             c.Note = r.Reason ?? "";
             tbl.UpdateSubtaskStatus(new List<CaldeRio>() { c });
 
-            ProcessedCount++;
+            mState.Processed++;
             if (!r.Success)
             {
-                FailedCount++;
+                mState.Failed++;
                 run.FailedCount++;
                 Audit.AuditE(c.TaskPara2, c.TaskName + " failed:" + r.Reason);
             }

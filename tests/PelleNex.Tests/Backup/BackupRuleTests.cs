@@ -60,6 +60,23 @@ namespace PelleNex.Tests.Backup
         }
 
         [Fact]
+        public void PollRunsADueSetButNotAPausedOneAndSchedulesTheNextRun()
+        {
+            string folder = Folder("a.txt");
+            string id = AddSet("Due", folder);
+            ScheduledTasks.StartTaskNow(id);
+            Assert.True(ClientBackupMgr.PauseBackupSet(id).Success);
+            ClientBackupMgr.PollBackupSetRun(id);
+            Assert.Empty(Runs(id));
+
+            Assert.True(ClientBackupMgr.ResumeBackupSet(id).Success);
+            ClientBackupMgr.PollBackupSetRun(id);
+            Assert.Single(Runs(id));
+            Assert.True(File.Exists(CloudFile(F, id, Path.GetFileName(folder) + "/a.txt")));
+            Assert.True(System.DateTime.Parse(Status(id).NextBackupTime) > System.DateTime.Now);
+        }
+
+        [Fact]
         public void RenameRestoreKeepsTheExistingFileAndLeavesExcludedItemsOut()
         {
             string folder = Folder("x.txt", "old/z.txt");
