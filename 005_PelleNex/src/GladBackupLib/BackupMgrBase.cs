@@ -33,7 +33,7 @@ namespace GladBackupLib
             lock (typeof(BackupMgrBase))
             {
                 if (mScheduler == null)
-                    mScheduler = new System.Threading.Timer(_ => RunDueSets(), null, 30000, 30000);
+                    mScheduler = new System.Threading.Timer(_ => RunDueSets(), null, 10000, 10000);
             }
             List<BackupSet> ret = new List<BackupSet>();
             List<NamedValue> l = CSSettings.GetUserSettings(BackupSet.SettingTag);
@@ -64,8 +64,9 @@ namespace GladBackupLib
         }
 
         /// <summary>
-        /// Every 30 s: each set of the core's backup manager that is due by its Scheduler row and
-        /// not paused starts a run.
+        /// Every 10 s: each set of the core's backup manager that is not paused starts a run when
+        /// its Scheduler row is due, or, backing up changes continuously, when its last run ended
+        /// SyncupInterval seconds ago.
         /// </summary>
         static void RunDueSets()
         {
@@ -78,8 +79,15 @@ namespace GladBackupLib
                 {
                     CYNOTIACheduledTask t = ScheduledTasks.GetTaskByTaskId(bs.SetId.ToString());
                     DateTime next;
-                    if (t != null && t.TaskState != (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED
-                        && DateTime.TryParse(t.StartTime, out next) && next <= DateTime.Now)
+                    if (t == null || t.TaskState == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED)
+                        continue;
+                    bool due = DateTime.TryParse(t.StartTime, out next) && next <= DateTime.Now;
+                    if (!due && bs.ScheduleSettings.RealTimeSync)
+                    {
+                        List<BackupTaskRun> runs = bs.GetPastBackupRuns();
+                        due = runs.Count == 0 || runs[0].EndTime.AddSeconds(bs.ScheduleSettings.SyncupInterval) <= DateTime.Now;
+                    }
+                    if (due)
                         bs.TaskProcessor.Start();
                 }
             }

@@ -7,8 +7,9 @@ namespace GladBackupLib
     /// <summary>
     /// When a backup set runs. Every field is the index the schedule pages show: ScheduleType 0
     /// day, 1 week, 2 month, 3 continuous; WeekDay 0 is Sunday; MonthDay 0 is the 1st; StartTime
-    /// and EndTime are hours 0 to 23; IntervalType 0 minutes, 1 hours. It is kept as the
-    /// TaskCmdLine of the set's Scheduler row, whose StartTime is the next run.
+    /// and EndTime are hours 0 to 23; IntervalType 0 minutes, 1 hours; RealTimeSync backs up the
+    /// changes every SyncupInterval seconds besides. It is kept as the TaskCmdLine of the set's
+    /// Scheduler row, whose StartTime is the next run.
     /// </summary>
     public class BackupScheduleSettings : GladBackupSetBase
     {

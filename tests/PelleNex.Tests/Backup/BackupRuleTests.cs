@@ -77,6 +77,19 @@ namespace PelleNex.Tests.Backup
         }
 
         [Fact]
+        public void ASetBackingUpChangesContinuouslyIsRunByTheScheduler()
+        {
+            string folder = Folder("a.txt");
+            string id = AddSet("Live", folder);
+            BackupScheduleSettings ss = JsonConvert.DeserializeObject<BackupScheduleSettings>(ClientBackupMgr.GetBackupSetScheduleSettings(id).Reason);
+            ss.RealTimeSync = true;
+            ss.SyncupInterval = 1;
+            Assert.True(ClientBackupMgr.SaveBackupSetScheduleSettings(ss.GetString()).Success);
+            WaitFor(() => File.Exists(CloudFile(F, id, Path.GetFileName(folder) + "/a.txt")));
+            ClientBackupMgr.DeleteBackupSet(id);
+        }
+
+        [Fact]
         public void RenameRestoreKeepsTheExistingFileAndLeavesExcludedItemsOut()
         {
             string folder = Folder("x.txt", "old/z.txt");

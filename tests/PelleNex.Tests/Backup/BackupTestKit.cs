@@ -53,7 +53,8 @@ namespace PelleNex.Tests.Backup
         }
 
         /// <summary>
-        /// Adds a set backing up Folder without the Excluded sub-folders, as addbackupset does.
+        /// Adds a set backing up Folder without the Excluded sub-folders, as addbackupset does. It
+        /// is scheduled every 1000 hours, so only the tests run it.
         /// </summary>
         public static string AddSet(string Name, string Folder, params string[] Excluded)
         {
@@ -63,7 +64,8 @@ namespace PelleNex.Tests.Backup
             TargetFolder tf = new TargetFolder(Folder, bs);
             foreach (string e in Excluded)
                 tf.AddExcludeFolder(Path.Combine(Folder, e));
-            string lines = bs.GetString() + "\r\n" + new BackupScheduleSettings(bs).GetString() + "\r\n" + tf.GetString() + "\r\n";
+            BackupScheduleSettings ss = new BackupScheduleSettings(bs) { ScheduleType = 3, BackupInterval = 1000, IntervalType = 1 };
+            string lines = bs.GetString() + "\r\n" + ss.GetString() + "\r\n" + tf.GetString() + "\r\n";
             user.Result r = ClientBackupMgr.AddNewBackupSet(Convert.ToBase64String(Encoding.UTF8.GetBytes(lines)));
             Assert.True(r.Success, r.Reason);
             return bs.SetId.ToString();
