@@ -4,9 +4,7 @@ using System.Reflection;
 using System.IO;
 
 using PelleNex;
-#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
 using GladBackupLib;
-#endif
 using GladWinCoreLib;
 
 namespace ClientShell

@@ -177,12 +177,10 @@ namespace ClientShell
                     case 5:
                         try
                         {
-#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
                             if (String.Compare(Para, "Cloud Backup Enabled.", true) == 0)
                                 BackupMgr.OnBackupEnabled();
                             else if (String.Compare(Para, "Cloud Backup Disabled.", true) == 0)
                                 BackupMgr.OnBackupDisabled();
-#endif
 
                         }
                         catch (Exception e)

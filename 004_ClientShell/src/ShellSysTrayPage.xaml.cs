@@ -934,9 +934,7 @@ namespace ClientShell
         private void OpenBackup_Click(object sender, RoutedEventArgs e)
         {
             mMain.HideWindow();
-#if GLADBACKUPLIB // the backup window comes in with GladBackupLib (see the README)
             BackupMMC.Start();
-#endif
         }
         private void OpenSearch_Click(object sender, RoutedEventArgs e)
         {

@@ -5,9 +5,7 @@ using PelleNex;
 using System.IO;
 using System.Windows.Interop;
 using Microsoft.Win32;
-#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
 using GladBackupLib;
-#endif
 using System.Reflection;
 using System.Security.Cryptography;
 using Clipboard = GladWinCoreLib.Clipboard;
@@ -19,11 +17,7 @@ namespace ClientShell
     /// </summary>
     public class WndowsClientEnv : OSEnvInterface
     {
-#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
         BackupMgrBase mBackupMgr = null;
-#else
-        BackupMgrInterface mBackupMgr = null;
-#endif
 
         WindowsClientShell.Core.SelfImplemented.WCShellIPC32Table CounterTable = null;
 
@@ -52,10 +46,8 @@ namespace ClientShell
         {
             // The backup manager exists only after this call. Until then BackupManager returns
             // null.
-#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
             mBackupMgr = new BackupMgrBase();
             mBackupMgr.BaseInitalize();
-#endif
         }        
 
         /// <summary>
@@ -330,9 +322,13 @@ namespace ClientShell
         /// <summary>
         /// 
         /// </summary>
+        /// <summary>
+        /// The client's backup manager (BackupMgr, made at the shell's start), unless
+        /// InitializeBackup made a plain one.
+        /// </summary>
         public BackupMgrInterface BackupManager
         {
-            get { return mBackupMgr; }
+            get { return mBackupMgr != null ? mBackupMgr : BackupMgr.GetBackupMgr(); }
         }
 
         /// <summary>

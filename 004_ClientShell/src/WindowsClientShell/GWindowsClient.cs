@@ -175,9 +175,7 @@ namespace WindowsClientShell {
             System.Diagnostics.Trace.WriteLine("[WCInstance][StartUIShell]");
             ClientShell.StylessWindow.HideSingleton();
             ClientShell.BrandingMgrWin.LoadGladBrandingSettings(PelleNex.ClientCtrl.AccessPoint);
-#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
             ClientShell.BackupMgr.Initalize();
-#endif
             // Created owned and held in a field, so this name stays taken while the shell runs.
             this.mUPClientMut = new System.Threading.Mutex(true, "IOSGUISHELLUPMUTEX");
             string drive = PelleNex.CYNOTIASettings.GetString("MappedDriveName") 
