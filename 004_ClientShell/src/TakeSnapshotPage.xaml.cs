@@ -65,20 +65,18 @@ namespace ClientShell
 
         /// <summary>
         /// The checks run in order: empty, then longer than 64 characters, then forbidden
-        /// characters. Only a name that passes all three reaches TakeSnapshot, and every branch
-        /// sets DialogResult, which closes the host window.
+        /// characters. A failed check leaves the dialog open for a new name; only a name that
+        /// passes all three reaches TakeSnapshot and closes the dialog as done.
         /// </summary>
         private void Commit_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(SnapshotName.Text))
             {
                 MessageBox.Show("snapshot name is missing");
-                ParentModal.DialogResult = true;
             }
             else if (SnapshotName.Text.Length > 64)
             {
                 MessageBox.Show("snapshot name exceeding 64 chars");
-                ParentModal.DialogResult = true;
             }
             else if (SnapshotName.Text.IndexOf("'") != -1 || SnapshotName.Text.IndexOf('#') != -1 ||
                 SnapshotName.Text.IndexOf(':') != -1 || SnapshotName.Text.IndexOf('/') != -1 || SnapshotName.Text.IndexOf('\\') != -1 ||
@@ -86,7 +84,6 @@ namespace ClientShell
                 SnapshotName.Text.IndexOf('"') != -1 || SnapshotName.Text.IndexOf('<') != -1 || SnapshotName.Text.IndexOf('>') != -1)
             {
                 MessageBox.Show("snapshot name can not contain: '#:/\\+<>\"@");
-                ParentModal.DialogResult = true;
             }
             else
             {
