@@ -62,11 +62,6 @@ namespace GladWinCoreLib
             ClientOSEnv.GladClient = client as IGladClientInterface;
             ClientOSEnv.DeviceTaskScheduler = new PelleNex.DeviceTaskScheduler();
             ClientCtrl.LoginResultHandler = OnLoginResult;
-            // The client-wide tables of the profile (the platform is bound by now).
-            CSSettings.Initialize();
-            CYNOTIASettings.Initialize();
-            ScheduledTasks.Initialize();
-            RecentItemsTable.Initialize();
 
             if (!client.CanStart())
             {

@@ -31,6 +31,11 @@ namespace WindowsClientShell {
             mWCEnv.Initialize();
             ClientShell.ClientSettings.RunasClient = true;
             PelleNex.ClientOSEnv.SetOSEnvImpl(mWCEnv);
+            // The client-wide tables of the profile, once the platform is bound.
+            PelleNex.CSSettings.Initialize();
+            PelleNex.CYNOTIASettings.Initialize();
+            PelleNex.ScheduledTasks.Initialize();
+            PelleNex.RecentItemsTable.Initialize();
             ClientShell.CYNOTIASystemInfo.IsServer = false;
             ClientShell.CYNOTIASystemInfo.RoamingProfile = false;
             ClientShell.CYNOTIASystemInfo.ProfilePathName = "gteamclient";
