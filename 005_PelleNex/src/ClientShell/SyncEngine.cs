@@ -260,7 +260,8 @@ namespace ClientShell
                 return IntPtr.Zero;
             NamespaceAPI.RemoveStorage(SplitCmdLine(t)[1].Trim('/'));
             PelleNex.TaskScheduler.DeleteTask(t.TaskId);
-            CSSettings.DeleteSetting(LocalFolder, ExcludeTag);
+            foreach (string x in GetExcludedFolders(LocalFolder))
+                RemoveExcludedFolder(x);
             ClientOSEnv.OnScheduleTaskChanged();
             return new IntPtr(1);
         }

@@ -45,6 +45,28 @@ namespace PelleNex.Tests.Remote
             Assert.Null(AttachedFolders.GetCloudPath(Path.Combine(local, "sub", "a.txt")));
         }
 
+        // Job: excluded folders; a folder excluded before the attach is not uploaded.
+        [Fact]
+        public void ExcludedFolderIsNotUploaded()
+        {
+            string local = CoreBinding.NewFolder();
+            string name = "exc" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Directory.CreateDirectory(Path.Combine(local, "keep"));
+            Directory.CreateDirectory(Path.Combine(local, "skip"));
+            File.WriteAllText(Path.Combine(local, "keep", "k.txt"), "k");
+            File.WriteAllText(Path.Combine(local, "skip", "s.txt"), "s");
+            AttachedFolders.AddExcludFolder(Path.Combine(local, "skip"));
+            Assert.Contains(Path.Combine(local, "skip"), AttachedFolders.GetExcludedFolders(local));
+
+            Assert.True(FileServer.AttachLocalFolder(name, local).Success);
+            Stopwatch sw = Stopwatch.StartNew();
+            while (sw.Elapsed.TotalSeconds < 40 && !File.Exists(F.CloudFile("/" + name + "/keep/k.txt")))
+                Thread.Sleep(200);
+            Assert.True(File.Exists(F.CloudFile("/" + name + "/keep/k.txt")));
+            Assert.False(File.Exists(F.CloudFile("/" + name + "/skip/s.txt")));
+            AttachedFolders.Detach(local);
+        }
+
         [Fact]
         public void AttachWithoutNameIsRefused()
         {
