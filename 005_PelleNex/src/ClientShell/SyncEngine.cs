@@ -291,7 +291,9 @@ namespace ClientShell
             List<string> ret = new List<string>();
             foreach (NamedValue nv in CSSettings.GetSettings(ExcludeTag) ?? new List<NamedValue>())
             {
-                if (LocalFolder == null || nv.Name.StartsWith(LocalFolder.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+                string root = (LocalFolder ?? "").TrimEnd('\\', '/');
+                if (root.Length == 0 || string.Compare(nv.Name, root, true) == 0
+                    || nv.Name.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) || nv.Name.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase))
                     ret.Add(nv.Name);
             }
             return ret;
