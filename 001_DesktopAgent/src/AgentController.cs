@@ -59,12 +59,12 @@ namespace DesktopAgent
 
             switch (status.ClientShellState)
             {
-                case ClientState.LoginWeb:
-                case ClientState.NativeDotNetChangePasswordPage:
+                case ClientState.web_login:
+                case ClientState.login:
                     return HandleNativeLogin();
-                case ClientState.NativeDotNetLoginPage:
+                case ClientState.native_login:
                     return HandleNativeLogin();
-                case ClientState.Mounted:
+                case ClientState.system_online:
                     {
                         CurrentSession.SessionToken = status.SessionToken;
                         CurrentSession.SessionUserId = status.UserId;
@@ -72,7 +72,7 @@ namespace DesktopAgent
 
                         return true;
                     }
-                case ClientState.RuntimeNotStarted:
+                case ClientState.not_running:
                     MessageBox.Show("Server agent is not running");
                     System.Environment.Exit(0);
                     return false;
@@ -151,7 +151,7 @@ namespace DesktopAgent
         public void OnLoginDone()
         {
             ClientCtrlStatus status = ClientRequest.GetClientStatus();
-            if (status != null && status.ClientShellState == ClientState.Mounted)
+            if (status != null && status.ClientShellState == ClientState.system_online)
             {
                 //fill in our sesstion detail
                 CurrentSession.SessionToken = status.SessionToken;
@@ -160,6 +160,8 @@ namespace DesktopAgent
                 CurrentSession.InstanceId = status.InstanceId;
                 BackupMgr.Initalize();
                 StylessWindow.CloseCurrentWnd();
+                // HandleNativeLogin waits for this to open the console.
+                mWaintEvent.Set();
             }
         }
 
@@ -188,8 +190,9 @@ namespace DesktopAgent
                     return false;
                 }
 
-                if (status.ClientShellState == ClientState.Mounted)
+                if (status.ClientShellState == ClientState.system_online)
                 {
+                    LoadManagementUI();
                     return true;
                 }
             }

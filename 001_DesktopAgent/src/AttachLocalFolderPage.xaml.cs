@@ -1,4 +1,5 @@
 using PelleNex;
+using ClientShell;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Linq;
@@ -178,11 +179,11 @@ namespace DesktopAgent
                 return;
             }
             WebResult ret = ClientRequest.AttachFolder(CloudName.Text.Trim(), LocalPath.Text.Trim());
-            // Any non-zero result code counts as failure; the page stays open so the user can
-            // retry.
-            if (ret.ResultCode != 0)
+            // No reply or any non-zero result code counts as failure; the page stays open so the
+            // user can retry.
+            if (ret == null || ret.ResultCode != 0)
             {
-                MessageBox.Show("Failed to attach:" + ret.Reason);
+                MessageBox.Show("Failed to attach:" + (ret == null ? "Client is not running" : ret.Reason));
                 return;
             }
 

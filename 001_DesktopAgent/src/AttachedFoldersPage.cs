@@ -1,97 +1,14 @@
 using System.Linq;
+using ClientShell;
 
 #pragma warning disable 1591
 
 namespace DesktopAgent {
     
     
-    public partial class AttachedFoldersPage : System.Windows.Controls.Page, MMCPageInterface, PelleNex.AsyncWorkItemTracker, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class AttachedFoldersPage : System.Windows.Controls.Page, MMCPageInterface, PelleNex.AsyncWorkItemTracker {
         
         
-        #line 69 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.Button RefreshBtn;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 91 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.TextBlock RefreshBtnTipHeader;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 127 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.Button AddBtn;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 149 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.TextBlock AddBtnTipHeader;
-        
-        #line default
-        #line hidden
-        
-        
-        internal System.Windows.Controls.TextBlock AddBtnTipHint;
-        
-        
-        #line 160 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.Button FiltersBtn;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 182 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.TextBlock FiltersBtnTipHeader;
-        
-        #line default
-        #line hidden
-        
-        
-        internal System.Windows.Controls.TextBlock FiltersBtnTipHint;
-        
-        
-        #line 201 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.Label AttachedFolderCountLabel;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 234 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.ListView AttachedFoldersList;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 303 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.StackPanel EmptyPanel;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 312 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal System.Windows.Controls.Label LblNoFldFnd;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 318 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-        internal ButtonWithIcon AttachNewFolderBtn;
-        
-        #line default
-        #line hidden
-        
-        private bool _contentLoaded;
-
         public static string FiltersBtnTip
         {
             get
@@ -159,7 +76,7 @@ namespace DesktopAgent {
             if (fto == null)
                 return;
 
-            mParent.SetSecondPage("=", BrandingMgr.GetUIString("Scan", 698), new DesktopAgent.WebBrowserPage("/management/DeviceSyncScan.aspx?p=1&nr=1&f=c&id=" + CurrentSession.InstanceId + "&name=" + fto.DisplayName));
+            mParent.SetSecondPage("=", BrandingMgr.GetUIString("Scan", 698), new DesktopAgent.WebBrowserPage("/management/DeviceSyncScan.aspx?p=1&nr=1&f=c&id=" + CurrentSession.InstanceId + "&name=" + System.Uri.EscapeDataString(fto.DisplayName)));
         }
 
         private void StopSync_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -303,130 +220,6 @@ namespace DesktopAgent {
             }
         }
         
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/DesktopAgent;component/ui/mmcpages/attachedfolderspage.xaml", System.UriKind.Relative);
-            
-            #line 1 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            #line default
-            #line hidden
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-            this.RefreshBtn = ((System.Windows.Controls.Button)(target));
-            
-            #line 89 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-            this.RefreshBtn.Click += new System.Windows.RoutedEventHandler(this.RefreshBtn_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 2:
-            this.RefreshBtnTipHeader = ((System.Windows.Controls.TextBlock)(target));
-            return;
-            case 3:
-            this.AddBtn = ((System.Windows.Controls.Button)(target));
-            
-            #line 147 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-            this.AddBtn.Click += new System.Windows.RoutedEventHandler(this.Add_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 4:
-            this.AddBtnTipHeader = ((System.Windows.Controls.TextBlock)(target));
-            return;
-            case 5:
-            this.AddBtnTipHint = ((System.Windows.Controls.TextBlock)(target));
-            return;
-            case 6:
-            this.FiltersBtn = ((System.Windows.Controls.Button)(target));
-            
-            #line 180 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-            this.FiltersBtn.Click += new System.Windows.RoutedEventHandler(this.ExcludedFolders_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 7:
-            this.FiltersBtnTipHeader = ((System.Windows.Controls.TextBlock)(target));
-            return;
-            case 8:
-            this.FiltersBtnTipHint = ((System.Windows.Controls.TextBlock)(target));
-            return;
-            case 9:
-            this.AttachedFolderCountLabel = ((System.Windows.Controls.Label)(target));
-            return;
-            case 10:
-            this.AttachedFoldersList = ((System.Windows.Controls.ListView)(target));
-            return;
-            case 14:
-            this.EmptyPanel = ((System.Windows.Controls.StackPanel)(target));
-            return;
-            case 15:
-            this.LblNoFldFnd = ((System.Windows.Controls.Label)(target));
-            return;
-            case 16:
-            this.AttachNewFolderBtn = ((DesktopAgent.ButtonWithIcon)(target));
-            return;
-            }
-            this._contentLoaded = true;
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 11:
-            
-            #line 251 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-            ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.ShowNotSynced_Click);
-            
-            #line default
-            #line hidden
-            break;
-            case 12:
-            
-            #line 258 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-            ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.StopSync_Click);
-            
-            #line default
-            #line hidden
-            break;
-            case 13:
-            
-            #line 273 "..\..\..\..\ui\homeview\mmcpages\attachedfolderspage.xaml"
-            ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.Delete_Click);
-            
-            #line default
-            #line hidden
-            break;
-            }
-        }
     }
 }
 

@@ -1,5 +1,3 @@
-using DesktopAgent.modalWindows;
-using DesktopAgent.UI.controls;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,4 @@
 using PelleNex;
-using GladWinCoreLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;

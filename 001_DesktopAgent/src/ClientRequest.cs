@@ -26,7 +26,7 @@ namespace DesktopAgent
 
         /// <summary>
         /// Returns null on any failure, except when the socket is refused. In that case it returns
-        /// a status whose ClientShellState is ClientStateOfflineNoServer, so the UI can show a
+        /// a status whose ClientShellState is offline, so the UI can show a
         /// missing service instead of an error.
         /// </summary>
         public static ClientCtrlStatus GetClientStatus()
@@ -54,7 +54,7 @@ namespace DesktopAgent
             catch (System.Net.Sockets.SocketException )
             {
                 ClientCtrlStatus Ret = new ClientCtrlStatus();
-                Ret.ClientShellState = ClientState.ClientStateOfflineNoServer;
+                Ret.ClientShellState = ClientState.offline;
                 return Ret;
             }
             catch (Exception ex)

@@ -3,34 +3,9 @@
 namespace DesktopAgent {
     
     
-    public partial class LoginUserNamePage : System.Windows.Controls.Page, MMCPageInterface, System.Windows.Markup.IComponentConnector {
+    public partial class LoginUserNamePage : System.Windows.Controls.Page, MMCPageInterface {
         
         
-        internal System.Windows.Controls.Image LoginIcon;
-        
-        internal System.Windows.Controls.TextBlock LoginIconVector;
-        
-        internal System.Windows.Controls.Label LoginLabel;
-        
-        internal System.Windows.Controls.Label UserNameLabel;
-        
-        internal System.Windows.Controls.TextBox UserName;
-        
-        internal System.Windows.Controls.Label AccessPointLabel;
-        
-        internal System.Windows.Controls.TextBox AccessPoint;
-        
-        internal System.Windows.Controls.Button ProxyBtn;
-        
-        internal System.Windows.Controls.Button SSOBtn;
-        
-        internal System.Windows.Controls.Button SaveBtn;
-        
-        internal System.Windows.Controls.Button CancelBtn;
-        
-        internal System.Windows.Controls.Label ErrorMsg;
-        
-        private bool _contentLoaded;
 
 //MMC
         MMCPageHostWndInterface mParent = null;
@@ -215,94 +190,6 @@ namespace DesktopAgent {
 
         #endregion
 
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/DesktopAgent;component/ui/login/loginusernamepage.xaml", System.UriKind.Relative);
-            
-            #line 1 "..\..\..\ui\login\loginusernamepage.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            #line default
-            #line hidden
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-            this.LoginIcon = ((System.Windows.Controls.Image)(target));
-            return;
-            case 2:
-            this.LoginIconVector = ((System.Windows.Controls.TextBlock)(target));
-            return;
-            case 3:
-            this.LoginLabel = ((System.Windows.Controls.Label)(target));
-            return;
-            case 4:
-            this.UserNameLabel = ((System.Windows.Controls.Label)(target));
-            return;
-            case 5:
-            this.UserName = ((System.Windows.Controls.TextBox)(target));
-            return;
-            case 6:
-            this.AccessPointLabel = ((System.Windows.Controls.Label)(target));
-            return;
-            case 7:
-            this.AccessPoint = ((System.Windows.Controls.TextBox)(target));
-            return;
-            case 8:
-            this.ProxyBtn = ((System.Windows.Controls.Button)(target));
-            
-            #line 158 "..\..\..\ui\login\loginusernamepage.xaml"
-            this.ProxyBtn.Click += new System.Windows.RoutedEventHandler(this.ProxyBtn_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 9:
-            this.SSOBtn = ((System.Windows.Controls.Button)(target));
-            
-            #line 159 "..\..\..\ui\login\loginusernamepage.xaml"
-            this.SSOBtn.Click += new System.Windows.RoutedEventHandler(this.SSOBtn_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 10:
-            this.SaveBtn = ((System.Windows.Controls.Button)(target));
-            
-            #line 160 "..\..\..\ui\login\loginusernamepage.xaml"
-            this.SaveBtn.Click += new System.Windows.RoutedEventHandler(this.SaveBtn_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 11:
-            this.CancelBtn = ((System.Windows.Controls.Button)(target));
-            
-            #line 161 "..\..\..\ui\login\loginusernamepage.xaml"
-            this.CancelBtn.Click += new System.Windows.RoutedEventHandler(this.CancelBtn_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 12:
-            this.ErrorMsg = ((System.Windows.Controls.Label)(target));
-            return;
-            }
-            this._contentLoaded = true;
-        }
     }
 }
 

@@ -1,5 +1,4 @@
 using PelleNex;
-using GladWin;
 using System;
 using System.Dynamic;
 using System.Windows;
@@ -145,14 +144,15 @@ namespace DesktopAgent
     /// </summary>
     public class CurrentSession
     {
-        public static string AccessPoint { set; get; }
-        public static string UserName { set; get; }
+        // The session is kept in the core's ClientCtrl, where the core reads it (ClientOSEnv).
+        public static string AccessPoint { set { ClientCtrl.AccessPoint = value; } get { return ClientCtrl.AccessPoint; } }
+        public static string UserName { set { ClientCtrl.SessionUserName = value; } get { return ClientCtrl.SessionUserName; } }
         public static bool AutoLogin { set; get; }
         public static bool ShowAutoLogin { set; get; }
 
-        public static string SessionToken { set; get; }
-        public static string SessionUserId { set; get; }
-        public static string InstanceId { set; get; }
+        public static string SessionToken { set { ClientCtrl.SessionToken = value; } get { return ClientCtrl.SessionToken; } }
+        public static string SessionUserId { set { ClientCtrl.SessionUserId = value; } get { return ClientCtrl.SessionUserId; } }
+        public static string InstanceId { set { ClientCtrl.InstanceId = value; } get { return ClientCtrl.InstanceId; } }
 
         static CurrentSession()
         {

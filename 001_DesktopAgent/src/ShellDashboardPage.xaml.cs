@@ -108,32 +108,32 @@ namespace DesktopAgent
 
             switch (sysinfo.TaskStatus)
             {
-                case PelleNex.SyncTaskStatus.Initialize:
+                case PelleNex.SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING:
                     // The entity is decoded into a single character, which the SyncIcon label
                     // renders in its Wingdings 3 font.
                     this.SyncIcon.Content = System.Net.WebUtility.HtmlDecode("&#x156;");
                     this.SyncIcon.Visibility = System.Windows.Visibility.Visible;
                     this.PauseBtn.Visibility = System.Windows.Visibility.Visible;                
                     break;
-                case PelleNex.SyncTaskStatus.SyncWithRemote:
+                case PelleNex.SyncTaskStatus.CYNOTIA_SCH_TASK_RUNNING:
                     this.SyncIcon.Content = System.Net.WebUtility.HtmlDecode("&#x153;");
                     this.SyncIcon.Visibility = System.Windows.Visibility.Visible;
                     this.PauseBtn.Visibility = System.Windows.Visibility.Visible;                
                     
                     break;
-                case PelleNex.SyncTaskStatus.WaitForNetwork:
+                case PelleNex.SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED:
                     this.SyncIcon.Content = System.Net.WebUtility.HtmlDecode("&#x155;");
                     this.SyncIcon.Visibility = System.Windows.Visibility.Visible;
                     this.ResumeBtn.Visibility = System.Windows.Visibility.Visible;                
                     break;
                 // Weird sets a glyph but leaves the icon hidden from the reset above, so nothing
                 // shows for this status.
-                case PelleNex.SyncTaskStatus.Weird:
+                case PelleNex.SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED:
                     this.SyncIcon.Content = System.Net.WebUtility.HtmlDecode("&#x154;");
                     
                     
                     break;
-                case PelleNex.SyncTaskStatus.CacheLocalChange:
+                case PelleNex.SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED:
                     this.SyncIcon.Content = System.Net.WebUtility.HtmlDecode("&#xF9;");
                     this.PauseBtn.Visibility = System.Windows.Visibility.Visible;
                     this.SyncIcon.Visibility = System.Windows.Visibility.Visible;                

@@ -7,7 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Timers;
 using PelleNex;
-using GladDevicesMgr;
 
 namespace DesktopAgent
 {
@@ -387,7 +386,7 @@ namespace DesktopAgent
             // While running, a successful summary fills in the page and returns early. If the
             // summary call fails, the generic layout below is used. That means RefreshRunningTask
             // runs a second time at 493.
-            if(status == (int)TaskStatus.MTS_CURRENT)
+            if(status == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_RUNNING)
             {
                 // Must run before RefreshTaskSummary, because it sets mFractTask and
                 // mRunningCount, which the summary reads.
@@ -413,7 +412,7 @@ namespace DesktopAgent
             else
                 TaskProgress.Visibility = Visibility.Visible;
 
-            if (status == (int)TaskStatus.MTS_WAIT_START)
+            if (status == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING)
             {
                 TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#xc4;");
                 TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -422,7 +421,7 @@ namespace DesktopAgent
                 ResumeBtn.Visibility = Visibility.Hidden;
                 TaskStatusLabel.Content = BrandingMgr.GetUIString("Pending", 85);
             }
-            else if (status == (int)TaskStatus.MTS_STOPPED)
+            else if (status == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED)
             {
                 TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#x10F;");
                 TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -431,7 +430,7 @@ namespace DesktopAgent
                 ResumeBtn.Visibility = Visibility.Hidden;
                 TaskStatusLabel.Content = BrandingMgr.GetUIString("Failed", 99);
             }
-            else if (status == (int)TaskStatus.MTS_SUSPENDED)
+            else if (status == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED)
             {
                 TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#x10E;");
                 TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -440,7 +439,7 @@ namespace DesktopAgent
                 ResumeBtn.Visibility = Visibility.Visible;
                 TaskStatusLabel.Content = BrandingMgr.GetUIString("Paused", 98);
             }
-            else if (status == (int)TaskStatus.MTS_CURRENT)
+            else if (status == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_RUNNING)
             {
                 TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#x10D;");
                 TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -450,7 +449,7 @@ namespace DesktopAgent
                 TaskStatusLabel.Content = BrandingMgr.GetUIString("Running", 83);
                 StatusPanel.Visibility = Visibility.Collapsed;
             }
-            else if (status == (int)TaskStatus.MTS_NONEXIST)
+            else if (status == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_NOT_EXIST)
             {
                 TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#xF9;");
                 TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -463,7 +462,7 @@ namespace DesktopAgent
                 RunningStatus.Visibility = Visibility.Hidden;
                 Tasksummary.Visibility = Visibility.Hidden;
             }
-            else if (status == (int)TaskStatus.MTS_SUCCESS)
+            else if (status == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED)
             {
                 TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#xF9;");
                 TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;

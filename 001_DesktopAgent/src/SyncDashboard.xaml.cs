@@ -82,7 +82,7 @@ namespace DesktopAgent
 
                 switch (ss)
                 {
-                    case SyncTaskStatus.Idle:
+                    case SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING:
                         SyncIcon.Content = WebUtility.HtmlDecode("&#x156;");
                         SyncIcon.Visibility = Visibility.Visible;
                         SyncIcon.Foreground = new SolidColorBrush(BrandingMgr.GetColor(128));
@@ -110,7 +110,7 @@ namespace DesktopAgent
 
                         break;
 
-                    case SyncTaskStatus.Running:
+                    case SyncTaskStatus.CYNOTIA_SCH_TASK_RUNNING:
                         SyncIcon.Content = WebUtility.HtmlDecode("&#x153;");
                         SyncIcon.Visibility = Visibility.Visible;
                         SyncIcon.Foreground = new SolidColorBrush(BrandingMgr.GetColor(128));
@@ -157,7 +157,7 @@ namespace DesktopAgent
 
                         break;
 
-                    case SyncTaskStatus.Paused:
+                    case SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED:
                         SyncIcon.Content = WebUtility.HtmlDecode("&#x155;");
                         SyncIcon.Visibility = Visibility.Visible;
                         SyncIcon.Foreground = new SolidColorBrush(BrandingMgr.GetColor(128));
@@ -174,7 +174,7 @@ namespace DesktopAgent
                         }
                         break;
 
-                    case SyncTaskStatus.Failed:
+                    case SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED:
                         RetryBtn.Visibility = Visibility.Visible;
 
                         SyncIcon.Content = WebUtility.HtmlDecode("&#x154;");
@@ -193,7 +193,7 @@ namespace DesktopAgent
 
                         break;
 
-                    case SyncTaskStatus.AllDone:
+                    case SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED:
                         SyncIcon.Content = WebUtility.HtmlDecode("&#xF9;");
                         PauseBtn.Visibility = Visibility.Visible;
 

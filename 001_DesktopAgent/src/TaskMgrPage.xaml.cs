@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Net;
 using PelleNex;
+using ClientShell;
 
 namespace DesktopAgent
 {
