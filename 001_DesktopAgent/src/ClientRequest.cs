@@ -1251,6 +1251,10 @@ namespace DesktopAgent
         {
             return PostRequest("/clientctrl/purgecache", "dummy");
         }
+        public static WebResult ResyncFailedTask()
+        {
+            return PostRequest("/clientctrl/resyncfailedtask", "dummy");
+        }
         public static WebResult PauseSync()
         {
             return PostRequest("/clientctrl/pausesynctask", "dummy");

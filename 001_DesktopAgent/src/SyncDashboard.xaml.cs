@@ -326,7 +326,8 @@ namespace DesktopAgent
 
         private void RetryBtn_Click(object sender, RoutedEventArgs e)
         {
-
+            // The client retries the failed subtasks; the display updates on the next timer tick.
+            ClientRequest.ResyncFailedTask();
         }
 
 
