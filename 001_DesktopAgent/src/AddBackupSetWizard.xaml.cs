@@ -1,4 +1,5 @@
 using System;
+using ClientShell;
 using System.IO;
 using System.Windows;
 using System.Windows.Media;

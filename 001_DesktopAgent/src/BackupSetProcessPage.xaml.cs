@@ -1,5 +1,6 @@
 using PelleNex;
 using System;
+using ClientShell;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;

@@ -7,7 +7,7 @@ using PelleNex;
 
 namespace DesktopAgent
 {
-    public class FolderBreadCrumbEntry : MMCStyleBase
+    public class FolderBreadCrumbEntry : BrandingMgr
     {
         public FolderBreadCrumbEntry(string Name, string V, Visibility av = Visibility.Collapsed)
         {
@@ -21,7 +21,7 @@ namespace DesktopAgent
         public Visibility ArrowVisibility { get; set; }
     }
 
-    public class FileNodeDisplay : MMCStyleBase
+    public class FileNodeDisplay : BrandingMgr
     {
         user.FileNode mFn = null;
         public FileNodeDisplay(user.FileNode fn)

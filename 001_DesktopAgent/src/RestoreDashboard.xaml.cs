@@ -1,4 +1,5 @@
 using System;
+using ClientShell;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

@@ -1,5 +1,6 @@
 namespace DesktopAgent {
     using System.Windows;
+    using ClientShell;
     using System.Windows.Controls;
 
     /// <summary>

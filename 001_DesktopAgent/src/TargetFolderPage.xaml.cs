@@ -1,5 +1,6 @@
 using GladBackupLib;
 using System;
+using ClientShell;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;

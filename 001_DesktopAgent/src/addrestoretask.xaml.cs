@@ -1,5 +1,6 @@
 using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
+using ClientShell;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

@@ -1,4 +1,5 @@
 using System;
+using ClientShell;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
