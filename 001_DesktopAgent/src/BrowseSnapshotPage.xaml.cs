@@ -126,9 +126,33 @@ namespace DesktopAgent
             mMMC = p;
         }
 
+        /// <summary>
+        /// Asks the client for a restore task of the clicked item into the Downloads folder, in
+        /// AddRestoreTask's form: device, set, snapshot, location and option, then the item path.
+        /// </summary>
         private void DownloadBtn_Click(object sender, RoutedEventArgs e)
         {
+            FileNodeDisplay file = GetEventFileNode(e);
+            if (file == null)
+                return;
 
+            string itemName;
+            if (string.IsNullOrEmpty(mCurrentFolder))
+                itemName = file.Key;
+            else
+                itemName = mCurrentFolder + "/" + file.Key;
+
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            sb.AppendLine(mBackupSet.DeviceId);
+            sb.AppendLine(mBackupSet.SetId + "|" + mBackupSet.SetName);
+            sb.AppendLine(mSnapshot.SnapshotId + "|" + mSnapshot.SnapshotName);
+            sb.AppendLine(((int)GladBackupLib.RestoreLocationType.Downloads) + "|" + ((int)GladBackupLib.RestoreExistFileOption.AskToReplace) + "|");
+            sb.AppendLine(itemName);
+            WebResult r = ClientRequest.PostRequest("/clientctrl/addrestoretask", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(sb.ToString())));
+            if (r == null || r.ResultCode != ResultCode.SCLOUD_RETCODE_SUCCESS)
+                MessageBox.Show("Failed to schedule the download:" + (r == null ? "Client is not running" : r.Reason));
+            else
+                MessageBox.Show("A download task is scheduled");
         }
 
         private void BreadCrumbBtn_Click(object sender, RoutedEventArgs e)

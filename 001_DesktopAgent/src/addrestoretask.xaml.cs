@@ -227,8 +227,8 @@ namespace DesktopAgent
             mRestoreTask.OtherLocation = LocalPath.Text;
             // The job is sent as lines: device id, then "set id|set name", then "snapshot
             // id|snapshot name", then "location type|existing-file option|other location", then
-            // one line per restore item. Each item line holds its path twice, then '|' and each
-            // excluded path.
+            // one line per restore item. Each item line holds its path, '|' and its original path,
+            // then '|' and each excluded path.
             StringBuilder sb = new StringBuilder();
             sb.AppendLine(mRestoreTask.DeviceId);
             sb.AppendLine(mRestoreTask.SetId + "|" + mRestoreTask.SetName);
@@ -237,7 +237,7 @@ namespace DesktopAgent
             foreach (RestoreItem ri in mRestoreTask.RestoreItemList)
             {
                 sb.Append(ri.ItemPath);
-                sb.Append("|" + ri.ItemPath);
+                sb.Append("|" + ri.OriginalPath);
                 foreach (RestoreItem excludedRi in ri.ExcludedItems)
                 {
                     sb.Append("|" + excludedRi.ItemPath);
