@@ -10,8 +10,6 @@ using System.Windows;
 using System.Timers;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using GladDevicesMgr;
-using GladDevicesMgr.model;
 using System.IO;
 
 namespace ClientShell
@@ -577,8 +575,8 @@ namespace ClientShell
                     {
                         //no sub tasks created
                         lMsg += BrandingMgrWin.GetUIString("All files synchronized", 47);
-                        mNotifyIcon.Icon = mBad;
-                        mCurrentIcon = mBad;
+                        mNotifyIcon.Icon = mDefaultIcon;
+                        mCurrentIcon = mDefaultIcon;
                     }
                 }
             }
@@ -740,15 +738,4 @@ namespace ClientShell
         #endregion
     }
 
-    /// <summary>
-    /// 
-    /// </summary>
-    enum BallonMsgState
-    {
-        none,
-        new_ver,
-        file_changes,
-        file_change,
-        systry
-    }       
 }
