@@ -1,4 +1,5 @@
 using System;
+using ClientShell;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -7,7 +8,7 @@ using PelleNex;
 
 namespace DesktopAgent
 {
-    public class FolderBreadCrumbEntry : BrandingMgr
+    public class FolderBreadCrumbEntry : MMCStyleBase
     {
         public FolderBreadCrumbEntry(string Name, string V, Visibility av = Visibility.Collapsed)
         {
@@ -21,7 +22,7 @@ namespace DesktopAgent
         public Visibility ArrowVisibility { get; set; }
     }
 
-    public class FileNodeDisplay : BrandingMgr
+    public class FileNodeDisplay : MMCStyleBase
     {
         user.FileNode mFn = null;
         public FileNodeDisplay(user.FileNode fn)

@@ -59,14 +59,6 @@ namespace DesktopAgent
             }));
         }
 
-        /// <summary>
-        /// The open console window, or null; owner of the agent's message boxes and progress windows.
-        /// </summary>
-        public static Window GetTopWindow()
-        {
-            return mConsole;
-        }
-
         protected ManagementConsole()
         {
             Tag = "_MMC_";

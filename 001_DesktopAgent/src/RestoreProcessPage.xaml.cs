@@ -1,6 +1,7 @@
 namespace DesktopAgent {
     using GladBackupLib;
     using System;
+    using ClientShell;
     using System.Windows;
     using System.Windows.Controls;
     using System.Collections.Generic;
@@ -142,7 +143,7 @@ namespace DesktopAgent {
             var ret = mRestoreTask.Retry();
             if (!ret.Success)
             {
-                CYNOTIAMsgBox.Show("Retry failed", "failed to retry:" + mRestoreTask.DisplayName + "," + ret.Reason, MsgBoxStyle.JustOk, "@always");
+                CYNOTIAMsgBox.Show("Retry failed", "failed to retry:" + mRestoreTask.DisplayName + "," + ret.Reason, CYNOTIAMsgBoxButton.OK, "@always");
             }
             else
                 mRestoreTask.ForceNotifyDisplayPropertyChange();

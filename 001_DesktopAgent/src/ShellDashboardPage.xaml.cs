@@ -1,4 +1,5 @@
 using System;
+using ClientShell;
 using System.Xml.Serialization;
 using System.Windows;
 using System.Windows.Controls;
