@@ -31,19 +31,6 @@ namespace DesktopAgent
             Open(() => new ManagementConsole());
         }
 
-        /// <summary>
-        /// Shows the console with the task manager open.
-        /// </summary>
-        public static void StartTaskManager()
-        {
-            Open(() =>
-            {
-                ManagementConsole c = new ManagementConsole();
-                c.SetSecondPage("=", BrandingMgr.GetUIString("Task Manager", 52), new TaskMgrPage());
-                return c;
-            });
-        }
-
         protected static void Open(Func<ManagementConsole> create)
         {
             // The worker thread has no dispatcher: the window is made on the UI thread.
