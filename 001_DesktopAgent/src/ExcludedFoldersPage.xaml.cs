@@ -43,6 +43,7 @@ namespace DesktopAgent
         public ExcludedFoldersPage()
         {
             InitializeComponent();
+            LocalizePage();
         }
 
         #endregion
