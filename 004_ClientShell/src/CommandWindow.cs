@@ -116,6 +116,16 @@ namespace ClientShell
                     case 999:
                         SystrayIcon.StatusChanged();
                         break;
+                    // The commands ClientSDK posts from a process started for one command.
+                    case 131:
+                        ClientSDK.OpenMMC();
+                        break;
+                    case 312:
+                        ClientSDK.DumpHandle();
+                        break;
+                    case 313:
+                        ClientSDK.DumpLock();
+                        break;
                     default:
                         break;
                 }
@@ -167,17 +177,11 @@ namespace ClientShell
                     case 5:
                         try
                         {
-#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
                             if (String.Compare(Para, "Cloud Backup Enabled.", true) == 0)
                                 BackupMgr.OnBackupEnabled();
                             else if (String.Compare(Para, "Cloud Backup Disabled.", true) == 0)
                                 BackupMgr.OnBackupDisabled();
-                            else
-#endif
-                            if (Para.StartsWith("&&"))
-                            {
-                                Para = "New Client Version is downloaded, restart the client to use new client";
-                            }
+
                         }
                         catch (Exception e)
                         {

@@ -46,6 +46,11 @@ namespace GladWinCoreLib
         /// </summary>
         public static Action<int, string> ShellCmdSink { get; set; }
 
+        static WindowsClientControl()
+        {
+            ClientCtrl.LoginResultHandler = OnLoginResult;
+        }
+
         public static IWindowsClientInterface Client
         {
             get { return mClient; }
@@ -317,12 +322,14 @@ namespace GladWinCoreLib
             if (lr != null && !string.IsNullOrEmpty(lr.SecondAuthToken))
             {
                 ClientCtrl.ClientShellState = ClientState.two_factor_login;
+                ClientCtrl.LoginMethod = LoginMethod.second_step;
+                ClientCtrl.LastLoginResult = lr;
                 if (mClient != null)
                     mClient.StartSecondAuthLogin(lr);
                 return;
             }
             ClientCtrl.ClientShellState = ClientState.login_failed;
-            string reason = lr == null ? "No reply from the server" : lr.Reason;
+            string reason = lr == null || string.IsNullOrEmpty(lr.Reason) ? "No reply from the server" : lr.Reason;
             if (ClientCtrl.LoginMethod == LoginMethod.second_step || ClientCtrl.CmdLineLogin || ShellCmdSink == null)
             {
                 if (mClient != null)

@@ -175,9 +175,7 @@ namespace WindowsClientShell {
             System.Diagnostics.Trace.WriteLine("[WCInstance][StartUIShell]");
             ClientShell.StylessWindow.HideSingleton();
             ClientShell.BrandingMgrWin.LoadGladBrandingSettings(PelleNex.ClientCtrl.AccessPoint);
-#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
             ClientShell.BackupMgr.Initalize();
-#endif
             // Created owned and held in a field, so this name stays taken while the shell runs.
             this.mUPClientMut = new System.Threading.Mutex(true, "IOSGUISHELLUPMUTEX");
             string drive = PelleNex.CYNOTIASettings.GetString("MappedDriveName") 
@@ -228,6 +226,10 @@ namespace WindowsClientShell {
             }
             catch (System.Exception ex) {
                 System.Diagnostics.Trace.WriteLine(("show msg exception:" + ex.ToString().Replace("\n", "\n[cshell]")));
+            }
+            // The Outlook add-in is offered when the setting asks for it (as 002's client did).
+            if (PelleNex.CYNOTIASettings.GetBoolean("EnableOutlookAddin", false)) {
+                PelleNex.ClientCtrl.AddSTAWorkItem(new ClientShell.AsyncOutlookPluginInstaller());
             }
             ((System.Windows.Threading.DispatcherObject)(System.Windows.Application.Current)).Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() => {
                 ClientShell.CommandWindow.Create();
