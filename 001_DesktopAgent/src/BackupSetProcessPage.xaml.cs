@@ -1,6 +1,6 @@
 using PelleNex;
-using GladWinCoreLib;
 using System;
+using ClientShell;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
