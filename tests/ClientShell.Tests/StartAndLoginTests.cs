@@ -170,6 +170,9 @@ namespace ClientShell.Tests
                 WindowsClientControl.ExecuteClientCmd(ClientCmd.StartingCmd, "aa");
                 SpinWait.SpinUntil(() => ClientCtrl.ClientShellState == ClientState.two_factor_login, TimeSpan.FromSeconds(60));
                 Assert.NotNull(ClientCtrl.LastLoginResult);
+                // The status page shown for the second step starts its pump: no new login.
+                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.StartingCmd, "aa"));
+                Assert.Equal(ClientState.two_factor_login, ClientCtrl.ClientShellState);
                 Assert.Empty(page.Cmds);
 
                 Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetUserInput, "code\n#EMAIL"));

@@ -159,6 +159,10 @@ namespace GladWinCoreLib
                         return ClientCmdResult.success;
                     case ClientCmd.login:
                         {
+                            // The status page shown while a second step is sent waits for that
+                            // step's result; no new login starts.
+                            if (ClientCtrl.ClientShellState == ClientState.two_factor_login)
+                                return ClientCmdResult.success;
                             if (string.IsNullOrEmpty(mUserName) || string.IsNullOrEmpty(mAccessPoint))
                                 return ClientCmdResult.failed;
                             string ap = mAccessPoint, un = mUserName, pw = mPassword;
