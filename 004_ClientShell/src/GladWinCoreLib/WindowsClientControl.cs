@@ -319,6 +319,9 @@ namespace GladWinCoreLib
                     return;
                 if (mPersist && !string.IsNullOrEmpty(mAccessPoint))
                     CYNOTIASecurity.SaveLoginToken(mAccessPoint, lr.UserName ?? mUserName, lr.SessionToken);
+                // No second step is pending any more.
+                ClientCtrl.LastLoginResult = null;
+                ClientCtrl.ClientShellState = ClientState.login;
                 SendShellCmd((int)ClientShellCmd.login_done, null);
                 ClientOSEnv.OnLoginDone(lr);
                 return;
