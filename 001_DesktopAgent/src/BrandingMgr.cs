@@ -87,6 +87,8 @@ namespace DesktopAgent
         protected static bool mDriveIconLoaded = false;
         protected static bool mIconLoaded = false;
         public static bool ShowAccessPoint { get; set; }
+        // ProductName, DriveLabel, CompanyURL, SSOLink and ProductColodCode are the core's
+        // BrandingMgrBase values, so the core and both programs read one value.
         public static string ProductName { set { BrandingMgrBase.ProductName = value; } get { return BrandingMgrBase.ProductName; } }
         public static string DriveLabel { set { BrandingMgrBase.DriveLabel = value; } get { return BrandingMgrBase.DriveLabel; } }
         public static string CompanyURL { set { BrandingMgrBase.CompanyURL = value; } get { return BrandingMgrBase.CompanyURL; } }
@@ -105,7 +107,6 @@ namespace DesktopAgent
         public static string ProductIcon { set; get; }
         public static string DriveIcon { set; get; }
         /// <summary>
-        /// The five brand names and links are the core's BrandingMgrBase values.
         /// Six hex digits, RRGGBB, without '#'. The default "0078d7" matches the fallback in
         /// MainColor.
         /// </summary>
