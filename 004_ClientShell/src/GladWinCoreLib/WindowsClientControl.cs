@@ -148,6 +148,8 @@ namespace GladWinCoreLib
                         if (string.IsNullOrEmpty(Para))
                             return ClientCmdResult.failed;
                         mAccessPoint = Para.Trim().TrimEnd('/');
+                        // The forgotten-password page opens the portal of the last access point.
+                        CSSettings.AddOrUpdateSetting("LastAccessPoint", mAccessPoint, CSSettings.TagLastSession);
                         return ClientCmdResult.success;
                     case ClientCmd.check_pwd:
                         if (Para == null)
