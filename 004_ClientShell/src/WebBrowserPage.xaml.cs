@@ -66,8 +66,8 @@ namespace ClientShell
                         PelleNex.GTrace.TraceI("[WebBrowserPage]webapp:" + e.ValidatedURL + ", IsMainFrame = " + e.IsMainFrame);
                     }
                 };
-                // The view is created and attached only once; a second call still makes a new
-                // browser but does not add another view or call Reload.
+                // The view is made for the new browser and loads its page; hiding the page drops
+                // both, so a page shown again gets a fresh pair.
                 if (mView == null)
                 {
                     PelleNex.GTrace.TraceI("[WebBrowserPage]web app init: hook event");
@@ -118,13 +118,18 @@ namespace ClientShell
             return true;
         }
         /// <summary>
-        /// The browser is released when the page hides; showing it again goes through InitialLoad
-        /// to create a fresh one.
+        /// The browser and its view are released when the page hides; showing it again goes
+        /// through InitialLoad to create fresh ones.
         /// </summary>
         public void OnAfterPageHide()
         {
             try
             {
+                if (mView != null)
+                {
+                    WebCtl.Children.Remove(mView);
+                    mView = null;
+                }
                 if (mBrowser != null)
                 {
                     mBrowser.Dispose();
