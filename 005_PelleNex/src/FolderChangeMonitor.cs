@@ -273,7 +273,7 @@ namespace PelleNex
 
 
             // Every subscriber gets every event, whatever folder it registered for.
-            foreach (FolderChangeSubscriberInterface fcsi in mChangeSubscribers)
+            foreach (FolderChangeSubscriberInterface fcsi in mChangeSubscribers.ToArray())
                 fcsi.OnChange(fse.ChangeType, fse.FullPath, fse.OldFullPath);
         }
     }

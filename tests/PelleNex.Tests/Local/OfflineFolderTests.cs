@@ -8,6 +8,7 @@ namespace PelleNex.Tests.Local
     /// ClientShell's offline-folders job: a folder of the mounted drive is marked offline and
     /// back, by its drive path.
     /// </summary>
+    [Collection("counters")]
     public class OfflineFolderTests
     {
         [Fact]
