@@ -87,7 +87,7 @@ namespace ClientShell
 
                 switch (ss)
                 {
-                    case SyncTaskStatus.Idle:
+                    case SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING:
                         {
                             SyncIcon.Content = WebUtility.HtmlDecode("&#x156;");
                             this.SyncIcon.Visibility = Visibility.Visible;

@@ -329,7 +329,7 @@ namespace ClientShell
 
 
                         break;
-                    case SyncTaskStatus.Idle:
+                    case SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED:
 
                         SyncIcon.Content = WebUtility.HtmlDecode("&#xF9;");
                         SyncIcon.Visibility = Visibility.Visible;

@@ -16,8 +16,9 @@ namespace PelleNex
         /// </summary>
         CYNOTIA_SCH_FATAL_ERROR = 8,
 
-        // The names the ClientShell pages give the same states (three pages, three sets);
-        // Idle is "no sync task".
+        // The names the ClientShell pages give the same states (three pages, three sets). "Idle"
+        // names the pending state on one page and the completed one on another, so those two
+        // pages use the names above.
         Waiting = CYNOTIA_SCH_TASK_PENDING,
         Pending = CYNOTIA_SCH_TASK_PENDING,
         Ongoing = CYNOTIA_SCH_TASK_RUNNING,
@@ -29,7 +30,6 @@ namespace PelleNex
         Failed = CYNOTIA_SCH_TASK_FAILED,
         Complete = CYNOTIA_SCH_TASK_COMPLETED,
         Completed = CYNOTIA_SCH_TASK_COMPLETED,
-        Idle = CYNOTIA_SCH_TASK_NOT_EXIST,
     };
 
     public enum TaskProcessAuditType
