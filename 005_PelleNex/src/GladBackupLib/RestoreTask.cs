@@ -124,6 +124,8 @@ namespace GladBackupLib
             }
             if (TaskStatus == RestoreTaskStaus.StartProcessFailed)
                 TaskStatus = RestoreTaskStaus.PendingProcess;
+            else if (TaskStatus == RestoreTaskStaus.RestoreFailed)
+                TaskStatus = RestoreTaskStaus.Restoring;
             TaskFailed = false;
             FailedCount = 0;
             RestoreManager.SaveRestoreTask(this);
@@ -161,6 +163,7 @@ namespace GladBackupLib
                     return false;
                 mRunning = true;
             }
+            bool released = false;
             try
             {
                 BackupClientAPI api = new BackupClientAPI(ClientOSEnv.AccessPoint, ClientOSEnv.SessionToken, DeviceId, SetId.ToString(), SetName);
@@ -182,8 +185,15 @@ namespace GladBackupLib
                 Process(api);
                 if (!Paused)
                 {
-                    TaskFailed = GetSubTaskCountByStatus(SubtaskStatus.failed.ToString()) > 0;
-                    TaskStatus = TaskFailed ? RestoreTaskStaus.RestoreFailed : RestoreTaskStaus.Completed;
+                    bool failed = GetSubTaskCountByStatus(SubtaskStatus.failed.ToString()) > 0;
+                    // The end state shows only once the task can be retried.
+                    lock (mRunLock)
+                    {
+                        TaskFailed = failed;
+                        TaskStatus = failed ? RestoreTaskStaus.RestoreFailed : RestoreTaskStaus.Completed;
+                        mRunning = false;
+                        released = true;
+                    }
                     Audit.AuditI("restore", TaskStatus + ": " + ProcessedCount + " done, " + SkipCount + " skipped, " + FailedCount + " failed");
                 }
                 return true;
@@ -199,8 +209,9 @@ namespace GladBackupLib
             finally
             {
                 RestoreManager.SaveRestoreTask(this);
-                lock (mRunLock)
-                    mRunning = false;
+                if (!released)
+                    lock (mRunLock)
+                        mRunning = false;
             }
         }
         #endregion

@@ -9,8 +9,10 @@ namespace PelleNex.Tests.Local
     /// <summary>
     /// Job 1: named settings (CSSettings, ClientNamedValueTable) and typed settings
     /// (CYNOTIASettings, CYNOTIAUserSettings, GSettingsTable). The user-setting tests change
-    /// SessionUserId, so every test that reads it lives in this class.
+    /// SessionUserId, so every test that reads it lives in this class. They also swap the backup
+    /// manager, so they run in the cloud collection, one at a time with the backup tests.
     /// </summary>
+    [Collection("cloud")]
     public class SettingsTests
     {
         public SettingsTests()
