@@ -1,4 +1,3 @@
-using GladCore;
 using PelleNex;
 
 using System;
@@ -27,7 +26,7 @@ namespace ClientShell
         public SyncDashboard(ManagementConsole mmc)
         {
             InitializeComponent();
-            this.DataContext = PelleNex.MMCStyleBase.StyleContext;
+            this.DataContext = MMCStyleBase.StyleContext;
 
             BrandPage();
             LocalizePage();

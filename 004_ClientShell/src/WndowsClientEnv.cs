@@ -5,21 +5,25 @@ using PelleNex;
 using System.IO;
 using System.Windows.Interop;
 using Microsoft.Win32;
-using GTaskModel;
+#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
 using GladBackupLib;
+#endif
 using System.Reflection;
 using System.Security.Cryptography;
 using Clipboard = GladWinCoreLib.Clipboard;
 using System.Windows.Media.Effects;
 using System.Windows;
-using GFileSystem;
 namespace ClientShell
 {
     /// <summary>
     /// </summary>
     public class WndowsClientEnv : OSEnvInterface
     {
+#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
         BackupMgrBase mBackupMgr = null;
+#else
+        BackupMgrInterface mBackupMgr = null;
+#endif
 
         WindowsClientShell.Core.SelfImplemented.WCShellIPC32Table CounterTable = null;
 
@@ -48,8 +52,10 @@ namespace ClientShell
         {
             // The backup manager exists only after this call. Until then BackupManager returns
             // null.
+#if GLADBACKUPLIB // GladBackupLib is built in once it is in main (see the README).
             mBackupMgr = new BackupMgrBase();
             mBackupMgr.BaseInitalize();
+#endif
         }        
 
         /// <summary>
@@ -518,6 +524,14 @@ namespace ClientShell
         public UInt32 GetCounter(UInt32 Index)
         {
             return CounterTable.GetAt((int)Index + 1);
+        }
+
+        /// <summary>
+        /// Slot 0 of the counter table: the trace level every process of the client reads.
+        /// </summary>
+        public void SetTraceLevel(UInt32 Level)
+        {
+            CounterTable.SetAt(0, Level);
         }
 
         public UInt32 GetTraceLevel()

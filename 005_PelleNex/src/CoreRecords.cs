@@ -31,6 +31,10 @@ namespace PelleNex
         public long ProcessId { get; set; }
         public int LockMode { get; set; }
         public int LockedMinutesAgo { get; set; }
+        /// <summary>
+        /// Shown in the lock list; the page puts the extension's icon glyph here.
+        /// </summary>
+        public string FileExt { get; set; }
     }
 
     /// <summary>
