@@ -40,6 +40,13 @@ namespace ServerAgent
             CYNOTIASettings.Initialize();
             ScheduledTasks.Initialize();
             RecentItemsTable.Initialize();
+            // This device's id, made once and kept in the settings.
+            ClientCtrl.InstanceId = CYNOTIASettings.GetString("InstanceId");
+            if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
+            {
+                ClientCtrl.InstanceId = Guid.NewGuid().ToString();
+                CYNOTIASettings.SetString("InstanceId", ClientCtrl.InstanceId);
+            }
             return env;
         }
 
@@ -174,9 +181,35 @@ namespace ServerAgent
             return ClientShell.LocalFileSys.ListDir(Path, filter);
         }
 
+        /// <summary>
+        /// The session starts: ClientCtrl takes the login's token and user, and the backup
+        /// manager loads this user's sets on this device.
+        /// </summary>
         public bool OnLoginDone(LoginResult lr)
         {
-            return lr != null && lr.Success;
+            if (lr == null || !lr.Success)
+                return false;
+            ClientCtrl.SessionToken = lr.SessionToken;
+            ClientCtrl.SessionUserId = lr.UserId;
+            ClientCtrl.SessionUserName = lr.UserName;
+            GladBackupLib.BackupMgrBase mgr = new GladBackupLib.BackupMgrBase();
+            mgr.BaseInitalize();
+            BackupManager = mgr;
+            ClientCtrl.ClientShellState = ClientState.system_online;
+            return true;
+        }
+
+        /// <summary>
+        /// The session ends; the next status asks for a login again.
+        /// </summary>
+        public static void SignOut()
+        {
+            ClientCtrl.SessionToken = null;
+            ClientCtrl.SessionUserId = null;
+            ClientCtrl.ClientShellState = ClientState.native_login;
+            ServerAgentEnv env = ClientOSEnv.OSEnv as ServerAgentEnv;
+            if (env != null)
+                env.BackupManager = null;
         }
 
         public void HandleCloudProxyCmd(string CmdId, string Cmd, string Para)

@@ -1,0 +1,104 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using DesktopAgent;
+using PelleNex;
+using ServerAgent;
+using Xunit;
+
+// ClientRequest.ClientEndPoint and the core are static: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DesktopAgent.Tests
+{
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
+    /// <summary>
+    /// Starts the cloud server stand-in and the server agent (the local client service) on free
+    /// loopback ports, points ClientRequest at the agent and signs alice in through /nativelogin,
+    /// the way the agent's AsyncLoginWorker does.
+    /// </summary>
+    public class ServiceFixture : IDisposable
+    {
+        public const string User = "alice", Password = "secret";
+
+        public CloudServer.CloudServer Cloud { get; private set; }
+        public ClientCtrlService Service { get; private set; }
+        public string Root { get; private set; }
+
+        public ServiceFixture()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "agent-tests-" + Guid.NewGuid().ToString("N"));
+            Cloud = new CloudServer.CloudServer(Path.Combine(Root, "cloud"), new[] { User + ":" + Password });
+            Cloud.Start(FreePort());
+            Service = ServerAgent.Program.Start(FreePort(), Path.Combine(Root, "agent"));
+            ClientRequest.ClientEndPoint = Service.EndPoint;
+            Assert.Equal(0, SignIn(Password).ResultCode);
+        }
+
+        public WebResult SignIn(string Pwd)
+        {
+            return ClientRequest.PostRequest("/nativelogin", Cloud.AccessPoint + "\n" + User + "\n" + Pwd, 300000);
+        }
+
+        static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// A new local folder with the given files ("a.txt", "sub/b.txt"), each holding its name.
+        /// </summary>
+        public string Folder(params string[] Files)
+        {
+            string f = Path.Combine(Root, "local", Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(f);
+            foreach (string n in Files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(f, n)));
+                File.WriteAllText(Path.Combine(f, n), n);
+            }
+            return f;
+        }
+
+        /// <summary>A request that must succeed.</summary>
+        public static void Ok(string Verb, string Body)
+        {
+            WebResult r = ClientRequest.PostRequest("/clientctrl/" + Verb, Body);
+            Assert.True(r != null && r.ResultCode == 0, Verb + ": " + (r == null ? "no reply" : r.Reason));
+        }
+
+        public static string Base64(string Text)
+        {
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(Text));
+        }
+
+        public static void WaitFor(Func<bool> Done)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!Done())
+            {
+                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(40), "timed out");
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            Service.Dispose();
+            PelleNex.TaskScheduler.Stop();
+            Cloud.Stop();
+        }
+    }
+}

@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GladBackupLib;
+using PelleNex;
+using user;
+using Xunit;
+using static DesktopAgent.Tests.ServiceFixture;
+
+namespace DesktopAgent.Tests
+{
+    /// <summary>
+    /// The jobs DesktopAgent runs against the local client service, each through the agent's own
+    /// ClientRequest against the server agent stand-in, which does the work through the core.
+    /// </summary>
+    [Collection("service")]
+    public class ServiceJobTests
+    {
+        readonly ServiceFixture F;
+
+        public ServiceJobTests(ServiceFixture f)
+        {
+            F = f;
+        }
+
+        [Fact]
+        public void SessionHandshakeAsksForALoginUntilTheRightPassword()
+        {
+            Assert.True(ClientRequest.Signout());
+            Assert.Equal(ClientState.native_login, ClientRequest.GetClientStatus().ClientShellState);
+
+            WebResult bad = F.SignIn("wrong");
+            Assert.NotEqual(0, bad.ResultCode);
+            Assert.Equal(ClientState.native_login, ClientRequest.GetClientStatus().ClientShellState);
+
+            Assert.Equal(0, F.SignIn(Password).ResultCode);
+            ClientCtrlStatus s = ClientRequest.GetClientStatus();
+            Assert.Equal(ClientState.system_online, s.ClientShellState);
+            Assert.Equal(F.Cloud.AccessPoint, s.AccessPoint);
+            Assert.Equal(User, s.UserName);
+            Assert.False(string.IsNullOrEmpty(s.SessionToken));
+            Assert.False(string.IsNullOrEmpty(s.InstanceId));
+            Assert.Equal(6, s.MainColorCode.Length);
+        }
+
+        [Fact]
+        public void SyncTasksAreListedPausedResumedStartedAndDeleted()
+        {
+            string id = Guid.NewGuid().ToString(), folder = F.Folder();
+            ScheduledTask t = PelleNex.TaskScheduler.AddTask(new CYNOTIACheduledTask { TaskId = id, TaskName = "sync", TaskDesc = "sync " + id, StartTime = DateTime.Now.ToString() });
+            Assert.Equal(0, ClientRequest.PauseScheduledTask(id).ResultCode);
+            t.AddSubTask("PUT", false, "/up/a.txt", folder, null, 0);
+            t.AddSubTask("PUT", false, "/up/b.txt", folder, null, 0);
+
+            Assert.Contains(ClientRequest.GetScheduleTasks(), x => x.TaskId == id && x.TaskDesc == "sync " + id);
+            Assert.Equal(SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED, ClientRequest.GetTaskStatus(id).TaskStatus);
+            Assert.Equal(2, ClientRequest.GetPendingTaskCount(id));
+            Assert.Equal(new[] { "/up/a.txt", "/up/b.txt" }, ClientRequest.GetPendingTasks(id).Select(s => s.Para1).OrderBy(p => p));
+
+            // A folder can't be read as a file, so both uploads fail once the task runs again.
+            Assert.Equal(0, ClientRequest.ResumeScheduledTask(id).ResultCode);
+            WaitFor(() => ClientRequest.GetFailedTaskCount(id) == 2);
+            Assert.Equal(2, ClientRequest.GetSystemFailedTasks().Count(s => s.TaskId == id));
+            Assert.Empty(ClientRequest.GetRunningTasks(id));
+            int total = 0, running = 0, failed = 0, processed = 0, verify = 0, speed = 0;
+            long size = 0, processing = 0;
+            Assert.True(ClientRequest.GetSTaskInfoEx1(id, ref total, ref running, ref failed, ref processed, ref verify, ref size, ref processing, ref speed));
+            Assert.Equal(2, total);
+
+            SubTask first = ClientRequest.GetFailedTasks(id)[0];
+            Assert.Equal(0, ClientRequest.DeleteSubTask(id, (int)first.Index).ResultCode);
+            Assert.Equal(1, ClientRequest.GetFailedTaskCount(id));
+            Assert.Equal(0, ClientRequest.StartNowScheduledTask(id).ResultCode);
+            Assert.Equal(0, ClientRequest.EnableQuickTaskTrack(true).ResultCode);
+
+            Assert.True(ClientRequest.GetClientSyncStatus().TotalSub >= 1);
+            ClientSystemStatus si = ClientRequest.GetClientSysIno();
+            Assert.Equal(User, si.UserName);
+            Assert.Equal(BrandingMgrBase.ProductName, si.Product);
+
+            Assert.Equal(0, ClientRequest.DeleteScheduledTask(id).ResultCode);
+            Assert.DoesNotContain(ClientRequest.GetScheduleTasks(), x => x.TaskId == id);
+            Assert.NotEqual(0, ClientRequest.PauseScheduledTask(id).ResultCode);
+        }
+
+        [Fact]
+        public void FoldersAreAttachedExcludedAndKeptOffline()
+        {
+            string local = F.Folder("a.txt"), name = "att" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.Equal(0, ClientRequest.AttachFolder(name, local).ResultCode);
+            Assert.Contains(ClientRequest.GetAttachedFolders(), f => f.LocalFolder == local && f.CloudFolder == "/" + name);
+            WaitFor(() => File.Exists(F.Cloud.Local(User, "/" + name + "/a.txt")));
+            Assert.Equal(0, ClientRequest.StopSync(name).ResultCode);
+            Assert.Equal(0, ClientRequest.Detach(local).ResultCode);
+            Assert.DoesNotContain(ClientRequest.GetAttachedFolders(), f => f.LocalFolder == local);
+            Assert.NotEqual(0, ClientRequest.Detach(local).ResultCode);
+
+            string tmp = Path.Combine(local, "tmp");
+            Assert.Equal(0, ClientRequest.AddExcludedFolder(tmp).ResultCode);
+            Assert.Contains(tmp, ClientRequest.GetExcludedFolders());
+            Assert.Equal(0, ClientRequest.RemoveExcludedFolder(tmp).ResultCode);
+            Assert.DoesNotContain(tmp, ClientRequest.GetExcludedFolders());
+
+            // An offline folder of the drive: marked, listed, downloaded, removed as the page
+            // sends it ("m:" and backslashes).
+            string off = "/off" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Directory.CreateDirectory(F.Cloud.Local(User, off));
+            File.WriteAllText(F.Cloud.Local(User, off + "/o.txt"), "offline");
+            Assert.Equal(0, ClientRequest.EnableOfflineFolder(off).ResultCode);
+            Assert.Contains(ClientRequest.GetOfflineFolders(), nv => nv.Name == off);
+            Assert.Equal(0, ClientRequest.ForceSyncFolder(off).ResultCode);
+            WaitFor(() => File.Exists(ClientShell.FileServer.CachePath(off + "/o.txt")));
+            Assert.Equal(0, ClientRequest.DisableOfflineFolder(("m:" + off).Replace("/", "\\")).ResultCode);
+            Assert.DoesNotContain(ClientRequest.GetOfflineFolders(), nv => nv.Name == off);
+        }
+
+        [Fact]
+        public void DevicePolicySettingIsSavedAndReadBack()
+        {
+            Result r = ClientRequest.SetPolicySetting("CacheSizeLimit@1", "250");
+            Assert.True(r.Success, r.Reason);
+            MetaResult m = ClientRequest.GetDevicePolicySettings();
+            Assert.Contains(m.MetaList, nv => nv.Name == "CacheSizeLimit@1" && nv.Value == "250");
+            Assert.Equal(250u, CYNOTIASettings.GetDWORD("CacheSizeLimit", 0));
+        }
+
+        static string Line(string s)
+        {
+            return s.Replace("\n", "").Replace("\r", "") + "\r\n";
+        }
+
+        /// <summary>
+        /// Adds a set backing up Folder as BackupMgr.AddBackupSet posts it; returns its id.
+        /// </summary>
+        static string AddSet(string Name, string Folder)
+        {
+            BackupSet bs = new BackupSet { SetId = Guid.NewGuid(), SetName = Name };
+            Ok("addbackupset", Base64(Line(bs.GetString()) + Line(new BackupScheduleSettings(bs).GetString()) + Line(new TargetFolder(Folder, bs).GetString())));
+            return bs.SetId.ToString();
+        }
+
+        static void RunNow(string Id)
+        {
+            int runs = ClientRequest.GetPastBackupRuns(Id).Count;
+            Ok("forcestartbackupset", Id);
+            WaitFor(() => ClientRequest.GetPastBackupRuns(Id).Count > runs && ClientRequest.GetBackupSetStatus(Id).BackupTaskStatus == GladBackupTaskStatus.off);
+        }
+
+        [Fact]
+        public void BackupSetIsConfiguredRunSnapshottedBrowsedRenamedAndDeleted()
+        {
+            string folder = F.Folder("a.txt", "sub/b.txt"), more = F.Folder("c.txt"), top = Path.GetFileName(folder);
+            string id = AddSet("Docs", folder);
+            Assert.Contains(ClientRequest.GetAllBackupSets(), s => s.SetId.ToString() == id && s.SetName == "Docs");
+            Assert.NotNull(ClientRequest.GetBackupSetStatus(id).NextBackupTime);
+
+            BackupScheduleSettings ss = ClientRequest.GetBackupScheduleSetting(id);
+            ss.ScheduleType = 1;
+            ss.WeekDay = 3;
+            Ok("saveschedulesetting", ss.GetString());
+            Assert.Equal(3, ClientRequest.GetBackupScheduleSetting(id).WeekDay);
+
+            BackupSet shape = new BackupSet { SetId = Guid.Parse(id) };
+            TargetFolder added = new TargetFolder(more, shape);
+            Ok("addtargetfoders", Base64(Line(id) + Line(added.GetString())));
+            Assert.Equal(2, ClientRequest.GetBackupSetTargetFolders(id).Count);
+            TargetFolder tf = ClientRequest.GetBackupSetTargetFolders(id).Single(t => { t.DecodeParameter(); return t.TargetFolderRoot == folder; });
+            tf.ClientSetExcludeFolderList(new List<string> { Path.Combine(folder, "sub") });
+            Ok("edittargetfoder", Line(id) + Line(tf.GetString()));
+            Ok("deletetargetfoder", id + "\n" + added.OriginalTargetFolderRoot);
+            TargetFolder kept = ClientRequest.GetBackupSetTargetFolders(id).Single();
+            kept.DecodeParameter();
+            Assert.True(kept.IsExcludedFolder(Path.Combine(folder, "sub")));
+
+            Ok("pausebackupset", id);
+            Assert.True(ClientRequest.GetBackupSetStatus(id).Paused);
+            Ok("resumebackupset", id);
+            Assert.False(ClientRequest.GetBackupSetStatus(id).Paused);
+            RunNow(id);
+            Assert.Equal(0, ClientRequest.GetSubTaskCountByStatus(id, "PendingStart"));
+            Assert.Empty(ClientRequest.GetDisplayPendingSubTasks(id, "PendingStart", 100));
+
+            Ok("addbackupsetsnapshot", id + "\nfirst\nTrue");
+            Snapshot snap = ClientRequest.GetBackupSetSnapshots(id).Single();
+            Assert.Equal("first", snap.SnapshotName);
+            DirResult dr = ClientRequest.ListSnapshotDir(id, top, snap.SnapshotId, null, 0, false);
+            Assert.Equal(new[] { "a.txt" }, dr.Contents.Select(n => n.Key));
+
+            Ok("setbackupsetname", id + "\nPapers");
+            Assert.Contains(ClientRequest.GetAllBackupSets(), s => s.SetId.ToString() == id && s.SetName == "Papers");
+            Ok("deletebackupset", id);
+            Assert.DoesNotContain(ClientRequest.GetAllBackupSets(), s => s.SetId.ToString() == id);
+        }
+
+        [Fact]
+        public void RestoreTaskIsAddedListedAuditedRetriedAndDeleted()
+        {
+            string folder = F.Folder("x.txt"), top = Path.GetFileName(folder), dest = F.Folder();
+            string id = AddSet("Restore", folder);
+            RunNow(id);
+            Ok("addbackupsetsnapshot", id + "\ns\nTrue");
+            Snapshot snap = ClientRequest.GetBackupSetSnapshots(id).Single();
+
+            // AddRestoreTask's lines: device, set, snapshot, location|option|other path, items.
+            string lines = ClientRequest.GetClientStatus().InstanceId + "\r\n" + id + "|Restore\r\n" + snap.SnapshotId + "|s\r\n"
+                + (int)RestoreLocationType.OtherLocation + "|" + (int)RestoreExistFileOption.Overwrite + "|" + dest + "\r\n" + top + "|" + top + "\r\n";
+            Ok("addrestoretask", Base64(lines));
+            RestoreTask rt = ClientRequest.GetRestoreTasks().Single(t => t.SnapshotId == snap.SnapshotId);
+            string task = rt.TaskId.ToString();
+            WaitFor(() => ClientRequest.GetRestoreTask(task).TaskStatus == RestoreTaskStaus.Completed);
+            Assert.Equal("x.txt", File.ReadAllText(Path.Combine(dest, top, "x.txt")));
+
+            Assert.Equal(top, ClientRequest.GetRestoreTaskItems(task).Single().ItemPath);
+            Assert.Empty(ClientRequest.GetRestorePendingSubTasks(task, SubtaskStatus.pending.ToString(), 100));
+            Assert.Equal(0, ClientRequest.GetRestoreSubTaskCountByStatus(task, SubtaskStatus.failed.ToString()));
+            Assert.Empty(ClientRequest.GetRestoreRunningTasks(task));
+            Assert.NotEmpty(ClientRequest.GetRestoreTaskAudits(task, 0, 1000));
+
+            Ok("retryrestoretask", task);
+            Ok("deleterestoretask", task);
+            Assert.Null(ClientRequest.GetRestoreTask(task));
+        }
+    }
+}
