@@ -163,7 +163,8 @@ namespace GladBackupLib
                     return false;
                 mRunning = true;
             }
-            bool released = false;
+            // The end state is set as the run lets go, so a task seen done can be retried at once.
+            RestoreTaskStaus? end = null;
             try
             {
                 BackupClientAPI api = new BackupClientAPI(ClientOSEnv.AccessPoint, ClientOSEnv.SessionToken, DeviceId, SetId.ToString(), SetName);
@@ -174,9 +175,8 @@ namespace GladBackupLib
                     string reason = Discover(api);
                     if (reason != null)
                     {
-                        TaskStatus = RestoreTaskStaus.StartProcessFailed;
-                        TaskFailed = true;
                         Audit.AuditE("discover", reason);
+                        end = RestoreTaskStaus.StartProcessFailed;
                         return false;
                     }
                 }
@@ -186,32 +186,30 @@ namespace GladBackupLib
                 if (!Paused)
                 {
                     bool failed = GetSubTaskCountByStatus(SubtaskStatus.failed.ToString()) > 0;
-                    // The end state shows only once the task can be retried.
-                    lock (mRunLock)
-                    {
-                        TaskFailed = failed;
-                        TaskStatus = failed ? RestoreTaskStaus.RestoreFailed : RestoreTaskStaus.Completed;
-                        mRunning = false;
-                        released = true;
-                    }
-                    Audit.AuditI("restore", TaskStatus + ": " + ProcessedCount + " done, " + SkipCount + " skipped, " + FailedCount + " failed");
+                    Audit.AuditI("restore", (failed ? "failed: " : "done: ") + ProcessedCount + " done, " + SkipCount + " skipped, " + FailedCount + " failed");
+                    end = failed ? RestoreTaskStaus.RestoreFailed : RestoreTaskStaus.Completed;
                 }
                 return true;
             }
             catch (Exception ex)
             {
                 GTrace.TraceException("[RestoreTask][run]" + TaskId, ex);
-                TaskFailed = true;
-                TaskStatus = TaskStatus == RestoreTaskStaus.StartProcess ? RestoreTaskStaus.StartProcessFailed : RestoreTaskStaus.RestoreFailed;
                 Audit.AuditE("restore", ex.Message);
+                end = TaskStatus == RestoreTaskStaus.StartProcess ? RestoreTaskStaus.StartProcessFailed : RestoreTaskStaus.RestoreFailed;
                 return false;
             }
             finally
             {
+                lock (mRunLock)
+                {
+                    mRunning = false;
+                    if (end.HasValue)
+                    {
+                        TaskFailed = end != RestoreTaskStaus.Completed;
+                        TaskStatus = end.Value;
+                    }
+                }
                 RestoreManager.SaveRestoreTask(this);
-                if (!released)
-                    lock (mRunLock)
-                        mRunning = false;
             }
         }
         #endregion
