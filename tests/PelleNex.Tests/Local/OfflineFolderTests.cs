@@ -6,8 +6,9 @@ namespace PelleNex.Tests.Local
 {
     /// <summary>
     /// ClientShell's offline-folders job: a folder of the mounted drive is marked offline and
-    /// back, by its drive path.
+    /// back, by its drive path. It sets the process-wide drive letter, as TraceTests does.
     /// </summary>
+    [Collection("counters")]
     public class OfflineFolderTests
     {
         [Fact]

@@ -11,8 +11,10 @@ namespace PelleNex.Tests.Local
 {
     /// <summary>
     /// Job 7: tracing and shared counters (GTrace, TraceCounter), StringCompressor and DBUtils'
-    /// conversions. The counters are process-wide, so the tests touching them stay in this class.
+    /// conversions. The counters are process-wide, so the tests touching them stay in this class,
+    /// or in its collection.
     /// </summary>
+    [Collection("counters")]
     public class TraceTests
     {
         public TraceTests()
