@@ -30,6 +30,8 @@ namespace ServerAgent
         {
             EndPoint = "http://127.0.0.1:" + Port;
             mListener.Prefixes.Add(EndPoint + "/");
+            // The agent's default end point names the host localhost.
+            mListener.Prefixes.Add("http://localhost:" + Port + "/");
             if (ClientCtrl.ClientShellState == ClientState.not_running)
                 ClientCtrl.ClientShellState = ClientState.native_login;
             AddSessionVerbs();

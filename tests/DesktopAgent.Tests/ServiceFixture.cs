@@ -38,8 +38,10 @@ namespace DesktopAgent.Tests
             Root = Path.Combine(Path.GetTempPath(), "agent-tests-" + Guid.NewGuid().ToString("N"));
             Cloud = new CloudServer.CloudServer(Path.Combine(Root, "cloud"), new[] { User + ":" + Password });
             Cloud.Start(FreePort());
-            Service = ServerAgent.Program.Start(FreePort(), Path.Combine(Root, "agent"));
-            ClientRequest.ClientEndPoint = Service.EndPoint;
+            int port = FreePort();
+            Service = ServerAgent.Program.Start(port, Path.Combine(Root, "agent"));
+            // The agent's default end point's form, on the service's port.
+            ClientRequest.ClientEndPoint = "http://localhost:" + port;
             Assert.Equal(0, SignIn(Password).ResultCode);
         }
 
