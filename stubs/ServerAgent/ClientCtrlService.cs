@@ -32,6 +32,7 @@ namespace ServerAgent
             mListener.Prefixes.Add(EndPoint + "/");
             // The agent's default end point names the host localhost.
             mListener.Prefixes.Add("http://localhost:" + Port + "/");
+            // The service runs: until a sign-in the agent is asked for a native login.
             if (ClientCtrl.ClientShellState == ClientState.not_running)
                 ClientCtrl.ClientShellState = ClientState.native_login;
             AddSessionVerbs();
