@@ -260,7 +260,8 @@ namespace ClientShell
                 return IntPtr.Zero;
             NamespaceAPI.RemoveStorage(SplitCmdLine(t)[1].Trim('/'));
             PelleNex.TaskScheduler.DeleteTask(t.TaskId);
-            CSSettings.DeleteSetting(LocalFolder, ExcludeTag);
+            foreach (string x in GetExcludedFolders(LocalFolder))
+                RemoveExcludedFolder(x);
             ClientOSEnv.OnScheduleTaskChanged();
             return new IntPtr(1);
         }
@@ -290,7 +291,9 @@ namespace ClientShell
             List<string> ret = new List<string>();
             foreach (NamedValue nv in CSSettings.GetSettings(ExcludeTag) ?? new List<NamedValue>())
             {
-                if (LocalFolder == null || nv.Name.StartsWith(LocalFolder.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+                string root = (LocalFolder ?? "").TrimEnd('\\', '/');
+                if (root.Length == 0 || string.Compare(nv.Name, root, true) == 0
+                    || nv.Name.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) || nv.Name.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase))
                     ret.Add(nv.Name);
             }
             return ret;
