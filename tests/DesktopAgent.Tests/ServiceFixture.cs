@@ -7,10 +7,9 @@ using System.Text;
 using System.Threading;
 using DesktopAgent;
 using PelleNex;
-using ServerAgent;
 using Xunit;
 
-// ClientRequest.ClientEndPoint and the core are static: the tests run one at a time.
+// ClientRequest.ClientEndPoint is static: the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DesktopAgent.Tests
@@ -21,27 +20,37 @@ namespace DesktopAgent.Tests
     }
 
     /// <summary>
-    /// Starts the cloud server stand-in and the server agent (the local client service) on free
-    /// loopback ports, points ClientRequest at the agent and signs alice in through /nativelogin,
-    /// the way the agent's AsyncLoginWorker does.
+    /// Starts the cloud server stand-in (in-process) and the server agent, the local client
+    /// service, as its own process, as it runs beside the agent, each on a free loopback port;
+    /// points ClientRequest at the agent and signs alice in through /nativelogin, the way the
+    /// agent's AsyncLoginWorker does.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
         public const string User = "alice", Password = "secret";
 
         public CloudServer.CloudServer Cloud { get; private set; }
-        public ClientCtrlService Service { get; private set; }
+        public Process Service { get; private set; }
         public string Root { get; private set; }
+        public string Profile { get; private set; }
 
         public ServiceFixture()
         {
             Root = Path.Combine(Path.GetTempPath(), "agent-tests-" + Guid.NewGuid().ToString("N"));
+            Profile = Path.Combine(Root, "agent");
             Cloud = new CloudServer.CloudServer(Path.Combine(Root, "cloud"), new[] { User + ":" + Password });
             Cloud.Start(FreePort());
             int port = FreePort();
-            Service = ServerAgent.Program.Start(port, Path.Combine(Root, "agent"));
+            ProcessStartInfo psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet");
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ServerAgent.dll"));
+            psi.ArgumentList.Add(port.ToString());
+            psi.ArgumentList.Add(Profile);
+            psi.RedirectStandardOutput = true;
+            Service = Process.Start(psi);
+            Service.BeginOutputReadLine();
             // The agent's default end point's form, on the service's port.
             ClientRequest.ClientEndPoint = "http://localhost:" + port;
+            WaitFor(() => ClientRequest.GetClientStatus() != null);
             Assert.Equal(0, SignIn(Password).ResultCode);
         }
 
@@ -98,8 +107,8 @@ namespace DesktopAgent.Tests
 
         public void Dispose()
         {
-            Service.Dispose();
-            PelleNex.TaskScheduler.Stop();
+            Service.Kill(true);
+            Service.WaitForExit();
             Cloud.Stop();
         }
     }

@@ -47,18 +47,22 @@ namespace DesktopAgent.Tests
         [Fact]
         public void SyncTasksAreListedPausedResumedStartedAndDeleted()
         {
-            string id = Guid.NewGuid().ToString(), folder = F.Folder();
-            ScheduledTask t = PelleNex.TaskScheduler.AddTask(new CYNOTIACheduledTask { TaskId = id, TaskName = "sync", TaskDesc = "sync " + id, StartTime = DateTime.Now.ToString() });
+            // Attaching a folder makes its sync task: a folder and an upload a file. Its worker
+            // waits 10 s before its first pass, so it is paused with all of them pending.
+            string local = F.Folder("a.txt", "b.txt"), name = "sync" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.Equal(0, ClientRequest.AttachFolder(name, local).ResultCode);
+            string id = ClientRequest.GetScheduleTasks().Single(x => x.TaskDesc == "System Sync " + name).TaskId;
             Assert.Equal(0, ClientRequest.PauseScheduledTask(id).ResultCode);
-            t.AddSubTask("PUT", false, "/up/a.txt", folder, null, 0);
-            t.AddSubTask("PUT", false, "/up/b.txt", folder, null, 0);
-
-            Assert.Contains(ClientRequest.GetScheduleTasks(), x => x.TaskId == id && x.TaskDesc == "sync " + id);
             Assert.Equal(SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED, ClientRequest.GetTaskStatus(id).TaskStatus);
-            Assert.Equal(2, ClientRequest.GetPendingTaskCount(id));
-            Assert.Equal(new[] { "/up/a.txt", "/up/b.txt" }, ClientRequest.GetPendingTasks(id).Select(s => s.Para1).OrderBy(p => p));
+            Assert.Equal(3, ClientRequest.GetPendingTaskCount(id));
+            Assert.Contains(ClientRequest.GetPendingTasks(id), s => s.Para1 == "/" + name + "/a.txt");
 
             // A folder can't be read as a file, so both uploads fail once the task runs again.
+            foreach (string f in new[] { "a.txt", "b.txt" })
+            {
+                File.Delete(Path.Combine(local, f));
+                Directory.CreateDirectory(Path.Combine(local, f));
+            }
             Assert.Equal(0, ClientRequest.ResumeScheduledTask(id).ResultCode);
             WaitFor(() => ClientRequest.GetFailedTaskCount(id) == 2);
             Assert.Equal(2, ClientRequest.GetSystemFailedTasks().Count(s => s.TaskId == id));
@@ -66,7 +70,7 @@ namespace DesktopAgent.Tests
             int total = 0, running = 0, failed = 0, processed = 0, verify = 0, speed = 0;
             long size = 0, processing = 0;
             Assert.True(ClientRequest.GetSTaskInfoEx1(id, ref total, ref running, ref failed, ref processed, ref verify, ref size, ref processing, ref speed));
-            Assert.Equal(2, total);
+            Assert.Equal(2, failed);
 
             SubTask first = ClientRequest.GetFailedTasks(id)[0];
             Assert.Equal(0, ClientRequest.DeleteSubTask(id, (int)first.Index).ResultCode);
@@ -74,10 +78,10 @@ namespace DesktopAgent.Tests
             Assert.Equal(0, ClientRequest.StartNowScheduledTask(id).ResultCode);
             Assert.Equal(0, ClientRequest.EnableQuickTaskTrack(true).ResultCode);
 
-            Assert.True(ClientRequest.GetClientSyncStatus().TotalSub >= 1);
+            Assert.True(ClientRequest.GetClientSyncStatus().TotalSub >= 2);
             ClientSystemStatus si = ClientRequest.GetClientSysIno();
             Assert.Equal(User, si.UserName);
-            Assert.Equal(BrandingMgrBase.ProductName, si.Product);
+            Assert.Equal(F.Cloud.AccessPoint, si.AccessPoint);
 
             Assert.Equal(0, ClientRequest.DeleteScheduledTask(id).ResultCode);
             Assert.DoesNotContain(ClientRequest.GetScheduleTasks(), x => x.TaskId == id);
@@ -110,7 +114,7 @@ namespace DesktopAgent.Tests
             Assert.Equal(0, ClientRequest.EnableOfflineFolder(off).ResultCode);
             Assert.Contains(ClientRequest.GetOfflineFolders(), nv => nv.Name == off);
             Assert.Equal(0, ClientRequest.ForceSyncFolder(off).ResultCode);
-            WaitFor(() => File.Exists(ClientShell.FileServer.CachePath(off + "/o.txt")));
+            WaitFor(() => File.Exists(Path.Combine(F.Profile, "cache", "drive", off.Trim('/'), "o.txt")));
             Assert.Equal(0, ClientRequest.DisableOfflineFolder(("m:" + off).Replace("/", "\\")).ResultCode);
             Assert.DoesNotContain(ClientRequest.GetOfflineFolders(), nv => nv.Name == off);
         }
@@ -122,7 +126,6 @@ namespace DesktopAgent.Tests
             Assert.True(r.Success, r.Reason);
             MetaResult m = ClientRequest.GetDevicePolicySettings();
             Assert.Contains(m.MetaList, nv => nv.Name == "CacheSizeLimit@1" && nv.Value == "250");
-            Assert.Equal(250u, CYNOTIASettings.GetDWORD("CacheSizeLimit", 0));
         }
 
         static string Line(string s)
