@@ -148,6 +148,8 @@ namespace GladWinCoreLib
                         if (string.IsNullOrEmpty(Para))
                             return ClientCmdResult.failed;
                         mAccessPoint = Para.Trim().TrimEnd('/');
+                        // The forgotten-password page opens the portal of the last access point.
+                        CSSettings.AddOrUpdateSetting("LastAccessPoint", mAccessPoint, CSSettings.TagLastSession);
                         return ClientCmdResult.success;
                     case ClientCmd.check_pwd:
                         if (Para == null)
@@ -159,6 +161,10 @@ namespace GladWinCoreLib
                         return ClientCmdResult.success;
                     case ClientCmd.login:
                         {
+                            // The status page shown while a second step is sent waits for that
+                            // step's result; no new login starts.
+                            if (ClientCtrl.ClientShellState == ClientState.two_factor_login)
+                                return ClientCmdResult.success;
                             if (string.IsNullOrEmpty(mUserName) || string.IsNullOrEmpty(mAccessPoint))
                                 return ClientCmdResult.failed;
                             string ap = mAccessPoint, un = mUserName, pw = mPassword;
@@ -315,6 +321,9 @@ namespace GladWinCoreLib
                     return;
                 if (mPersist && !string.IsNullOrEmpty(mAccessPoint))
                     CYNOTIASecurity.SaveLoginToken(mAccessPoint, lr.UserName ?? mUserName, lr.SessionToken);
+                // No second step is pending any more.
+                ClientCtrl.LastLoginResult = null;
+                ClientCtrl.ClientShellState = ClientState.login;
                 SendShellCmd((int)ClientShellCmd.login_done, null);
                 ClientOSEnv.OnLoginDone(lr);
                 return;
