@@ -109,8 +109,15 @@ namespace WindowsClientShell {
         /// OnCheckAccessPoint
         /// </summary>
         public bool OnCheckAccessPoint(string AccessPolint, string DomainId, string st) {
-            // Always reports false, whatever access point is passed.
-            return false;
+            // Only app proxy access points are handled (as 002's client did). The token is set up
+            // later on the UI thread, so true means "queued", not "done".
+            if (string.IsNullOrEmpty(AccessPolint) || !AccessPolint.ToLower().Contains("msappproxy.net")) {
+                return false;
+            }
+            ((System.Windows.Threading.DispatcherObject)(System.Windows.Application.Current)).Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Action(() => {
+                WCShellControl.SetUpAppProxyToken(AccessPolint, DomainId, st);
+            }));
+            return true;
         }
         
         /// <summary>
@@ -497,6 +504,33 @@ namespace WindowsClientShell {
             catch (System.Exception ex)
             {
                 PelleNex.GTrace.TraceException("[WCShellControl][network]", ex);
+            }
+        }
+
+        static ClientShell.ClientCore.ClientShellControl.AppProxyTokenRefresher mAppProxyTokenRefresher = null;
+
+        /// <summary>
+        /// Signs in to an Azure AD application proxy access point: the user signs in to the
+        /// directory DomainId through the client application st for the access point's
+        /// user_impersonation scope. The token then goes with every request to the access point
+        /// (NamespaceAPIBase.AppProxyToken), and AppProxyTokenRefresher keeps it fresh.
+        /// </summary>
+        public static async void SetUpAppProxyToken(string AccessPoint, string DomainId, string st)
+        {
+            try
+            {
+                string scope = AccessPoint.TrimEnd('/') + "/user_impersonation";
+                Microsoft.Identity.Client.IPublicClientApplication app = Microsoft.Identity.Client.PublicClientApplicationBuilder.Create(st)
+                    .WithTenantId(DomainId).WithDefaultRedirectUri().Build();
+                Microsoft.Identity.Client.AuthenticationResult result = await app.AcquireTokenInteractive(new string[] { scope }).ExecuteAsync();
+                PelleNex.NamespaceAPIBase.AppProxyToken = result.AccessToken;
+                GladWinCoreLib.WindowsClientControl.SetAppProxyToken();
+                if (mAppProxyTokenRefresher == null)
+                    mAppProxyTokenRefresher = new ClientShell.ClientCore.ClientShellControl.AppProxyTokenRefresher(app, scope);
+            }
+            catch (System.Exception ex)
+            {
+                PelleNex.GTrace.TraceException("[WCShellControl][AppProxy]", ex);
             }
         }
 
