@@ -188,6 +188,8 @@ namespace WindowsClientShell {
             ClientShell.StylessWindow.HideSingleton();
             ClientShell.BrandingMgrWin.LoadGladBrandingSettings(PelleNex.ClientCtrl.AccessPoint);
             ClientShell.BackupMgr.Initalize();
+            // The user's settings (a remote backup switch reads its backup sources from them).
+            PelleNex.CYNOTIAUserSettings.Initialize(PelleNex.CommonDefs.LeagcyBackupSetName);
             // Created owned and held in a field, so this name stays taken while the shell runs.
             this.mUPClientMut = new System.Threading.Mutex(true, "IOSGUISHELLUPMUTEX");
             string drive = PelleNex.CYNOTIASettings.GetString("MappedDriveName") 
