@@ -139,8 +139,9 @@ namespace PelleNex
         /// </summary>
         public static void GetCombinedTaskStateEx(ref int State, ref int TotalSub, ref int Progress, ref int ECount, ref int Failed)
         {
-            int Processed = 0, Running = 0;
-            if (!GetTaskStateEx(null, ref State, ref TotalSub, ref Progress, ref Processed, ref Running, ref ECount, ref Failed))
+            int Pending = 0, Running = 0;
+            // Progress is what the dashboards show as done: the processed subtasks.
+            if (!GetTaskStateEx(null, ref State, ref TotalSub, ref Pending, ref Progress, ref Running, ref ECount, ref Failed))
                 State = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_NOT_EXIST;
         }
 

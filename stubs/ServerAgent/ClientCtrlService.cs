@@ -180,8 +180,8 @@ namespace ServerAgent
             };
             mVerbs["sysinfo"] = b =>
             {
-                int State = 0, TotalSub = 0, Pending = 0, ECount = 0, Failed = 0;
-                PelleNex.TaskScheduler.GetCombinedTaskStateEx(ref State, ref TotalSub, ref Pending, ref ECount, ref Failed);
+                int State = 0, TotalSub = 0, Processed = 0, ECount = 0, Failed = 0;
+                PelleNex.TaskScheduler.GetCombinedTaskStateEx(ref State, ref TotalSub, ref Processed, ref ECount, ref Failed);
                 string quota = CYNOTIASettings.GetString("SavedQuota"), used = CYNOTIASettings.GetString("SavedQuotaUsed");
                 long q, u;
                 return Ok(new ClientSystemStatus
@@ -196,8 +196,8 @@ namespace ServerAgent
                     CacheSize = CommonUtilsShared.FormatBytes(((long)TraceCounter.GetCounter(85u)) << 32 | TraceCounter.GetCounter(86u)),
                     UploadSpeed = string.Format("Total: {0:0.##}  KB/Second", TraceCounter.CYNOTIA_BANDWIDTH_OUTBOUND / 1024d),
                     DownloadSpeed = string.Format("Total: {0:0.##}  KB/Second", TraceCounter.CYNOTIA_BANDWIDTH_INBOUND / 1024d),
-                    SyncStatus = SyncText((SyncTaskStatus)State, Pending),
-                    SyncProgress = TotalSub > 0 ? (TotalSub - Pending) * 100 / TotalSub : 0,
+                    SyncStatus = SyncText((SyncTaskStatus)State, TotalSub - Processed),
+                    SyncProgress = TotalSub > 0 ? Processed * 100 / TotalSub : 0,
                     TaskStatus = (SyncTaskStatus)State
                 });
             };
