@@ -173,6 +173,9 @@ namespace DesktopAgent {
                 PropertyChanged(this, new PropertyChangedEventArgs("ResumeVisible"));
                 PropertyChanged(this, new PropertyChangedEventArgs("PauseVisible"));
             }
+            // The row's status text and Retry button follow every status change.
+            PropertyChanged(this, new PropertyChangedEventArgs("DisplayStatus"));
+            PropertyChanged(this, new PropertyChangedEventArgs("RetryVisible"));
             if(mLastTaskProgress != TaskProgress) {
                 mLastTaskProgress = TaskProgress;
                 PropertyChanged(this, new PropertyChangedEventArgs("TaskProgress"));

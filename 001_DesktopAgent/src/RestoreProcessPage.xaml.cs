@@ -390,6 +390,8 @@ namespace DesktopAgent {
                 new Action(() =>
                 {
                     //refresh overview
+                    // The dashboard's timer, which refreshed the task, stops while this page shows.
+                    mRestoreTask.Refresh();
                     if (mRestoreTask.TaskStatus == RestoreTaskStaus.Completed)
                     {
                         RunningPanel.Visibility = Visibility.Collapsed;
