@@ -127,11 +127,9 @@ namespace DesktopAgent
                     this.SyncIcon.Visibility = System.Windows.Visibility.Visible;
                     this.ResumeBtn.Visibility = System.Windows.Visibility.Visible;                
                     break;
-                // Weird sets a glyph but leaves the icon hidden from the reset above, so nothing
-                // shows for this status.
                 case PelleNex.SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED:
                     this.SyncIcon.Content = System.Net.WebUtility.HtmlDecode("&#x154;");
-                    
+                    this.SyncIcon.Visibility = System.Windows.Visibility.Visible;
                     
                     break;
                 case PelleNex.SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED:
