@@ -195,10 +195,16 @@ namespace ClientShell
         }
 
         /// <summary>
-        /// The web page of the command the client was started with (ClientSettings.MainCmd).
+        /// The web page of the command the client was started with (ClientSettings.MainCmd); the
+        /// login page when the command is login (two-step setup done).
         /// </summary>
         public void LoadCommandInterface()
         {
+            if (ClientSettings.MainCmd == ClientShellMainCmd.login)
+            {
+                ShowPage(new LoginUserNamePage(this), 520, 620);
+                return;
+            }
             ShowPage(new WebAppPage(this), 1000, 700);
         }
 

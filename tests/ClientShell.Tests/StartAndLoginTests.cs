@@ -43,7 +43,8 @@ namespace ClientShell.Tests
             public bool HandleCommandLineLogion() { return false; }
             public bool StartCleanLogin() { CleanLoginShown = true; return true; }
             public bool StartSecondAuthLogin(user.LoginResult lr) { return true; }
-            public void OnLoginFailedWith2FAConfig(user.LoginResult lr) { }
+            public user.LoginResult TwoStepSetup;
+            public void OnLoginFailedWith2FAConfig(user.LoginResult lr) { TwoStepSetup = lr; }
             public void OnLoginFailed(WOSRESULT w) { FailReason = w.Reason; Failed.Set(); }
             public bool StartUIShell() { return true; }
             public void StopUIShell(bool Restart) { }
@@ -76,6 +77,34 @@ namespace ClientShell.Tests
             {
                 ClientSettings.CommandAP = ClientSettings.CommandUserName = ClientSettings.CommandPassword = null;
                 ClientCtrl.CmdLineLogin = false;
+            }
+        }
+
+        // Job: two-step setup the server demands: a failed login with the setup link (Context1)
+        // goes to the program's setup page; a "###<link>" reason reaches the status page as its
+        // body (2004), with no text on 2002, which would take its place.
+        [Fact]
+        public void FailedLoginAsksForTwoStepSetup()
+        {
+            Bind();
+            RecordingClient c = new RecordingClient();
+            List<string> paras = new List<string>();
+            WindowsClientControl.ShellCmdSink = (cmd, para) => paras.Add(cmd + ":" + para);
+            try
+            {
+                Assert.True(WindowsClientControl.StartClient(c));
+                ClientCtrl.LoginMethod = LoginMethod.native;
+                user.LoginResult lr = new user.LoginResult { Reason = "2FA required", Context1 = "http://127.0.0.1/setup" };
+                WindowsClientControl.OnLoginResult(lr);
+                Assert.Same(lr, c.TwoStepSetup);
+                Assert.Empty(paras);
+
+                WindowsClientControl.OnLoginResult(new user.LoginResult { Reason = "###http://127.0.0.1/setup" });
+                Assert.Equal(new List<string> { (int)ClientShellCmd.msg_body + ":###http://127.0.0.1/setup", (int)ClientShellCmd.login_failed + ":" }, paras);
+            }
+            finally
+            {
+                WindowsClientControl.ShellCmdSink = null;
             }
         }
 

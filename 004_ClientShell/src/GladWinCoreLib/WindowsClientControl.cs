@@ -338,6 +338,13 @@ namespace GladWinCoreLib
                 return;
             }
             ClientCtrl.ClientShellState = ClientState.login_failed;
+            // A failure that carries the two-step setup link (Context1) goes to the program's page
+            // that offers the setup.
+            if (lr != null && !string.IsNullOrEmpty(lr.Context1) && mClient != null)
+            {
+                mClient.OnLoginFailedWith2FAConfig(lr);
+                return;
+            }
             string reason = lr == null || string.IsNullOrEmpty(lr.Reason) ? "No reply from the server" : lr.Reason;
             if (ClientCtrl.LoginMethod == LoginMethod.second_step || ClientCtrl.CmdLineLogin || ShellCmdSink == null)
             {
@@ -347,9 +354,10 @@ namespace GladWinCoreLib
                 }
                 return;
             }
-            // The page keeps its own "Login Failed" title; the server's reason is the text.
+            // The page keeps its own "Login Failed" title; the server's reason is the text, sent
+            // as the body so the page also sees a "###<link>" two-step setup request.
             SendShellCmd((int)ClientShellCmd.msg_body, reason);
-            SendShellCmd((int)ClientShellCmd.login_failed, reason);
+            SendShellCmd((int)ClientShellCmd.login_failed, null);
         }
 
         public static void SendShellCmd(int Cmd, string Para)
