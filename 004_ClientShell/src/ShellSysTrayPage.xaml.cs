@@ -720,15 +720,16 @@ namespace ClientShell
             if (!noRecent)
             {
                 rcs = RecentItemsTable.GetRecentFiles();
-                GTrace.TraceI("[Systray][LoadRecents]rcs.Count:" + rcs.Count.ToString());
             }
 
-            // With NoRecent set, rcs stays null and the method returns without switching panels.
+            // With NoRecent set (or no list read), the list is empty and the page falls through
+            // to the task view below.
             if (rcs == null)
             {
                 GTrace.TraceI("[Systray][LoadRecents]null");
-                return;
+                rcs = new List<RecentChangeItem>();
             }
+            GTrace.TraceI("[Systray][LoadRecents]rcs.Count:" + rcs.Count.ToString());
 
             // The operations dictionary is filled by LocalizePage, so the constructor must call
             // LocalizePage before this method. Any failure here is logged and the list is still

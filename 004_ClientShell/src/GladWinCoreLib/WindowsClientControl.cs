@@ -475,14 +475,31 @@ namespace GladWinCoreLib
             OpenFolder(letter + ":\\");
         }
 
-        public static void OpenFile(string FilePath)
+        /// <summary>
+        /// A cloud path ("/a/b.txt", as the tray's recent files give it) is opened on
+        /// the mounted drive.
+        /// </summary>
+        static string OnDrive(string ItemPath)
         {
-            Process.Start(new ProcessStartInfo(FilePath) { UseShellExecute = true });
+            string letter = TraceCounter.GetDriveLetter();
+            if (ItemPath != null && ItemPath.StartsWith("/") && !string.IsNullOrEmpty(letter))
+                return letter + ":" + ItemPath.Replace('/', '\\');
+            return ItemPath;
         }
 
+        public static void OpenFile(string FilePath)
+        {
+            Process.Start(new ProcessStartInfo(OnDrive(FilePath)) { UseShellExecute = true });
+        }
+
+        /// <summary>
+        /// Opens the folder; for a file, its folder with the file selected.
+        /// </summary>
         public static void OpenFolder(string FolderPath)
         {
-            Process.Start(new ProcessStartInfo("explorer.exe", "\"" + FolderPath + "\"") { UseShellExecute = true });
+            string p = OnDrive(FolderPath);
+            string args = File.Exists(p) ? "/select,\"" + p + "\"" : "\"" + p + "\"";
+            Process.Start(new ProcessStartInfo("explorer.exe", args) { UseShellExecute = true });
         }
 
         /// <summary>
