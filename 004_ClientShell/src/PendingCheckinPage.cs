@@ -96,8 +96,9 @@ namespace ClientShell
                 CommonFileDialogResult result = dialog.ShowDialog();
                 if (result == CommonFileDialogResult.Ok)
                 {
-                    // Check-out happens as soon as a file is picked, with no confirmation step.
-                    PendingCheckInMgr.CheckoutFile(dialog.FileName);
+                    // Check-out happens as soon as a file is picked, with no confirmation step. The
+                    // lock is taken on the picked file's cloud path.
+                    PendingCheckInMgr.CheckoutFile(CommonUtilsShared.LocalPathToCloudPath(dialog.FileName));
                     LoadPendingCheckins();
                 }
 
