@@ -173,7 +173,7 @@ namespace ClientShell
         // Install Outlook Plugin without UAC
         private bool InstallOutlookPlugin(string MsiName)
         {
-            string dest = CYNOTIASystemInfo.GetLocalUserHomePath("Outlook_x86", true);
+            string dest = CYNOTIASystemInfo.GetLocalUserHomePath(MsiName.EndsWith("_x64.msi") ? "Outlook_x64" : "Outlook_x86", true);
             
             string args = string.Format(" /i \"{0}\"  /qb TARGETDIR=\"{1}\" ALLUSERS=\"\"",
                 MsiName, dest);
