@@ -208,7 +208,8 @@ namespace GladWinCoreLib
                             WndowsClientEnv env = ClientOSEnv.OSEnv as WndowsClientEnv;
                             if (env == null)
                                 return ClientCmdResult.no_dest;
-                            env.SetTraceLevel(env.GetTraceLevel() == 0 ? 4u : 0u);
+                            // The tray menu counts a trace level above 50 as tracing on.
+                            env.SetTraceLevel(env.GetTraceLevel() > 50 ? 0u : 100u);
                             return ClientCmdResult.success;
                         }
                     case ClientCmd.toggle_pausesync:
