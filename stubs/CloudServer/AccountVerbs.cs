@@ -55,6 +55,14 @@ namespace CloudServer
 
             AddVerb(NS + "xaloginwithticket", "XALoginWithTicket", c => GrantLogin(c["Ticket"], c), true);
             AddVerb(NS + "xmlclientweblogin", "XMLClientWebLoginEx", c => GrantLogin(c["WebSessionId"], c), true);
+            // A one-time grant for the signed-in user, for the portal's LoginPage.aspx?t=.
+            AddVerb(NS + "xagenerateonetimeticket", "XAGenerateOneTimeToken", c =>
+            {
+                string id = NewId();
+                Directory.CreateDirectory(Path.Combine(DataFolder, "tickets"));
+                File.WriteAllText(Path.Combine(DataFolder, "tickets", id), c.User);
+                return new Result { Success = true, Context = id };
+            });
 
             AddVerb(NS + "xasendcodetoemail", "XASend2FCodeToEmail", c =>
             {
