@@ -42,12 +42,18 @@ namespace ClientShell
 
         public static void ForceExitClient()
         {
-            WCShellControl.ShutdownClient(true);
+            if (ClientSettings.RunasClient)
+                WCShellControl.ShutdownClient(true);
+            else
+                WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)935, (IntPtr)0);
         }
 
         public static void LogoutClient(bool force)
         {
-            WCShellControl.LogoutClient(force);
+            if (ClientSettings.RunasClient)
+                WCShellControl.LogoutClient(force);
+            else
+                WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)980, (IntPtr)0);
         }
 
         public static bool Send2FACodeToEmail()

@@ -25,7 +25,30 @@ namespace ClientShell
                 LoadCommandInterface();
                 return;
             }
-            WindowsClientShell.WCShellControl.StartClient(this);
+            // These verbs are handed to the running client's command window (ClientSDK posts
+            // them); this process then ends.
+            switch (ClientSettings.MainCmd)
+            {
+                case ClientShellMainCmd.management_console:
+                    ClientSDK.OpenMMC();
+                    break;
+                case ClientShellMainCmd.force_exit:
+                    ClientSDK.ForceExitClient();
+                    break;
+                case ClientShellMainCmd.force_logout:
+                    ClientSDK.LogoutClient(true);
+                    break;
+                case ClientShellMainCmd.dump_handle:
+                    ClientSDK.DumpHandle();
+                    break;
+                case ClientShellMainCmd.dump_lock:
+                    ClientSDK.DumpLock();
+                    break;
+                default:
+                    WindowsClientShell.WCShellControl.StartClient(this);
+                    return;
+            }
+            Application.Current.Shutdown(0);
         }
 
         static bool IsCommandVerb(ClientShellMainCmd cmd)
