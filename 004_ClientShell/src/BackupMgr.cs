@@ -186,6 +186,12 @@ namespace ClientShell
             try
             {
                 DisplayBackupSet bs = (DisplayBackupSet)mBackupMgr.GetDefaultBackupSet();
+                // No default set yet (backup switched on for the first time): the base makes it.
+                if (bs == null)
+                {
+                    base.MigrateLegacySettings(gsr);
+                    return;
+                }
 
                 if (string.IsNullOrEmpty(gsr.Value))
                 {
