@@ -108,6 +108,30 @@ namespace ClientShell.Tests
             }
         }
 
+        // Job: start after sign-in: the device policy the shell reads (the tray's Cloud Backup
+        // item, the drive letter ...) is loaded from the server.
+        [Fact]
+        public void SignInLoadsTheDevicePolicy()
+        {
+            Bind();
+            string ap = AccessPoint();
+            user.LoginResult lr = NamespaceAPI.LoginToCloud(ap, "alice", "secret");
+            if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
+                ClientCtrl.InstanceId = Guid.NewGuid().ToString();
+            Assert.True(NamespaceAPIBase.XASetDevicePolicySetting(ap, lr.SessionToken, ClientCtrl.InstanceId, "CloudBackupEnabled@4", "true").Success);
+            ClientCtrl.AccessPoint = ap;
+            try
+            {
+                Assert.True(WindowsClientControl.OnLoginDone(lr));
+                Assert.True(CYNOTIASettings.GetBoolean("CloudBackupEnabled", false));
+            }
+            finally
+            {
+                PelleNex.TaskScheduler.Stop();
+                ClientCtrl.ClientShellState = ClientState.login;
+            }
+        }
+
         // Job: sign in; an empty user name is refused before any request.
         [Fact]
         public void EmptyUserNameIsRefused()

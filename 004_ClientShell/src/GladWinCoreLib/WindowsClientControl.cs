@@ -378,6 +378,8 @@ namespace GladWinCoreLib
             ClientCtrl.SessionUserName = string.IsNullOrEmpty(lr.UserName) ? mUserName : lr.UserName;
             if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
                 ClientCtrl.InstanceId = GetInstanceId();
+            // The device policy (drive letter, tray options, backup switch ...) the shell reads.
+            ClientPolicySettings.LoadClientPolicySettings();
             ClientCtrl.LastLoginResult = null;
             ClientCtrl.ClientShellState = ClientState.Started;
             try
