@@ -208,7 +208,8 @@ namespace GladWinCoreLib
                             WndowsClientEnv env = ClientOSEnv.OSEnv as WndowsClientEnv;
                             if (env == null)
                                 return ClientCmdResult.no_dest;
-                            env.SetTraceLevel(env.GetTraceLevel() == 0 ? 4u : 0u);
+                            // The tray menu counts a trace level above 50 as tracing on.
+                            env.SetTraceLevel(env.GetTraceLevel() > 50 ? 0u : 100u);
                             return ClientCmdResult.success;
                         }
                     case ClientCmd.toggle_pausesync:
@@ -338,6 +339,13 @@ namespace GladWinCoreLib
                 return;
             }
             ClientCtrl.ClientShellState = ClientState.login_failed;
+            // A failure that carries the two-step setup link (Context1) goes to the program's page
+            // that offers the setup.
+            if (lr != null && !string.IsNullOrEmpty(lr.Context1) && mClient != null)
+            {
+                mClient.OnLoginFailedWith2FAConfig(lr);
+                return;
+            }
             string reason = lr == null || string.IsNullOrEmpty(lr.Reason) ? "No reply from the server" : lr.Reason;
             if (ClientCtrl.LoginMethod == LoginMethod.second_step || ClientCtrl.CmdLineLogin || ShellCmdSink == null)
             {
@@ -347,9 +355,10 @@ namespace GladWinCoreLib
                 }
                 return;
             }
-            // The page keeps its own "Login Failed" title; the server's reason is the text.
+            // The page keeps its own "Login Failed" title; the server's reason is the text, sent
+            // as the body so the page also sees a "###<link>" two-step setup request.
             SendShellCmd((int)ClientShellCmd.msg_body, reason);
-            SendShellCmd((int)ClientShellCmd.login_failed, reason);
+            SendShellCmd((int)ClientShellCmd.login_failed, null);
         }
 
         public static void SendShellCmd(int Cmd, string Para)
@@ -369,6 +378,8 @@ namespace GladWinCoreLib
             ClientCtrl.SessionUserName = string.IsNullOrEmpty(lr.UserName) ? mUserName : lr.UserName;
             if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
                 ClientCtrl.InstanceId = GetInstanceId();
+            // The device policy (drive letter, tray options, backup switch ...) the shell reads.
+            ClientPolicySettings.LoadClientPolicySettings();
             ClientCtrl.LastLoginResult = null;
             ClientCtrl.ClientShellState = ClientState.Started;
             try
@@ -467,14 +478,31 @@ namespace GladWinCoreLib
             OpenFolder(letter + ":\\");
         }
 
-        public static void OpenFile(string FilePath)
+        /// <summary>
+        /// A cloud path ("/a/b.txt", as the tray's recent files give it) is opened on
+        /// the mounted drive.
+        /// </summary>
+        static string OnDrive(string ItemPath)
         {
-            Process.Start(new ProcessStartInfo(FilePath) { UseShellExecute = true });
+            string letter = TraceCounter.GetDriveLetter();
+            if (ItemPath != null && ItemPath.StartsWith("/") && !string.IsNullOrEmpty(letter))
+                return letter + ":" + ItemPath.Replace('/', '\\');
+            return ItemPath;
         }
 
+        public static void OpenFile(string FilePath)
+        {
+            Process.Start(new ProcessStartInfo(OnDrive(FilePath)) { UseShellExecute = true });
+        }
+
+        /// <summary>
+        /// Opens the folder; for a file, its folder with the file selected.
+        /// </summary>
         public static void OpenFolder(string FolderPath)
         {
-            Process.Start(new ProcessStartInfo("explorer.exe", "\"" + FolderPath + "\"") { UseShellExecute = true });
+            string p = OnDrive(FolderPath);
+            string args = File.Exists(p) ? "/select,\"" + p + "\"" : "\"" + p + "\"";
+            Process.Start(new ProcessStartInfo("explorer.exe", args) { UseShellExecute = true });
         }
 
         /// <summary>
