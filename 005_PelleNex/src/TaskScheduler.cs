@@ -175,6 +175,25 @@ namespace PelleNex
             return WOSRESULT.WR_SUCCESS;
         }
 
+        /// <summary>
+        /// The failed subtasks of every task are queued again and their tasks run now.
+        /// </summary>
+        public static void RetryFailedSubTasks()
+        {
+            foreach (CYNOTIACheduledTask t in ScheduledTasks.GetScheduleTasks() ?? new List<CYNOTIACheduledTask>())
+            {
+                SubtaskTable table = new SubtaskTable(t.TaskId);
+                List<SubTask> failed = table.GetFailedTasks();
+                if (failed == null || failed.Count == 0)
+                    continue;
+                foreach (SubTask st in failed)
+                    st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING;
+                table.UpdateSubtaskStatus(failed);
+                StartTaskNow(t.TaskId);
+            }
+            ClientOSEnv.OnScheduleTaskChanged();
+        }
+
         public static WOSRESULT StartTaskNow(string TaskId)
         {
             ScheduledTask t = GetTask(TaskId);

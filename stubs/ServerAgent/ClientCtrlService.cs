@@ -279,19 +279,7 @@ namespace ServerAgent
             };
             mVerbs["resyncfailedtask"] = b =>
             {
-                // The failed subtasks of every task are queued again and their tasks run now.
-                foreach (CYNOTIACheduledTask t in ScheduledTasks.GetScheduleTasks() ?? new List<CYNOTIACheduledTask>())
-                {
-                    SubtaskTable table = new SubtaskTable(t.TaskId);
-                    List<SubTask> failed = table.GetFailedTasks();
-                    if (failed == null || failed.Count == 0)
-                        continue;
-                    foreach (SubTask st in failed)
-                        st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING;
-                    table.UpdateSubtaskStatus(failed);
-                    PelleNex.TaskScheduler.StartTaskNow(t.TaskId);
-                }
-                ClientOSEnv.OnScheduleTaskChanged();
+                PelleNex.TaskScheduler.RetryFailedSubTasks();
                 return Ok("");
             };
         }

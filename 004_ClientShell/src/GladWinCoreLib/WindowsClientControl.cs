@@ -231,18 +231,7 @@ namespace GladWinCoreLib
                             ClientOSEnv.DeviceTaskScheduler.StartNowSyncTask();
                         return ClientCmdResult.success;
                     case ClientCmd.retry_sync_taks:
-                        foreach (CYNOTIACheduledTask t in ScheduledTasks.GetScheduleTasks() ?? new System.Collections.Generic.List<CYNOTIACheduledTask>())
-                        {
-                            SubtaskTable table = new SubtaskTable(t.TaskId);
-                            System.Collections.Generic.List<SubTask> failed = table.GetFailedTasks();
-                            if (failed == null || failed.Count == 0)
-                                continue;
-                            foreach (SubTask st in failed)
-                                st.TaskState = (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING;
-                            table.UpdateSubtaskStatus(failed);
-                            PelleNex.TaskScheduler.StartTaskNow(t.TaskId);
-                        }
-                        ClientOSEnv.OnScheduleTaskChanged();
+                        PelleNex.TaskScheduler.RetryFailedSubTasks();
                         return ClientCmdResult.success;
                     case ClientCmd.delete_subtask:
                         {
