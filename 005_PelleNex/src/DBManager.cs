@@ -102,6 +102,13 @@ namespace PelleNex
         public SqliteDatabase(string FilePath)
         {
             mConnStr = new SqliteConnectionStringBuilder { DataSource = FilePath, DefaultTimeout = 60 }.ToString();
+            // The journal mode is kept in the file, so it is set once, not on every connection.
+            using (SqliteConnection c = Open())
+            using (SqliteCommand cmd = c.CreateCommand())
+            {
+                cmd.CommandText = "PRAGMA journal_mode=WAL;";
+                cmd.ExecuteNonQuery();
+            }
         }
 
         public CSDBType Type { get { return CSDBType.sqlite; } }
@@ -112,11 +119,6 @@ namespace PelleNex
         {
             SqliteConnection c = new SqliteConnection(mConnStr);
             c.Open();
-            using (SqliteCommand cmd = c.CreateCommand())
-            {
-                cmd.CommandText = "PRAGMA journal_mode=WAL;";
-                cmd.ExecuteNonQuery();
-            }
             return c;
         }
 
