@@ -320,9 +320,6 @@ namespace ClientShell
         }
 
         /// <summary>
-        /// 
-        /// </summary>
-        /// <summary>
         /// The client's backup manager (BackupMgr, made at the shell's start), unless
         /// InitializeBackup made a plain one.
         /// </summary>

@@ -57,10 +57,42 @@ namespace CloudServer
         public Dictionary<string, long> Changes { get; set; } = new Dictionary<string, long>();
     }
 
-    public class Device { public string User { get; set; } public string InstanceId { get; set; } public string HostName { get; set; } public string SyncStatus { get; set; } }
-    public class Storage { public string User { get; set; } public string Name { get; set; } public string HostId { get; set; } public string LocalFolder { get; set; } public string CloudFolder { get; set; } public bool Stopped { get; set; } }
-    public class FileLockRecord { public string User { get; set; } public string Path { get; set; } public string HostId { get; set; } public string HostName { get; set; } public bool Perm { get; set; } public DateTime Expires { get; set; } }
-    public class BackupSession { public string User { get; set; } public string InstanceId { get; set; } public string SetId { get; set; } public string SetName { get; set; } public DateTime Created { get; set; } }
+    public class Device
+    {
+        public string User { get; set; }
+        public string InstanceId { get; set; }
+        public string HostName { get; set; }
+        public string SyncStatus { get; set; }
+    }
+
+    public class Storage
+    {
+        public string User { get; set; }
+        public string Name { get; set; }
+        public string HostId { get; set; }
+        public string LocalFolder { get; set; }
+        public string CloudFolder { get; set; }
+        public bool Stopped { get; set; }
+    }
+
+    public class FileLockRecord
+    {
+        public string User { get; set; }
+        public string Path { get; set; }
+        public string HostId { get; set; }
+        public string HostName { get; set; }
+        public bool Perm { get; set; }
+        public DateTime Expires { get; set; }
+    }
+
+    public class BackupSession
+    {
+        public string User { get; set; }
+        public string InstanceId { get; set; }
+        public string SetId { get; set; }
+        public string SetName { get; set; }
+        public DateTime Created { get; set; }
+    }
 
     public partial class CloudServer
     {

@@ -10,16 +10,8 @@ namespace DotNetBrowser
 {
     public static class BrowserPreferences
     {
-        static List<string> mSwitches = new List<string>();
-
         public static void SetChromiumSwitches(string[] switches)
         {
-            mSwitches = new List<string>(switches);
-        }
-
-        public static string[] GetChromiumSwitches()
-        {
-            return mSwitches.ToArray();
         }
     }
 
@@ -27,10 +19,7 @@ namespace DotNetBrowser
     {
         public BrowserContextParams(string dataDir)
         {
-            StorageDirectory = dataDir;
         }
-
-        public string StorageDirectory { get; private set; }
     }
 
     public class NetworkDelegate
@@ -46,10 +35,8 @@ namespace DotNetBrowser
     {
         public BrowserContext(BrowserContextParams p)
         {
-            Params = p;
         }
 
-        public BrowserContextParams Params { get; private set; }
         public NetworkService NetworkService { get; } = new NetworkService();
     }
 
@@ -75,8 +62,6 @@ namespace DotNetBrowser
     public class CookieStorage
     {
         readonly List<Cookie> mCookies = new List<Cookie>();
-
-        public IList<Cookie> Cookies { get { return mCookies; } }
 
         public void SetSessionCookie(string url, string name, string value, string domain, string path, bool secure, bool httpOnly)
         {
@@ -112,12 +97,6 @@ namespace DotNetBrowser
             mProps[name] = value;
             return true;
         }
-
-        public object GetProperty(string name)
-        {
-            object v;
-            return mProps.TryGetValue(name, out v) ? v : null;
-        }
     }
 
     public class JSValue
@@ -143,28 +122,17 @@ namespace DotNetBrowser
         {
             mHeaders[name] = value;
         }
-
-        public string GetHeader(string name)
-        {
-            string v;
-            return mHeaders.TryGetValue(name, out v) ? v : null;
-        }
     }
 
     public class BeforeSendHeadersParams
     {
-        public BeforeSendHeadersParams(string url)
-        {
-            Url = url;
-        }
-
-        public string Url { get; private set; }
         public HttpHeaders Headers { get; } = new HttpHeaders();
     }
 
     public class Browser : IDisposable
     {
         readonly JSObject mWindow = new JSObject();
+        bool mDisposed;
 
         internal Browser(BrowserContext context)
         {
@@ -177,7 +145,6 @@ namespace DotNetBrowser
         public string URL { get; private set; }
         public CookieStorage CookieStorage { get; } = new CookieStorage();
         public CacheStorage CacheStorage { get; } = new CacheStorage();
-        public bool IsDisposed { get; private set; }
 
         public event StartLoadingFrameHandler StartLoadingFrameEvent;
         public event FinishLoadingFrameHandler FinishLoadingFrameEvent;
@@ -187,19 +154,19 @@ namespace DotNetBrowser
 
         public void LoadURL(string url)
         {
-            if (IsDisposed)
+            if (mDisposed)
                 throw new ObjectDisposedException("Browser");
 
             StartLoadingFrameEvent?.Invoke(this, new StartLoadingArgs(this, url, true));
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
             {
-                FailLoadingFrameEvent?.Invoke(this, new FailLoadingEventArgs(this, url, true, "invalid url"));
+                FailLoadingFrameEvent?.Invoke(this, new FailLoadingEventArgs(this, url, true));
                 return;
             }
             URL = url;
             if (Context.NetworkService.NetworkDelegate is WPF.WPFDefaultNetworkDelegate d)
-                d.OnBeforeSendHeaders(new BeforeSendHeadersParams(url));
+                d.OnBeforeSendHeaders(new BeforeSendHeadersParams());
             UrlChanged?.Invoke(this, EventArgs.Empty);
             ScriptContextCreated?.Invoke(this, new ScriptContextEventArgs(this));
             FinishLoadingFrameEvent?.Invoke(this, new FinishLoadingEventArgs(this, url, true));
@@ -212,7 +179,7 @@ namespace DotNetBrowser
 
         public void Dispose()
         {
-            IsDisposed = true;
+            mDisposed = true;
         }
     }
 }
@@ -255,12 +222,9 @@ namespace DotNetBrowser.Events
 
     public class FailLoadingEventArgs : FinishLoadingEventArgs
     {
-        public FailLoadingEventArgs(Browser b, string url, bool mainFrame, string error) : base(b, url, mainFrame)
+        public FailLoadingEventArgs(Browser b, string url, bool mainFrame) : base(b, url, mainFrame)
         {
-            ErrorMessage = error;
         }
-
-        public string ErrorMessage { get; private set; }
     }
 
     public class ScriptContextEventArgs : BrowserEventArgs

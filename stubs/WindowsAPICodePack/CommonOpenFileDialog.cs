@@ -6,7 +6,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult
     {
-        None = 0,
         Ok = 1,
         Cancel = 2
     }
@@ -15,9 +14,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
     {
         public bool IsFolderPicker { get; set; }
         public string InitialDirectory { get; set; }
-        public string Title { get; set; }
         public string FileName { get; set; }
-        public bool Multiselect { get; set; }
 
         public CommonFileDialogResult ShowDialog()
         {
@@ -26,9 +23,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
             {
                 Microsoft.Win32.OpenFolderDialog dlg = new Microsoft.Win32.OpenFolderDialog();
                 dlg.InitialDirectory = InitialDirectory;
-                dlg.Multiselect = Multiselect;
-                if (Title != null)
-                    dlg.Title = Title;
                 ok = dlg.ShowDialog();
                 if (ok == true)
                     FileName = dlg.FolderName;
@@ -37,9 +31,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
             {
                 Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog();
                 dlg.InitialDirectory = InitialDirectory;
-                dlg.Multiselect = Multiselect;
-                if (Title != null)
-                    dlg.Title = Title;
                 ok = dlg.ShowDialog();
                 if (ok == true)
                     FileName = dlg.FileName;

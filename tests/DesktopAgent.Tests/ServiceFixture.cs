@@ -31,6 +31,7 @@ namespace DesktopAgent.Tests
 
         public CloudServer.CloudServer Cloud { get; private set; }
         public Process Service { get; private set; }
+        readonly StringBuilder mOutput = new StringBuilder();
         public string Root { get; private set; }
         public string Profile { get; private set; }
 
@@ -40,18 +41,55 @@ namespace DesktopAgent.Tests
             Profile = Path.Combine(Root, "agent");
             Cloud = new CloudServer.CloudServer(Path.Combine(Root, "cloud"), new[] { User + ":" + Password });
             Cloud.Start(FreePort());
+            // A port taken by another process between FreePort and the service's own start ends
+            // the service: it starts again on another port.
+            for (int tries = 1; !StartService(); tries++)
+                Assert.True(tries < 3, "the service ended at its start:\n" + Output);
+            Assert.Equal(0, SignIn(Password).ResultCode);
+        }
+
+        /// <summary>What the service wrote to its output and error streams.</summary>
+        public string Output
+        {
+            get { lock (mOutput) return mOutput.ToString(); }
+        }
+
+        /// <summary>
+        /// Starts the service on a free port and waits until it answers, which can take minutes on
+        /// a loaded machine; false where it ended instead.
+        /// </summary>
+        bool StartService()
+        {
             int port = FreePort();
             ProcessStartInfo psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet");
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ServerAgent.dll"));
             psi.ArgumentList.Add(port.ToString());
             psi.ArgumentList.Add(Profile);
             psi.RedirectStandardOutput = true;
-            Service = Process.Start(psi);
+            psi.RedirectStandardError = true;
+            Service = new Process { StartInfo = psi };
+            Service.OutputDataReceived += (s, e) => { lock (mOutput) mOutput.AppendLine(e.Data); };
+            Service.ErrorDataReceived += (s, e) => { lock (mOutput) mOutput.AppendLine(e.Data); };
+            Service.Start();
             Service.BeginOutputReadLine();
+            Service.BeginErrorReadLine();
             // The agent's default end point's form, on the service's port.
             ClientRequest.ClientEndPoint = "http://localhost:" + port;
-            WaitFor(() => ClientRequest.GetClientStatus() != null);
-            Assert.Equal(0, SignIn(Password).ResultCode);
+            Stopwatch sw = Stopwatch.StartNew();
+            while (ClientRequest.GetClientStatus() == null)
+            {
+                if (Service.WaitForExit(200))
+                {
+                    Service.WaitForExit();
+                    return false;
+                }
+                if (sw.Elapsed > TimeSpan.FromMinutes(3))
+                {
+                    Service.Kill(true);
+                    Assert.Fail("the service did not answer in 3 minutes:\n" + Output);
+                }
+            }
+            return true;
         }
 
         public WebResult SignIn(string Pwd)
