@@ -31,7 +31,6 @@ namespace ClientShell
 
     public static class IDS_PRODUCT
     {
-        public const int IDS_PRODUCT_DEFAULT__DOWNLOAD_CHROME_TITLE = 1301;
         public const int IDS_PRODUCT_DEFAULT__DOWNLOAD_CHROME_TITLE1 = 1302;
         public const int IDS_PRODUCT_DEFAULT__DOWNLOAD_CHROME_TITLE2 = 1303;
     }

@@ -18,7 +18,6 @@ namespace CloudServer
         class UploadSession
         {
             public string User, CloudPath, LastModified, TempFile;
-            /// <summary>-1 when the size is not known in advance.</summary>
             public long Size;
             public Dictionary<long, long> Parts = new Dictionary<long, long>();
         }
@@ -154,13 +153,6 @@ namespace CloudServer
                 return List(c.User, c["path"], null, string.Equals(c["folderonly"], "True", StringComparison.OrdinalIgnoreCase), c.Header("key-marker"), max);
             });
 
-            // An upload session of unknown size: chunks through part.up, then EndUploadSessionXML.
-            AddVerb(NS + "xauploadfile", "XACreateFileUploadSession", c =>
-            {
-                Local(c.User, c["FilePath"]);
-                return new UploadResult { Success = true, SessionId = NewSession(c.User, c["FilePath"], -1, null) };
-            });
-
             AddVerb("/storage/u.svc/beginuploadsessionxml", "BeginUploadSessionXML", c =>
             {
                 long size;
@@ -189,7 +181,7 @@ namespace CloudServer
                     foreach (KeyValuePair<long, long> p in s.Parts.OrderBy(p => p.Key))
                         if (p.Key <= next)
                             next = Math.Max(next, p.Key + p.Value);
-                    if (next != (s.Size < 0 ? s.Parts.Sum(p => p.Value) : s.Size))
+                    if (next != s.Size)
                         return new Result { Reason = "INCOMPLETE_UPLOAD" };
                     if (!File.Exists(s.TempFile))
                         File.WriteAllBytes(s.TempFile, new byte[0]);
@@ -412,7 +404,7 @@ namespace CloudServer
                 }
             }
             if (!long.TryParse(r.Headers["x-glad-offset"], out offset) || offset < 0 || r.ContentLength64 < 0
-                || (s.Size >= 0 && offset + r.ContentLength64 > s.Size))
+                || offset + r.ContentLength64 > s.Size)
             {
                 Send(ctx, 400, "CHUNK_OUT_OF_RANGE");
                 return;

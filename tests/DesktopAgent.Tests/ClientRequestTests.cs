@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using DesktopAgent;
 using Xunit;
 
@@ -7,23 +5,11 @@ namespace DesktopAgent.Tests
 {
     public class ClientRequestTests
     {
-        /// <summary>
-        /// A loopback port nobody listens on: taken from the system, then released.
-        /// </summary>
-        static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void ServiceDown_StatusIsNullAndCountsAreMinusOne()
         {
             string old = ClientRequest.ClientEndPoint;
-            ClientRequest.ClientEndPoint = "http://127.0.0.1:" + FreePort();
+            ClientRequest.ClientEndPoint = "http://127.0.0.1:" + ServiceFixture.FreePort();
             try
             {
                 // The agent's start polls the status; with no service it gets nothing and waits.

@@ -97,7 +97,10 @@ namespace DesktopAgent.Tests
             return ClientRequest.PostRequest("/nativelogin", Cloud.AccessPoint + "\n" + User + "\n" + Pwd, 300000);
         }
 
-        static int FreePort()
+        /// <summary>
+        /// A loopback port nobody listens on: taken from the system, then released.
+        /// </summary>
+        internal static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

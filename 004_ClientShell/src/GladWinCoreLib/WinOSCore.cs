@@ -83,10 +83,5 @@ namespace GladWinCoreLib
         {
             System.Windows.Clipboard.SetData(format, data);
         }
-
-        public static void SetText(string text)
-        {
-            System.Windows.Clipboard.SetText(text);
-        }
     }
 }
