@@ -399,7 +399,7 @@ namespace ClientShell
         }
 
         /// <summary>
-        /// Downloads the files of the cloud folder into the local cache now.
+        /// Downloads the files of the cloud folder and of its subfolders into the local cache now.
         /// </summary>
         public static void ForceSyncFolder(string CloudFolder)
         {
@@ -413,11 +413,11 @@ namespace ClientShell
             Directory.CreateDirectory(local);
             foreach (FileNode fn in dr.Contents)
             {
-                if (fn.IsFolder)
-                    continue;
                 string name = fn.Key.TrimEnd('/');
                 name = name.Substring(name.LastIndexOf('/') + 1);
-                if (t != null)
+                if (fn.IsFolder)
+                    ForceSyncFolder(CloudFolder.TrimEnd('/') + "/" + name);
+                else if (t != null)
                     t.AddSubTask("DOWNLOAD", true, CloudFolder.TrimEnd('/') + "/" + name, Path.Combine(local, name), null, fn.Size);
             }
         }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using ClientShell;
 using PelleNex;
 using Xunit;
 
@@ -51,6 +52,23 @@ namespace PelleNex.Tests.Remote
             Assert.Equal("from disk", File.ReadAllText(F.CloudFile(root + "/new/up.txt")));
             Assert.Equal("from cloud", File.ReadAllText(Path.Combine(local, "down.txt")));
             Assert.False(File.Exists(F.CloudFile(root + "/old.txt")));
+        }
+
+        // Job: forcing an offline folder's sync fetches the files of its subfolders too.
+        [Fact]
+        public void ForcedSyncOfAnOfflineFolderFetchesItsSubfolders()
+        {
+            string root = CloudServerFixture.NewCloudFolder();
+            Put(root + "/chart.txt", "chart");
+            Put(root + "/maps/coast.txt", "coast");
+
+            FileServer.ForceSyncFolder(root);
+            string chart = Path.Combine(FileServer.CachePath(root), "chart.txt"), coast = Path.Combine(FileServer.CachePath(root), "maps", "coast.txt");
+            Stopwatch sw = Stopwatch.StartNew();
+            while (sw.Elapsed.TotalSeconds < 60 && !(File.Exists(chart) && File.Exists(coast)))
+                Thread.Sleep(200);
+            Assert.Equal("chart", File.ReadAllText(chart));
+            Assert.Equal("coast", File.ReadAllText(coast));
         }
     }
 }
