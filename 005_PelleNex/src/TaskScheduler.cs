@@ -7,7 +7,8 @@ namespace PelleNex
     /// <summary>
     /// Keeps one running ScheduledTask for each row of the Scheduler table, and answers the
     /// programs' questions about their state. Start loads and starts them; AddTask registers a
-    /// new one and starts it.
+    /// new one and starts it. The task of an attached folder is handed the folder's changes
+    /// (AttachedFolders.Watch) until it is deleted or its sync is stopped.
     /// </summary>
     public static class TaskScheduler
     {
@@ -63,6 +64,7 @@ namespace PelleNex
                 mTasks[row.TaskId] = t;
             }
             t.StartProcess();
+            ClientShell.AttachedFolders.Watch(row);
             return t;
         }
 
@@ -207,6 +209,7 @@ namespace PelleNex
 
         public static WOSRESULT DeleteTask(string TaskId)
         {
+            ClientShell.AttachedFolders.Unwatch(TaskId);
             ScheduledTask t = GetTask(TaskId);
             if (t != null)
             {

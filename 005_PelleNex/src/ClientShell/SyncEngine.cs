@@ -237,7 +237,7 @@ namespace ClientShell
             return WOSRESULT.WR_SUCCESS;
         }
 
-        static void QueueUpload(ScheduledTask task, string Local, string Cloud, List<string> Excluded)
+        internal static void QueueUpload(ScheduledTask task, string Local, string Cloud, List<string> Excluded)
         {
             task.AddSubTask("MKDIR", true, Cloud, null, null, 0);
             foreach (string f in Directory.GetFiles(Local))
@@ -280,7 +280,10 @@ namespace ClientShell
                 {
                     CYNOTIACheduledTask t = FindTask(f.LocalFolder);
                     if (t != null)
+                    {
+                        Unwatch(t.TaskId);
                         PelleNex.TaskScheduler.PauseTask(t.TaskId);
+                    }
                 }
             }
             return new IntPtr(r != null && r.Success ? 1 : 0);
@@ -307,6 +310,110 @@ namespace ClientShell
         public static void RemoveExcludedFolder(string Folder)
         {
             CSSettings.DeleteSetting(Folder, ExcludeTag);
+        }
+
+        static readonly Dictionary<string, AttachedFolderSubscriber> mWatched = new Dictionary<string, AttachedFolderSubscriber>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Has the changes in the attached folder of the sync task queued on it; other tasks and
+        /// a folder that is gone are left alone.
+        /// </summary>
+        public static void Watch(CYNOTIACheduledTask t)
+        {
+            string[] lc = SplitCmdLine(t);
+            lock (mWatched)
+            {
+                if (lc == null || mWatched.ContainsKey(t.TaskId) || !Directory.Exists(lc[0]))
+                    return;
+                AttachedFolderSubscriber s = new AttachedFolderSubscriber(t.TaskId, lc[0], lc[1]);
+                if (FolderChangeMonitorMgr.SubscribeToFolderChange(lc[0], s))
+                    mWatched[t.TaskId] = s;
+            }
+        }
+
+        public static void Unwatch(string TaskId)
+        {
+            lock (mWatched)
+            {
+                AttachedFolderSubscriber s;
+                if (mWatched.TryGetValue(TaskId, out s))
+                {
+                    FolderChangeMonitorMgr.UnsubscribeFolderChange(s);
+                    mWatched.Remove(TaskId);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Queues each change in an attached folder on the folder's sync task: a new or changed file
+    /// PUT, a new folder its MKDIR and uploads, a delete DELETEFILE/DELETEFOLDER and a rename
+    /// MOVEFILE/MOVEFOLDER of what the cloud holds. Paths under the folder's excluded folders
+    /// are left out.
+    /// </summary>
+    public class AttachedFolderSubscriber : FolderChangeSubscriberInterface
+    {
+        readonly string mTaskId, mCloudFolder;
+
+        public AttachedFolderSubscriber(string TaskId, string LocalFolder, string CloudFolder)
+        {
+            mTaskId = TaskId;
+            MonitorRootFolder = LocalFolder;
+            mCloudFolder = CloudFolder.TrimEnd('/');
+        }
+
+        public string MonitorRootFolder { get; private set; }
+
+        public void OnChange(WatcherChangeTypes type, string ChangeTarget, string OldTarget)
+        {
+            try
+            {
+                ScheduledTask t = PelleNex.TaskScheduler.GetTask(mTaskId);
+                string cloud = CloudPath(ChangeTarget);
+                if (t == null || cloud == null)
+                    return;
+                if (type == WatcherChangeTypes.Deleted || type == WatcherChangeTypes.Renamed)
+                {
+                    string old = type == WatcherChangeTypes.Deleted ? cloud : CloudPath(OldTarget);
+                    BasicFileInfo fi = old == null ? null : StorageClient.Client.GetFileInfo(old);
+                    if (fi != null && fi.FileExist)
+                    {
+                        if (type == WatcherChangeTypes.Deleted)
+                            t.AddSubTask(fi.IsFolder ? "DELETEFOLDER" : "DELETEFILE", false, cloud, null, null, 0);
+                        else
+                            t.AddSubTask(fi.IsFolder ? "MOVEFOLDER" : "MOVEFILE", false, cloud, old, null, 0);
+                        return;
+                    }
+                }
+                // What the cloud doesn't hold yet (a rename from outside, a new item) is uploaded.
+                if (File.Exists(ChangeTarget))
+                    t.AddSubTask("PUT", false, cloud, ChangeTarget, null, new FileInfo(ChangeTarget).Length);
+                else if (Directory.Exists(ChangeTarget) && type != WatcherChangeTypes.Changed)
+                    AttachedFolders.QueueUpload(t, ChangeTarget, cloud, AttachedFolders.GetExcludedFolders(MonitorRootFolder));
+            }
+            catch (Exception ex)
+            {
+                GTrace.TraceException("[AttachedFolderSubscriber]" + type + "," + ChangeTarget, ex);
+            }
+        }
+
+        /// <summary>
+        /// Null for a path outside the folder or under one of its excluded folders, as they are
+        /// now.
+        /// </summary>
+        string CloudPath(string LocalPath)
+        {
+            string root = MonitorRootFolder.TrimEnd('\\', '/');
+            if (LocalPath == null || !IsUnder(LocalPath, root) || string.Compare(LocalPath, root, true) == 0
+                || AttachedFolders.GetExcludedFolders(root).Exists(x => IsUnder(LocalPath, x.TrimEnd('\\', '/'))))
+                return null;
+            return mCloudFolder + LocalPath.Substring(root.Length).Replace('\\', '/');
+        }
+
+        static bool IsUnder(string LocalPath, string Folder)
+        {
+            return string.Compare(LocalPath, Folder, true) == 0
+                || LocalPath.StartsWith(Folder + "\\", StringComparison.OrdinalIgnoreCase) || LocalPath.StartsWith(Folder + "/", StringComparison.OrdinalIgnoreCase);
         }
     }
 

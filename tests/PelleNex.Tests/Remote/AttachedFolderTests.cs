@@ -67,6 +67,49 @@ namespace PelleNex.Tests.Remote
             AttachedFolders.Detach(local);
         }
 
+        // Job: an attached folder keeps syncing. Its edits, new files, renames and deletes after
+        // the attach reach the cloud by themselves; a folder excluded since and a detached
+        // folder send nothing.
+        [Fact]
+        public void ChangesAfterAttachReachTheCloudByThemselves()
+        {
+            string local = CoreBinding.NewFolder(), detached = CoreBinding.NewFolder();
+            string name = "chg" + Guid.NewGuid().ToString("N").Substring(0, 6), dname = "det" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            foreach (string f in new[] { "edit.txt", "old.txt", "del.txt" })
+                File.WriteAllText(Path.Combine(local, f), "v1");
+            Directory.CreateDirectory(Path.Combine(local, "skip"));
+            Assert.True(FileServer.AttachLocalFolder(name, local).Success);
+            Assert.True(FileServer.AttachLocalFolder(dname, detached).Success);
+            WaitFor(() => File.Exists(F.CloudFile("/" + name + "/del.txt")) && Directory.Exists(F.CloudFile("/" + dname)));
+
+            Assert.Equal(new IntPtr(1), AttachedFolders.Detach(detached));
+            File.WriteAllText(Path.Combine(detached, "late.txt"), "late");
+            AttachedFolders.AddExcludFolder(Path.Combine(local, "skip"));
+            File.WriteAllText(Path.Combine(local, "skip", "s.txt"), "s");
+            File.WriteAllText(Path.Combine(local, "edit.txt"), "v2");
+            File.WriteAllText(Path.Combine(local, "new.txt"), "new");
+            File.Move(Path.Combine(local, "old.txt"), Path.Combine(local, "renamed.txt"));
+            File.Delete(Path.Combine(local, "del.txt"));
+
+            // The delete is queued last, and runs after the uploads queued before it.
+            WaitFor(() => !File.Exists(F.CloudFile("/" + name + "/del.txt")));
+            Assert.Equal("v2", File.ReadAllText(F.CloudFile("/" + name + "/edit.txt")));
+            Assert.Equal("new", File.ReadAllText(F.CloudFile("/" + name + "/new.txt")));
+            Assert.Equal("v1", File.ReadAllText(F.CloudFile("/" + name + "/renamed.txt")));
+            Assert.False(File.Exists(F.CloudFile("/" + name + "/old.txt")));
+            Assert.False(File.Exists(F.CloudFile("/" + name + "/skip/s.txt")));
+            Assert.False(File.Exists(F.CloudFile("/" + dname + "/late.txt")));
+            AttachedFolders.Detach(local);
+        }
+
+        static void WaitFor(Func<bool> Done)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (sw.Elapsed.TotalSeconds < 60 && !Done())
+                Thread.Sleep(200);
+            Assert.True(Done());
+        }
+
         [Fact]
         public void AttachWithoutNameIsRefused()
         {
