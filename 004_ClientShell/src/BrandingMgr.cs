@@ -484,14 +484,14 @@ namespace ClientShell
                     ShortcutFile = containerFolder + @"\" + PelleNex.BrandingMgrBase.ProductName + ".lnk";
                 else
                     ShortcutFile = containerFolder + @"\" + PelleNex.BrandingMgrBase.ProductName + " Windows Client.lnk";
-                if (!CreateLinkEx(Assembly.GetExecutingAssembly().Location
+                if (!CreateLinkEx(Environment.ProcessPath
                         , ShortcutFile
                         , ""))
                 {
                     // Used when the branded name cannot form a valid shortcut path, for example
                     // when it contains characters a file name cannot hold.
                     ShortcutFile = containerFolder + @"\Cloud Windows Client.lnk";
-                    CreateLinkEx(Assembly.GetExecutingAssembly().Location
+                    CreateLinkEx(Environment.ProcessPath
                         , ShortcutFile
                         , "");
                 }
@@ -512,12 +512,12 @@ namespace ClientShell
                 else
                     deskShortcutFile = desktopFolder + @"\" + PelleNex.BrandingMgrBase.ProductName + " Windows Client.lnk";
 
-                if (!CreateLinkEx(Assembly.GetExecutingAssembly().Location
+                if (!CreateLinkEx(Environment.ProcessPath
                             , deskShortcutFile
                             , ""))
                 {
                     deskShortcutFile = desktopFolder + @"\Cloud Windows Client.lnk";
-                    CreateLinkEx(Assembly.GetExecutingAssembly().Location
+                    CreateLinkEx(Environment.ProcessPath
                         , deskShortcutFile
                         , "");
                 }

@@ -354,7 +354,7 @@ namespace WindowsClientShell {
                 // The new instance is started from this same executable with the StartWait:60
                 // argument.
                 startInfo.Arguments = " \"StartWait:60\" ";
-                startInfo.FileName = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                startInfo.FileName = System.Environment.ProcessPath;
                 processMod = new System.Diagnostics.Process();
                 processMod.StartInfo = startInfo;
                 processMod.EnableRaisingEvents = false;
