@@ -123,14 +123,15 @@ namespace CloudServer
             AddVerb(NS + "xagetusersettings", "XAGetUserSettings", c =>
                 new MetaResult { Success = true, MetaList = Settings(mState.UserSettings, c.User + "|" + c["Tag"]).Values.ToList() });
 
-            // Device policies, kept per device. Names are "name@type": 4 bool, 1 DWORD, 2 string.
+            // Device policies, kept per device. Names are "name@type": 4 bool, 1 DWORD, 2 string;
+            // a name without a type (most of the settings page's, e.g. StartUpScript) is kept as is.
             AddVerb(NS + "xasetdevicepolicysetting", "XASetDevicePolicySetting", c =>
             {
                 string name = c["SettingName"] ?? "", value = c["SettingValue"] ?? "";
                 string[] x = name.Split('@');
                 bool b;
                 uint u;
-                if (x.Length != 2 || x[0].Length == 0 || !(x[1] == "2" || (x[1] == "4" && bool.TryParse(value, out b)) || (x[1] == "1" && uint.TryParse(value, out u))))
+                if (x.Length > 2 || x[0].Length == 0 || (x.Length == 2 && !(x[1] == "2" || (x[1] == "4" && bool.TryParse(value, out b)) || (x[1] == "1" && uint.TryParse(value, out u)))))
                     return new Result { Reason = "INVALID_SETTING" };
                 Settings(mState.Policies, c.User + "|" + c["HostId"])[name] = value;
                 Save();
