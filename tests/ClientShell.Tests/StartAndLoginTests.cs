@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using ClientShell;
 using GladWinCoreLib;
 using PelleNex;
 using ServerAgent;
+using WindowsClientShell;
 using Xunit;
 
 namespace ClientShell.Tests
@@ -113,13 +115,8 @@ namespace ClientShell.Tests
         [Fact]
         public void SignInLoadsTheDevicePolicy()
         {
-            Bind();
-            string ap = AccessPoint();
-            user.LoginResult lr = NamespaceAPI.LoginToCloud(ap, "alice", "secret");
-            if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
-                ClientCtrl.InstanceId = Guid.NewGuid().ToString();
-            Assert.True(NamespaceAPIBase.XASetDevicePolicySetting(ap, lr.SessionToken, ClientCtrl.InstanceId, "CloudBackupEnabled@4", "true").Success);
-            ClientCtrl.AccessPoint = ap;
+            user.LoginResult lr = SignIn();
+            Assert.True(NamespaceAPIBase.XASetDevicePolicySetting(ClientCtrl.AccessPoint, lr.SessionToken, ClientCtrl.InstanceId, "CloudBackupEnabled@4", "true").Success);
             try
             {
                 Assert.True(WindowsClientControl.OnLoginDone(lr));
@@ -137,6 +134,73 @@ namespace ClientShell.Tests
         public void EmptyUserNameIsRefused()
         {
             Assert.Equal(ClientCmdResult.failed, WindowsClientControl.ExecuteClientCmd(ClientCmd.SetUserName, ""));
+        }
+
+        // Job: start: the NoAutoLogon policy hides the password page's auto-login choice and turns
+        // auto login off (GWindowsClient.InitializeNativeClient, which StartClient calls).
+        [Fact]
+        public void NoAutoLogonPolicyTurnsAutoLoginOff()
+        {
+            Bind();
+            // The program's client less its constructor, which binds the core to Windows (these
+            // tests bind it through ServerAgentEnv).
+            IWindowsClientInterface client = (IWindowsClientInterface)RuntimeHelpers.GetUninitializedObject(typeof(GWindowsClient));
+            CYNOTIASettings.SetBoolean("NoAutoLogon", true);
+            try
+            {
+                Assert.True(client.InitializeNativeClient());
+                Assert.False(ClientSettings.ShowAutoLogin);
+                Assert.False(ClientSettings.AutoLogin);
+            }
+            finally
+            {
+                CYNOTIASettings.Delete("NoAutoLogon");
+                ClientSettings.ShowAutoLogin = ClientSettings.AutoLogin = true;
+            }
+        }
+
+        // Job: the start-up and shut-down scripts saved on the settings page run when the shell
+        // starts (GWindowsClient.StartUIShell) and when it stops (StopUIShell waits for the end).
+        [Fact]
+        public void ScriptsRunWhenTheShellStartsAndStops()
+        {
+            SignIn();
+            string dir = Path.Combine(Path.GetTempPath(), "clientshell-scripts-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string started = Path.Combine(dir, "started"), stopped = Path.Combine(dir, "stopped");
+            Assert.True(ClientPolicySettings.SetPolicySetting("StartUpScript", Script(dir, "start.sh", started)).Success);
+            Assert.True(ClientPolicySettings.SetPolicySetting("ShutDownScript", Script(dir, "stop.sh", stopped)).Success);
+            WCShellControl.RunStartupScript();
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(started), TimeSpan.FromSeconds(20)));
+            WCShellControl.RunShutDownScript();
+            Assert.True(File.Exists(stopped));
+        }
+
+        /// <summary>
+        /// A script that writes the marker file: a shell script on this machine.
+        /// </summary>
+        static string Script(string dir, string name, string marker)
+        {
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, "#!/bin/sh\necho done > \"" + marker + "\"\n");
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return path;
+        }
+
+        /// <summary>
+        /// alice's session on the cloud server, as the client holds it after sign-in.
+        /// </summary>
+        internal static user.LoginResult SignIn()
+        {
+            Bind();
+            string ap = AccessPoint();
+            user.LoginResult lr = NamespaceAPI.LoginToCloud(ap, "alice", "secret");
+            if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
+                ClientCtrl.InstanceId = Guid.NewGuid().ToString();
+            ClientCtrl.AccessPoint = ap;
+            ClientCtrl.SessionToken = lr.SessionToken;
+            return lr;
         }
 
         static CloudServer.CloudServer mServer = null;

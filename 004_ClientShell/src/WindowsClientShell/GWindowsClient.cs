@@ -221,6 +221,7 @@ namespace WindowsClientShell {
             // The drive is mounted before branding and icon reload, which run against the mounted
             // drive.
             GladWinCoreLib.WindowsClientControl.MountClientDefaltDrive(driveFullPath);
+            WCShellControl.RunStartupScript();
             ClientShell.BrandingMgrWin.BrandMountedDrive();
             ClientShell.WinOS.ReloadIcons();
             ((System.Windows.Threading.DispatcherObject)(System.Windows.Application.Current)).Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() => {
@@ -290,6 +291,8 @@ namespace WindowsClientShell {
         /// </summary>
         public void StopUIShell(bool Restart) {
             System.Diagnostics.Trace.WriteLine("[WCInstance][StopUIShell]");
+            // The shut-down script runs while the drive is still mounted.
+            WCShellControl.RunShutDownScript();
             ((System.Windows.Threading.DispatcherObject)(System.Windows.Application.Current)).Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() => {
                 // Hiding the tray icon is posted to the UI thread and any error is ignored.
                 try {
@@ -416,6 +419,11 @@ namespace WindowsClientShell {
 
         public bool InitializeNativeClient()
         {
+            // The NoAutoLogon policy hides the auto-login choice and turns auto login off,
+            // whatever the command line set.
+            ClientShell.ClientSettings.ShowAutoLogin = !PelleNex.CYNOTIASettings.GetBoolean("NoAutoLogon", false);
+            if (!ClientShell.ClientSettings.ShowAutoLogin)
+                ClientShell.ClientSettings.AutoLogin = false;
             return true;
         }
     }
@@ -489,6 +497,44 @@ namespace WindowsClientShell {
             // be stored; if it is null this throws NullReferenceException.
             PelleNex.ClientCtrl.AddSTAWorkItem(new ClientShell.AsyncSendCodeToEmailWorker(PelleNex.ClientCtrl.AccessPoint, PelleNex.ClientCtrl.LastLoginResult.SecondAuthToken));
             return true;
+        }
+
+        /// <summary>
+        /// Starts the start-up script saved on the settings page (StartUpScript) once the drive
+        /// is mounted; the shell goes on while it runs.
+        /// </summary>
+        public static void RunStartupScript()
+        {
+            RunScript("StartUpScript", false);
+        }
+
+        /// <summary>
+        /// Runs the shut-down script saved on the settings page (ShutDownScript) to its end.
+        /// </summary>
+        public static void RunShutDownScript()
+        {
+            RunScript("ShutDownScript", true);
+        }
+
+        /// <summary>
+        /// The shell opens the script by its type (.cmd, .bat, .exe, .msi, .vbs); no script set,
+        /// or a file that is gone, runs nothing.
+        /// </summary>
+        static void RunScript(string SettingName, bool Wait)
+        {
+            try
+            {
+                string script = PelleNex.CSSettings.GetSingleSetting(SettingName, "CYNOTIASettings");
+                if (string.IsNullOrEmpty(script) || !System.IO.File.Exists(script))
+                    return;
+                System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(script) { UseShellExecute = true });
+                if (Wait && p != null)
+                    p.WaitForExit();
+            }
+            catch (System.Exception ex)
+            {
+                PelleNex.GTrace.TraceException("[WCShellControl][script]", ex);
+            }
         }
 
         /// <summary>
