@@ -154,7 +154,7 @@ namespace ClientShell
                         //confirm
                         if (1 == CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("Detach", 138), BrandingMgrWin.GetUIString("Do you really want to remove the Local Folder (the content of the local folder will not be removed)?", 134), 2, "AlwaysShow"))
                         {
-                            string cloudPath = Para.Substring(3).Replace(".{FBAC728A-9CB6-4e32-8602-BD8B1D48A0CB}", "");
+                            string cloudPath = CommonUtilsShared.LocalPathToCloudPath(Para.Replace(".{FBAC728A-9CB6-4e32-8602-BD8B1D48A0CB}", ""));
 
                             List<user.GladLinkedFolder> lst = AttachedFolders.GetAttachedFolders();
                             if (lst == null || lst.Count == 0)

@@ -14,6 +14,9 @@ using Xunit;
 
 namespace ClientShell.Tests
 {
+    // The tests that share the client's session (ClientCtrl's access point, token and device id)
+    // run one at a time.
+    [Collection("session")]
     public class StartAndLoginTests
     {
         static readonly object mLock = new object();
