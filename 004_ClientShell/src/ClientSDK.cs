@@ -133,6 +133,27 @@ namespace ClientShell
             }
         }
         /// <summary>
+        /// Hands the local folder to the running client, whose command window opens the attach
+        /// dialog for it (WM_COPYDATA 2: the path in Unicode with its terminator).
+        /// </summary>
+        public static void AttachFolder(string LocalPath)
+        {
+            IntPtr data = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(LocalPath);
+            try
+            {
+                COPYDATASTRUCT cds = new COPYDATASTRUCT { dwData = (IntPtr)CMD_ATTACH_LOCAL, cbData = (LocalPath.Length + 1) * 2, lpData = data };
+                WinOSCore.SendMessage(ClientCoreWindowHandle, WM_COPYDATA, IntPtr.Zero, ref cds);
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(data);
+            }
+        }
+
+        /// <summary>
         /// Find runasclient process's core handle
         /// </summary>
         public static IntPtr ClientCoreWindowHandle

@@ -26,7 +26,7 @@ namespace ClientShell
                 return;
             }
             // These verbs are handed to the running client's command window (ClientSDK posts
-            // them); this process then ends.
+            // or sends them); this process then ends.
             switch (ClientSettings.MainCmd)
             {
                 case ClientShellMainCmd.management_console:
@@ -44,6 +44,9 @@ namespace ClientShell
                 case ClientShellMainCmd.dump_lock:
                     ClientSDK.DumpLock();
                     break;
+                case ClientShellMainCmd.attachfolder:
+                    ClientSDK.AttachFolder(ClientSettings.Target);
+                    break;
                 default:
                     WindowsClientShell.WCShellControl.StartClient(this);
                     return;
@@ -57,7 +60,6 @@ namespace ClientShell
             {
                 case ClientShellMainCmd.getconfirm:
                 case ClientShellMainCmd.drag_attach:
-                case ClientShellMainCmd.attachfolder:
                 case ClientShellMainCmd.share_file:
                 case ClientShellMainCmd.share_folder:
                 case ClientShellMainCmd.ticketed_link:
@@ -99,8 +101,8 @@ namespace ClientShell
         }
 
         /// <summary>
-        /// The page of the command verb: the confirmation and drag-and-drop questions here, the
-        /// attach dialog, or the web page (after the browser engine is fetched when missing).
+        /// The page of the command verb: the confirmation and drag-and-drop questions here, or
+        /// the web page (after the browser engine is fetched when missing).
         /// </summary>
         public void LoadCommandInterface()
         {
@@ -111,10 +113,6 @@ namespace ClientShell
                     break;
                 case ClientShellMainCmd.drag_attach:
                     ShowCommandPage(new DragAttach(this));
-                    break;
-                case ClientShellMainCmd.attachfolder:
-                    StylessWindow.AttachFolder(ClientSettings.Target);
-                    OnClose();
                     break;
                 default:
                     DownloadChrome dc = new DownloadChrome(this);
