@@ -114,16 +114,23 @@ namespace ClientShell.Tests
         }
 
         // Job: start after sign-in: the device policy the shell reads (the tray's Cloud Backup
-        // item, the drive letter ...) is loaded from the server.
+        // item, the drive letter ...) is loaded from the server; its audit-trace days purge the
+        // older logs.
         [Fact]
         public void SignInLoadsTheDevicePolicy()
         {
             user.LoginResult lr = SignIn();
             Assert.True(NamespaceAPIBase.XASetDevicePolicySetting(ClientCtrl.AccessPoint, lr.SessionToken, ClientCtrl.InstanceId, "CloudBackupEnabled@4", "true").Success);
+            Assert.True(NamespaceAPIBase.XASetDevicePolicySetting(ClientCtrl.AccessPoint, lr.SessionToken, ClientCtrl.InstanceId, "AuditTraceDays@2", "5").Success);
+            string old = Path.Combine(ClientOSEnv.ProfilePathRoot, "logging", Guid.NewGuid().ToString("N") + ".log");
+            Directory.CreateDirectory(Path.GetDirectoryName(old));
+            File.WriteAllText(old, "old");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-10));
             try
             {
                 Assert.True(WindowsClientControl.OnLoginDone(lr));
                 Assert.True(CYNOTIASettings.GetBoolean("CloudBackupEnabled", false));
+                Assert.False(File.Exists(old));
             }
             finally
             {

@@ -367,8 +367,10 @@ namespace GladWinCoreLib
             ClientCtrl.SessionUserName = string.IsNullOrEmpty(lr.UserName) ? mUserName : lr.UserName;
             if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
                 ClientCtrl.InstanceId = GetInstanceId();
-            // The device policy (drive letter, tray options, backup switch ...) the shell reads.
+            // The device policy (drive letter, tray options, backup switch ...) the shell reads,
+            // then the drive's label and the audit-trace purge it sets.
             ClientPolicySettings.LoadClientPolicySettings();
+            ClientPolicySettings.LoadPolicySettings();
             ClientCtrl.LastLoginResult = null;
             ClientCtrl.ClientShellState = ClientState.Started;
             try
