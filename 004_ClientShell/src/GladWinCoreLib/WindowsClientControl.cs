@@ -1,3 +1,7 @@
+// The program's client control (GladWinCoreLib.WindowsClientControl), written from its callers.
+// Stand-in: its virtual-drive part (MountClientDefaltDrive, UnMountClientDrive) stands in for the
+// drive's file-system driver, a device; it maps the drive letter onto the profile's cache folder
+// with subst instead of mounting a driver.
 using System;
 using System.Diagnostics;
 using System.IO;
