@@ -1,3 +1,7 @@
+// The program's client control (GladWinCoreLib.WindowsClientControl), written from its callers.
+// Stand-in: its virtual-drive part (MountClientDefaltDrive, UnMountClientDrive) stands in for the
+// drive's file-system driver, a device; it maps the drive letter onto the profile's cache folder
+// with subst instead of mounting a driver.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -367,8 +371,10 @@ namespace GladWinCoreLib
             ClientCtrl.SessionUserName = string.IsNullOrEmpty(lr.UserName) ? mUserName : lr.UserName;
             if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
                 ClientCtrl.InstanceId = GetInstanceId();
-            // The device policy (drive letter, tray options, backup switch ...) the shell reads.
+            // The device policy (drive letter, tray options, backup switch ...) the shell reads,
+            // then the drive's label and the audit-trace purge it sets.
             ClientPolicySettings.LoadClientPolicySettings();
+            ClientPolicySettings.LoadPolicySettings();
             ClientCtrl.LastLoginResult = null;
             ClientCtrl.ClientShellState = ClientState.Started;
             try
