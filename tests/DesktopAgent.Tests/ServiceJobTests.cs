@@ -122,10 +122,11 @@ namespace DesktopAgent.Tests
         [Fact]
         public void DevicePolicySettingIsSavedAndReadBack()
         {
-            Result r = ClientRequest.SetPolicySetting("CacheSizeLimit@1", "250");
+            // The settings page names a setting by its control's tag, with no type suffix.
+            Result r = ClientRequest.SetPolicySetting("CacheSizeLimit", "250");
             Assert.True(r.Success, r.Reason);
             MetaResult m = ClientRequest.GetDevicePolicySettings();
-            Assert.Contains(m.MetaList, nv => nv.Name == "CacheSizeLimit@1" && nv.Value == "250");
+            Assert.Contains(m.MetaList, nv => nv.Name == "CacheSizeLimit" && nv.Value == "250");
         }
 
         static string Line(string s)
