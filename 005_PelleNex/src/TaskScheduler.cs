@@ -151,9 +151,11 @@ namespace PelleNex
         {
             SyncTaskStatus[] order = { SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED, SyncTaskStatus.CYNOTIA_SCH_TASK_RUNNING,
                 SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING, SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED };
+            // A task whose pass ended with failed subtasks left counts as failed until they are
+            // retried or deleted.
             foreach (SyncTaskStatus s in order)
                 foreach (ScheduledTask t in tasks)
-                    if (t.TaskState == s)
+                    if (t.TaskState == s || (s == SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED && SubTaskMgr.GetFailedTaskCount(t.TaskId) > 0))
                         return s;
             return SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED;
         }

@@ -57,12 +57,9 @@ namespace DesktopAgent.Tests
             Assert.Equal(3, ClientRequest.GetPendingTaskCount(id));
             Assert.Contains(ClientRequest.GetPendingTasks(id), s => s.Para1 == "/" + name + "/a.txt");
 
-            // A folder can't be read as a file, so both uploads fail once the task runs again.
+            // A cloud folder where a file is to go makes both uploads fail once the task runs again.
             foreach (string f in new[] { "a.txt", "b.txt" })
-            {
-                File.Delete(Path.Combine(local, f));
-                Directory.CreateDirectory(Path.Combine(local, f));
-            }
+                Directory.CreateDirectory(F.Cloud.Local(User, "/" + name + "/" + f));
             Assert.Equal(0, ClientRequest.ResumeScheduledTask(id).ResultCode);
             WaitFor(() => ClientRequest.GetFailedTaskCount(id) == 2);
             Assert.Equal(2, ClientRequest.GetSystemFailedTasks().Count(s => s.TaskId == id));
@@ -71,14 +68,23 @@ namespace DesktopAgent.Tests
             long size = 0, processing = 0;
             Assert.True(ClientRequest.GetSTaskInfoEx1(id, ref total, ref running, ref failed, ref processed, ref verify, ref size, ref processing, ref speed));
             Assert.Equal(2, failed);
+            // The dashboard shows the failure, and its Retry, while failed subtasks remain.
+            ClientSyncStatus ss = ClientRequest.GetClientSyncStatus();
+            Assert.Equal(SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED, ss.TaskStatus);
+            Assert.True(ss.TotalSub >= 2);
 
             SubTask first = ClientRequest.GetFailedTasks(id)[0];
             Assert.Equal(0, ClientRequest.DeleteSubTask(id, (int)first.Index).ResultCode);
             Assert.Equal(1, ClientRequest.GetFailedTaskCount(id));
+            // Retry, once the cloud folder is gone, uploads the file and clears the failure.
+            string left = ClientRequest.GetFailedTasks(id).Single().Para1;
+            Directory.Delete(F.Cloud.Local(User, left));
+            Assert.Equal(0, ClientRequest.ResyncFailedTask().ResultCode);
+            WaitFor(() => File.Exists(F.Cloud.Local(User, left)));
+            Assert.NotEqual(SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED, ClientRequest.GetClientSyncStatus().TaskStatus);
             Assert.Equal(0, ClientRequest.StartNowScheduledTask(id).ResultCode);
             Assert.Equal(0, ClientRequest.EnableQuickTaskTrack(true).ResultCode);
 
-            Assert.True(ClientRequest.GetClientSyncStatus().TotalSub >= 2);
             ClientSystemStatus si = ClientRequest.GetClientSysIno();
             Assert.Equal(User, si.UserName);
             Assert.Equal(F.Cloud.AccessPoint, si.AccessPoint);
