@@ -227,11 +227,12 @@ namespace CloudServer
                 Save();
                 return new Result { Success = true };
             });
+            // A stopped folder stays attached, and listed, until it is removed.
             AddVerb(NS + "xagetattachedfolders", "XAGetAttachedFoldersforHost", c =>
                 new AttachedFoldersResult
                 {
                     Success = true,
-                    Folders = mState.Storages.Where(o => o.User == c.User && o.HostId == c["HostId"] && !o.Stopped)
+                    Folders = mState.Storages.Where(o => o.User == c.User && o.HostId == c["HostId"])
                         .Select(o => new GladLinkedFolder { LocalFolder = o.LocalFolder, CloudFolder = o.CloudFolder }).ToList()
                 });
 

@@ -102,6 +102,8 @@ namespace DesktopAgent.Tests
             Assert.Contains(ClientRequest.GetAttachedFolders(), f => f.LocalFolder == local && f.CloudFolder == "/" + name);
             WaitFor(() => File.Exists(F.Cloud.Local(User, "/" + name + "/a.txt")));
             Assert.Equal(0, ClientRequest.StopSync(name).ResultCode);
+            // A stopped folder stays attached, so it can still be detached from the list.
+            Assert.Contains(ClientRequest.GetAttachedFolders(), f => f.LocalFolder == local);
             Assert.Equal(0, ClientRequest.Detach(local).ResultCode);
             Assert.DoesNotContain(ClientRequest.GetAttachedFolders(), f => f.LocalFolder == local);
             Assert.NotEqual(0, ClientRequest.Detach(local).ResultCode);

@@ -58,7 +58,7 @@ namespace PelleNex.Tests.Remote
             Assert.Contains(NamespaceAPI.GetAttachedFolders().Folders, f => f.CloudFolder == root + "/docs");
             Assert.Contains(NamespaceAPI.XADir(root).Contents, n => n.Key == "docs" && n.IsFolder);
             Assert.True(NamespaceAPI.StopSync(name).Success);
-            Assert.DoesNotContain(NamespaceAPI.GetAttachedFolders().Folders, f => f.CloudFolder == root + "/docs");
+            Assert.Contains(NamespaceAPI.GetAttachedFolders().Folders, f => f.CloudFolder == root + "/docs");
             Assert.True(NamespaceAPI.RemoveStorage(name).Success);
             Assert.False(NamespaceAPI.RemoveStorage(name).Success);
             Assert.False(string.IsNullOrEmpty(NamespaceAPI.CreateDeviceBackupSession("set-1", "Documents").SessionId));
