@@ -1264,6 +1264,18 @@ namespace DesktopAgent
             return PostRequest("/clientctrl/resumesynctask", "dummy");
 
         }
+        public static WebResult PauseRestoreTask(string RestoreTaskId)
+        {
+            return PostRequest("/clientctrl/pauserestoretask", RestoreTaskId);
+        }
+        public static WebResult ResumeRestoreTask(string RestoreTaskId)
+        {
+            return PostRequest("/clientctrl/resumerestoretask", RestoreTaskId);
+        }
+        public static WebResult DeleteRestoreSubTask(string RestoreTaskId, long SubtaskId)
+        {
+            return PostRequest("/clientctrl/deleterestoresubtask", RestoreTaskId + "\n" + SubtaskId);
+        }
         /// <summary>
         /// Sends Body to RelUrl and returns the decoded WebResult, or null when the reply cannot be
         /// read or decoded. A WebException is traced and falls through to the final null. Every

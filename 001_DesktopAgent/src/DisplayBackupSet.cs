@@ -117,6 +117,14 @@ namespace DesktopAgent
             ForceNotifyDisplayPropertyChange();
         }
 
+        /// <summary>
+        /// The run's subtask is deleted in the engine, which keeps the set's subtasks.
+        /// </summary>
+        public override void DeleteSubTask(long SubtaskId)
+        {
+            ClientRequest.PostRequest("/clientctrl/deletebackupsubtask", SetId.ToString() + "\n" + SubtaskId);
+        }
+
         public override void TakeSnapshot(string SnapshotName, bool FullSnapshot)
         {
             // Payload lines: set id, snapshot name, then the flag as bool.ToString() gives it

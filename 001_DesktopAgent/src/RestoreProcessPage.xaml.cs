@@ -175,7 +175,7 @@ namespace DesktopAgent {
                     BrandingMgr.GetUIString("Cancel", 8), 
                     () =>
                     {
-                        mRestoreTask.BaseTask.DeleteSubTask(subtask.Index);
+                        ClientRequest.DeleteRestoreSubTask(mRestoreTask.TaskId.ToString(), subtask.Index);
                         LoadPendingTask();
                     });
         }
@@ -195,7 +195,7 @@ namespace DesktopAgent {
                     BrandingMgr.GetUIString("Cancel", 8),
                     () =>
                     {
-                        mRestoreTask.BaseTask.DeleteSubTask(subtask.Index);
+                        ClientRequest.DeleteRestoreSubTask(mRestoreTask.TaskId.ToString(), subtask.Index);
                         LoadFailedTask();
                     });
         }
@@ -370,13 +370,16 @@ namespace DesktopAgent {
         }
         private void Pause_Click(object sender, RoutedEventArgs e)
         {
-            mRestoreTask.mRT.PauseRestore();
+            // The service runs the task: it is paused there, and the page shows the task it reports.
+            ClientRequest.PauseRestoreTask(mRestoreTask.TaskId.ToString());
+            mRestoreTask.Refresh();
             mRestoreTask.ForceNotifyDisplayPropertyChange();
         }
 
         private void Resume_Click(object sender, RoutedEventArgs e)
         {
-            mRestoreTask.mRT.PesumeRestore();
+            ClientRequest.ResumeRestoreTask(mRestoreTask.TaskId.ToString());
+            mRestoreTask.Refresh();
             mRestoreTask.ForceNotifyDisplayPropertyChange();
         }
 

@@ -5,7 +5,8 @@
 // a number) or the error text. The work is done by the core: NamespaceAPI and ClientCtrl for the
 // session, TaskScheduler, ScheduledTasks, SubtaskTable and SubTaskMgr for the sync tasks,
 // AttachedFolders and FileServer for the folders, ClientPolicySettings for the device policy and
-// ClientBackupMgr (BackupMgrInterface, GladBackupLib.BackupMgrBase) for backup and restore.
+// ClientBackupMgr (BackupMgrInterface, GladBackupLib.BackupMgrBase) for backup and restore, and
+// GladBackupLib's sets and RestoreManager's tasks for the run and restore pages' own actions.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,6 +14,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using ClientShell;
+using GladBackupLib;
 using Newtonsoft.Json;
 using PelleNex;
 using user;
@@ -378,6 +380,33 @@ namespace ServerAgent
             Backup("addrestoretask", ClientBackupMgr.AddRestoreTask);
             Backup("enumdevicesnapshots", ClientBackupMgr.GetDeviceSnapshots);
             Backup("listdevicesnapshot", ClientBackupMgr.ListDeviceSnapshotDir);
+            // The run and restore pages' own actions on the set or task that runs here; the body
+            // is its id, then the subtask's.
+            Backup("deletebackupsubtask", b =>
+            {
+                string[] l = Lines(b);
+                BackupSet bs = ((BackupMgrBase)ClientOSEnv.OSEnv.BackupManager).GetBackupSet(l[0]);
+                if (bs == null)
+                    return new Result { Reason = "no such backup set: " + l[0] };
+                bs.DeleteSubTask(long.Parse(l[1]));
+                return new Result { Success = true };
+            });
+            Restore("pauserestoretask", (rt, l) => rt.PauseRestore());
+            Restore("resumerestoretask", (rt, l) => rt.PesumeRestore());
+            Restore("deleterestoresubtask", (rt, l) => rt.DeleteSubTask(long.Parse(l[1])));
+        }
+
+        void Restore(string Verb, Action<RestoreTask, string[]> Act)
+        {
+            Backup(Verb, b =>
+            {
+                string[] l = Lines(b);
+                RestoreTask rt = RestoreManager.GetRestoreTask(l[0].Trim());
+                if (rt == null)
+                    return new Result { Reason = "no such restore task: " + l[0] };
+                Act(rt, l);
+                return new Result { Success = true };
+            });
         }
 
         void Backup(string Verb, Func<string, Result> Call)

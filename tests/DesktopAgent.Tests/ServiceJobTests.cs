@@ -187,6 +187,11 @@ namespace DesktopAgent.Tests
 
             Ok("pausebackupset", id);
             Assert.True(ClientRequest.GetBackupSetStatus(id).Paused);
+            // A paused set's run only queues its files; the run page deletes a pending row.
+            RunNow(id);
+            SubTask row = ClientRequest.GetDisplayPendingSubTasks(id, "PendingStart", 100).Single();
+            Ok("deletebackupsubtask", id + "\n" + row.Index);
+            Assert.Equal(0, ClientRequest.GetSubTaskCountByStatus(id, "PendingStart"));
             Ok("resumebackupset", id);
             Assert.False(ClientRequest.GetBackupSetStatus(id).Paused);
             RunNow(id);
@@ -206,13 +211,17 @@ namespace DesktopAgent.Tests
         }
 
         [Fact]
-        public void RestoreTaskIsAddedListedAuditedRetriedAndDeleted()
+        public void RestoreTaskIsAddedListedAuditedPausedRetriedAndDeleted()
         {
-            string folder = F.Folder("x.txt"), top = Path.GetFileName(folder), dest = F.Folder();
+            string[] files = { "x.txt", "y.txt", "z.txt" };
+            string folder = F.Folder(files), top = Path.GetFileName(folder), dest = F.Folder();
             string id = AddSet("Restore", folder);
             RunNow(id);
             Ok("addbackupsetsnapshot", id + "\ns\nTrue");
             Snapshot snap = ClientRequest.GetBackupSetSnapshots(id).Single();
+            // A folder where a file is to go makes its restore fail.
+            foreach (string f in files)
+                Directory.CreateDirectory(Path.Combine(dest, top, f));
 
             // AddRestoreTask's lines: device, set, snapshot, location|option|other path, items.
             string lines = ClientRequest.GetClientStatus().InstanceId + "\r\n" + id + "|Restore\r\n" + snap.SnapshotId + "|s\r\n"
@@ -220,8 +229,24 @@ namespace DesktopAgent.Tests
             Ok("addrestoretask", Base64(lines));
             RestoreTask rt = ClientRequest.GetRestoreTasks().Single(t => t.SnapshotId == snap.SnapshotId);
             string task = rt.TaskId.ToString();
+            WaitFor(() => ClientRequest.GetRestoreTask(task).TaskStatus == RestoreTaskStaus.RestoreFailed);
+            Assert.Equal(3, ClientRequest.GetRestoreSubTaskCountByStatus(task, SubtaskStatus.failed.ToString()));
+
+            // The details page's row Delete, Pause and Resume act on the task the service runs.
+            SubTask row = ClientRequest.GetRestorePendingSubTasks(task, SubtaskStatus.failed.ToString(), 100)[0];
+            Assert.Equal(0, ClientRequest.DeleteRestoreSubTask(task, row.Index).ResultCode);
+            Assert.Equal(2, ClientRequest.GetRestoreSubTaskCountByStatus(task, SubtaskStatus.failed.ToString()));
+            Assert.Equal(0, ClientRequest.PauseRestoreTask(task).ResultCode);
+            Assert.True(ClientRequest.GetRestoreTask(task).Paused);
+            foreach (string f in files)
+                Directory.Delete(Path.Combine(dest, top, f));
+            Ok("retryrestoretask", task);
+            Assert.Equal(2, ClientRequest.GetRestoreSubTaskCountByStatus(task, SubtaskStatus.pending.ToString()));
+            Assert.Equal(0, ClientRequest.ResumeRestoreTask(task).ResultCode);
             WaitFor(() => ClientRequest.GetRestoreTask(task).TaskStatus == RestoreTaskStaus.Completed);
-            Assert.Equal("x.txt", File.ReadAllText(Path.Combine(dest, top, "x.txt")));
+            rt = ClientRequest.GetRestoreTask(task);
+            Assert.False(rt.Paused);
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(dest, top)).Length);
 
             Assert.Equal(top, ClientRequest.GetRestoreTaskItems(task).Single().ItemPath);
             Assert.Empty(ClientRequest.GetRestorePendingSubTasks(task, SubtaskStatus.pending.ToString(), 100));
@@ -229,7 +254,6 @@ namespace DesktopAgent.Tests
             Assert.Empty(ClientRequest.GetRestoreRunningTasks(task));
             Assert.NotEmpty(ClientRequest.GetRestoreTaskAudits(task, 0, 1000));
 
-            Ok("retryrestoretask", task);
             Ok("deleterestoretask", task);
             Assert.Null(ClientRequest.GetRestoreTask(task));
         }

@@ -305,7 +305,7 @@ namespace GladBackupLib
                 return new List<GladBackupSubRunningTask>(mRunningTasks);
         }
 
-        public void DeleteSubTask(long SubtaskId)
+        public virtual void DeleteSubTask(long SubtaskId)
         {
             SubTaskTable.DeleteSubTask(SubtaskId);
         }
