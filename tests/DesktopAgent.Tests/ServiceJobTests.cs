@@ -246,6 +246,8 @@ namespace DesktopAgent.Tests
             WaitFor(() => ClientRequest.GetRestoreTask(task).TaskStatus == RestoreTaskStaus.Completed);
             rt = ClientRequest.GetRestoreTask(task);
             Assert.False(rt.Paused);
+            // The first pass counted the three files; the two retried are counted again, not twice.
+            Assert.Equal(3, rt.ProcessedCount);
             Assert.Equal(2, Directory.GetFiles(Path.Combine(dest, top)).Length);
 
             Assert.Equal(top, ClientRequest.GetRestoreTaskItems(task).Single().ItemPath);

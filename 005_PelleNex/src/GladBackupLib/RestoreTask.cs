@@ -121,6 +121,8 @@ namespace GladBackupLib
                 foreach (CaldeRio c in failed)
                     c.Status = SubtaskStatus.pending.ToString();
                 t.UpdateSubtaskStatus(failed);
+                // Each is counted again as it is restored again.
+                ProcessedCount -= failed.Count;
             }
             if (TaskStatus == RestoreTaskStaus.StartProcessFailed)
                 TaskStatus = RestoreTaskStaus.PendingProcess;
