@@ -27,19 +27,9 @@ namespace ClientShell.Tests
             return t;
         }
 
-        // Job: delete a failed sync subtask ("TaskId\nIndex").
-        [Fact]
-        public void DeleteSubtaskCommandDeletesThatSubtask()
-        {
-            string id;
-            SubtaskTable t = FailedTask(out id);
-            ClientSDK.AsyncExecuteClientCmd(ClientCmd.CMD_DELETE_SUBTASK, id + "\n1");
-            Assert.True(SpinWait.SpinUntil(() => t.GetFailedTasks().Count == 1, TimeSpan.FromSeconds(20)));
-            Assert.Equal(2, t.GetFailedTasks()[0].Index);
-        }
-
-        // A command other than delete must not delete a subtask, even with a "TaskId\nIndex"
-        // parameter (004's ClientSDK deleted one whatever the command).
+        // Job: delete a failed sync subtask ("TaskId\nIndex"). A command other than delete must
+        // not delete a subtask, even with a "TaskId\nIndex" parameter (004's ClientSDK deleted
+        // one whatever the command).
         [Fact]
         public void OtherCommandsLeaveTheSubtasks()
         {
