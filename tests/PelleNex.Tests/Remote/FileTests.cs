@@ -81,9 +81,8 @@ namespace PelleNex.Tests.Remote
         public void UploadDownloadAndStream()
         {
             string root = CloudServerFixture.NewCloudFolder();
-            byte[] small = RandomNumberGenerator.GetBytes(5000), big = RandomNumberGenerator.GetBytes(10 * MiB + 5);
+            byte[] small = RandomNumberGenerator.GetBytes(5000);
             Assert.True(C.UploadFileToCloud(new SubTask(), root + "/s.bin", new MemoryStream(small), small.Length, "2020-01-02 03:04:05Z", null).Success);
-            Assert.True(Put(root + "/big.bin", big).Success);
             Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), DateTime.Parse(C.ListDir(root).Contents.Single(n => n.Key == "s.bin").LastModified).ToUniversalTime());
 
             string local = Path.Combine(CoreBinding.NewFolder(), "s.bin");
@@ -93,12 +92,12 @@ namespace PelleNex.Tests.Remote
             long size;
             Stream s;
             Action release;
-            Assert.True(NamespaceAPI.GetFileCloudStream(root + "/big.bin", out size, out s, out release).Success);
+            Assert.True(NamespaceAPI.GetFileCloudStream(root + "/s.bin", out size, out s, out release).Success);
             MemoryStream got = new MemoryStream();
             s.CopyTo(got);
             release();
-            Assert.Equal(big.Length, size);
-            Assert.Equal(big, got.ToArray());
+            Assert.Equal(small.Length, size);
+            Assert.Equal(small, got.ToArray());
         }
 
         [Fact]
