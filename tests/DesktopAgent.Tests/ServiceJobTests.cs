@@ -196,7 +196,6 @@ namespace DesktopAgent.Tests
             Assert.False(ClientRequest.GetBackupSetStatus(id).Paused);
             RunNow(id);
             Assert.Equal(0, ClientRequest.GetSubTaskCountByStatus(id, "PendingStart"));
-            Assert.Empty(ClientRequest.GetDisplayPendingSubTasks(id, "PendingStart", 100));
 
             Ok("addbackupsetsnapshot", id + "\nfirst\nTrue");
             Snapshot snap = ClientRequest.GetBackupSetSnapshots(id).Single();

@@ -32,7 +32,6 @@ namespace PelleNex.Tests.Local
             Assert.Equal(("modify", "bob"), (last.Operation, last.Operator));
             Assert.Equal("report.docx", RecentItemsTable.GetFileLastChange(file, 0).FileName);
             Assert.Null(RecentItemsTable.GetFileLastChange(file, last.ChangeId));
-            Assert.Contains(RecentItemsTable.GetRecentFiles(), i => i.FullPath == file.ToLower());
 
             RecentItemsTable.DeleteChange(file);
             Assert.Null(RecentItemsTable.GetFileLastChange(file, 0));

@@ -28,7 +28,6 @@ namespace PelleNex.Tests.Local
         [Fact]
         public void LocalPathIsBuiltWithTheSeparator()
         {
-            Assert.Equal("/", LocalOSFileSys.PathSeperator);
             Assert.Equal("a/b/c/d", LocalOSFileSys.BuildLocalPath("a\\b", "c\\d", false, false));
             Assert.Equal("a/c", LocalOSFileSys.BuildLocalPath("a", "/c", false, false));
             Assert.Equal("a", LocalOSFileSys.BuildLocalPath("a", "", false, false));

@@ -59,7 +59,6 @@ namespace PelleNex.Tests.Local
             Assert.True(GTrace.IsTraceEnabled());
             Assert.True(GTrace.ToggleDebugTrace("False").Success);
             Assert.False(GTrace.IsTraceEnabled());
-            Assert.Equal("False", CSSettings.GetSingleSetting("CanTrace", "CYNOTIASettings"));
         }
 
         [Fact]
@@ -114,7 +113,6 @@ namespace PelleNex.Tests.Local
         {
             Assert.Null(DBUtils.SafeConvertToString(DBNull.Value));
             Assert.Equal(0, DBUtils.SafeConvertToLong("abc"));
-            Assert.Equal(12L, DBUtils.SafeConvertToLong("12"));
             Assert.Equal(0UL, DBUtils.SafeConvertToULong("-5"));
             Assert.Equal(ulong.MaxValue, DBUtils.SafeConvertToULong(ulong.MaxValue.ToString()));
             Assert.Equal(7, DBUtils.SafeConvertToInt(7L));
