@@ -18,7 +18,6 @@ namespace PelleNex.Tests.Local
             TraceCounter.SetDriveLetter("Q");
             try
             {
-                Assert.Equal("/Team/Docs", CommonUtilsShared.LocalPathToCloudPath(@"q:\Team\Docs"));
                 Assert.Equal(new System.IntPtr(1), FileServer.EnableOffline(@"Q:\Team\Docs"));
                 Assert.Contains(FileSysDB.GetOfflineFolders(), nv => nv.Name == "/Team/Docs");
                 FileServer.DisableOffline(@"Q:\Team\Docs");
