@@ -16,13 +16,11 @@ namespace PelleNex
             mTag = tag;
         }
 
-        public user.Result Result { get; private set; }
-
         public void DoWork()
         {
-            Result = NamespaceAPI.XASetUserSetting(ClientOSEnv.AccessPoint, mName, mValue, mTag, DateTime.UtcNow.ToString("o"));
-            if (Result == null || !Result.Success)
-                GTrace.TraceW("[AsyncSetCloudUserSetting]" + mName + "," + (Result == null ? "null" : Result.Reason));
+            user.Result r = NamespaceAPI.XASetUserSetting(ClientOSEnv.AccessPoint, mName, mValue, mTag, DateTime.UtcNow.ToString("o"));
+            if (r == null || !r.Success)
+                GTrace.TraceW("[AsyncSetCloudUserSetting]" + mName + "," + (r == null ? "null" : r.Reason));
         }
     }
 
@@ -39,13 +37,11 @@ namespace PelleNex
             mTag = tag;
         }
 
-        public user.Result Result { get; private set; }
-
         public void DoWork()
         {
-            Result = NamespaceAPI.XADeleteUserSetting(ClientOSEnv.AccessPoint, mName, mTag, DateTime.UtcNow.ToString("o"));
-            if (Result == null || !Result.Success)
-                GTrace.TraceW("[AsyncDeleteCloudUserSetting]" + mName + "," + (Result == null ? "null" : Result.Reason));
+            user.Result r = NamespaceAPI.XADeleteUserSetting(ClientOSEnv.AccessPoint, mName, mTag, DateTime.UtcNow.ToString("o"));
+            if (r == null || !r.Success)
+                GTrace.TraceW("[AsyncDeleteCloudUserSetting]" + mName + "," + (r == null ? "null" : r.Reason));
         }
     }
 }

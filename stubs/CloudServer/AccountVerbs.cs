@@ -240,10 +240,7 @@ namespace CloudServer
             {
                 if (string.IsNullOrEmpty(c["InstanceId"]) || string.IsNullOrEmpty(c["SetId"]))
                     return new BackupSessionResult { Reason = "INVALID_SESSION" };
-                string id = NewId();
-                mState.BackupSessions[id] = new BackupSession { User = c.User, InstanceId = c["InstanceId"], SetId = c["SetId"], SetName = c["SetName"], Created = DateTime.UtcNow };
-                Save();
-                return new BackupSessionResult { Success = true, SessionId = id };
+                return new BackupSessionResult { Success = true, SessionId = NewId() };
             });
         }
 

@@ -53,7 +53,6 @@ namespace CloudServer
         public Dictionary<string, Device> Devices { get; set; } = new Dictionary<string, Device>();
         public List<Storage> Storages { get; set; } = new List<Storage>();
         public Dictionary<string, FileLockRecord> Locks { get; set; } = new Dictionary<string, FileLockRecord>();
-        public Dictionary<string, BackupSession> BackupSessions { get; set; } = new Dictionary<string, BackupSession>();
         public Dictionary<string, long> Changes { get; set; } = new Dictionary<string, long>();
     }
 
@@ -85,15 +84,6 @@ namespace CloudServer
         public DateTime Expires { get; set; }
     }
 
-    public class BackupSession
-    {
-        public string User { get; set; }
-        public string InstanceId { get; set; }
-        public string SetId { get; set; }
-        public string SetName { get; set; }
-        public DateTime Created { get; set; }
-    }
-
     public partial class CloudServer
     {
         const string Ns = "http://tempuri.org/";
@@ -118,13 +108,13 @@ namespace CloudServer
         public string DataFolder { get; private set; }
         public string AccessPoint { get; private set; }
         /// <summary>The chunk size handed out by BeginUploadSessionXML.</summary>
-        public int ChunkSize { get; set; } = 4 * 1024 * 1024;
+        public int ChunkSize { get; } = 4 * 1024 * 1024;
         /// <summary>How many files one XAMoveFolderFiles call moves before answering MOVEPATCH_CONTINUE.</summary>
         public int MoveBatch { get; set; } = 100;
         /// <summary>How long XAPollSysStatus waits for a change.</summary>
         public int PollSeconds { get; set; } = 30;
         /// <summary>How long a lock that is not permanent lasts without a refresh.</summary>
-        public int LockMinutes { get; set; } = 10;
+        public int LockMinutes { get; } = 10;
 
         /// <summary>
         /// Users come as "name:password" or "name:password:2fa" (a second factor is asked for).

@@ -22,7 +22,6 @@ namespace CloudServer
             public string CreatorId { get; set; }
             public string InstanceId { get; set; }
             public string SetId { get; set; }
-            public string SetName { get; set; }
             public long StorageUsed { get; set; }
             public long DirCount { get; set; }
             public long FileCount { get; set; }
@@ -47,7 +46,7 @@ namespace CloudServer
                 SnapshotRecord s = new SnapshotRecord
                 {
                     SnapshotId = id, SnapshotName = c["SnapshotName"], CreateTime = DateTime.UtcNow, CreatorId = c.User,
-                    InstanceId = c["InstanceId"], SetId = c["SetId"], SetName = c["SetName"]
+                    InstanceId = c["InstanceId"], SetId = c["SetId"]
                 };
                 DirectoryInfo di = new DirectoryInfo(dst);
                 s.FileCount = di.GetFiles("*", SearchOption.AllDirectories).LongLength;

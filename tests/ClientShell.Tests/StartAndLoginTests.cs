@@ -44,7 +44,6 @@ namespace ClientShell.Tests
             public bool CleanLoginShown;
 
             public bool CanStart() { return true; }
-            public bool OnCheckAccessPoint(string a, string d, string s) { return false; }
             public bool HandleCommandLineLogion() { return false; }
             public bool StartCleanLogin() { CleanLoginShown = true; return true; }
             public bool StartSecondAuthLogin(user.LoginResult lr) { return true; }
@@ -53,7 +52,6 @@ namespace ClientShell.Tests
             public void OnLoginFailed(WOSRESULT w) { FailReason = w.Reason; Failed.Set(); }
             public bool StartUIShell() { return true; }
             public void StopUIShell(bool Restart) { }
-            public void ShowNotificationMessage(string Msg) { }
             public void RestartClientShell() { }
             public bool InitializeNativeClient() { return true; }
             public bool UninitializeNativeClient() { return true; }

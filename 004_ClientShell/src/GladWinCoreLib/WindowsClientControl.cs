@@ -17,7 +17,6 @@ namespace GladWinCoreLib
     public interface IWindowsClientInterface
     {
         bool CanStart();
-        bool OnCheckAccessPoint(string AccessPolint, string DomainId, string st);
         bool HandleCommandLineLogion();
         bool StartCleanLogin();
         bool StartSecondAuthLogin(user.LoginResult lr);
@@ -25,7 +24,6 @@ namespace GladWinCoreLib
         void OnLoginFailed(WOSRESULT wResult);
         bool StartUIShell();
         void StopUIShell(bool Restart);
-        void ShowNotificationMessage(string Msg);
         void RestartClientShell();
         bool InitializeNativeClient();
         bool UninitializeNativeClient();
@@ -63,7 +61,6 @@ namespace GladWinCoreLib
         public static bool StartClient(IWindowsClientInterface client)
         {
             mClient = client;
-            ClientOSEnv.GladClient = client as IGladClientInterface;
             ClientOSEnv.DeviceTaskScheduler = new PelleNex.DeviceTaskScheduler();
             ClientCtrl.LoginResultHandler = OnLoginResult;
 

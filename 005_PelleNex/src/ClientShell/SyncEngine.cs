@@ -84,13 +84,11 @@ namespace ClientShell
     public static class RunningScheduledTask
     {
         /// <summary>
-        /// While set, the pages poll the task progress often (a task page is open).
+        /// A task page asks for quick progress; the pages poll at their own pace, so nothing
+        /// here acts on it.
         /// </summary>
-        public static bool QuickTaskTrack { get; private set; }
-
         public static void EnableQuickTaskTrack(bool Enable)
         {
-            QuickTaskTrack = Enable;
         }
 
         public static bool GetRunningTaskInfo(string TaskId, ref int TotalSub, ref int Running, ref int Failed, ref int Processed, ref int Verify)
@@ -677,11 +675,11 @@ namespace ClientShell
         /// <summary>
         /// One round: each request is Name = command id, Value = "command|parameter".
         /// </summary>
-        public static int PollOnce()
+        public static void PollOnce()
         {
             NodeRequestResult r = NamespaceAPIBase.XANodeRequest(true);
             if (r == null || !r.Success || r.Requests == null)
-                return 0;
+                return;
             foreach (NamedValue nv in r.Requests)
             {
                 string cmd = nv.Value ?? "";
@@ -704,7 +702,6 @@ namespace ClientShell
                 }
                 NamespaceAPIBase.XANodeResponse(nv.Name, "", ok);
             }
-            return r.Requests.Count;
         }
     }
 

@@ -19,7 +19,6 @@ namespace GladBackupLib
         public string mInstanceId;
         public string mSetId;
         public string mSetName;
-        public string mSessionId;
 
         public BackupClientAPI(string AccessPoint, string Token, string InstanceId, string SetId, string SetName)
         {
@@ -53,10 +52,7 @@ namespace GladBackupLib
         /// </summary>
         public Result Initialize()
         {
-            BackupSessionResult r = NamespaceAPIBase.CreateDeviceBackupSession(mAccessPoint, mToken, mInstanceId, mSetId, mSetName);
-            if (r != null && r.Success)
-                mSessionId = r.SessionId;
-            return r;
+            return NamespaceAPIBase.CreateDeviceBackupSession(mAccessPoint, mToken, mInstanceId, mSetId, mSetName);
         }
 
         /// <summary>
