@@ -171,21 +171,19 @@ namespace DesktopAgent
 
         public void SetSecondPage(string PageIcon, string PageName, Page p)
         {
-            if (!HideCurrent())
-                return;
-            while (mPages.Count > 1)
-            {
-                mPages.RemoveAt(mPages.Count - 1);
-                mTitles.RemoveAt(mTitles.Count - 1);
-            }
-            Push(PageIcon, PageName, p);
+            SetPageAt(1, PageIcon, PageName, p);
         }
 
         public void SetThirdPage(string PageIcon, string PageName, Page p)
         {
+            SetPageAt(2, PageIcon, PageName, p);
+        }
+
+        void SetPageAt(int Level, string PageIcon, string PageName, Page p)
+        {
             if (!HideCurrent())
                 return;
-            while (mPages.Count > 2)
+            while (mPages.Count > Level)
             {
                 mPages.RemoveAt(mPages.Count - 1);
                 mTitles.RemoveAt(mTitles.Count - 1);

@@ -56,6 +56,20 @@ namespace PelleNex
         }
 
         /// <summary>
+        /// This device's id, made once and kept in the settings.
+        /// </summary>
+        public static string GetInstanceId()
+        {
+            string id = CYNOTIASettings.GetString("InstanceId");
+            if (string.IsNullOrEmpty(id))
+            {
+                id = Guid.NewGuid().ToString();
+                CYNOTIASettings.SetString("InstanceId", id);
+            }
+            return id;
+        }
+
+        /// <summary>
         /// Hands a login reply to the program.
         /// </summary>
         public static void OnLoginResult(user.LoginResult lr)

@@ -196,16 +196,11 @@ namespace DotNetBrowser.Events
         public Browser Browser { get; private set; }
     }
 
-    public class StartLoadingArgs : BrowserEventArgs
+    public class StartLoadingArgs : FinishLoadingEventArgs
     {
-        public StartLoadingArgs(Browser b, string url, bool mainFrame) : base(b)
+        public StartLoadingArgs(Browser b, string url, bool mainFrame) : base(b, url, mainFrame)
         {
-            ValidatedURL = url;
-            IsMainFrame = mainFrame;
         }
-
-        public string ValidatedURL { get; private set; }
-        public bool IsMainFrame { get; private set; }
     }
 
     public class FinishLoadingEventArgs : BrowserEventArgs

@@ -40,13 +40,7 @@ namespace ServerAgent
             CYNOTIASettings.Initialize();
             ScheduledTasks.Initialize();
             RecentItemsTable.Initialize();
-            // This device's id, made once and kept in the settings.
-            ClientCtrl.InstanceId = CYNOTIASettings.GetString("InstanceId");
-            if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
-            {
-                ClientCtrl.InstanceId = Guid.NewGuid().ToString();
-                CYNOTIASettings.SetString("InstanceId", ClientCtrl.InstanceId);
-            }
+            ClientCtrl.InstanceId = ClientCtrl.GetInstanceId();
             return env;
         }
 

@@ -367,7 +367,7 @@ namespace GladWinCoreLib
             ClientCtrl.SessionUserId = lr.UserId;
             ClientCtrl.SessionUserName = string.IsNullOrEmpty(lr.UserName) ? mUserName : lr.UserName;
             if (string.IsNullOrEmpty(ClientCtrl.InstanceId))
-                ClientCtrl.InstanceId = GetInstanceId();
+                ClientCtrl.InstanceId = ClientCtrl.GetInstanceId();
             // The device policy (drive letter, tray options, backup switch ...) the shell reads,
             // then the drive's label and the audit-trace purge it sets.
             ClientPolicySettings.LoadClientPolicySettings();
@@ -383,20 +383,6 @@ namespace GladWinCoreLib
                 GTrace.TraceException("[WindowsClientControl][scheduler]", ex);
             }
             return mClient == null || mClient.StartUIShell();
-        }
-
-        /// <summary>
-        /// This device's id, made once and kept in the settings.
-        /// </summary>
-        static string GetInstanceId()
-        {
-            string id = CYNOTIASettings.GetString("InstanceId");
-            if (string.IsNullOrEmpty(id))
-            {
-                id = Guid.NewGuid().ToString();
-                CYNOTIASettings.SetString("InstanceId", id);
-            }
-            return id;
         }
 
         /// <summary>

@@ -28,11 +28,6 @@ namespace ClientShell
             return ret;
         }
 
-        public static Result LockFile(string CloudPath)
-        {
-            return NamespaceAPI.XMLDistributedLockFileEx(ClientCtrl.AccessPoint, CloudPath, ClientCtrl.InstanceId, ClientOSEnv.HostName, true);
-        }
-
         public static Result UnlockFile(string CloudPath)
         {
             return NamespaceAPI.UnlockDistributedLock(ClientCtrl.AccessPoint, CloudPath);
@@ -67,7 +62,7 @@ namespace ClientShell
 
         public static Result CheckoutFile(string CloudPath)
         {
-            return FileLockMgr.LockFile(CloudPath);
+            return NamespaceAPI.XMLDistributedLockFileEx(ClientCtrl.AccessPoint, CloudPath, ClientCtrl.InstanceId, ClientOSEnv.HostName, true);
         }
 
         public static Result CheckinFile(string CloudPath)
@@ -79,32 +74,29 @@ namespace ClientShell
     public class AsyncCheckout : AsyncWorkItem
     {
         readonly string mCloudPath;
+        readonly bool mCheckin;
 
-        public AsyncCheckout(string CloudPath)
+        public AsyncCheckout(string CloudPath) : this(CloudPath, false)
+        {
+        }
+
+        protected AsyncCheckout(string CloudPath, bool Checkin)
         {
             mCloudPath = CloudPath;
+            mCheckin = Checkin;
         }
 
         public void DoWork()
         {
-            Result r = PendingCheckInMgr.CheckoutFile(mCloudPath);
-            GTrace.TraceI("[checkout]" + mCloudPath + "," + (r == null ? "null" : r.Success + "," + r.Reason));
+            Result r = mCheckin ? PendingCheckInMgr.CheckinFile(mCloudPath) : PendingCheckInMgr.CheckoutFile(mCloudPath);
+            GTrace.TraceI((mCheckin ? "[checkin]" : "[checkout]") + mCloudPath + "," + (r == null ? "null" : r.Success + "," + r.Reason));
         }
     }
 
-    public class AsyncCheckin : AsyncWorkItem
+    public class AsyncCheckin : AsyncCheckout
     {
-        readonly string mCloudPath;
-
-        public AsyncCheckin(string CloudPath)
+        public AsyncCheckin(string CloudPath) : base(CloudPath, true)
         {
-            mCloudPath = CloudPath;
-        }
-
-        public void DoWork()
-        {
-            Result r = PendingCheckInMgr.CheckinFile(mCloudPath);
-            GTrace.TraceI("[checkin]" + mCloudPath + "," + (r == null ? "null" : r.Success + "," + r.Reason));
         }
     }
 }

@@ -60,20 +60,11 @@ namespace GladBackupLib
         /// </summary>
         public EnumSnapshotResult EnumerateSnapshots()
         {
-            EnumSnapshotResult ret = new EnumSnapshotResult();
             PostRequest<EnumSnapshotResult> pr = new PostRequest<EnumSnapshotResult>(mAccessPoint, "xaenumbackupsnapshots", "XAEnumBackupSnapshots");
             pr.AddHeader("x-glad-token", mToken);
             pr.AddPara("InstanceId", mInstanceId);
             pr.AddPara("SetId", mSetId ?? "");
-            try
-            {
-                ret = pr.Execute();
-            }
-            catch (Exception ex)
-            {
-                ret.Reason = ex.Message;
-            }
-            return ret;
+            return Post(pr);
         }
 
         /// <summary>
@@ -81,22 +72,28 @@ namespace GladBackupLib
         /// </summary>
         public Result CreateSnapshot(string SnapshotName)
         {
-            Result ret = new Result();
             PostRequest<Result> pr = new PostRequest<Result>(mAccessPoint, "xacreatebackupsnapshot", "XACreateBackupSnapshot");
             pr.AddHeader("x-glad-token", mToken);
             pr.AddPara("InstanceId", mInstanceId);
             pr.AddPara("SetId", mSetId);
             pr.AddPara("SetName", mSetName ?? "");
             pr.AddPara("SnapshotName", SnapshotName ?? "");
+            return Post(pr);
+        }
+
+        /// <summary>
+        /// The server's reply, or an empty one whose Reason is the exception's message.
+        /// </summary>
+        static T Post<T>(PostRequest<T> pr) where T : Result, new()
+        {
             try
             {
-                ret = pr.Execute();
+                return pr.Execute();
             }
             catch (Exception ex)
             {
-                ret.Reason = ex.Message;
+                return new T { Reason = ex.Message };
             }
-            return ret;
         }
 
         /// <summary>
