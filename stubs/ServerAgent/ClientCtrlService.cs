@@ -385,11 +385,11 @@ namespace ServerAgent
             Backup("deletebackupsubtask", b =>
             {
                 string[] l = Lines(b);
-                BackupSet bs = ((BackupMgrBase)ClientOSEnv.OSEnv.BackupManager).GetBackupSet(l[0]);
-                if (bs == null)
-                    return new Result { Reason = "no such backup set: " + l[0] };
-                bs.DeleteSubTask(long.Parse(l[1]));
-                return new Result { Success = true };
+                return ((BackupMgrBase)ClientOSEnv.OSEnv.BackupManager).WithSet(l[0], bs =>
+                {
+                    bs.DeleteSubTask(long.Parse(l[1]));
+                    return new Result { Success = true };
+                });
             });
             Restore("pauserestoretask", (rt, l) => rt.PauseRestore());
             Restore("resumerestoretask", (rt, l) => rt.PesumeRestore());
@@ -401,11 +401,11 @@ namespace ServerAgent
             Backup(Verb, b =>
             {
                 string[] l = Lines(b);
-                RestoreTask rt = RestoreManager.GetRestoreTask(l[0].Trim());
-                if (rt == null)
-                    return new Result { Reason = "no such restore task: " + l[0] };
-                Act(rt, l);
-                return new Result { Success = true };
+                return ((BackupMgrBase)ClientOSEnv.OSEnv.BackupManager).WithRestoreTask(l[0], rt =>
+                {
+                    Act(rt, l);
+                    return new Result { Success = true };
+                });
             });
         }
 

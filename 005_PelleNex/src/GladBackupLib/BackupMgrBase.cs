@@ -232,7 +232,7 @@ namespace GladBackupLib
         /// <summary>
         /// Runs a call on a set, or fails when the id is not one of this device's sets.
         /// </summary>
-        Result WithSet(string SetId, Func<BackupSet, Result> f)
+        public Result WithSet(string SetId, Func<BackupSet, Result> f)
         {
             BackupSet bs = GetBackupSet(SetId);
             if (bs == null)
@@ -248,7 +248,7 @@ namespace GladBackupLib
             }
         }
 
-        Result WithRestoreTask(string TaskId, Func<RestoreTask, Result> f)
+        public Result WithRestoreTask(string TaskId, Func<RestoreTask, Result> f)
         {
             RestoreTask rt = RestoreManager.GetRestoreTask((TaskId ?? "").Trim());
             if (rt == null)
