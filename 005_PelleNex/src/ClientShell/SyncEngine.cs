@@ -192,7 +192,7 @@ namespace ClientShell
                 string root = f.LocalFolder.TrimEnd('\\', '/');
                 if (string.Compare(LocalPath, root, true) == 0)
                     return f.CloudFolder;
-                if (LocalPath.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) || LocalPath.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase))
+                if (IsUnder(LocalPath, root))
                     return f.CloudFolder.TrimEnd('/') + "/" + LocalPath.Substring(root.Length + 1).Replace('\\', '/');
             }
             return null;
@@ -293,11 +293,19 @@ namespace ClientShell
             foreach (NamedValue nv in CSSettings.GetSettings(ExcludeTag) ?? new List<NamedValue>())
             {
                 string root = (LocalFolder ?? "").TrimEnd('\\', '/');
-                if (root.Length == 0 || string.Compare(nv.Name, root, true) == 0
-                    || nv.Name.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) || nv.Name.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase))
+                if (root.Length == 0 || IsUnder(nv.Name, root))
                     ret.Add(nv.Name);
             }
             return ret;
+        }
+
+        /// <summary>
+        /// True for the folder itself and for a path under it, by either separator.
+        /// </summary>
+        internal static bool IsUnder(string LocalPath, string Folder)
+        {
+            return string.Compare(LocalPath, Folder, true) == 0
+                || LocalPath.StartsWith(Folder + "\\", StringComparison.OrdinalIgnoreCase) || LocalPath.StartsWith(Folder + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         public static void AddExcludFolder(string Folder)
@@ -402,16 +410,10 @@ namespace ClientShell
         string CloudPath(string LocalPath)
         {
             string root = MonitorRootFolder.TrimEnd('\\', '/');
-            if (LocalPath == null || !IsUnder(LocalPath, root) || string.Compare(LocalPath, root, true) == 0
-                || AttachedFolders.GetExcludedFolders(root).Exists(x => IsUnder(LocalPath, x.TrimEnd('\\', '/'))))
+            if (LocalPath == null || !AttachedFolders.IsUnder(LocalPath, root) || string.Compare(LocalPath, root, true) == 0
+                || AttachedFolders.GetExcludedFolders(root).Exists(x => AttachedFolders.IsUnder(LocalPath, x.TrimEnd('\\', '/'))))
                 return null;
             return mCloudFolder + LocalPath.Substring(root.Length).Replace('\\', '/');
-        }
-
-        static bool IsUnder(string LocalPath, string Folder)
-        {
-            return string.Compare(LocalPath, Folder, true) == 0
-                || LocalPath.StartsWith(Folder + "\\", StringComparison.OrdinalIgnoreCase) || LocalPath.StartsWith(Folder + "/", StringComparison.OrdinalIgnoreCase);
         }
     }
 
