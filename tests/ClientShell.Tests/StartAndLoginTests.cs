@@ -53,7 +53,8 @@ namespace ClientShell.Tests
             public bool StartUIShell() { return true; }
             public void StopUIShell(bool Restart) { }
             public void RestartClientShell() { }
-            public bool InitializeNativeClient() { return true; }
+            public IWindowsClientInterface Native;
+            public bool InitializeNativeClient() { return Native == null || Native.InitializeNativeClient(); }
             public bool UninitializeNativeClient() { return true; }
         }
 
@@ -145,23 +146,41 @@ namespace ClientShell.Tests
         }
 
         // Job: start: the NoAutoLogon policy hides the password page's auto-login choice and turns
-        // auto login off (GWindowsClient.InitializeNativeClient, which StartClient calls).
+        // auto login off (GWindowsClient.InitializeNativeClient, which StartClient calls), so a
+        // saved token goes to the clean login; without the policy it signs in.
         [Fact]
         public void NoAutoLogonPolicyTurnsAutoLoginOff()
         {
-            Bind();
+            user.LoginResult lr = SignIn();
+            CYNOTIASecurity.SaveLoginToken(ClientCtrl.AccessPoint, "alice", lr.SessionToken);
             // The program's client less its constructor, which binds the core to Windows (these
             // tests bind it through ServerAgentEnv).
-            IWindowsClientInterface client = (IWindowsClientInterface)RuntimeHelpers.GetUninitializedObject(typeof(GWindowsClient));
+            RecordingClient c = new RecordingClient { Native = (IWindowsClientInterface)RuntimeHelpers.GetUninitializedObject(typeof(GWindowsClient)) };
+            ClientCtrl.LoginMethod = LoginMethod.native;
             CYNOTIASettings.SetBoolean("NoAutoLogon", true);
+            PageSink page = new PageSink();
             try
             {
-                Assert.True(client.InitializeNativeClient());
+                Assert.True(WindowsClientControl.StartClient(c));
                 Assert.False(ClientSettings.ShowAutoLogin);
-                Assert.False(ClientSettings.AutoLogin);
+                Assert.True(c.CleanLoginShown);
+                Assert.Equal(LoginMethod.native, ClientCtrl.LoginMethod);
+
+                CYNOTIASettings.Delete("NoAutoLogon");
+                ClientSettings.ShowAutoLogin = ClientSettings.AutoLogin = true;
+                WindowsClientControl.ShellCmdSink = page.OnCmd;
+                c.CleanLoginShown = false;
+                Assert.True(WindowsClientControl.StartClient(c));
+                Assert.True(page.Done.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Equal(new List<int> { (int)ClientShellCmd.login_done }, page.Cmds);
+                Assert.False(c.CleanLoginShown);
             }
             finally
             {
+                page.Done.Wait(TimeSpan.FromSeconds(60));
+                WindowsClientControl.ShellCmdSink = null;
+                WindowsClientControl.ExecuteClientCmd(ClientCmd.SetPersist, "False");
+                CYNOTIASecurity.DeleteLoginToken();
                 CYNOTIASettings.Delete("NoAutoLogon");
                 ClientSettings.ShowAutoLogin = ClientSettings.AutoLogin = true;
             }
@@ -271,6 +290,35 @@ namespace ClientShell.Tests
                 Assert.True(page.Done.Wait(TimeSpan.FromSeconds(60)));
                 Assert.Equal(new List<int> { (int)ClientShellCmd.login_done }, page.Cmds);
                 Assert.Equal(ap, ClientCtrl.AccessPoint);
+            }
+            finally
+            {
+                WindowsClientControl.ShellCmdSink = null;
+            }
+        }
+
+        // Job: web sign-in (WebLoginStatus's command pump): a login session the server granted
+        // signs in; one it never granted fails.
+        [Fact]
+        public void WebLoginSignsInForAGrantedSession()
+        {
+            Bind();
+            WindowsClientControl.ExecuteClientCmd(ClientCmd.SetAccessPoint, AccessPoint());
+            string granted = Guid.NewGuid().ToString();
+            Directory.CreateDirectory(Path.Combine(mData, "tickets"));
+            File.WriteAllText(Path.Combine(mData, "tickets", granted), "alice");
+            PageSink page = new PageSink(), failed = new PageSink();
+            try
+            {
+                WindowsClientControl.ShellCmdSink = page.OnCmd;
+                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.CmdDoWebLogin, granted));
+                Assert.True(page.Done.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Equal(new List<int> { (int)ClientShellCmd.login_done }, page.Cmds);
+
+                WindowsClientControl.ShellCmdSink = failed.OnCmd;
+                Assert.Equal(ClientCmdResult.success, WindowsClientControl.ExecuteClientCmd(ClientCmd.CmdDoWebLogin, Guid.NewGuid().ToString()));
+                Assert.True(failed.Done.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Equal(new List<int> { (int)ClientShellCmd.msg_body, (int)ClientShellCmd.login_failed }, failed.Cmds);
             }
             finally
             {

@@ -89,7 +89,7 @@ namespace GladWinCoreLib
                 return ExecuteClientCmd(ClientCmd.StartingCmd, null) == ClientCmdResult.success;
             }
             SavedTokenInfo saved = null;
-            if (CYNOTIASettings.GetBoolean("AutoLogin", true))
+            if (ClientSettings.AutoLogin)
                 saved = CYNOTIASecurity.GetSavedLoginToken();
             ClientCtrl.ClientShellState = ClientState.login;
             if (saved != null && !string.IsNullOrEmpty(saved.Token) && !string.IsNullOrEmpty(saved.AccessPoint))

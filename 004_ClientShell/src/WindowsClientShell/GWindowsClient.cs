@@ -395,10 +395,22 @@ namespace WindowsClientShell {
                 // posted.
                 PelleNex.BrandingMgrBase.SSOLink = SSOLink;
                 PelleNex.ClientCtrl.LoginMethod = PelleNex.LoginMethod.CYNOTIA_LOGIN_SSO;
+                string useDefaultBrowser = ClientShell.BrandingMgrWin.GetGladBrandingSetting(224) 
+                            as string;
                 System.Diagnostics.Trace.WriteLine("[WCInstance][Web]");
                 ((System.Windows.Threading.DispatcherObject)(System.Windows.Application.Current)).Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() => {
                     ClientShell.StylessWindow window = ClientShell.StylessWindow.GetSingleton();
-                    window.ShowPage(new ClientShell.WebLoginPage(window, null), 520, 620);
+                    // Branding setting 224 "true" (any case) opens the link in the default browser
+                    // with a new login session id; the status page signs in with the same id. The
+                    // link is joined with "&", so it carries a query string already.
+                    if ((string.Compare(useDefaultBrowser, "true", true) == 0)) {
+                        string loginSessionId = System.Guid.NewGuid().ToString();
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo((SSOLink + ("&lsid=" + loginSessionId))) { UseShellExecute = true });
+                        window.ShowPage(new ClientShell.WebLoginStatus(window, loginSessionId), 520, 620);
+                    }
+                    else {
+                        window.ShowPage(new ClientShell.WebLoginPage(window, null), 520, 620);
+                    }
                 }));
             }
             catch (System.Exception ex) {
