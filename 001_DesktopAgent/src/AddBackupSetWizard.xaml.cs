@@ -472,6 +472,7 @@ namespace DesktopAgent
                 if (null != ctf)
                 {
                     ctf.AddExcludeFolder(current.OriginalPath);
+                    ctf = null;
                 }
             }
 
