@@ -30,7 +30,6 @@ namespace DesktopAgent
             try
             {
                 ServicePointManager.SecurityProtocol =
-                SecurityProtocolType.Ssl3 |
                 SecurityProtocolType.Tls |
                 SecurityProtocolType.Tls11 |
                 SecurityProtocolType.Tls12;
