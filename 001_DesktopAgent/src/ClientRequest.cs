@@ -24,6 +24,9 @@ namespace DesktopAgent
         /// </summary>
         public static string ClientEndPoint = "http://localhost:7654";
 
+        [ThreadStatic]
+        private static bool LastConnectRefused;
+
         /// <summary>
         /// Returns null on any failure, except when the socket is refused. In that case it returns
         /// a status whose ClientShellState is offline, so the UI can show a
@@ -36,6 +39,8 @@ namespace DesktopAgent
                 WebResult res = PostRequest("/clientctrl/status", "dummy");
                 if (res == null)
                 {
+                    if (LastConnectRefused)
+                        throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.ConnectionRefused);
                     GAgentTrace.TraceE("[ClientStatus] null response");
                     return null;
                 }
@@ -1279,14 +1284,15 @@ namespace DesktopAgent
         /// <summary>
         /// Sends Body to RelUrl and returns the decoded WebResult, or null when the reply cannot be
         /// read or decoded. A WebException is traced and falls through to the final null. Every
-        /// other exception is traced and also yields null. Callers therefore cannot tell a refused
-        /// connection from a bad reply.
+        /// other exception is traced and also yields null. A refused connection is recorded in
+        /// LastConnectRefused for the calling thread, so it can be told apart from a bad reply.
         /// </summary>
         public static WebResult PostRequest(string RelUrl, string Body)
         {
             WebRequest req = WebRequest.Create(ClientEndPoint + RelUrl);
             req.ContentType = "text/plain; charset=utf-8";
             req.Method = "POST";
+            LastConnectRefused = false;
             // A null Body makes GetBytes throw here, before the try block, so the exception
             // reaches the caller instead of being turned into null. Every caller passes a non-null
             // string, such as "dummy" when the endpoint needs no argument.
@@ -1333,6 +1339,7 @@ namespace DesktopAgent
             }
             catch (System.Net.WebException webex)
             {
+                LastConnectRefused = webex.GetBaseException() is System.Net.Sockets.SocketException;
                 GAgentTrace.TraceException("[PostRequest]"+RelUrl, webex);
             }
             catch (Exception ex)

@@ -76,7 +76,7 @@ namespace DesktopAgent.Tests
             // The agent's default end point's form, on the service's port.
             ClientRequest.ClientEndPoint = "http://localhost:" + port;
             Stopwatch sw = Stopwatch.StartNew();
-            while (ClientRequest.GetClientStatus() == null)
+            while ((ClientRequest.GetClientStatus()?.ClientShellState ?? ClientState.offline) == ClientState.offline)
             {
                 if (Service.WaitForExit(200))
                 {
