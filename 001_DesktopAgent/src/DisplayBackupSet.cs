@@ -353,7 +353,7 @@ namespace DesktopAgent
                 PropertyChanged(this, new PropertyChangedEventArgs("ProcessedCount"));
             if (orgstatus.FailedTaskCount != mStatus.FailedTaskCount)
                 PropertyChanged(this, new PropertyChangedEventArgs("FailedTaskCount"));
-            // These four visibilities depend only on BackupTaskStatus and Paused, so they are
+            // These visibilities depend on BackupTaskStatus and Paused, so they are
             // raised together when either changes.
             if (orgstatus.BackupTaskStatus != mStatus.BackupTaskStatus ||
                 orgstatus.Paused != mStatus.Paused)
@@ -362,6 +362,7 @@ namespace DesktopAgent
                 PropertyChanged(this, new PropertyChangedEventArgs("ProgressVisible"));
                 PropertyChanged(this, new PropertyChangedEventArgs("ResumeVisible"));
                 PropertyChanged(this, new PropertyChangedEventArgs("PauseVisible"));
+                PropertyChanged(this, new PropertyChangedEventArgs("DeleteVisible"));
             }
         }
 
@@ -395,6 +396,7 @@ namespace DesktopAgent
             PropertyChanged(this, new PropertyChangedEventArgs("ProgressVisible"));
             PropertyChanged(this, new PropertyChangedEventArgs("PauseVisible"));
             PropertyChanged(this, new PropertyChangedEventArgs("ResumeVisible"));
+            PropertyChanged(this, new PropertyChangedEventArgs("DeleteVisible"));
         }
 
         /// <summary>
