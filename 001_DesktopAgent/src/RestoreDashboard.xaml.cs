@@ -159,7 +159,7 @@ namespace DesktopAgent {
             // With no subscriber yet, the cached values stay as they are, so the first call after
             // a binding attaches raises every value that moved in the meantime.
             if(PropertyChanged == null) return;
-            // A change in any of the four visibilities raises the whole group of six names,
+            // A change in any of the four visibilities raises the whole group of seven names,
             // because icon, color and buttons all follow the same status and failed flag.
             if(mLastProgressVisibility != ProgressVisible || mLastResumeVisible != ResumeVisible || mInfoVisibility != InfoVisible || mLastPauseVisible != PauseVisible) {
                 mInfoVisibility = InfoVisible;
@@ -172,6 +172,7 @@ namespace DesktopAgent {
                 PropertyChanged(this, new PropertyChangedEventArgs("FailedVisible"));
                 PropertyChanged(this, new PropertyChangedEventArgs("ResumeVisible"));
                 PropertyChanged(this, new PropertyChangedEventArgs("PauseVisible"));
+                PropertyChanged(this, new PropertyChangedEventArgs("InfoVisible"));
             }
             // The row's status text and Retry button follow every status change.
             PropertyChanged(this, new PropertyChangedEventArgs("DisplayStatus"));
