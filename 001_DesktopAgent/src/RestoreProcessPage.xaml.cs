@@ -402,7 +402,8 @@ namespace DesktopAgent {
                         FailedPanel.Visibility = Visibility.Collapsed;
 
                         SummaryHeader.IsSelected = true;
-                        mTimer.Enabled = false;
+                        if (mTimer != null)
+                            mTimer.Enabled = false;
                     }
                     else if(RunningPanel.IsSelected)
                     {
