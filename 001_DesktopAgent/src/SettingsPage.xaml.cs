@@ -616,7 +616,17 @@ namespace DesktopAgent
                                     // "False". Assigning IsChecked raises Checked or Unchecked
                                     // when the state changes, and those are wired to EnableSetting
                                     // and DisableSetting, which send the value back to the server.
-                                    if (thisCheckBox != null) thisCheckBox.IsChecked = Convert.ToBoolean(v.Value);
+                                    if (thisCheckBox != null)
+                                    {
+                                        try
+                                        {
+                                            thisCheckBox.IsChecked = Convert.ToBoolean(v.Value);
+                                        }
+                                        catch (FormatException ex)
+                                        {
+                                            GTrace.TraceI("[LoadSettings]failed:" + ex.ToString());
+                                        }
+                                    }
                                 }
                                 else if (isCombobox)
                                 {
