@@ -601,8 +601,10 @@ namespace DesktopAgent
                     if (TotalSubTaskCount != 0)
                     {
                         TaskProgress.IsIndeterminate = false;
-                        // Gives a 0–100 percentage, which matches the Maximum set in
-                        // OnAfterPageShow. Each finished subtask counts 10000 and mFractTask adds
+                        TaskProgress.Minimum = 0;
+                        TaskProgress.Maximum = 100;
+                        // Gives a 0–100 percentage, which matches the Maximum set just
+                        // above. Each finished subtask counts 10000 and mFractTask adds
                         // the part done of the running ones. For example, 3 of 10 done plus one
                         // running at half gives (30000 + 5000) / 1000 = 35.
                         TaskProgress.Value = ((double)CompletedSubTaskCount * 10000 + mFractTask) / ((double)TotalSubTaskCount * 100);
