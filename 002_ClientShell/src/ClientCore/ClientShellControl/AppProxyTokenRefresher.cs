@@ -24,6 +24,7 @@ namespace ClientShell.ClientCore.ClientShellControl
 
             ThreadStart ts = new ThreadStart(WorkerFunc);
             mWorker = new Thread(ts);
+            mWorker.IsBackground = true;
             mWorker.Start();
         }
 
