@@ -123,12 +123,12 @@ namespace ClientShell
             SysControlCore.StartCommandChannel();
 
             // The scan page is addressed by this client's instance id and the folder's display
-            // name, which is appended without URL encoding.
+            // name, which is appended URL encoded.
             mMMC.SetSecondPage(
                 "=", BrandingMgrWin.GetUIString("Scan", 698),
                 // Scan for items not synced to the cloud
                 new WebBrowserPage(mMMC, "/management/DeviceSyncScan.aspx?p=1&nr=1&f=c&id="
-                                             + PelleNex.ClientCtrl.InstanceId + "&name=" + fto.DisplayName));
+                                             + PelleNex.ClientCtrl.InstanceId + "&name=" + Uri.EscapeDataString(fto.DisplayName)));
         }
 
         /// <summary>
