@@ -725,6 +725,7 @@ namespace ClientShell
                 {
                     BitmapImage image = new BitmapImage();
                     image.BeginInit();
+                    image.CacheOption = BitmapCacheOption.OnLoad;
                     image.StreamSource = mstream;
                     image.EndInit();
                     mProductIconImage = image;
@@ -751,6 +752,7 @@ namespace ClientShell
                     BitmapImage image = new BitmapImage();
 
                     image.BeginInit();
+                    image.CacheOption = BitmapCacheOption.OnLoad;
                     image.StreamSource = mstream;
                     image.EndInit();
                     mDriveIconImage = image;
