@@ -135,6 +135,7 @@ namespace ClientShell
             // For Progress Visibility
             //--------------
             PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("InfoVisible"));
+            PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("DeleteVisible"));
             PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("ProgressVisible"));
             PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("PauseVisible"));
             PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("ResumeVisible"));
