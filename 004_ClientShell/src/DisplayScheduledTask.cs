@@ -424,11 +424,13 @@ namespace ClientShell
                 NotifyPropertyChanged("ResumebtnVisible");
                 NotifyPropertyChanged("StartnowbtnVisible");
                 NotifyPropertyChanged("PausebtnVisible");
+                NotifyPropertyChanged("Visible");
             }
             if (Total != wst.Total)
             {
                 Total = wst.Total;
                 NotifyPropertyChanged("Total");
+                NotifyPropertyChanged("Visible");
                 NotifyPropertyChanged("TotalProgress");
                 NotifyPropertyChanged("Progress");
                 NotifyPropertyChanged("TaskStatus");
@@ -437,6 +439,7 @@ namespace ClientShell
             {
                 Pending = wst.Pending;
                 NotifyPropertyChanged("Pending");
+                NotifyPropertyChanged("Visible");
                 NotifyPropertyChanged("TotalProgress");
                 NotifyPropertyChanged("Progress");
                 NotifyPropertyChanged("TaskStatus");
@@ -445,6 +448,7 @@ namespace ClientShell
             {
                 Failed = wst.Failed;
                 NotifyPropertyChanged("Failed");
+                NotifyPropertyChanged("Visible");
                 NotifyPropertyChanged("TotalProgress");
                 NotifyPropertyChanged("Progress");
                 NotifyPropertyChanged("TaskStatus");
@@ -453,6 +457,7 @@ namespace ClientShell
             {
                 Running = wst.Running;
                 NotifyPropertyChanged("Running");
+                NotifyPropertyChanged("Visible");
                 NotifyPropertyChanged("TotalProgress");
                 NotifyPropertyChanged("Progress");
                 NotifyPropertyChanged("TaskStatus");
