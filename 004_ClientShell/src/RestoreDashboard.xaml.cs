@@ -202,6 +202,7 @@ namespace ClientShell
         Visibility mInfoVisibility = Visibility.Hidden;
         Visibility mLastPauseVisible = Visibility.Collapsed;
         Visibility mLastResumeVisible = Visibility.Collapsed;
+        RestoreTaskStaus mLastTaskStatus;
 
         long mLastTaskProgress = 0;
         long mLastTotalTaskCount = 0;
@@ -222,8 +223,9 @@ namespace ClientShell
 
             // A change in any of the four visibilities re-raises the whole status group at once,
             // including icon, icon colour and FailedVisible, which have no cache of their own.
-            if (mLastProgressVisibility != ProgressVisible || mLastResumeVisible != ResumeVisible || mInfoVisibility != InfoVisible || mLastPauseVisible != PauseVisible)
+            if (mLastProgressVisibility != ProgressVisible || mLastResumeVisible != ResumeVisible || mInfoVisibility != InfoVisible || mLastPauseVisible != PauseVisible || mLastTaskStatus != TaskStatus)
             {
+                mLastTaskStatus = TaskStatus;
                 mInfoVisibility = InfoVisible;
                 mLastResumeVisible = ResumeVisible;
                 mLastProgressVisibility = ProgressVisible;
@@ -235,6 +237,9 @@ namespace ClientShell
                 PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("FailedVisible"));
                 PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("ResumeVisible"));
                 PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("PauseVisible"));
+                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("InfoVisible"));
+                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("RetryVisible"));
+                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("DisplayStatus"));
 
             }
             if (mLastTaskProgress != TaskProgress)
@@ -266,6 +271,7 @@ namespace ClientShell
         public DisplayRestoreTask(RestoreTask rt)
         {
             mRT = rt;
+            mLastTaskStatus = TaskStatus;
             mLastProgressVisibility = ProgressVisible;
             mInfoVisibility = InfoVisible;
 
