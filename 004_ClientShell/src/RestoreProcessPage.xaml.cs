@@ -388,7 +388,8 @@ namespace ClientShell
                            PendingPanel.Visibility = Visibility.Collapsed;
                            FailedPanel.Visibility = Visibility.Collapsed;
                            SummaryHeader.IsSelected = true;
-                           mTimer.Enabled = false;
+                           if (mTimer != null)
+                               mTimer.Enabled = false;
                            return;
                        }
                        else if (RunningPanel.IsSelected)
