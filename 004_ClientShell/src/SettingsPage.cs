@@ -597,12 +597,12 @@ namespace ClientShell
                 }
                 else
                 {
-                    // The initial capacity is only a size hint of about 256 characters per
-                    // requested row. The first line is the tab-separated header.
-                    StringBuilder sb = new StringBuilder("TYPE\tTRACE\tDATE\n", 256 * num);
-
                     PelleNex.AuditTraceTable auditTraceTable = new global::PelleNex.AuditTraceTable();
                     List<global::PelleNex.AuditTrace> elements = auditTraceTable.GetRecords(num);
+
+                    // The initial capacity is only a size hint of about 256 characters per
+                    // returned row. The first line is the tab-separated header.
+                    StringBuilder sb = new StringBuilder("TYPE\tTRACE\tDATE\n", 256 * Math.Min(elements.Count, int.MaxValue / 256));
 
                     for (int i = 0; i < elements.Count; i++)
                     {
