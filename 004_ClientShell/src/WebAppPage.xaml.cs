@@ -34,7 +34,7 @@ namespace ClientShell
             GTrace.TraceI("[msg]web app init");
             try
             {
-                DotNetBrowser.BrowserPreferences.SetChromiumSwitches(new string[] { "--disable-web-security", "--disable-popup-blocking", "--disable-prompt-on-repost" });
+                DotNetBrowser.BrowserPreferences.SetChromiumSwitches(new string[] { "--disable-popup-blocking", "--disable-prompt-on-repost" });
 
                 String browserTempPath = Path.GetTempPath() + "DotNetBrowser_" + DateTime.UtcNow.Ticks.ToString().Substring(8) + "\\";
 
