@@ -47,7 +47,7 @@ namespace PelleNex
               "	TaskPara1 VARCHAR(1200)," +
               "TaskPara2 VARCHAR(1200) NULL," +
               "TaskPara3 VARCHAR(300) NULL," +
-              "	CreateTime timestamp NULL," +
+              "	CreateTime " + (DBType == CSDBType.sqlserver ? "datetime" : "timestamp") + " NULL," +
               "	Status VARCHAR(40) NULL, " +
               "Note VARCHAR(1200) NULL" +
               ") ");
@@ -55,11 +55,12 @@ namespace PelleNex
 
                 // Indexes back the lookups below: by SubtaskId ranges, by Status, and by TaskName
                 // with TaskPara1.
-                ExecuteCmdWithExcep("CREATE  INDEX  IF NOT EXISTS " + mTableName + "_main ON " + mTableName + " ( SubtaskId )");
+                string ifNotExists = DBType == CSDBType.sqlserver ? "" : "IF NOT EXISTS ";
+                ExecuteCmdWithExcep("CREATE  INDEX  " + ifNotExists + mTableName + "_main ON " + mTableName + " ( SubtaskId )");
 
-                ExecuteCmdWithExcep("CREATE INDEX  IF NOT EXISTS " + mTableName + "_status ON " + mTableName + " (	 Status )");
+                ExecuteCmdWithExcep("CREATE INDEX  " + ifNotExists + mTableName + "_status ON " + mTableName + " (	 Status )");
 
-                ExecuteCmdWithExcep("CREATE INDEX  IF NOT EXISTS " + mTableName + "_task ON " + mTableName + " (	 TaskName , TaskPara1 )");
+                ExecuteCmdWithExcep("CREATE INDEX  " + ifNotExists + mTableName + "_task ON " + mTableName + " (	 TaskName , TaskPara1 )");
 
 
                 return true;
@@ -479,7 +480,7 @@ namespace PelleNex
 
         /// <summary>
         /// Returns null for a missing table; a row with a non-string required column is traced and
-        /// skipped, while CreateTime and Note are optional.
+        /// skipped, while TaskPara2, TaskPara3, CreateTime and Note are optional.
         /// </summary>
         private List<CaldeRio> GetSubtasksFromDataTable(DataTable dt)
         {
@@ -498,8 +499,8 @@ namespace PelleNex
                     sT.TaskName = (string)r["TaskName"];
                     sT.SubtaskId = SafeConvertToLong(r["SubtaskId"]);
                     sT.TaskPara1 = (string)r["TaskPara1"];
-                    sT.TaskPara2 = (string)r["TaskPara2"];
-                    sT.TaskPara3 = (string)r["TaskPara3"];
+                    sT.TaskPara2 = r["TaskPara2"] as string;
+                    sT.TaskPara3 = r["TaskPara3"] as string;
                     sT.Status = (string)r["Status"];
                     try
                     {
@@ -554,7 +555,7 @@ namespace PelleNex
                     sT.TaskName = (string)r["TaskName"];
                     sT.Index = SafeConvertToLong(r["SubtaskId"]);
                     sT.Para1 = (string)r["TaskPara1"];
-                    sT.Para2 = (string)r["TaskPara2"];
+                    sT.Para2 = r["TaskPara2"] as string;
                     try
                     {
                         sT.Reason = (string)r["Note"];
