@@ -50,9 +50,8 @@ public class CYNOTIASettings : CommonDefs
 			if (mTagMap.ContainsKey(r.Name))
 				tag = mTagMap[r.Name];
 
-			// Every record is copied with the fixed tag "CYNOTIASettings"; the tag looked up above is
-			// not passed.
-			CSSettings.AddOrUpdateSetting(r.Name, r.Value, "CYNOTIASettings");
+			// Every record is copied with the tag looked up above.
+			CSSettings.AddOrUpdateSetting(r.Name, r.Value, tag);
 		}
 	}
 

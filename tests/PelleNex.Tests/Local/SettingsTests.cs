@@ -138,16 +138,20 @@ namespace PelleNex.Tests.Local
         }
 
         [Fact]
-        public void MigrationCopiesTableRecordsButNotFCNames()
+        public void MigrationCopiesTableRecordsUnderTheirTagsButNotFCNames()
         {
             string name = Uniq("m");
             Assert.True(CYNOTIASettings.SetString(name, "v"));
             Assert.True(CYNOTIASettings.SetString("FC_" + name, "w"));
+            Assert.True(CYNOTIASettings.SetString("CachedCap", name));
 
             CYNOTIASettings.MigrateDBSettings();
 
             Assert.Equal("v", CSSettings.GetSingleSetting(name, CSSettings.TagOutlookPlugin));
             Assert.Null(CSSettings.GetSingleSetting("FC_" + name, CSSettings.TagOutlookPlugin));
+            // A last-session name goes under the last-session tag.
+            Assert.Equal(name, CSSettings.GetSingleSetting("CachedCap", CSSettings.TagLastSession));
+            CYNOTIASettings.Delete("CachedCap");
         }
 
         /// <summary>
