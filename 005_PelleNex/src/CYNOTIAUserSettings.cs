@@ -90,7 +90,7 @@ public class CYNOTIAUserSettings : CommonDefs
 					sLegacyBackupSetName = r.Value;
 				}
 
-				CSSettings.AddOrUpdateUserSetting(r.Name, r.Value, "CYNOTIASettings");
+				CSSettings.AddOrUpdateUserSetting(r.Name, r.Value, tag);
 			}
 
 			// migrate now 
@@ -143,7 +143,7 @@ public class CYNOTIAUserSettings : CommonDefs
 					sLegacyBackupSetName = r.Value;
 				}
 
-				CSSettings.AddOrUpdateUserSetting(r.Name, r.Value, "CYNOTIASettings");
+				CSSettings.AddOrUpdateUserSetting(r.Name, r.Value, tag);
 			}
 
 			if (rUserBackupSettings != null)
