@@ -403,14 +403,17 @@ namespace PelleNex
             if (dres == null)
             {
                 GTrace.TraceE("[RecursiveMoveFolderFiles][dir]" + SrcFolder + "===>" + NewFolder + ", failed");
-                // A listing failure returns the earlier result. That result can be successful, or
-                // can be the MOVEPATCH_TIMEOUT failure.
+                // A listing failure is always returned as a failure, so the source is kept.
+                ret.Success = false;
+                ret.Reason = FAILED_REASON.GENERAL.ToString();
                 return ret;
             }
 
             if (dres.Success == false)
             {
                 GTrace.TraceE("[RecursiveMoveFolderFiles][dir]" + SrcFolder + "===>" + NewFolder + ",  failed:" + dres.Reason);
+                ret.Success = false;
+                ret.Reason = dres.Reason;
                 return ret;
             }
 
@@ -632,7 +635,10 @@ namespace PelleNex
                 }
 
                 webReq.Method = "PUT";
-                webReq.ContentLength = FileSize;
+                if (FileSize >= 0)
+                    webReq.ContentLength = FileSize;
+                else
+                    ((HttpWebRequest)webReq).SendChunked = true;
                 // The timeout is 24 h in milliseconds (86,400,000) so large single PUTs are not
                 // cut off.
                 webReq.Timeout = 24 * 60 * 60 * 1000;
@@ -641,7 +647,7 @@ namespace PelleNex
 
                 WebResponse response;
                 // The request stream must be closed before GetResponse so the body is complete.
-                // ContentLength must equal the bytes CopyStream writes, or the request fails.
+                // ContentLength, when set, must equal the bytes CopyStream writes, or the request fails.
                 using (Stream toWriteStream = webReq.GetRequestStream())
                 {
                     Stream s = toWriteStream;
