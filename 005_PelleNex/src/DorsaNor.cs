@@ -258,13 +258,14 @@ namespace PelleNex
     public class GTrace
     {
         /// <summary>
-        /// The worker thread is not a background thread and loops forever, so it keeps the process
-        /// alive after the main thread ends.
+        /// The worker thread is a background thread that loops forever; it does not keep the
+        /// process alive after the main thread ends.
         /// </summary>
         public GTrace()
         {
             ThreadStart job = new ThreadStart(WorkerFunc);
             mThread = new Thread(job);
+            mThread.IsBackground = true;
             mThread.Start();
         }
         private Thread mThread;
@@ -502,6 +503,7 @@ namespace PelleNex
                             // File.AppendText keeps existing content and creates the file when
                             // absent, so earlier runs of the same day are preserved.
                             mLogFile = File.AppendText(logFilePath);
+                            mLogFile.AutoFlush = true;
                             mLogFile.WriteLine("\n\n\n\n******************************" + mStartTime.ToLocalTime().ToString() + "************************************");
                         }
                     }
@@ -546,6 +548,7 @@ namespace PelleNex
                     // colons from the time format remain in the name.
                     string logFilePath = ProtoPath + LocalOSFileSys.PathSeperator + "r" + mRIndex + "." + dd.ToLocalTime().ToString().Replace("/", "_") + ".log";
                     mLogFile = File.AppendText(logFilePath);
+                    mLogFile.AutoFlush = true;
                     mLogFile.WriteLine("\n\n\n\n******************************Restart:" + dd.ToLocalTime().ToString() + "************************************");
                 }
             }
