@@ -180,6 +180,11 @@ namespace PelleNex
                     ret.Reason = user.FAILED_REASON.src_not_exist.ToString();
                     return ret;
                 }
+                if (File.Exists(dst))
+                {
+                    ret.Reason = user.FAILED_REASON.dst_exist.ToString();
+                    return ret;
+                }
                 // If the second move fails, the file stays under the temporary name and src is
                 // already gone.
                 File.Move(src, tmpfile);

@@ -62,6 +62,9 @@ namespace PelleNex.Tests.Local
             Result exists = LocalOSFileSys.SyncSafeCopyFile(moved, copy);
             Assert.Equal((false, FAILED_REASON.dst_exist.ToString()), (exists.Success, exists.Reason));
             Assert.Equal("data", File.ReadAllText(copy));
+            Result taken = LocalOSFileSys.SyncSafeMoveFile(moved, copy);
+            Assert.Equal((false, FAILED_REASON.dst_exist.ToString()), (taken.Success, taken.Reason));
+            Assert.Equal("new", File.ReadAllText(moved));
         }
 
         class Subscriber : FolderChangeSubscriberInterface
