@@ -50,8 +50,8 @@ namespace PelleNex
         }
 
         /// <summary>
-        /// Any failure here is only traced and the method still returns true, so callers cannot
-        /// tell a failed schema setup from a good one.
+        /// Any failure here is traced and the method returns false, so callers can tell a failed
+        /// schema setup from a good one.
         /// </summary>
         bool InitializeSQLiteSchema()
         {
@@ -71,6 +71,7 @@ namespace PelleNex
             catch (Exception e)
             {
                  GTrace.TraceE("[subtasktbl][InitializeSQLiteSchema]"+mTableName+","+e.ToString());
+                 return false;
             }
 
             return true;
@@ -111,9 +112,8 @@ namespace PelleNex
                         {
                             GTrace.TraceI("[Task][AddBatch]" + task.TaskName + ", " + task.Para1 + "," + task.Para2 + ", " + task.TotalSize);
                             // InternalAddSubTask catches its own errors and returns false, so a
-                            // failed row is only traced and the rest of the batch is still
-                            // committed.
-                            InternalAddSubTask(
+                            // failed row ends the batch and the transaction is not committed.
+                            if (!InternalAddSubTask(
                                 task.TaskName,
                                 task.Para1,
                                 task.Para2,
@@ -121,7 +121,8 @@ namespace PelleNex
                                 task.Index,
                                 task.TaskState,
                                 task.Reason,
-                                task.TotalSize, dbConn, tran);
+                                task.TotalSize, dbConn, tran))
+                                return false;
                         }
 
                         tran.Commit();
