@@ -324,6 +324,7 @@ namespace DesktopAgent
                 if (ctf != null)
                 {
                     ctf.AddExcludeFolder(current.OriginalPath);
+                    ctf = null;
                 }
             }
 

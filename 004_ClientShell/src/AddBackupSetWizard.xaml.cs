@@ -412,7 +412,8 @@ namespace ClientShell
         /// <summary>
         /// Walks one tree node and its loaded children and turns ticks into target folders. The
         /// first included node on a path starts a TargetFolder. Unticked nodes below it become its
-        /// exclusions. Ticked nodes below an included node add nothing, since ctf is already set.
+        /// exclusions. Ticked nodes below an included node add nothing, since ctf is already set;
+        /// below an excluded node ctf is cleared, so a ticked node there starts its own target.
         /// Unticked nodes with no included ancestor are dropped. For example, ticking C: and
         /// unticking C:\Temp gives one target "C:" that excludes "C:\Temp".
         /// </summary>
@@ -434,6 +435,7 @@ namespace ClientShell
             else if (ctf != null)
             {
                 ctf.AddExcludeFolder(current.OriginalPath);
+                ctf = null;
             }
 
             // Only children already loaded are walked. A folder that was never expanded adds its

@@ -230,8 +230,8 @@ namespace ClientShell
         /// This is a depth-first walk. ctf is the TargetFolder of the nearest included ancestor.
         /// The first included item on a path creates one, and unchecked items below it become its
         /// excludes. Unchecked items with no included ancestor add nothing. So does an included
-        /// item under a target, even beneath an excluded one. Dummies, locked items and their
-        /// subtrees are skipped.
+        /// item under a target, unless it lies beneath an excluded one: that starts a target of
+        /// its own. Dummies, locked items and their subtrees are skipped.
         /// </summary>
         private void DiscoverTargetFolders(List<GladBackupLib.TargetFolder> tfs, GladBackupLib.TargetFolder ctf, FolderTreeItem current, FolderTreeItem parent)
         {
@@ -249,6 +249,7 @@ namespace ClientShell
             {
                 if (ctf != null)
                     ctf.AddExcludeFolder(current.OriginalPath);
+                ctf = null;
             }
             if (current.Items == null)
                 return;
