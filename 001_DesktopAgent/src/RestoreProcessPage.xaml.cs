@@ -124,6 +124,8 @@ namespace DesktopAgent {
         /// </summary>
         private void Panel_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (e.OriginalSource != sender)
+                return;
             if (PendingPanel.IsSelected)
                 LoadPendingTask();
             else if (FailedPanel.IsSelected)

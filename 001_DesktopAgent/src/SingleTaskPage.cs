@@ -195,6 +195,8 @@ namespace DesktopAgent
 
         private void Panel_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (e.OriginalSource != sender)
+                return;
             if (PendingPanel.IsSelected)
                 LoadPendingTask();
             else if (FailedPanel.IsSelected)

@@ -123,6 +123,8 @@ namespace ClientShell
         /// </summary>
         private void Panel_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (e.OriginalSource != sender)
+                return;
             if (PendingPanel.IsSelected)
                 LoadPendingTask();
             else if (FailedPanel.IsSelected)

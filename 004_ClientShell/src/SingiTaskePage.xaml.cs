@@ -235,6 +235,8 @@ namespace ClientShell
         //
         private void Panel_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (e.OriginalSource != sender)
+                return;
             if (PendingPanel.IsSelected)
                 LoadPendingTask();
             else if (FailedPanel.IsSelected)
