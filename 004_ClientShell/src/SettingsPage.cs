@@ -965,9 +965,16 @@ namespace ClientShell
                                         // Setting IsChecked from code raises Checked/Unchecked, so
                                         // EnableSetting or DisableSetting writes the loaded value
                                         // back through SetPolicySetting. Any value other than
-                                        // "true" or "false" makes Convert.ToBoolean throw, and
-                                        // that exception is not caught here.
-                                        ctrl_cb.IsChecked = Convert.ToBoolean(meta.Value);
+                                        // "true" or "false" makes Convert.ToBoolean throw; that
+                                        // leaves the box as it was.
+                                        try
+                                        {
+                                            ctrl_cb.IsChecked = Convert.ToBoolean(meta.Value);
+                                        }
+                                        catch (FormatException ex)
+                                        {
+                                            PelleNex.GTrace.TraceI("[LoadSettings]failed:" + ex.ToString());
+                                        }
                                     }
                                 }
                                 else if (isCmb)
