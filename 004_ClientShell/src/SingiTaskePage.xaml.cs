@@ -654,6 +654,8 @@ namespace ClientShell
                     if (_TotalSubTasks != 0)
                     {
                         this.TaskProgress.IsIndeterminate = false;
+                        this.TaskProgress.Minimum = 0;
+                        this.TaskProgress.Maximum = 100;
                         // The bar runs 0 to 100 here. Each processed subtask counts 10000 units
                         // and mFractTask adds the part done of running subtasks. Dividing by
                         // total*100 gives a percent. Example: 3 of 10 processed plus one running
