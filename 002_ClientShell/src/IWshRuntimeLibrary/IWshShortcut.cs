@@ -19,6 +19,8 @@ namespace IWshRuntimeLibrary
             get;
         }
 
+        void _VtblGap1_2();
+
         [DispId(1001)]
         string Description
         {
@@ -32,6 +34,8 @@ namespace IWshRuntimeLibrary
             [param: MarshalAs(UnmanagedType.BStr)]
             set;
         }
+
+        void _VtblGap2_2();
 
         [DispId(1003)]
         string IconLocation
@@ -47,6 +51,8 @@ namespace IWshRuntimeLibrary
             set;
         }
 
+        void _VtblGap3_1();
+
         [DispId(1005)]
         string TargetPath
         {
@@ -60,6 +66,8 @@ namespace IWshRuntimeLibrary
             [param: MarshalAs(UnmanagedType.BStr)]
             set;
         }
+
+        void _VtblGap4_5();
 
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(2001)]
