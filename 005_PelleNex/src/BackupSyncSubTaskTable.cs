@@ -78,7 +78,7 @@ namespace PelleNex
         /// Adds all subtasks in one transaction, so the batch commits together; empty or null input
         /// does nothing.
         /// </summary>
-        public void AddSubTasks(List<CaldeRio> SubTasks)
+        public void AddSubTasks(List<BackupSyncSubTask> SubTasks)
         {
 
             if (SubTasks == null    || SubTasks.Count == 0)
@@ -89,7 +89,7 @@ namespace PelleNex
                 using (DbTransaction dbTransaction = Conn.StartTranscation())
                 {
 
-                    foreach (CaldeRio task in SubTasks)
+                    foreach (BackupSyncSubTask task in SubTasks)
                         InternalAddSubTask(task.SubtaskId, task.TaskName, task.TaskPara1, task.TaskPara2, task.TaskPara3, task.Status, Conn, dbTransaction);
 
                     dbTransaction.Commit();
@@ -103,7 +103,7 @@ namespace PelleNex
         /// A subtask reported as finished is removed rather than updated, so finished rows never
         /// stay in the table.
         /// </summary>
-        public void UpdateSubtaskStatus(List<CaldeRio> SubTasks)
+        public void UpdateSubtaskStatus(List<BackupSyncSubTask> SubTasks)
         {
             if (SubTasks == null || SubTasks.Count == 0)
                 return;
@@ -113,7 +113,7 @@ namespace PelleNex
                 using (DbTransaction dbTransaction = Conn.StartTranscation())
                 {
 
-                    foreach (CaldeRio task in SubTasks)
+                    foreach (BackupSyncSubTask task in SubTasks)
                     {
                         if (task.Status == SubtaskStatus.finished.ToString())
                             InternalDelSubTask(task.SubtaskId, Conn, dbTransaction);
@@ -201,7 +201,7 @@ namespace PelleNex
         /// Half-open range: StartIndex is included and EndIndex is not, e.g. 100 to 200 covers ids
         /// 100 through 199.
         /// </summary>
-        public List<CaldeRio> GetSubTasks(String Status, long StartIndex, long EndIndex)
+        public List<BackupSyncSubTask> GetSubTasks(String Status, long StartIndex, long EndIndex)
         {
             DbCommand dbCmd = CreateDBCmd("SELECT * FROM " + mTableName + " WHERE Status=@Status AND SubtaskId>=@StartIndex AND SubtaskId<@EndIndex");
             Trace.WriteLine("[cshell][bss][GetSubTasks]" + Status + "," + StartIndex + "," + EndIndex);
@@ -238,7 +238,7 @@ namespace PelleNex
             }
         }
 
-        public List<CaldeRio> GetSubTasks(String Status, long MaxCount)
+        public List<BackupSyncSubTask> GetSubTasks(String Status, long MaxCount)
         {
 
             DbCommand dbCmd = null;
@@ -482,20 +482,20 @@ namespace PelleNex
         /// Returns null for a missing table; a row with a non-string required column is traced and
         /// skipped, while TaskPara2, TaskPara3, CreateTime and Note are optional.
         /// </summary>
-        private List<CaldeRio> GetSubtasksFromDataTable(DataTable dt)
+        private List<BackupSyncSubTask> GetSubtasksFromDataTable(DataTable dt)
         {
             if (dt == null)
             {
                 Trace.WriteLine("[cshell][bss][GetSubtasksFromDataTable] null tabel");
                 return null;
             }
-            List<CaldeRio> ListRet = new List<CaldeRio>();
+            List<BackupSyncSubTask> ListRet = new List<BackupSyncSubTask>();
 
             foreach (DataRow r in dt.Rows)
             {
                 try
                 {
-                    CaldeRio sT = new CaldeRio();
+                    BackupSyncSubTask sT = new BackupSyncSubTask();
                     sT.TaskName = (string)r["TaskName"];
                     sT.SubtaskId = SafeConvertToLong(r["SubtaskId"]);
                     sT.TaskPara1 = (string)r["TaskPara1"];

@@ -40,7 +40,7 @@ namespace PelleNex
     /// <summary>
     /// One row of the bsstable backup/sync subtask queue (BackupSyncSubTaskTable).
     /// </summary>
-    public class CaldeRio
+    public class BackupSyncSubTask
     {
         public long SubtaskId { get; set; }
         public string TaskName { get; set; }

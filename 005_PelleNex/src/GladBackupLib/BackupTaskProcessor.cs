@@ -150,7 +150,7 @@ namespace GladBackupLib
             Dictionary<string, ManifestEntry> manifest = LoadManifest();
             HashSet<string> seen = new HashSet<string>();
             HashSet<string> roots = new HashSet<string>();
-            List<CaldeRio> tasks = new List<CaldeRio>();
+            List<BackupSyncSubTask> tasks = new List<BackupSyncSubTask>();
 
             foreach (TargetFolder tf in mSet.TargetFolders)
             {
@@ -172,7 +172,7 @@ namespace GladBackupLib
             tbl.AddSubTasks(tasks);
         }
 
-        void ScanFolder(TargetFolder tf, string dir, string key, Dictionary<string, ManifestEntry> manifest, HashSet<string> seen, List<CaldeRio> tasks)
+        void ScanFolder(TargetFolder tf, string dir, string key, Dictionary<string, ManifestEntry> manifest, HashSet<string> seen, List<BackupSyncSubTask> tasks)
         {
             foreach (string f in Directory.GetFiles(dir))
             {
@@ -190,9 +190,9 @@ namespace GladBackupLib
             }
         }
 
-        static CaldeRio NewSubTask(string TaskName, string LocalPath, string Key)
+        static BackupSyncSubTask NewSubTask(string TaskName, string LocalPath, string Key)
         {
-            CaldeRio c = new CaldeRio();
+            BackupSyncSubTask c = new BackupSyncSubTask();
             c.SubtaskId = NextSubtaskId();
             c.TaskName = TaskName;
             c.TaskPara1 = LocalPath;
@@ -228,10 +228,10 @@ namespace GladBackupLib
             {
                 while (!Paused)
                 {
-                    List<CaldeRio> l = tbl.GetSubTasks(SubtaskStatus.pending.ToString(), 50);
+                    List<BackupSyncSubTask> l = tbl.GetSubTasks(SubtaskStatus.pending.ToString(), 50);
                     if (l == null || l.Count == 0)
                         break;
-                    foreach (CaldeRio c in l)
+                    foreach (BackupSyncSubTask c in l)
                     {
                         if (Paused)
                             break;
@@ -245,7 +245,7 @@ namespace GladBackupLib
             }
         }
 
-        void ProcessOne(BackupClientAPI api, BackupSyncSubTaskTable tbl, CaldeRio c, Dictionary<string, ManifestEntry> manifest, HashSet<string> folders, BackupTaskRun run)
+        void ProcessOne(BackupClientAPI api, BackupSyncSubTaskTable tbl, BackupSyncSubTask c, Dictionary<string, ManifestEntry> manifest, HashSet<string> folders, BackupTaskRun run)
         {
             GladBackupSubRunningTask rt = new GladBackupSubRunningTask();
             rt.SubtaskId = c.SubtaskId;
@@ -296,7 +296,7 @@ namespace GladBackupLib
 
             c.Status = r.Success ? SubtaskStatus.finished.ToString() : SubtaskStatus.failed.ToString();
             c.Note = r.Reason ?? "";
-            tbl.UpdateSubtaskStatus(new List<CaldeRio>() { c });
+            tbl.UpdateSubtaskStatus(new List<BackupSyncSubTask>() { c });
 
             mState.Processed++;
             if (!r.Success)

@@ -115,10 +115,10 @@ namespace GladBackupLib
                 }
             }
             BackupSyncSubTaskTable t = SubTaskTable;
-            List<CaldeRio> failed = t.GetSubTasks(SubtaskStatus.failed.ToString(), long.MaxValue);
+            List<BackupSyncSubTask> failed = t.GetSubTasks(SubtaskStatus.failed.ToString(), long.MaxValue);
             if (failed != null)
             {
-                foreach (CaldeRio c in failed)
+                foreach (BackupSyncSubTask c in failed)
                     c.Status = SubtaskStatus.pending.ToString();
                 t.UpdateSubtaskStatus(failed);
                 // Each is counted again as it is restored again.
@@ -223,7 +223,7 @@ namespace GladBackupLib
         string Discover(BackupClientAPI api)
         {
             ClearSubTasks();
-            List<CaldeRio> tasks = new List<CaldeRio>();
+            List<BackupSyncSubTask> tasks = new List<BackupSyncSubTask>();
             List<TargetFolder> roots = null;
             TotalSize = 0;
             foreach (RestoreItem ri in RestoreItemList)
@@ -250,7 +250,7 @@ namespace GladBackupLib
             return null;
         }
 
-        string DiscoverFolder(BackupClientAPI api, RestoreItem ri, string Folder, string Local, List<CaldeRio> tasks)
+        string DiscoverFolder(BackupClientAPI api, RestoreItem ri, string Folder, string Local, List<BackupSyncSubTask> tasks)
         {
             DirResult dr = api.ListSnapshotDir(Folder, SnapshotId, null, 0, false);
             if (dr == null || !dr.Success)
@@ -289,9 +289,9 @@ namespace GladBackupLib
             return false;
         }
 
-        static CaldeRio NewSubTask(string Key, string Local)
+        static BackupSyncSubTask NewSubTask(string Key, string Local)
         {
-            CaldeRio c = new CaldeRio();
+            BackupSyncSubTask c = new BackupSyncSubTask();
             c.SubtaskId = BackupTaskProcessor.NextSubtaskId();
             c.TaskName = "restorefile";
             c.TaskPara1 = Key;
@@ -345,10 +345,10 @@ namespace GladBackupLib
             BackupSyncSubTaskTable t = SubTaskTable;
             while (!Paused)
             {
-                List<CaldeRio> l = t.GetSubTasks(SubtaskStatus.pending.ToString(), 50);
+                List<BackupSyncSubTask> l = t.GetSubTasks(SubtaskStatus.pending.ToString(), 50);
                 if (l == null || l.Count == 0)
                     break;
-                foreach (CaldeRio c in l)
+                foreach (BackupSyncSubTask c in l)
                 {
                     if (Paused)
                         break;
@@ -358,7 +358,7 @@ namespace GladBackupLib
             }
         }
 
-        void RestoreOne(BackupClientAPI api, BackupSyncSubTaskTable t, CaldeRio c)
+        void RestoreOne(BackupClientAPI api, BackupSyncSubTaskTable t, BackupSyncSubTask c)
         {
             GladBackupSubRunningTask rt = new GladBackupSubRunningTask();
             rt.SubtaskId = c.SubtaskId;
@@ -413,7 +413,7 @@ namespace GladBackupLib
 
             c.Status = r.Success ? SubtaskStatus.finished.ToString() : SubtaskStatus.failed.ToString();
             c.Note = r.Reason ?? "";
-            t.UpdateSubtaskStatus(new List<CaldeRio>() { c });
+            t.UpdateSubtaskStatus(new List<BackupSyncSubTask>() { c });
             ProcessedCount++;
             if (skipped)
                 SkipCount++;

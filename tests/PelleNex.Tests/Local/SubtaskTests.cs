@@ -79,9 +79,9 @@ namespace PelleNex.Tests.Local
             Assert.Equal(new long[] { 1, 3 }, Indexes(t.GetPendingTasks()));
         }
 
-        static CaldeRio Bss(long Id, string Name, string Para3, string Status = "pending")
+        static BackupSyncSubTask Bss(long Id, string Name, string Para3, string Status = "pending")
         {
-            return new CaldeRio { SubtaskId = Id, TaskName = Name, TaskPara1 = "/l/" + Id, TaskPara2 = "/c/" + Id, TaskPara3 = Para3, Status = Status };
+            return new BackupSyncSubTask { SubtaskId = Id, TaskName = Name, TaskPara1 = "/l/" + Id, TaskPara2 = "/c/" + Id, TaskPara3 = Para3, Status = Status };
         }
 
         static BackupSyncSubTaskTable NewBss()
@@ -96,15 +96,15 @@ namespace PelleNex.Tests.Local
         public void BackupSyncSubtasksChangeStatus()
         {
             BackupSyncSubTaskTable t = NewBss();
-            t.AddSubTasks(new List<CaldeRio> { Bss(1, "uploadfile", "a"), Bss(2, "uploadfile", "b"), Bss(3, "uploadfile", "c") });
+            t.AddSubTasks(new List<BackupSyncSubTask> { Bss(1, "uploadfile", "a"), Bss(2, "uploadfile", "b"), Bss(3, "uploadfile", "c") });
             Assert.Equal(3, t.GetSubTaskCount());
-            CaldeRio first = t.GetSubTasks("pending", 0, 2).Single();
+            BackupSyncSubTask first = t.GetSubTasks("pending", 0, 2).Single();
             Assert.Equal(("/l/1", "/c/1", "a"), (first.TaskPara1, first.TaskPara2, first.TaskPara3));
             Assert.InRange(first.CreateTime, DateTime.Now.AddMinutes(-1), DateTime.Now.AddSeconds(1));
 
-            t.UpdateSubtaskStatus(new List<CaldeRio> { Bss(1, null, null, "finished"), Bss(2, null, null, "failed"), Bss(3, null, null, "running") });
-            t.UpdateSubtaskStatus(new List<CaldeRio> { new CaldeRio { SubtaskId = 2, Status = "failed", Note = "quota" } });
-            t.UpdateSubtaskStatus(new List<CaldeRio> { new CaldeRio { SubtaskId = 2, Status = "failed", Note = "" } });
+            t.UpdateSubtaskStatus(new List<BackupSyncSubTask> { Bss(1, null, null, "finished"), Bss(2, null, null, "failed"), Bss(3, null, null, "running") });
+            t.UpdateSubtaskStatus(new List<BackupSyncSubTask> { new BackupSyncSubTask { SubtaskId = 2, Status = "failed", Note = "quota" } });
+            t.UpdateSubtaskStatus(new List<BackupSyncSubTask> { new BackupSyncSubTask { SubtaskId = 2, Status = "failed", Note = "" } });
             Assert.Equal(2, t.GetSubTaskCount());
             Assert.Equal("quota", t.GetSubTasks("failed", 10).Single().Note);
             Assert.Equal("quota", t.GetDisplaySubTasksByStaus("failed", 10).Single().Reason);
@@ -123,8 +123,8 @@ namespace PelleNex.Tests.Local
         public void ANewUpdateOrDeleteOfAFileReplacesTheEarlierOne()
         {
             BackupSyncSubTaskTable t = NewBss();
-            t.AddSubTasks(new List<CaldeRio> { Bss(1, "backupupdatedfile", "/f"), Bss(2, "rename", "/f"), Bss(3, "backupupdatedfile", "/g") });
-            t.AddSubTasks(new List<CaldeRio> { Bss(4, "deletefile", "/f") });
+            t.AddSubTasks(new List<BackupSyncSubTask> { Bss(1, "backupupdatedfile", "/f"), Bss(2, "rename", "/f"), Bss(3, "backupupdatedfile", "/g") });
+            t.AddSubTasks(new List<BackupSyncSubTask> { Bss(4, "deletefile", "/f") });
 
             Assert.Equal(new long[] { 2, 3, 4 }, t.GetSubTasks("pending", 0, 10).Select(s => s.SubtaskId).OrderBy(i => i));
         }
