@@ -561,11 +561,11 @@ namespace ClientShell
         //
         private bool RefreshTaskSummary()
         {
-            Int32 _CompletedSubTasks = 0;
-            Int32 _TotalSubTasks = 0;
             Int32 _RunningSubTasks = 0;
+            Int32 _TotalSubTasks = 0;
+            Int32 _FailedSubTasks = 0;
             Int32 _ProcessedSubTasks = 0;
-            Int32 _IgnoredSubTasks = 0;
+            Int32 _VerifySubTasks = 0;
             Int64 _TotalSizeToSync = 0;
             Int64 _TodoBytes = 0;
             // Starting rate passed by ref. The call below may overwrite it; the checks further
@@ -573,10 +573,10 @@ namespace ClientShell
             Int32 _FilesPerSecond = 40 * 1024;
             if (!RunningScheduledTask.GetSTaskInfoEx1(mTaskId,
                       ref _TotalSubTasks,
-                      ref _CompletedSubTasks,
                       ref _RunningSubTasks,
+                      ref _FailedSubTasks,
                       ref _ProcessedSubTasks,
-                      ref _IgnoredSubTasks,
+                      ref _VerifySubTasks,
                       ref _TotalSizeToSync,
                       ref _TodoBytes,
                       ref _FilesPerSecond
@@ -602,9 +602,9 @@ namespace ClientShell
                 if ((_ProcessedSubTasks != -1) && (_TotalSubTasks != -1) &&
                     (_TotalSubTasks != 0))
                 {
-                    // Each subtask left or running adds 5 seconds to the estimate. Example: total
-                    // 10, processed 4, running 2 gives (10 - 4 + 2) * 5 = 40 seconds.
-                    Int32 totalseconds = (_TotalSubTasks - _ProcessedSubTasks + _RunningSubTasks) * 5;
+                    // Each subtask left or pending retry adds 5 seconds to the estimate. Example: total
+                    // 10, processed 4, pending retry 2 gives (10 - 4 + 2) * 5 = 40 seconds.
+                    Int32 totalseconds = (_TotalSubTasks - _ProcessedSubTasks + _FailedSubTasks) * 5;
                     if (totalseconds != 0)
                     {
                         // When the to-do bytes exceed the total size, the full total is used
@@ -669,7 +669,7 @@ namespace ClientShell
                 }
 
                 String StateStr = String.Format(BrandingMgrWin.GetUIString("{0} of {1} processed, {2} running, {3} pending retry", 345),
-                                                     _ProcessedSubTasks, _TotalSubTasks, this.mRunningCount, _RunningSubTasks);
+                                                     _ProcessedSubTasks, _TotalSubTasks, this.mRunningCount, _FailedSubTasks);
 
                 StateStr += ", " + strTimeRemain;
                 // The transfer rate is appended only when it is above 16384 bytes per second.
