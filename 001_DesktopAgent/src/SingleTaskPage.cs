@@ -514,17 +514,17 @@ namespace DesktopAgent
         bool RefreshTaskSummary()
         {
             int TotalSubTaskCount = 0;
-            int restSubTaskCount=0;
+            int FailedSubTaskCount=0;
             int CompletedSubTaskCount=0;
             int RunningSubTaskCount=0;
-            int FailedSubTaskCount=0;
+            int VerifySubTaskCount=0;
             long TotalSize = 0;
-            long RestSize = 0;
+            long ProcessedSize = 0;
             // Passed by ref, so this value is used for the estimate whenever the call leaves Speed
             // unchanged.
             int Speed = 40960;
 
-            if (ClientRequest.GetSTaskInfoEx1(mTaskId, ref TotalSubTaskCount, ref RunningSubTaskCount, ref restSubTaskCount, ref CompletedSubTaskCount, ref FailedSubTaskCount, ref TotalSize, ref RestSize, ref Speed) == true)
+            if (ClientRequest.GetSTaskInfoEx1(mTaskId, ref TotalSubTaskCount, ref RunningSubTaskCount, ref FailedSubTaskCount, ref CompletedSubTaskCount, ref VerifySubTaskCount, ref TotalSize, ref ProcessedSize, ref Speed) == true)
             {
                 TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#x10D;");
                 TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -546,21 +546,21 @@ namespace DesktopAgent
                     // Adds 5 seconds per subtask not yet completed, plus the pending-retry ones,
                     // on top of the transfer time. For example, total 10, completed 6 and 2
                     // pending retry gives (10 - 6 + 2) * 5 = 30 seconds.
-                    int tmp = (TotalSubTaskCount - CompletedSubTaskCount + restSubTaskCount) * 5;
+                    int tmp = (TotalSubTaskCount - CompletedSubTaskCount + FailedSubTaskCount) * 5;
                     if (tmp != 0)
                     {
-                        // If RestSize exceeds TotalSize, the subtraction would go negative, so the
+                        // If ProcessedSize exceeds TotalSize, the subtraction would go negative, so the
                         // whole TotalSize is shown instead.
-                        if (TotalSize >= RestSize)
+                        if (TotalSize >= ProcessedSize)
                         {
-                            RemainSize = CommonUtilsShared.FormatBytes(TotalSize - RestSize);
+                            RemainSize = CommonUtilsShared.FormatBytes(TotalSize - ProcessedSize);
 
                             if (Speed != 0)
                             {
                                 // Seconds left are bytes divided by bytes per second plus the
                                 // per-subtask allowance. For example, 4,096,000 bytes at 40960/s
                                 // is 100 s, and adding 30 gives 130, shown as "00:02:10".
-                                TimeStr = GetTimeStr((int)((TotalSize - RestSize) / Speed + tmp));
+                                TimeStr = GetTimeStr((int)((TotalSize - ProcessedSize) / Speed + tmp));
                                 // At exactly this speed only the size is shown and the computed
                                 // time is dropped.
                                 if (Speed == 15360)
@@ -619,7 +619,7 @@ namespace DesktopAgent
                     }
                 }
 
-                string Stat = String.Format(BrandingMgr.GetUIString("{0} of {1} processed, {2} running, {3} pending retry", 345), CompletedSubTaskCount, TotalSubTaskCount, mRunningCount, restSubTaskCount);
+                string Stat = String.Format(BrandingMgr.GetUIString("{0} of {1} processed, {2} running, {3} pending retry", 345), CompletedSubTaskCount, TotalSubTaskCount, mRunningCount, FailedSubTaskCount);
 
                 Stat += ", " + RemainTime;
 

@@ -567,10 +567,10 @@ namespace ClientShell
             Int32 _ProcessedSubTasks = 0;
             Int32 _VerifySubTasks = 0;
             Int64 _TotalSizeToSync = 0;
-            Int64 _TodoBytes = 0;
+            Int64 _ProcessedBytes = 0;
             // Starting rate passed by ref. The call below may overwrite it; the checks further
             // down use whatever value comes back.
-            Int32 _FilesPerSecond = 40 * 1024;
+            Int32 _BytesPerSecond = 40 * 1024;
             if (!RunningScheduledTask.GetSTaskInfoEx1(mTaskId,
                       ref _TotalSubTasks,
                       ref _RunningSubTasks,
@@ -578,8 +578,8 @@ namespace ClientShell
                       ref _ProcessedSubTasks,
                       ref _VerifySubTasks,
                       ref _TotalSizeToSync,
-                      ref _TodoBytes,
-                      ref _FilesPerSecond
+                      ref _ProcessedBytes,
+                      ref _BytesPerSecond
                 ))
             {
                 return false;
@@ -607,20 +607,20 @@ namespace ClientShell
                     Int32 totalseconds = (_TotalSubTasks - _ProcessedSubTasks + _FailedSubTasks) * 5;
                     if (totalseconds != 0)
                     {
-                        // When the to-do bytes exceed the total size, the full total is used
+                        // When the processed bytes exceed the total size, the full total is used
                         // instead. This keeps the remaining size from going negative.
-                        if (_TotalSizeToSync >= _TodoBytes)
+                        if (_TotalSizeToSync >= _ProcessedBytes)
                         {
-                            strFilesRemain = PelleNex.CommonUtilsShared.FormatBytes(_TotalSizeToSync - _TodoBytes);
-                            if (_FilesPerSecond != 0)
+                            strFilesRemain = PelleNex.CommonUtilsShared.FormatBytes(_TotalSizeToSync - _ProcessedBytes);
+                            if (_BytesPerSecond != 0)
                             {
                                 // The byte part uses Int64 integer division before the cast.
                                 // Example: 1,048,576 bytes left at 40960 bytes/s gives 25 s, plus
                                 // 40 s is 65 s, shown as "00:01:05".
-                                strTimeEst = GetTimeStr((Int32)((_TotalSizeToSync - _TodoBytes) / _FilesPerSecond + totalseconds));
+                                strTimeEst = GetTimeStr((Int32)((_TotalSizeToSync - _ProcessedBytes) / _BytesPerSecond + totalseconds));
                                 // When the rate is exactly 15*1024, only the remaining size is
                                 // shown, without the time estimate.
-                                if (_FilesPerSecond != ( 15 *1024)) strTimeRemain = string.Format(BrandingMgrWin.GetUIString("{0} ({1}) Remaining", 343), strFilesRemain, strTimeEst);
+                                if (_BytesPerSecond != ( 15 *1024)) strTimeRemain = string.Format(BrandingMgrWin.GetUIString("{0} ({1}) Remaining", 343), strFilesRemain, strTimeEst);
                                 else strTimeRemain = string.Format(BrandingMgrWin.GetUIString("{0} Remaining", 344), strFilesRemain);
                             }
                             else
@@ -631,10 +631,10 @@ namespace ClientShell
                         else
                         {
                             strFilesRemain = PelleNex.CommonUtilsShared.FormatBytes(_TotalSizeToSync);
-                            if (_FilesPerSecond != 0)
+                            if (_BytesPerSecond != 0)
                             {
-                                strTimeEst = GetTimeStr((Int32)(_TotalSizeToSync / _FilesPerSecond + totalseconds));
-                                if (_FilesPerSecond != (15 * 1024)) strTimeRemain = string.Format(BrandingMgrWin.GetUIString("{0} ({1}) Remaining", 343), strFilesRemain, strTimeEst);
+                                strTimeEst = GetTimeStr((Int32)(_TotalSizeToSync / _BytesPerSecond + totalseconds));
+                                if (_BytesPerSecond != (15 * 1024)) strTimeRemain = string.Format(BrandingMgrWin.GetUIString("{0} ({1}) Remaining", 343), strFilesRemain, strTimeEst);
                                 else strTimeRemain = string.Format(BrandingMgrWin.GetUIString("{0} Remaining", 344), strFilesRemain);
                             }
                             else
@@ -673,10 +673,10 @@ namespace ClientShell
 
                 StateStr += ", " + strTimeRemain;
                 // The transfer rate is appended only when it is above 16384 bytes per second.
-                if (_FilesPerSecond > 16384)
+                if (_BytesPerSecond > 16384)
                 {
                     StateStr += "   (";
-                    strFilesRemain = PelleNex.CommonUtilsShared.FormatBytes(_FilesPerSecond);
+                    strFilesRemain = PelleNex.CommonUtilsShared.FormatBytes(_BytesPerSecond);
 
                     StateStr += String.Format(BrandingMgrWin.GetUIString("{0}/Second", 346), strFilesRemain);
                     StateStr += ")";
