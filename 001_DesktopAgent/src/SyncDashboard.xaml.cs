@@ -122,17 +122,17 @@ namespace DesktopAgent
                             // Progress counts finished subtasks and ECount adds a sub-step
                             // fraction scaled by 10000. Example: TotalSub 4, Progress 1, ECount
                             // 5000 gives 15000*100/40000 = 37.5, shown as 37.
-                            double vrh = Progress * (10000.0) + ECount;
-                            double trh = TotalSub * (10000.0);
-                            double xvalue = (vrh) * (100) / (trh);
+                            double doneUnits = Progress * (10000.0) + ECount;
+                            double totalUnits = TotalSub * (10000.0);
+                            double percent = (doneUnits) * (100) / (totalUnits);
                             // Capped below 100 so the bar never reads full while the state is
                             // still Running.
-                            if (xvalue > 99.9)
-                                xvalue = 99.9;
-                            int vvvv = (int)xvalue;
+                            if (percent > 99.9)
+                                percent = 99.9;
+                            int percentShown = (int)percent;
 
 
-                            SyncProgress.Value = vvvv;
+                            SyncProgress.Value = percentShown;
                             // Hidden rather than Collapsed keeps the icon's space in the layout
                             // while the summary row is swapped for the progress panel.
                             SyncIcon.Visibility = Visibility.Hidden;

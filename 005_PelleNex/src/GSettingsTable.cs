@@ -202,12 +202,12 @@ namespace PelleNex
 
                     DataTable dt = mDB.GetData(Cmd);
 
-                    List<GSettingRecord> kbrs=GetSettingsFromDataTable(dt);
+                    List<GSettingRecord> records=GetSettingsFromDataTable(dt);
                     // A missing setting and a failed query both return null.
-                    if (kbrs == null || kbrs.Count == 0)
+                    if (records == null || records.Count == 0)
                         return null;
 
-                    return kbrs[0];
+                    return records[0];
                 }
             }
             catch (Exception ex)
@@ -224,8 +224,8 @@ namespace PelleNex
             {
   
                 DataTable dt = mDB.GetData("SELECT * FROM GSettings");
-                List<GSettingRecord> kbrs=GetSettingsFromDataTable(dt);
-                return kbrs;
+                List<GSettingRecord> records=GetSettingsFromDataTable(dt);
+                return records;
    
             }
             catch (Exception ex)
