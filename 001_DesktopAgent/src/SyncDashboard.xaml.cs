@@ -56,7 +56,7 @@ namespace DesktopAgent
         // Special Correction
         private string CorrectLable(string s, int CloudId)
         {
-            //Bug 33574, use BrandingMgr.GetUIString to get the brand name for "Tallanor Cloud"
+            // BrandingMgr.GetUIString gives the branded name in place of "Tallanor Cloud"
             s = BrandingMgr.GetUIString(s, CloudId);
             // GetUIString may return the English text untranslated, so the literal product name is
             // swapped for the branded one afterwards as well.

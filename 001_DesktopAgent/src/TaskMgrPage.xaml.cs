@@ -52,7 +52,7 @@ namespace DesktopAgent
 
         private void BrandPage()
         {
-            Title = BrandingMgr.ProductName + " " + BrandingMgr.GetUIString("Task Manager", 52); //Bug31996
+            Title = BrandingMgr.ProductName + " " + BrandingMgr.GetUIString("Task Manager", 52);
 
             BrandingMgr.StyleLinkButton(SettingsBtn);
             BrandingMgr.StyleLinkButton(ApplySettingBtn);

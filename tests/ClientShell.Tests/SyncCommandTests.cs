@@ -28,8 +28,7 @@ namespace ClientShell.Tests
         }
 
         // Job: delete a failed sync subtask ("TaskId\nIndex"). A command other than delete must
-        // not delete a subtask, even with a "TaskId\nIndex" parameter (004's ClientSDK deleted
-        // one whatever the command).
+        // not delete a subtask, even with a "TaskId\nIndex" parameter.
         [Fact]
         public void OtherCommandsLeaveTheSubtasks()
         {

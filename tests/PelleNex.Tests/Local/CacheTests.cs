@@ -10,7 +10,7 @@ using static PelleNex.Tests.CoreBinding;
 namespace PelleNex.Tests.Local
 {
     /// <summary>
-    /// Job 5: recently changed files (RecentItemsTable), the local cache of cloud items
+    /// Recently changed files (RecentItemsTable), the local cache of cloud items
     /// (FileSysDBTable, CloudFileInfo, CloudPath), audit records and file locks (AuditTraceTable,
     /// FileLocksTable). GetRecentFiles reads across all files, so the recent-file tests stay here.
     /// </summary>

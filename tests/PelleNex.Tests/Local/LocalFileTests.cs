@@ -13,7 +13,7 @@ using static PelleNex.Tests.CoreBinding;
 namespace PelleNex.Tests.Local
 {
     /// <summary>
-    /// Job 6: local path helpers and safe move/copy (LocalOSFileSys), folder change events
+    /// Local path helpers and safe move/copy (LocalOSFileSys), folder change events
     /// (FolderChangeMonitorMgr, FolderChangeMonitor).
     /// </summary>
     public class LocalFileTests

@@ -7,7 +7,7 @@ using static PelleNex.Tests.CoreBinding;
 namespace PelleNex.Tests.Local
 {
     /// <summary>
-    /// Job 3: the registry of scheduled tasks (ScheduledTasks over the Scheduler table).
+    /// The registry of scheduled tasks (ScheduledTasks over the Scheduler table).
     /// </summary>
     public class ScheduledTasksTests
     {

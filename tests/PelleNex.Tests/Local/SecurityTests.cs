@@ -7,7 +7,7 @@ using static PelleNex.Tests.CoreBinding;
 namespace PelleNex.Tests.Local
 {
     /// <summary>
-    /// Job 2: the login token kept encrypted in ProfilePathRoot/LocalDB.safe. All tests share that
+    /// The login token kept encrypted in ProfilePathRoot/LocalDB.safe. All tests share that
     /// one file, so they stay in this class.
     /// </summary>
     public class SecurityTests

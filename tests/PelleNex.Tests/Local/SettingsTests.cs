@@ -7,7 +7,7 @@ using static PelleNex.Tests.CoreBinding;
 namespace PelleNex.Tests.Local
 {
     /// <summary>
-    /// Job 1: named settings (CSSettings, ClientNamedValueTable) and typed settings
+    /// Named settings (CSSettings, ClientNamedValueTable) and typed settings
     /// (CYNOTIASettings, CYNOTIAUserSettings, GSettingsTable). The user-setting tests change
     /// SessionUserId, so every test that reads it lives in this class. They also swap the backup
     /// manager, so they run in the cloud collection, one at a time with the backup tests.

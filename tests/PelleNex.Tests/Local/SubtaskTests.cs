@@ -9,7 +9,7 @@ using static PelleNex.Tests.CoreBinding;
 namespace PelleNex.Tests.Local
 {
     /// <summary>
-    /// Job 4: a task's subtasks with numeric states (SubtaskTable), backup/sync subtasks with
+    /// A task's subtasks with numeric states (SubtaskTable), backup/sync subtasks with
     /// string statuses (BackupSyncSubTaskTable) and the per-task audit (TaskProcessAudit). Each
     /// test uses a TaskId of its own, so a database of its own.
     /// </summary>

@@ -10,7 +10,7 @@ using static PelleNex.Tests.CoreBinding;
 namespace PelleNex.Tests.Local
 {
     /// <summary>
-    /// Job 7: tracing and shared counters (GTrace, TraceCounter), StringCompressor and DBUtils'
+    /// Tracing and shared counters (GTrace, TraceCounter), StringCompressor and DBUtils'
     /// conversions. The counters are process-wide, so the tests touching them share one collection.
     /// </summary>
     [Collection("counters")]
