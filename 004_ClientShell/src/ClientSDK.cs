@@ -45,7 +45,7 @@ namespace ClientShell
             if (ClientSettings.RunasClient)
                 WCShellControl.ShutdownClient(true);
             else
-                WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)935, (IntPtr)0);
+                WinOSCore.PostMessage(ClientCoreWindowHandle, WM_COMMAND, (IntPtr)IDD_FORCE_EXIT, (IntPtr)0);
         }
 
         public static void LogoutClient(bool force)
@@ -53,7 +53,7 @@ namespace ClientShell
             if (ClientSettings.RunasClient)
                 WCShellControl.LogoutClient(force);
             else
-                WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)980, (IntPtr)0);
+                WinOSCore.PostMessage(ClientCoreWindowHandle, WM_COMMAND, (IntPtr)IDD_FORCE_SIGNOUT, (IntPtr)0);
         }
 
         public static bool Send2FACodeToEmail()
@@ -71,7 +71,7 @@ namespace ClientShell
                 }
                 else
                 {
-                    WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)312, (IntPtr)0);
+                    WinOSCore.PostMessage(ClientCoreWindowHandle, WM_COMMAND, (IntPtr)IDM_DUMP_FILEHANDLE, (IntPtr)0);
                 }
             }
             catch(Exception)
@@ -90,7 +90,7 @@ namespace ClientShell
                 {
 
                     if (ClientCoreWindowHandle != IntPtr.Zero)
-                        WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)131, (IntPtr)0);
+                        WinOSCore.PostMessage(ClientCoreWindowHandle, WM_COMMAND, (IntPtr)ID_LAUNCH_VDM, (IntPtr)0);
                     else
                     {
                         // When no core window exists, a shell is restarted and polled once a
@@ -101,7 +101,7 @@ namespace ClientShell
                         {
                             if (ClientCoreWindowHandle != IntPtr.Zero)
                             {
-                                WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)131, (IntPtr)0);
+                                WinOSCore.PostMessage(ClientCoreWindowHandle, WM_COMMAND, (IntPtr)ID_LAUNCH_VDM, (IntPtr)0);
                                 return;
                             }
                             try { System.Threading.Thread.Sleep(1000); }
@@ -125,7 +125,7 @@ namespace ClientShell
                 }
                 else
                 {
-                    WinOSCore.PostMessage(ClientCoreWindowHandle, 273, (IntPtr)313, (IntPtr)0);
+                    WinOSCore.PostMessage(ClientCoreWindowHandle, WM_COMMAND, (IntPtr)IDM_DUMP_LOCKS, (IntPtr)0);
                 }
             }
             catch (Exception)

@@ -49,8 +49,7 @@ namespace ClientShell
    
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            //0x4A == WM_COPYDATA
-            if (msg == 0x4A) 
+            if (msg == CommonDefs.WM_COPYDATA)
             {
                 COPYDATASTRUCT cpd = (COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(COPYDATASTRUCT));
 
@@ -59,7 +58,7 @@ namespace ClientShell
                 if (cpd.cbData > 1)
                 {
                     string str = "";
-                    if ((int)(cpd.dwData) == 1010 || (int)(cpd.dwData) == 1011)
+                    if ((int)(cpd.dwData) == (int)ClientCmd.open_file || (int)(cpd.dwData) == (int)ClientCmd.open_folder)
                     {
                         byte[] buf = new byte[cpd.cbData];
                         Marshal.Copy(cpd.lpData, buf, 0, cpd.cbData);
@@ -78,11 +77,11 @@ namespace ClientShell
                     return HandleCopyDataCmd((int)(cpd.dwData),"");
                 }
             }
-            else if (msg == 0x0111)
+            else if (msg == CommonDefs.WM_COMMAND)
             {
                 return HandleCmd((int)wParam);
             }
-            else if (msg == 1075) 
+            else if (msg == CommonDefs.WM_SHELLCTRL)
             {
                 return HandleShellControl((int)wParam);
             }
@@ -102,28 +101,28 @@ namespace ClientShell
                 switch (Cmd)
                 {
 
-                    case 935:
+                    case CommonDefs.IDD_FORCE_EXIT:
                         ClientSDK.ForceExitClient();
                         break;
 
-                    case 980:
+                    case CommonDefs.IDD_FORCE_SIGNOUT:
                         ClientSDK.LogoutClient(true);
                         break;
 
-                    case 978:
+                    case CommonDefs.IDD_USER_DELETED:
                         ClientSDK.LogoutClient(true);
                         break;
-                    case 999:
+                    case CommonDefs.ID_SYSTRAY_STATUS_CHANGE:
                         SystrayIcon.StatusChanged();
                         break;
                     // The commands ClientSDK posts from a process started for one command.
-                    case 131:
+                    case CommonDefs.ID_LAUNCH_VDM:
                         ClientSDK.OpenMMC();
                         break;
-                    case 312:
+                    case CommonDefs.IDM_DUMP_FILEHANDLE:
                         ClientSDK.DumpHandle();
                         break;
-                    case 313:
+                    case CommonDefs.IDM_DUMP_LOCKS:
                         ClientSDK.DumpLock();
                         break;
                     default:
@@ -146,13 +145,13 @@ namespace ClientShell
             {
                 switch (Cmd)
                 {
-                    case 2:
+                    case CommonDefs.CMD_ATTACH_LOCAL:
                         StylessWindow.AttachFolder(Para);
                         break;
                   
-                    case 3:
+                    case CommonDefs.CMD_DEATCH_LOCAL:
                         //confirm
-                        if (1 == CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("Detach", 138), BrandingMgrWin.GetUIString("Do you really want to remove the Local Folder (the content of the local folder will not be removed)?", 134), 2, "AlwaysShow"))
+                        if (1 == CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("Detach", 138), BrandingMgrWin.GetUIString("Do you really want to remove the Local Folder (the content of the local folder will not be removed)?", 134), CYNOTIAMsgBoxButton.YESNO, "AlwaysShow"))
                         {
                             string cloudPath = CommonUtilsShared.LocalPathToCloudPath(Para.Replace(".{FBAC728A-9CB6-4e32-8602-BD8B1D48A0CB}", ""));
 
@@ -171,10 +170,10 @@ namespace ClientShell
                         }
                         break;
                
-                    case 4:
+                    case CommonDefs.CMD_FILE_ATTR:
                         return new IntPtr(0);
                       
-                    case 5:
+                    case CommonDefs.CMD_SHOW_NOTIFCATION:
                         try
                         {
                             if (String.Compare(Para, "Cloud Backup Enabled.", true) == 0)
@@ -189,48 +188,48 @@ namespace ClientShell
                         SystrayIcon.ShowNoticifcation(Para);
                         break;
 
-                    case 6:
+                    case CommonDefs.CMD_SHOW_NOTIFCATION1:
                         SystrayIcon.ShowNoticifcation(Para);
                         break;
 
-                    case 7:
+                    case CommonDefs.CMD_DRAG_ATTACH:
                         if (Para.StartsWith("\\\\"))
                         {
                             return new IntPtr(1);
                         }
                         return new IntPtr(1);
 
-                    case 8:
+                    case CommonDefs.CMD_ENABLE_OFFLINE:
                         return FileServer.EnableOffline(Para);
 
-                    case 9:
+                    case CommonDefs.CMD_DISABLE_OFFLINE:
                         return FileServer.DisableOffline(Para);
 
-                    case 10:
-                        if (1 == CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("Check out", 586), BrandingMgrWin.GetUIString("Confirm check out the file: ", 585) + Para, 2,"@always"))
+                    case CommonDefs.CMD_CHECK_OUT:
+                        if (1 == CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("Check out", 586), BrandingMgrWin.GetUIString("Confirm check out the file: ", 585) + Para, CYNOTIAMsgBoxButton.YESNO, "@always"))
                         {
                             ProgressWindow.ExecuteTask(new AsyncCheckout(CommonUtilsShared.LocalPathToCloudPath(Para)), "Check out", false, true);
                         }
                         break;
 
-                    case 11:
+                    case CommonDefs.CMD_GET_CHECKOUT:
                         return FileServer.GetCheckoutFlag(Para);
 
-                    case 12:
+                    case CommonDefs.CMD_CHECK_IN:
                         ProgressWindow.ExecuteTask(new AsyncCheckin(CommonUtilsShared.LocalPathToCloudPath(Para)), "Check in", false, true);
                         break;
 
-                    case 13:
+                    case CommonDefs.CMD_FOLDER_ATTACHED:
                         return FileServer.FolderAttached(Para);
 
-                    case 14:
-                        if (1 == CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("Detach", 138), BrandingMgrWin.GetUIString("Do you really want to remove the Local Folder (the content of the local folder will not be removed)?", 134), 2, "AlwaysShow"))
+                    case CommonDefs.CMD_DEATCH:
+                        if (1 == CYNOTIAMsgBox.Show(BrandingMgrWin.GetUIString("Detach", 138), BrandingMgrWin.GetUIString("Do you really want to remove the Local Folder (the content of the local folder will not be removed)?", 134), CYNOTIAMsgBoxButton.YESNO, "AlwaysShow"))
                         {
                             ProgressWindow.ExecuteTask(new AsyncDetachWorker(Para), BrandingMgrWin.GetUIString("Detach", 138), false, true);
                         }
                         break;
 
-                    case 15:
+                    case CommonDefs.CMD_SHARE_LOCAL_FOLDER:
 
                         str = AttachedFolders.GetCloudPath(Para);
                         if (!string.IsNullOrEmpty(str))
@@ -239,7 +238,7 @@ namespace ClientShell
                         }
                         break;
 
-                    case 16:
+                    case CommonDefs.CMD_SHARE_LOCAL_FILE:
 
                         str = AttachedFolders.GetCloudPath(Para);
                         if (!string.IsNullOrEmpty(str))
@@ -248,11 +247,11 @@ namespace ClientShell
                         }
                         break;
 
-                    case 17:
+                    case CommonDefs.CMD_FILE_STATUS:
 
                         break;
 
-                    case 18:
+                    case CommonDefs.CMD_FORCE_REFRESH:
                        
                         GladWinCoreLib.WindowsClientControl.ForceRefresh(CommonUtilsShared.LocalPathToCloudPath(Para));
 
@@ -260,50 +259,50 @@ namespace ClientShell
 
                         break;
 
-                    case 19:
+                    case CommonDefs.CMD_FORCE_SYNC_FILE:
 
                         FileServer.ForceSyncFile(Para);
 
                         SystrayIcon.ShowBallonMessage(BrandingMgrWin.GetUIString("Background refresh task has been scheduled", 587), null, 5000);
                         break;
 
-                    case 20:
+                    case CommonDefs.CMD_FILE_VERSION:
 
                         break;
 
-                    case 21:
+                    case CommonDefs.CMD_SYNC_OFFLINE_FOLDER:
                         FileServer.ForceSyncFolder(CommonUtilsShared.LocalPathToCloudPath(Para));
                         break;
 
-                    case 22:
+                    case CommonDefs.CMD_PUBLIC_LINK:
                         HandlePublicLink(Para);                      
                         break;
 
-                    case 23:
+                    case CommonDefs.CMD_WEB_FOLDER:
                         break;
 
-                    case 24:
+                    case CommonDefs.CMD_REQUEST_FILE:
                         break;
 
-                    case 25:
+                    case CommonDefs.CMD_MARK_DOWNLOAD:
 
                         break;
 
-                    case 26:
+                    case CommonDefs.CMD_WEB_FILE:
 
                         break;
 
                   
-                    case 100:
+                    case CommonDefs.CMD_MSG_BOX:
                         return HandleMsgBox(Para);
 
-                    case 101:
+                    case CommonDefs.CMD_TASK_TRACKER:
                         return HandleTaskTracker(Para);
 
-                    case 1010:
+                    case (int)ClientCmd.open_file:
                         GladWinCoreLib.WindowsClientControl.OpenFile(Para);
                         break;
-                    case 1011:
+                    case (int)ClientCmd.open_folder:
                         GladWinCoreLib.WindowsClientControl.OpenFolder(Para);
                         break;
                     default:

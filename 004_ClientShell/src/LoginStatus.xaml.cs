@@ -43,13 +43,13 @@ namespace ClientShell
         {
             switch (Cmd)
             {
-                // Commands arrive as bare numbers; 2003 and 2004 only store text, so they have to
-                // come before the 2002 that uses it.
-                case 2001:
+                // Commands arrive as numbers; msg_title and msg_body only store text, so they have to
+                // come before the login_failed that uses it.
+                case (int)ClientShellCmd.login_done:
                     mMain.OnExit();
                     break;
 
-                case 2002:
+                case (int)ClientShellCmd.login_failed:
                     // Text sent with 2002 itself takes priority over any body stored earlier.
                     if (!string.IsNullOrEmpty(Para))
                         mMain.SetPage(new LoginFailedPage(mMain, mLoginPage, mMsgTitle, Para, null));
@@ -73,15 +73,15 @@ namespace ClientShell
                     }
                     break;
 
-                case 2003:
+                case (int)ClientShellCmd.msg_title:
                     mMsgTitle = Para;
                     break;
 
-                case 2004:
+                case (int)ClientShellCmd.msg_body:
                     mMsgBody = Para;
                     break;
 
-                case 2005:
+                case (int)ClientShellCmd.get_input:
                     // This page passes itself to the input page, so the answer comes back through
                     // OnGetInput.
                     mMain.SetPage(new LoginGetInput(mMain, mLoginPage, this, Para));
