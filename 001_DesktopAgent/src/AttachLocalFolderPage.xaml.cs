@@ -181,7 +181,7 @@ namespace DesktopAgent
             WebResult ret = ClientRequest.AttachFolder(CloudName.Text.Trim(), LocalPath.Text.Trim());
             // No reply or any non-zero result code counts as failure; the page stays open so the
             // user can retry.
-            if (ret == null || ret.ResultCode != 0)
+            if (ret == null || ret.ResultCode != ResultCode.SCLOUD_RETCODE_SUCCESS)
             {
                 MessageBox.Show("Failed to attach:" + (ret == null ? "Client is not running" : ret.Reason));
                 return;

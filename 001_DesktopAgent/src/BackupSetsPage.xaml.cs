@@ -95,7 +95,7 @@ namespace DesktopAgent
             DisplayBackupSet bs = GetSet(e);
             if (bs == null)
                 return;
-            if (CYNOTIAMsgBox.Show(BrandingMgr.GetUIString("Delete", 149), "Please confirm the deletion of the backup set: " + bs.SetName, 2, "@always") != 1)
+            if (CYNOTIAMsgBox.Show(BrandingMgr.GetUIString("Delete", 149), "Please confirm the deletion of the backup set: " + bs.SetName, CYNOTIAMsgBoxButton.YESNO, "@always") != 1)
                 return;
             BackupMgr.DeleteBackupSet(bs);
             LoadSets();

@@ -111,7 +111,7 @@ namespace DesktopAgent
                     return;
                 }
 
-                if (r.ResultCode != 0)
+                if (r.ResultCode != ResultCode.SCLOUD_RETCODE_SUCCESS)
                 {
                     ShowErrorPage("Login Failed", r.Reason);
                     return;

@@ -70,7 +70,7 @@ namespace DesktopAgent {
             var t = GetEventRestoreTask(e);
             var r = t.Retry();
             if(!r.Success) {
-                CYNOTIAMsgBox.Show("Retry failed", "failed to retry:" + t.DisplayName + "," + r.Reason, 0x00, "@always");
+                CYNOTIAMsgBox.Show("Retry failed", "failed to retry:" + t.DisplayName + "," + r.Reason, CYNOTIAMsgBoxButton.OK, "@always");
             } else t.ForceNotifyDisplayPropertyChange();
         }
         private void FailedDetail_Click(object sender, RoutedEventArgs e) {
@@ -81,7 +81,7 @@ namespace DesktopAgent {
         private void Delete_Click(object sender, RoutedEventArgs e) {
             var t = GetEventRestoreTask(e);
             if(t == null) return;
-            int result = CYNOTIAMsgBox.Show(DesktopAgent.BrandingMgr.GetUIString("Delete", 149), "Please confirm the deletion of the selected restore task:" + t.DisplayName, 2, "@always");
+            int result = CYNOTIAMsgBox.Show(DesktopAgent.BrandingMgr.GetUIString("Delete", 149), "Please confirm the deletion of the selected restore task:" + t.DisplayName, CYNOTIAMsgBoxButton.YESNO, "@always");
             // Only a result of 1 goes on to delete.
             if(result != 1) return;
             t.Delete();

@@ -302,7 +302,7 @@ namespace DesktopAgent
 
             // The deletion goes ahead only when Show returns 1. Any other result leaves the folder
             // in place.
-            if (CYNOTIAMsgBox.Show(BrandingMgr.GetUIString("Delete", 149), BrandingMgr.GetUIString("Please confirm the deletion of the selected target folder:", 672) + " " + folder.DisplayName, 2, "@always") != 1) return;
+            if (CYNOTIAMsgBox.Show(BrandingMgr.GetUIString("Delete", 149), BrandingMgr.GetUIString("Please confirm the deletion of the selected target folder:", 672) + " " + folder.DisplayName, CYNOTIAMsgBoxButton.YESNO, "@always") != 1) return;
             mBackupSet.DeleteTargetFolder(folder);
             LoadTargetFolders();
 

@@ -24,8 +24,8 @@ namespace ClientShell
         /// </summary>
         public static int Show(string Title, string Message, int Buttons, string SettingKey)
         {
-            MessageBoxButton b = Buttons == 1 ? MessageBoxButton.OKCancel
-                : Buttons == 2 ? MessageBoxButton.YesNo : MessageBoxButton.OK;
+            MessageBoxButton b = Buttons == (int)CYNOTIAMsgBoxButton.OKCancel ? MessageBoxButton.OKCancel
+                : Buttons == (int)CYNOTIAMsgBoxButton.YESNO ? MessageBoxButton.YesNo : MessageBoxButton.OK;
             MessageBoxResult r = MessageBox.Show(Message, Title, b);
             return (r == MessageBoxResult.OK || r == MessageBoxResult.Yes) ? 1 : 0;
         }

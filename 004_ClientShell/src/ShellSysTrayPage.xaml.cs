@@ -314,7 +314,7 @@ namespace ClientShell
             {
                 // The same 64-bit cache size as in LoadSysStatus. If reading it fails, the menu
                 // item falls back to the plain "Purge Cache" text.
-                long dataS = (long)PelleNex.TraceCounter.GetCounter(85u) << 32 | PelleNex.TraceCounter.GetCounter(86u);
+                long dataS = (long)PelleNex.TraceCounter.GetCounter(PelleNex.CommonDefs.CYNOTIA_CACHE_SIZE_HI) << 32 | PelleNex.TraceCounter.GetCounter(PelleNex.CommonDefs.CYNOTIA_CACHE_SIZE_LOW);
                 String stringS = CommonUtilsShared.FormatBytes(dataS);
                 this.MPurgeCache.Header = GetTwoColorTextBlock(BrandingMgrWin.GetUIString("Purge Cache", 236), "(" + stringS + ")");
             }
@@ -668,7 +668,7 @@ namespace ClientShell
                 this.MSignout.Header = BrandingMgrWin.GetUIString("Sign out", 22) + " " + ClientCtrl.SessionUserName.Replace("_", "__");
 
                 //cache size
-                long data = (long)PelleNex.TraceCounter.GetCounter(85u) << 32 | PelleNex.TraceCounter.GetCounter(86u);
+                long data = (long)PelleNex.TraceCounter.GetCounter(PelleNex.CommonDefs.CYNOTIA_CACHE_SIZE_HI) << 32 | PelleNex.TraceCounter.GetCounter(PelleNex.CommonDefs.CYNOTIA_CACHE_SIZE_LOW);
                 this.CacheSize.Content = FormatBytes(data);
 
 

@@ -436,7 +436,7 @@ namespace ClientShell
             else
             {
                 // The task is running, refresh summary, so that we don't need to wait for full scan to complete
-                if (_State == 1)
+                if (_State == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_RUNNING)
                 {
                     RefreshRunningTask();
                     if (RefreshTaskSummary())
@@ -460,7 +460,7 @@ namespace ClientShell
                 else
                     TaskProgress.Visibility = Visibility.Visible;
 
-                if (_State == 0)
+                if (_State == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PENDING)
                 {
                     TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#xc4;");
                     TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -469,7 +469,7 @@ namespace ClientShell
                     ResumeBtn.Visibility = Visibility.Collapsed;
                     TaskStatusLabel.Content = BrandingMgrWin.GetUIString("Pending", 85);
                 }
-                else if (_State == 3)
+                else if (_State == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_FAILED)
                 {
                     TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#x10F;");
                     TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -478,7 +478,7 @@ namespace ClientShell
                     ResumeBtn.Visibility = Visibility.Collapsed;
                     TaskStatusLabel.Content = BrandingMgrWin.GetUIString("Failed", 99);
                 }
-                else if (_State == 2)
+                else if (_State == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_PAUSED)
                 {
                     TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#x10E;");
                     TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -487,7 +487,7 @@ namespace ClientShell
                     ResumeBtn.Visibility = Visibility.Visible;
                     TaskStatusLabel.Content = BrandingMgrWin.GetUIString("Paused", 98);
                 }
-                else if (_State == 1)
+                else if (_State == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_RUNNING)
                 {
                     TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#x10D;");
                     TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
@@ -497,7 +497,7 @@ namespace ClientShell
                     TaskStatusLabel.Content = BrandingMgrWin.GetUIString("Running", 83);
                     this.StatusPanel.Visibility = Visibility.Hidden;
                 }
-                else if (_State == 4) {
+                else if (_State == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_NOT_EXIST) {
                     TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#xF9;");
                     TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
                     StartNowBtn.Visibility = Visibility.Collapsed;
@@ -509,7 +509,7 @@ namespace ClientShell
                     this.RunningStatus.Visibility = Visibility.Collapsed;
                     this.Tasksummary.Visibility = Visibility.Collapsed;
                 }
-                else if (_State == 5) {
+                else if (_State == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED) {
                     TaskStatusIcon.Text = System.Net.WebUtility.HtmlDecode("&#xF9;");
                     TaskStatusIcon.Foreground = ButtonWithIcon.ButtonSelectedTextColor;
                     StartNowBtn.Visibility = Visibility.Collapsed;

@@ -212,7 +212,7 @@ namespace ClientShell
                     // count; the cast to long must come before the shift, or the high half would
                     // be shifted within a 32-bit value. This runs only after the purge dialog
                     // returns.
-                    long used = ((long)TraceCounter.GetCounter(85u)) << 32 | TraceCounter.GetCounter(86u);
+                    long used = ((long)TraceCounter.GetCounter(CommonDefs.CYNOTIA_CACHE_SIZE_HI)) << 32 | TraceCounter.GetCounter(CommonDefs.CYNOTIA_CACHE_SIZE_LOW);
 
                     CacheSize.Content = CommonUtilsShared.FormatBytes(used);
                 }));
@@ -406,7 +406,7 @@ namespace ClientShell
 
             // Same high/low counter join as after a purge, so both places must keep the pair and
             // the order in step.
-            long used = ((long)TraceCounter.GetCounter(85u)) << 32 | TraceCounter.GetCounter(86u);
+            long used = ((long)TraceCounter.GetCounter(CommonDefs.CYNOTIA_CACHE_SIZE_HI)) << 32 | TraceCounter.GetCounter(CommonDefs.CYNOTIA_CACHE_SIZE_LOW);
 
             CacheSize.Content = CommonUtilsShared.FormatBytes(used);
 

@@ -214,9 +214,9 @@ namespace PelleNex
                 {
                     foreach (var subt in SubTasks)
                     {
-                        // State 5 deletes the row instead of updating it, so rows in that state
+                        // A completed subtask is deleted instead of updated, so rows in that state
                         // are never stored by this method.
-                        if (subt.TaskState == 5)
+                        if (subt.TaskState == (int)SyncTaskStatus.CYNOTIA_SCH_TASK_COMPLETED)
                             InternalDelSubTask(subt.Index, dbConn, tran);
                         else
                             InternalUpdateSubTask(subt.Index, subt.TaskState, subt.Reason, dbConn, tran);

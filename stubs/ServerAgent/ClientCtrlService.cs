@@ -195,7 +195,7 @@ namespace ServerAgent
                     AccessPoint = ClientCtrl.AccessPoint,
                     StorageQuota = !long.TryParse(quota, out q) || !long.TryParse(used, out u) ? ""
                         : CommonUtilsShared.FormatBytes(u) + "/" + (q == 0 ? "Unlimited" : CommonUtilsShared.FormatBytes(q)),
-                    CacheSize = CommonUtilsShared.FormatBytes(((long)TraceCounter.GetCounter(85u)) << 32 | TraceCounter.GetCounter(86u)),
+                    CacheSize = CommonUtilsShared.FormatBytes(((long)TraceCounter.GetCounter(CommonDefs.CYNOTIA_CACHE_SIZE_HI)) << 32 | TraceCounter.GetCounter(CommonDefs.CYNOTIA_CACHE_SIZE_LOW)),
                     UploadSpeed = string.Format("Total: {0:0.##}  KB/Second", TraceCounter.CYNOTIA_BANDWIDTH_OUTBOUND / 1024d),
                     DownloadSpeed = string.Format("Total: {0:0.##}  KB/Second", TraceCounter.CYNOTIA_BANDWIDTH_INBOUND / 1024d),
                     SyncStatus = SyncText((SyncTaskStatus)State, TotalSub - Processed),

@@ -213,7 +213,7 @@ namespace WindowsClientShell {
                     }
                 }
             }
-            PelleNex.TraceCounter.SetCounter(90, 1);
+            PelleNex.TraceCounter.SetCounter(PelleNex.CommonDefs.CYNOTIA_IS_WCSHELL, 1);
             // The trailing backslash is removed before mounting, e.g. "M:\" becomes "M:".
             driveFullPath = driveFullPath.TrimEnd(new char[] {
                         '\\'});
@@ -465,7 +465,7 @@ namespace WindowsClientShell {
             if ((force == false)) {
                 // Only a result of 1 from the confirmation box proceeds; any other answer cancels
                 // the exit.
-                if ((1 != ClientShell.CYNOTIAMsgBox.Show(ClientShell.BrandingMgrWin.GetUIString("Exiting", 35), ClientShell.BrandingMgrWin.GetUIString("Do you really want to exit?", 36), 2, "ExiGCDConfirmationLock"))) {
+                if ((1 != ClientShell.CYNOTIAMsgBox.Show(ClientShell.BrandingMgrWin.GetUIString("Exiting", 35), ClientShell.BrandingMgrWin.GetUIString("Do you really want to exit?", 36), ClientShell.CYNOTIAMsgBoxButton.YESNO, "ExiGCDConfirmationLock"))) {
                     return;
                 }
                 if ((TerminateChildShells() == false)) {
@@ -480,7 +480,7 @@ namespace WindowsClientShell {
         /// </summary>
         public static void LogoutClient(bool force) {
             if ((force == false)) {
-                if ((1 != ClientShell.CYNOTIAMsgBox.Show((ClientShell.BrandingMgrWin.GetUIString("Signout ", 22) + PelleNex.ClientCtrl.SessionUserName), ClientShell.BrandingMgrWin.GetUIString("Do you really want to signout?", 352), 2, "SignoutGCDConfirmationLock"))) {
+                if ((1 != ClientShell.CYNOTIAMsgBox.Show((ClientShell.BrandingMgrWin.GetUIString("Signout ", 22) + PelleNex.ClientCtrl.SessionUserName), ClientShell.BrandingMgrWin.GetUIString("Do you really want to signout?", 352), ClientShell.CYNOTIAMsgBoxButton.YESNO, "SignoutGCDConfirmationLock"))) {
                     return;
                 }
             }
