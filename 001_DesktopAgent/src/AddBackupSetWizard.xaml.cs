@@ -273,8 +273,7 @@ namespace DesktopAgent
                     if (dep is TreeViewItem)
                     {
                         TreeViewItem item = dep as TreeViewItem;
-                        FolderTreeItem t = item.DataContext as FolderTreeItem;
-                        return t;
+                        return item.DataContext as FolderTreeItem;
                     }
                 }
             }
@@ -291,8 +290,7 @@ namespace DesktopAgent
                 {
                     if (dep is TreeViewItem)
                     {
-                        TreeViewItem item = dep as TreeViewItem;
-                        return item;
+                        return dep as TreeViewItem;
                     }
                 }
             }

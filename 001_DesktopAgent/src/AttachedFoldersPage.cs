@@ -164,8 +164,7 @@ namespace DesktopAgent {
                 {
                     System.Windows.Controls.ListViewItem lvi = currentObject as System.Windows.Controls.ListViewItem;
 
-                    FolderTmpObj fto = lvi.Content as FolderTmpObj;
-                    return fto;
+                    return lvi.Content as FolderTmpObj;
                 }
             }
             return null;

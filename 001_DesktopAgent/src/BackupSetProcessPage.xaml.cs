@@ -226,8 +226,7 @@ namespace DesktopAgent
                     if (parent is ListViewItem)
                     {
                         ListViewItem lvi = parent as ListViewItem;
-                        SubTask s = lvi.Content as SubTask;
-                        return s;
+                        return lvi.Content as SubTask;
                     }
                 }
             }

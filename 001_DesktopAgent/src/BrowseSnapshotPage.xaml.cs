@@ -259,8 +259,7 @@ namespace DesktopAgent
                     if (parent is ListViewItem)
                     {
                         ListViewItem lvi = parent as ListViewItem;
-                        FileNodeDisplay s = lvi.Content as FileNodeDisplay;
-                        return s;
+                        return lvi.Content as FileNodeDisplay;
                     }
                 }
             }
@@ -282,8 +281,7 @@ namespace DesktopAgent
                     if (parent is ListBoxItem)
                     {
                         ListBoxItem lbi = parent as ListBoxItem;
-                        FolderBreadCrumbEntry s = lbi.Content as FolderBreadCrumbEntry;
-                        return s;
+                        return lbi.Content as FolderBreadCrumbEntry;
                     }
                 }
             }

@@ -160,8 +160,7 @@ namespace DesktopAgent
                     if (d is ListViewItem)
                     {
                         ListViewItem item = d as ListViewItem;
-                        user.NamedValue o = item.Content as user.NamedValue;
-                        return o;
+                        return item.Content as user.NamedValue;
                     }
                 }
             }

@@ -104,8 +104,7 @@ namespace DesktopAgent
                     if (d is ListViewItem)
                     {
                         ListViewItem item = d as ListViewItem;
-                        SubTask o = item.Content as SubTask;
-                        return o;
+                        return item.Content as SubTask;
                     }
                 }
             }

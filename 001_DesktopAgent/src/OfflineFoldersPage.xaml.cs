@@ -145,8 +145,7 @@ namespace DesktopAgent
                     if (elem is ListViewItem)
                     {
                         ListViewItem item = elem as ListViewItem;
-                        user.NamedValue folder = item.Content as user.NamedValue;
-                        return folder;
+                        return item.Content as user.NamedValue;
                     }
                 }
             }

@@ -103,8 +103,7 @@ namespace DesktopAgent {
                 for(DependencyObject current = source; current != null; current = VisualTreeHelper.GetParent(current)) {
                     if(current is ListViewItem) {
                         ListViewItem item = current as ListViewItem;
-                        DisplayRestoreTask rt = item.Content as DisplayRestoreTask;
-                        return rt;
+                        return item.Content as DisplayRestoreTask;
                     }
                 }
             }

@@ -363,8 +363,7 @@ namespace DesktopAgent {
                     if (item is ListViewItem)
                     {
                         ListViewItem item2 = item as ListViewItem;
-                        SubTask ss = item2.Content as SubTask;
-                        return ss;
+                        return item2.Content as SubTask;
                     }
                 }
             }

@@ -357,8 +357,7 @@ namespace DesktopAgent
                     if (sourceParent is ListViewItem)
                     {
                         ListViewItem itm = sourceParent as ListViewItem;
-                        SubTask t = itm.Content as SubTask;
-                        return t;
+                        return itm.Content as SubTask;
                     }
                 }
             }
@@ -628,7 +627,7 @@ namespace DesktopAgent
                 if (Speed > 16384)
                 {
                     Stat += "   (";
-                    string Speeds = CommonUtilsShared.FormatBytes((long)Speed);
+                    string Speeds = CommonUtilsShared.FormatBytes(Speed);
                     Stat += String.Format(BrandingMgr.GetUIString("{0}/Second", 346), Speeds);
                     Stat += ")";
                 }

@@ -129,8 +129,7 @@ namespace DesktopAgent
                     if (snd is TreeViewItem)
                     {
                         TreeViewItem tp = snd as TreeViewItem;
-                        SnapshotTreeItem eti = tp.DataContext as SnapshotTreeItem;
-                        return eti;
+                        return tp.DataContext as SnapshotTreeItem;
                     }
                 }
             }

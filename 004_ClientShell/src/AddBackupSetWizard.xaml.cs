@@ -256,8 +256,7 @@ namespace ClientShell
                     if (obj is TreeViewItem)
                     {
                         var item = obj as TreeViewItem;
-                        FolderTreeItem fti = item.DataContext as FolderTreeItem;
-                        return fti;
+                        return item.DataContext as FolderTreeItem;
                     }
                 }
             }

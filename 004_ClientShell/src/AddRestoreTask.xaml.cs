@@ -138,8 +138,7 @@ namespace ClientShell
 				if (dp is TreeViewItem)
 				{
 					TreeViewItem item = dp as TreeViewItem;
-					SnapshotTreeItem folderItem = item.DataContext as SnapshotTreeItem;
-					return folderItem;
+					return item.DataContext as SnapshotTreeItem;
 				}
 			}
 			return null;

@@ -254,8 +254,7 @@ namespace ClientShell
                 else
                 {
                     ListViewItem lvItem = dep as ListViewItem;
-                    FolderTmpObj fto = lvItem.Content as FolderTmpObj;
-                    return fto;
+                    return lvItem.Content as FolderTmpObj;
                 }
             }
             return null;

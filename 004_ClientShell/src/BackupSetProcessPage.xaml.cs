@@ -241,8 +241,7 @@ namespace ClientShell
                     if (d is ListViewItem)
                     {
                         ListViewItem li = d as ListViewItem;
-                        SubTask st = li.Content as SubTask;
-                        return st;
+                        return li.Content as SubTask;
                     }
                 }
             }

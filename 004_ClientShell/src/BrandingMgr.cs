@@ -772,8 +772,7 @@ namespace ClientShell
         /// </summary>
         public static System.Windows.Media.Color GetColor(byte a)
         {
-            System.Windows.Media.Color color = System.Windows.Media.Color.FromArgb(a, MainColor.R, MainColor.G, MainColor.B);
-            return color;
+            return System.Windows.Media.Color.FromArgb(a, MainColor.R, MainColor.G, MainColor.B);
         }
 
         /// <summary>

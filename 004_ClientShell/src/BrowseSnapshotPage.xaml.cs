@@ -182,8 +182,7 @@ namespace ClientShell
                     if (d is ListViewItem)
                     {
                         ListViewItem li = d as ListViewItem;
-                        FileNodeDisplay st = li.Content as FileNodeDisplay;
-                        return st;
+                        return li.Content as FileNodeDisplay;
                     }
                 }
             }
@@ -204,8 +203,7 @@ namespace ClientShell
                     if (d is ListBoxItem)
                     {
                         ListBoxItem li = d as ListBoxItem;
-                        FolderBreadCrumbEntry st = li.Content as FolderBreadCrumbEntry;
-                        return st;
+                        return li.Content as FolderBreadCrumbEntry;
                     }
                 }
             }

@@ -422,8 +422,7 @@ namespace ClientShell
                     if (i is ListViewItem)
                     {
                         ListViewItem item = i as ListViewItem;
-                        TargetFolder folder = item.Content as TargetFolder;
-                        return folder;
+                        return item.Content as TargetFolder;
                     }
                 }
             }

@@ -117,8 +117,7 @@ namespace ClientShell
 
         void ShowSection(Section s)
         {
-            Page p = s.Create(this);
-            ShowAt(0, s.Name, p);
+            ShowAt(0, s.Name, s.Create(this));
         }
 
         /// <summary>

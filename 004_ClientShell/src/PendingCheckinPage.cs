@@ -144,8 +144,7 @@ namespace ClientShell
                     if (obj is ListViewItem)
                     {
                         ListViewItem lv = obj as ListViewItem;
-                        var result = lv.Content as PendingCheckinFile;
-                        return result;
+                        return lv.Content as PendingCheckinFile;
                     }
                 }
             }

@@ -147,9 +147,8 @@ namespace ClientShell
                 {
                     if (v is ListViewItem)
                     {
-                        ListViewItem lvi = (ListViewItem)(object)v;
-                        DisplayRestoreTask drt = lvi.Content as DisplayRestoreTask;
-                        return drt;
+                        ListViewItem lvi = (ListViewItem)v;
+                        return lvi.Content as DisplayRestoreTask;
                     }
                 }
             }

@@ -351,8 +351,7 @@ namespace ClientShell
                 if (control as ListViewItem != null)
                 {
                     ListViewItem selectedForRemoval = control as ListViewItem;
-                    SubTask t = selectedForRemoval.Content as SubTask;
-                    return t;
+                    return selectedForRemoval.Content as SubTask;
                 }
             }
             return null;

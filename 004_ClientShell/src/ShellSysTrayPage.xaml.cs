@@ -430,8 +430,8 @@ namespace ClientShell
                             // Progress counts finished subtasks and ECount is scaled as
                             // ten-thousandths of one subtask. Example: Progress=3, ECount=5000,
                             // TotalSub=4 gives 35000*100/40000 = 87.5, shown as 87.
-                            double data = (double)(Progress * 10000.00 + ECount);
-                            double total = (double)(TotalSub * 10000.00);
+                            double data = Progress * 10000.00 + ECount;
+                            double total = TotalSub * 10000.00;
                             double dProgress = data * 100 / total;
                             // An ongoing sync is capped at 99.9, which truncates to 99, so the bar
                             // never reads 100 until the state leaves Ongoing.

@@ -188,8 +188,7 @@ namespace ClientShell
                     if (s is TreeViewItem)
                     {
                         TreeViewItem tvi = s as TreeViewItem;
-                        FolderTreeItem fti = tvi.DataContext as FolderTreeItem;
-                        return fti;
+                        return tvi.DataContext as FolderTreeItem;
                     }
                 }
             }
@@ -206,8 +205,7 @@ namespace ClientShell
                 {
                     if (s is TreeViewItem)
                     {
-                        TreeViewItem tvi = s as TreeViewItem;
-                        return tvi;
+                        return s as TreeViewItem;
                     }
                 }
             }

@@ -138,8 +138,7 @@ namespace ClientShell
             // callers must check for null.
             try
             {
-                byte[] encrypted_data = ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser);
-                return encrypted_data;
+                return ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser);
             }
             catch (Exception ex)
             {
@@ -159,8 +158,7 @@ namespace ClientShell
             {
                 // Reverses Protect for the same user. Data from another user or machine, or
                 // corrupted data, makes DPAPI throw, and that ends in a null return.
-                byte[] decrypted_data = ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
-                return decrypted_data;
+                return ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
             }
             catch (Exception ex)
             {
@@ -573,8 +571,7 @@ namespace ClientShell
 
                     byte[] csHash = hash.Hash;
                     // Returns the hash as uppercase hex with no separators.
-                    string retHash = BitConverter.ToString(csHash).Replace("-", "");
-                    return retHash;
+                    return BitConverter.ToString(csHash).Replace("-", "");
                 }
             }
             catch (Exception)

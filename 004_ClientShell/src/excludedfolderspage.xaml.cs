@@ -149,8 +149,7 @@ namespace ClientShell
                     if (parent is ListViewItem)
                     {
                         ListViewItem item = parent as ListViewItem;
-                        user.NamedValue nv = item.Content as user.NamedValue;
-                        return nv;
+                        return item.Content as user.NamedValue;
                     }
                 }
             }

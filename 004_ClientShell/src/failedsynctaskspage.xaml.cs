@@ -90,8 +90,7 @@ namespace ClientShell
                     if (parent is ListViewItem)
                     {
                         ListViewItem item = parent as ListViewItem;
-                        SubTask task = item.Content as SubTask;
-                        return task;
+                        return item.Content as SubTask;
                     }
                 }
             }

@@ -158,8 +158,7 @@ namespace ClientShell
                     if (parent is ListViewItem)
                     {
                         ListViewItem item = parent as ListViewItem;
-                        FileLock fl = item.Content as FileLock;
-                        return fl;
+                        return item.Content as FileLock;
                     }
                 }
             }

@@ -269,8 +269,7 @@ namespace PelleNex
                 if (dt.Rows == null || dt.Rows.Count == 0)
                     return -1;
                 string cnt = dt.Rows[0]["TotalCount"].ToString();
-                Int64 resultCnt = Int64.Parse(cnt);
-                return resultCnt;
+                return Int64.Parse(cnt);
             }
         }
 
@@ -284,8 +283,7 @@ namespace PelleNex
                 if (dt.Rows == null || dt.Rows.Count == 0)
                     return -1;
                 string cnt = dt.Rows[0]["TotalCount"].ToString();
-                Int64 resultCnt = Int64.Parse(cnt);
-                return resultCnt;
+                return Int64.Parse(cnt);
             }
         }
 

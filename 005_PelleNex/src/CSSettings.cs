@@ -109,8 +109,7 @@ namespace PelleNex
                 {
                     // Any returned value, null included, ends the loop. Only an exception causes
                     // another try.
-                    List<string> entries = ClientNamedValueTable.GetValueEntries(name, value, tag);
-                    return entries;
+                    return ClientNamedValueTable.GetValueEntries(name, value, tag);
                 }
                 catch (System.Exception)
                 {
@@ -169,8 +168,7 @@ namespace PelleNex
             {
                 // Text that is not an int, for example "abc" or a value beyond int range, falls
                 // back to DefValue.
-                int ret = int.Parse(Value);
-                return ret;
+                return int.Parse(Value);
             }
             catch (System.Exception)
             {
@@ -185,8 +183,7 @@ namespace PelleNex
                 return DefValue;
             try
             {
-                uint ret = uint.Parse(Value);
-                return ret;
+                return uint.Parse(Value);
             }
             catch (System.Exception)
             {
@@ -316,8 +313,7 @@ namespace PelleNex
                 return DefValue;
             try
             {
-                int ret = int.Parse(Value);
-                return ret;
+                return int.Parse(Value);
             }
             catch (System.Exception)
             {

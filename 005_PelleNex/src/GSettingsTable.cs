@@ -224,8 +224,7 @@ namespace PelleNex
             {
   
                 DataTable dt = mDB.GetData("SELECT * FROM GSettings");
-                List<GSettingRecord> records=GetSettingsFromDataTable(dt);
-                return records;
+                return GetSettingsFromDataTable(dt);
    
             }
             catch (Exception ex)

@@ -375,8 +375,7 @@ namespace PelleNex
             {
                 // The lock list arrives as JSON text in Context. A null Context makes the
                 // deserializer throw, which lands in the catch below.
-                List<NamedValue> nvs = JsonConvert.DeserializeObject<List<NamedValue>>(res.Context);
-                return nvs;
+                return JsonConvert.DeserializeObject<List<NamedValue>>(res.Context);
             }
             catch (Exception ex)
             {

@@ -403,8 +403,7 @@ namespace GladWinCoreLib
         {
             get
             {
-                string root = CYNOTIASystemInfo.ProfileCachePathRoot;
-                return Path.Combine(root, "drive");
+                return Path.Combine(CYNOTIASystemInfo.ProfileCachePathRoot, "drive");
             }
         }
 

@@ -567,8 +567,7 @@ namespace ClientShell
         /// </summary>
         public static string CachePath(string CloudPath)
         {
-            string root = Path.Combine(ClientOSEnv.ProfilePathRoot, "cache", "drive");
-            return Path.Combine(root, CloudPath.Trim('/').Replace('/', Path.DirectorySeparatorChar));
+            return Path.Combine(ClientOSEnv.ProfilePathRoot, "cache", "drive", CloudPath.Trim('/').Replace('/', Path.DirectorySeparatorChar));
         }
 
         /// <summary>

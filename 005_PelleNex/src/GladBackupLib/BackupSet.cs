@@ -130,8 +130,7 @@ namespace GladBackupLib
             CSSettings.DeleteCloudUserSetting(SetId.ToString(), SettingTag);
             CSSettings.DeleteUserSetting(SetId.ToString(), RunsTag);
             ScheduledTasks.DeleteTask(SetId.ToString());
-            BackupSyncSubTaskTable t = SubTaskTable;
-            t.ResetSubtasks();
+            SubTaskTable.ResetSubtasks();
             TaskProcessor.DeleteManifest();
         }
 

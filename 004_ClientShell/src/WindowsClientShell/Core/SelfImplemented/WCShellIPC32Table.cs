@@ -22,7 +22,7 @@ namespace WindowsClientShell.Core.SelfImplemented
         public WCShellIPC32Table(string name, int Count)
         {
             uint val = 0;
-            byte[] data = BitConverter.GetBytes((uint)val);
+            byte[] data = BitConverter.GetBytes(val);
             // The slot size is the byte length of a uint, which is 4. With Count 10 the mapping is
             // 40 bytes.
             m_UnitSize = data.Length;
