@@ -90,12 +90,12 @@ namespace PelleNex
                 return null;
             foreach (CYNOTIACheduledTask row in rows)
             {
-                int State = 0, TotalSub = 0, Total = 0, Processed = 0, Running = 0, Ignored = 0, Failed = 0;
-                if (GetTaskStateEx(row.TaskId, ref State, ref TotalSub, ref Total, ref Processed, ref Running, ref Ignored, ref Failed))
+                int State = 0, TotalSub = 0, Pending = 0, Processed = 0, Running = 0, Ignored = 0, Failed = 0;
+                if (GetTaskStateEx(row.TaskId, ref State, ref TotalSub, ref Pending, ref Processed, ref Running, ref Ignored, ref Failed))
                 {
                     row.TaskState = State;
                     row.Total = TotalSub;
-                    row.Pending = Total;
+                    row.Pending = Pending;
                     row.Running = Running;
                     row.Failed = Failed;
                 }
