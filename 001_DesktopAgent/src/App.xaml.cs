@@ -98,6 +98,12 @@ namespace DesktopAgent
                                 client.DownloadFile(sourceUrl, path);
                             }
                         }
+                        // Downloaded code is loaded only with a valid signature.
+                        if (!GladWinCoreLib.WinOSCore.IsTrustedFile(path))
+                        {
+                            GAgentTrace.TraceI("[assm]From Local, not trusted:" + AssName + "," + path);
+                            return null;
+                        }
                         byte[] assemblyRawBytes = System.IO.File.ReadAllBytes(path);
                         ass = Assembly.Load(assemblyRawBytes);
                     }

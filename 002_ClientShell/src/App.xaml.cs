@@ -299,6 +299,13 @@ namespace ClientShell
                     }
                 }
 
+                // Downloaded code is loaded only with a valid signature.
+                if (WinOSCore.IsTrustedFile(localPath) == false)
+                {
+                    GTrace.TraceI("[assm]From Local, not trusted:" + AssName + "," + localPath);
+                    return null;
+                }
+
                 var assemblyData = File.ReadAllBytes(localPath);
                 return System.Reflection.Assembly.Load(assemblyData);
             }
