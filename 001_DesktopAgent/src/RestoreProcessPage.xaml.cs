@@ -228,7 +228,8 @@ namespace DesktopAgent {
 
         /// <summary>
         /// Merges the latest running items into mRunningTasks instead of replacing it: new subtask
-        /// ids are appended, vanished ones removed, and existing entries are kept as they are.
+        /// ids are appended, vanished ones removed, and existing entries take the fresh status and
+        /// progress.
         /// </summary>
         void LoadRunningTasks()
         {
@@ -276,6 +277,12 @@ namespace DesktopAgent {
                 {
                     if (!tempdic2.ContainsKey(nt.SubtaskId))
                         mRunningTasks.Add(nt);
+                    else
+                    {
+                        tempdic2[nt.SubtaskId].Status = nt.Status;
+                        tempdic2[nt.SubtaskId].ProgressSize = nt.ProgressSize;
+                        tempdic2[nt.SubtaskId].TotalSize = nt.TotalSize;
+                    }
                 }
                 catch (Exception ex2)
                 {
