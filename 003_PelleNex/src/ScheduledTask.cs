@@ -1258,9 +1258,12 @@ namespace PelleNex
         {
             // Indices are handed out under the table lock, so concurrent adds get distinct,
             // increasing values. The first new index is one above the maximum read in
-            // StartProcess.
+            // StartProcess; when that read failed (-1), it is read again here, and nothing is
+            // added while it can't be read.
             lock (mSubtaskTable)
             {
+                if (mNextTaskIndex < 0 && (mNextTaskIndex = mSubtaskTable.GetMaxTaskIndex()) < 0)
+                    return false;
                 return mSubtaskTable.AddSubTask(TaskName, TaskPara1, TaskPara2, TaskPara3, (++mNextTaskIndex), 0, "", TaskSize);
             }
         }
@@ -1269,6 +1272,8 @@ namespace PelleNex
         {
             lock (mSubtaskTable)
             {
+                if (mNextTaskIndex < 0 && (mNextTaskIndex = mSubtaskTable.GetMaxTaskIndex()) < 0)
+                    return false;
                 // Indices are assigned in list order, so the batch keeps its order when the table
                 // is read by index.
                 foreach (SubTask st in tasks)

@@ -612,8 +612,8 @@ namespace PelleNex
         }
 
         /// <summary>
-        /// Returns 0 both for an empty table and on error, so the next free index can be taken as
-        /// this value plus one.
+        /// Returns 0 for an empty table, so the next free index can be taken as this value plus
+        /// one, and -1 on error.
         /// </summary>
         public long GetMaxTaskIndex()
         {
@@ -641,7 +641,7 @@ namespace PelleNex
                  System.Diagnostics.Trace.WriteLine("[cshell][stdb]GetFailedTasks,exec:" + e.Message);
             }
 
-            return 0;
+            return -1;
         }
         /// <summary>
         /// Drops the whole table, so every queued item of the job is lost; CASCADE is
