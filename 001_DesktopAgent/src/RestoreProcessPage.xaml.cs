@@ -279,9 +279,10 @@ namespace DesktopAgent {
                         mRunningTasks.Add(nt);
                     else
                     {
-                        tempdic2[nt.SubtaskId].Status = nt.Status;
-                        tempdic2[nt.SubtaskId].ProgressSize = nt.ProgressSize;
-                        tempdic2[nt.SubtaskId].TotalSize = nt.TotalSize;
+                        var shown = tempdic2[nt.SubtaskId];
+                        shown.Status = nt.Status;
+                        shown.ProgressSize = nt.ProgressSize;
+                        shown.TotalSize = nt.TotalSize;
                     }
                 }
                 catch (Exception ex2)
